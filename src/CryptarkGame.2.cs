@@ -3,17 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using ProjectMercury.Renderers;
 using ProjectMercury;
-using AdvanceSystem.POCO;
-using AdvanceSystem;
-using FarseerPhysics.Common;
-using FarseerPhysics.Factories;
-using FarseerPhysics.Dynamics;
-using FarseerPhysics.Collision.Shapes;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Input;
-using Medusa.UI;
 namespace Medusa
 {
     public partial class CryptarkGame : Engine

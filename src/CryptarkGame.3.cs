@@ -1,14 +1,10 @@
 using System;
 using System.Collections.Generic;
-using NuclexUI;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Graphics;
 using Nuclex.UserInterface;
-using Nuclex.Input;
-using Microsoft.Xna.Framework.Storage;
 using Microsoft.Xna.Framework.Input;
-using HaloFramework;
 
 namespace Medusa
 {

@@ -10,13 +10,8 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
 using ProjectMercury;
-using ProjectMercury.Renderers;
 
-public class CryptarkGame : Engine {
-	public Hud Hud;
-	public Minimap Minimap;
-	public Nemesis Nemesis;
-	public bool FromCLI;
+public partial class CryptarkGame : Engine {
 
 	public override void StartLevel() {
 		StartedGame = true;

@@ -11,11 +11,7 @@ using Medusa.Physics.Dynamics;
 using Microsoft.Xna.Framework.Audio;
 using Medusa.Physics.Dynamics.Joints;
 using System.Net.Sockets;
-using Medusa.Steam;
 using Steamworks;
-using ProjectMercury.Renderers;
-using System.Windows.Forms;
-using Medusa.BloomEffect;
 using System.Runtime;
 using Spine;
 

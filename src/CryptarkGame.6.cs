@@ -1,15 +1,11 @@
-using CommandConsoleSharedTypes;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Medusa;
 
 namespace Medusa
 {
-    public class CryptarkGame : Engine
+    public partial class CryptarkGame : Engine
     {
-        public Hud Hud;
-        public Minimap Minimap;
-        public bool MissionStarted;
 
 #region CAN_OPEN 
 

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Nuclex.Input;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
@@ -9,21 +8,12 @@ using Microsoft.Xna.Framework.Input;
 using Medusa.Physics.Dynamics;
 using System.Xml.Serialization;
 using System.Xml.Linq;
-using CommandConsole;
 
 namespace Medusa{
     //FUNCTIONS CLASS
     public partial class CryptarkGame{
 
         #region UPDATE_CAMERA
-        public Vector2 LookAround = new Vector2(0f, 0f);
-        public bool LookAroundOn = false;
-        public Vector2 ScreenOffset;
-        public const float WAVE_SPAWN_X = 900f;
-        public Vector2 CurrentFocusPeekP1;
-        public Vector2 TargetFocusPeekP1;
-        public Vector2 CurrentFocusPeekP2;
-        public Vector2 TargetFocusPeekP2;
 
         private void UpdateSinglePlayerCamera()
         {

@@ -1,15 +1,12 @@
 using System;
 using System.Collections.Generic;
-using System.Windows.Forms;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
 using Spine;
-using SmartBomb;
 using Nuclex.UserInterface;
-using Lidgren;
 using BrashMonkeySpriter;
 
 namespace Medusa

@@ -9,7 +9,6 @@ using Microsoft.Xna.Framework.Input;
 using Spine;
 using Encoding = System.Text.Encoding;
 #if WINDOWS
-using System.Windows.Forms;
 #endif
 
 namespace Medusa

@@ -1,13 +1,7 @@
 using System.Security.Cryptography.X509Certificates;
-using System.Windows.Forms;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Input;
-using ProjectMercury.Renderers;
 using Steamworks;
-using CommandConsole;
-using Medusa.Rendering;
-using SpriterDotNet.Drawing;
-using SpriterDotNet.Elements;
 using Spine;
 using System;
 using Microsoft.Xna.Framework;
@@ -15,16 +9,13 @@ using Microsoft.Xna.Framework.Graphics;
 using Medusa;
 using System.Xml.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
-using Medusa.Serializers;
 using Medusa.Physics;
 using Medusa.Physics.Dynamics;
 using Medusa.Physics.Collision;
 using Medusa.Physics.Collision.Shapes;
 using Medusa.Physics.Dynamics.Contacts;
 using Medusa.Physics.Dynamics.Joints;
-using Spine.Utils;
 using Microsoft.Xna.Framework.Content;
-using TexturePackerLoader;
 
 namespace Medusa
 {

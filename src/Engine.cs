@@ -12,7 +12,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using Nuclex.Input;
 using Medusa.Physics;
 using Nuclex.UserInterface;
 using Nuclex.UserInterface.Controls.Desktop;

@@ -1,5 +1,4 @@
 using System;
-using Artemis;
 using Microsoft.Xna.Framework;
 
 namespace Medusa

@@ -1,19 +1,12 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using System;
-using FarseerPhysics.Dynamics;
-using FarseerPhysics.Collision;
-using FarseerPhysics.Common;
 using System.Xml.Serialization;
-using Lidgren.Network;
 using System.IO;
 using ProjectMercury;
 using ProjectMercury.Emitters;
-using ProjectMercury.Initializers;
 using ProjectMercury.Modifiers;
-using ProjectMercury.Renderers;
 
-using System.Windows.Forms;
 
 namespace Medusa
 {

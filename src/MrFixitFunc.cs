@@ -1,5 +1,4 @@
 using Microsoft.Xna.Framework;
-using Nuclex.Input;
 using ProjectMercury;
 using ProjectMercury.Emitters;
 using ProjectMercury.Modifiers;

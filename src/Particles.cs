@@ -4,7 +4,6 @@ using System.Linq;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using ProjectMercury;
-using Medusa.Graphics;
 using ProjectMercury.Emitters;
 
 namespace Medusa

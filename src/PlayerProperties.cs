@@ -1,4 +1,3 @@
-using Artemis;
 using Microsoft.Xna.Framework;
 
 namespace Medusa

@@ -1,5 +1,4 @@
 using System.Xml.Linq;
-using Medusa.Graphics;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;

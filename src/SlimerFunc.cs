@@ -1,6 +1,5 @@
 using Microsoft.Xna.Framework;
 using Medusa;
-using Lidgren.Network;
 using Microsoft.Xna.Framework.Input;
 
 namespace Medusa

@@ -1,11 +1,9 @@
 using System;
-using ProjectMercury.Renderers;
 using Spine;
 using Microsoft.Xna.Framework;
 using Medusa;
 using Medusa.Physics.Dynamics;
 using Medusa.Physics.Factories;
-using Medusa.Shaders;
 using TexturePackingRuntime;
 using System.Linq;
 using System.Collections.Generic;

@@ -1,8 +1,5 @@
-using GameLibrarySceneRed.GameEngine;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework;
-using Buffalo.XmlTileMap;
-using Buffalo.XmlTileMapLoader;
 
 namespace Medusa
 {

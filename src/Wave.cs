@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Medusa;
-using Artemis;
 using System.Runtime.CompilerServices;
 using Microsoft.Xna.Framework;
 

@@ -9,10 +9,8 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using System.Xml.Serialization;
-using KillSwitch.Core.Cryptark.UI;
 using ProjectMercury;
 using System.Text.RegularExpressions;
-using Cryptark;
 using System.Threading;
 using Medusa.Physics.Dynamics;
 
