@@ -108,7 +108,7 @@ namespace Medusa
         /// Directional lights and lights owned by a player character are flagged NoOffscreen. The
         /// owner is set only after the entity has been added to the engine.
         /// </summary>
-        public GameObject CreateLightObject(Light light, Vector2 position, Entity owner)
+        public GameObject CreateLightObject(Light light, Vector2 position, Entity owner = null)
         {
             String className = "Lights\\light";
             GameObject newLight = new GameObject();

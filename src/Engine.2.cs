@@ -24,7 +24,7 @@ namespace Medusa
         /// into this method for each piece. The method can return early at many points, so an
         /// entity may be left in some collections but not in others.
         /// </summary>
-        public void AddEntity(Entity Ent, bool ForceOnClient, Entity Copied, bool FromSaved)
+        public void AddEntity(Entity Ent, bool ForceOnClient = false, Entity Copied = null, bool FromSaved = false)
         {
             // Set before any early return, so even an entity that is rejected below is marked as
             // added.

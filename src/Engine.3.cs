@@ -124,7 +124,7 @@ namespace Medusa
 
                     // Opaque background objects go only to the opaque list and are drawn by
                     // PrepareScreenEffect_OpaqueLayer, not by the background normal passes.
-                    if (entity.Type == EntityType.OBJECT && entity.Brush.Opaque)
+                    if (entity.Type == EntityType.BRUSH && entity.Brush.Opaque)
                     {
                         RenderableOpaqueBackground.Add(entity);
                         continue;
@@ -196,7 +196,7 @@ namespace Medusa
                 Entity entity = RenderableOpaqueBackground[i];
                 // Repeats the opacity check so the pass only draws entries still opaque at draw
                 // time.
-                if (entity.Type == EntityType.OBJECT && !entity.Brush.Opaque)
+                if (entity.Type == EntityType.BRUSH && !entity.Brush.Opaque)
                     continue;
                 if (entity.Draw != null && !entity.OffScreen)
                 {

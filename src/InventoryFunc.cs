@@ -18,7 +18,7 @@ namespace Medusa
 		/// once, so later calls never subscribe twice. Returns null when the slot is taken;
 		/// quantity null means "use class defaults".
 		/// </summary>
-		public static InventoryItem AddItem(Entity Ent, InventorySlot InventorySlot, string Classfile, int? quantity, int? fullQuantity = null)
+		public static InventoryItem AddItem(Entity Ent, InventorySlot InventorySlot, string Classfile, int? quantity = null, int? fullQuantity = null)
 		{
 			if(Ent.Inventory == null) {
 				Ent.Inventory = new Inventory(Ent);
@@ -165,7 +165,7 @@ namespace Medusa
 			
 			if (gameObjectClass.PassiveItem && gameObjectClass.PowerupEffects != null) {
 				foreach (var effect in gameObjectClass.PowerupEffects) {
-					ItemsFunc.Use(Ent, item, justCheck: true, removeOnly: true);
+					ItemsFunc.ApplyPowerup(Ent, effect);
 				}
 			}
 			

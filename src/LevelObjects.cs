@@ -1438,7 +1438,7 @@ namespace Medusa
 
             if (stoppingLate)
             {
-                if (shockEffect.TransitionType == MeshEffectTransition.MULTIPLY)
+                if (shockEffect.TransitionType == MeshEffectTransitionType.None)
                 {
                     ScreenManager.instance.ScreenEffects.MeshEffects.DisableEffect(shockEffect);
                     ScreenManager.instance.ScreenEffects.MeshEffects.DisableEffect(pillarEffect);
@@ -1544,7 +1544,7 @@ namespace Medusa
 
             if (stopping)
             {
-                if (rippleEffect.TransitionType == MeshEffectTransition.MULTIPLY)
+                if (rippleEffect.TransitionType == MeshEffectTransitionType.None)
                 {
                     ScreenManager.instance.ScreenEffects.MeshEffects.DisableEffect(rippleEffect);
                 }
@@ -1568,7 +1568,7 @@ namespace Medusa
 
             if (stopping)
             {
-                if (stasisEffect.TransitionType == MeshEffectTransition.MULTIPLY)
+                if (stasisEffect.TransitionType == MeshEffectTransitionType.None)
                 {
                     ScreenManager.instance.ScreenEffects.MeshEffects.DisableEffect(stasisEffect);
                 }

@@ -111,7 +111,7 @@ namespace Medusa
 			{
 				if(Nemesis.instance.Cores.Count > 1 && !ScreenManager.CurrentCampaign.IsTriggered("map_twocores"))
 					ScreenManager.CurrentCampaign.AddTrigger("map_twocores");
-				else if(Nemesis.instance.FlakCannonSystems.Count > 0 && !ScreenManager.CurrentCampaign.IsTriggered("map_flakcannons"))
+				else if(Nemesis.instance.FlakCannonSystems.Count > 0 && !ScreenManager.CurrentCampaign.IsTriggered("map_flak"))
 					ScreenManager.CurrentCampaign.AddTrigger("map_flak");
 				else if(Nemesis.instance.FailsafeSystems.Count > 0 && !ScreenManager.CurrentCampaign.IsTriggered("map_failsafe"))
 					ScreenManager.CurrentCampaign.AddTrigger("map_failsafe");

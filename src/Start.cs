@@ -252,7 +252,7 @@ namespace Medusa
         }
 
         // End session
-        protected override void OnExiting(Object sender, EventArgs args)
+        protected override void OnExiting(Object sender, ExitingEventArgs args)
         {
            base.OnExiting(sender, args);
            AnalyticsManager.Instance.EndSession();

@@ -1,0 +1,13 @@
+namespace Medusa
+{
+	public enum AnimState
+	{
+		IDLE,
+		MOVING,
+		MOVINGBACKWARDS,
+		FLINCH,
+		CUSTOM,
+		ACTIVE,
+		DEACTIVE
+	}
+}

@@ -1,0 +1,32 @@
+namespace Medusa
+{
+	public enum CharacterType
+	{
+		Player,
+		Bee,
+		Blacksuit,
+		Bomber,
+		Bully,
+		Entrencher,
+		FlakTurret,
+		Gundog,
+		HelperDrone,
+		HelperSentry,
+		Hunter,
+		Jackal,
+		Jockey,
+		Juggernaut,
+		Leviathan,
+		MrFixit,
+		Picket,
+		Pirate,
+		Sawblade,
+		SeekerLauncher,
+		Sentinel,
+		Slimer,
+		Tank,
+		Tanker,
+		Tattletale,
+		Viper
+	}
+}

@@ -1,0 +1,9 @@
+namespace Medusa
+{
+	public enum ConsoleTextType
+	{
+		Developer,
+		LevelnameText,
+		ObjectiveText,
+	}
+}

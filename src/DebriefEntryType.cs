@@ -1,0 +1,8 @@
+namespace Medusa
+{
+	public enum DebriefEntryType
+	{
+		Text,
+		Divider,
+	}
+}

@@ -1,0 +1,9 @@
+namespace Medusa
+{
+	public enum DecalType
+	{
+		Bullet,
+		Flame,
+		Bomb
+	}
+}

@@ -1,0 +1,9 @@
+namespace Medusa
+{
+	public enum Difficulty
+	{
+		Easy,
+		Medium,
+		Hard,
+	}
+}

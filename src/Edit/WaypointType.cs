@@ -1,0 +1,6 @@
+namespace Medusa.Edit
+{
+	public enum WaypointType
+	{
+	}
+}

@@ -1,0 +1,15 @@
+namespace Medusa
+{
+	public enum EntityType
+	{
+		NONE,
+		CHARACTER,
+		OBJECT,
+		BRUSH,
+		PARTICLE,
+		SOUNDEFFECT,
+		ZAP,
+		STATIC,
+		WORLD
+	}
+}

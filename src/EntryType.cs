@@ -1,0 +1,36 @@
+namespace Medusa
+{
+	public enum EntryType
+	{
+		Text,
+		Title,
+		Separator,
+		BlankSeparator,
+		BackItem,
+		Screen,
+		KeyBind,
+		Resolution,
+		FullScreen,
+		LowDetail,
+		AccessAll,
+		FontSize,
+		SendStats,
+		AimWithMovement,
+		MouseSensitivity,
+		MouseSmooth,
+		GamepadMode,
+		Vibration,
+		Dualshock,
+		ShowWaypoints,
+		MusicVolume,
+		EffectsVolume,
+		VoiceVolume,
+		Cursor,
+		CursorColor,
+		SelectLoadout,
+		RestartCampaign,
+		ExitCampaign,
+		ViewArtifacts,
+		ViewStatsScreen,
+	}
+}

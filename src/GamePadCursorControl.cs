@@ -1,0 +1,9 @@
+namespace Medusa
+{
+	public enum GamePadCursorControl
+	{
+		None,
+		Left,
+		Right,
+	}
+}

@@ -1,0 +1,9 @@
+namespace Medusa
+{
+	public enum GameType
+	{
+		Medusa,
+		BlankGame,
+		Editor,
+	}
+}

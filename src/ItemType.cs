@@ -1,0 +1,14 @@
+namespace Medusa
+{
+	public enum ItemType
+	{
+		AlarmTrigger,
+		DemoBombRemote,
+		Key,
+		KnockBack,
+		SensorSuite,
+		Shield,
+		Slowmo,
+		Teleporter
+	}
+}

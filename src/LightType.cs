@@ -1,0 +1,8 @@
+namespace Medusa
+{
+	public enum LightType
+	{
+		Point,
+		Directional
+	}
+}

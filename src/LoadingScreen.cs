@@ -1,0 +1,9 @@
+namespace Medusa
+{
+	public class LoadingScreen : GameScreen
+	{
+		public static LoadingScreen Instance;
+
+		public bool loadfinished;
+	}
+}

@@ -1,0 +1,9 @@
+namespace Medusa
+{
+	public enum MeshEffectTransitionType
+	{
+		None,
+		In,
+		Out,
+	}
+}

@@ -1,0 +1,12 @@
+namespace Medusa
+{
+	public enum MeshEffectType
+	{
+		Beam,
+		ChainBeam,
+		SmoothChainBeam,
+		SplitBeam,
+		Circle,
+		Cone,
+	}
+}

@@ -1,0 +1,11 @@
+namespace Medusa
+{
+	public enum MouseButtons
+	{
+		LeftButton,
+		RightButton,
+		MiddleButton,
+		ExtraButton1,
+		ExtraButton2,
+	}
+}

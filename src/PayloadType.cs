@@ -1,0 +1,7 @@
+namespace Medusa
+{
+	public enum PayloadType
+	{
+		PROJECTILE
+	}
+}

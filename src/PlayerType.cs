@@ -1,0 +1,13 @@
+namespace Medusa
+{
+	public enum PlayerType
+	{
+		Gunhead,
+		Enforcer,
+		Engineer,
+		Pyro,
+		Slowmo,
+		Spy,
+		Teleporter
+	}
+}

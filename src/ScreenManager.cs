@@ -1,0 +1,487 @@
+using System;
+using System.Collections.Generic;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Audio;
+using Microsoft.Xna.Framework.Content;
+using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework.Input;
+using ProjectMercury.Renderers;
+using Spine;
+using TexturePackingRuntime;
+
+namespace Medusa
+{
+	/// <summary>
+	/// The game's screen stack and its shared state: loaded content, fonts, UI textures and
+	/// colours, sounds, settings, the current campaign and the helpers that draw common UI parts.
+	/// </summary>
+	public class ScreenManager : DrawableGameComponent
+	{
+		/// <summary>
+		/// The fonts the screens draw with.
+		/// </summary>
+		public class FontSet
+		{
+			public SpriteFont VCR_16;
+			public SpriteFont VCR_22;
+			public SpriteFont VCR_28;
+			public SpriteFont VCR_34;
+			public SpriteFont TimesNewRoman;
+			public SpriteFont TimesNewRoman10;
+			public SpriteFont IngameFont;
+		}
+
+		public static ScreenManager instance;
+
+		public static string SelectButtonText = "A";
+
+		public AudioEngine AudEngine;
+		public string AudioVarInWater;
+		public string AudioVarPitch;
+		public Texture2D Black;
+		public TextureBounds BlackPixel;
+		public Texture2D BlankNormal;
+		public Dictionary<string, Color> BrushColors = new Dictionary<string, Color>();
+		public Dictionary<Buttons, TextureBounds> ButtonTextures = new Dictionary<Buttons, TextureBounds>();
+		public List<Campaign> Campaigns = new List<Campaign>();
+		public Texture2D Circle64;
+		public ContentManager Content;
+		public Campaign CurrentCampaign;
+		public TextureBounds Cursor;
+		public List<Color> CursorColors = new List<Color>();
+		public List<TextureBounds> Cursors = new List<TextureBounds>();
+		public TextureDictionary DecalsDict;
+		public List<DialogEvent> DelayedDialogEvents = new List<DialogEvent>();
+		public List<DialogEvent> DialogEvents = new List<DialogEvent>();
+		public Texture2D DialogPortrait;
+		public bool DialogTestMode;
+		public string[] ExecArgs = new string[0];
+		public RenderTarget2D FinalScreen;
+		public int FogTextureScale;
+		public FontSet Fonts = new FontSet();
+		public List<Vector2> FoundPositions = new List<Vector2>();
+		public GameConfig GameConfig;
+		public bool GameContentLoaded;
+		public Dictionary<string, Texture2D> GeneratedNormalMaps = new Dictionary<string, Texture2D>();
+		public TextureDictionary GibsDict;
+		public bool GodMode;
+		public GraphicsDeviceManager GraphicsManager;
+		public TextureBounds InteractCodeDown;
+		public TextureBounds InteractCodeLeft;
+		public TextureBounds InteractCodeRight;
+		public TextureBounds InteractCodeUp;
+		public TextureBounds ItemBox;
+		public bool KeepViewDistance;
+		public Dictionary<string, Keybind> KeysBinds = new Dictionary<string, Keybind>();
+		public EnemyOption LastEnemyOption;
+		public ContentManager LevelContentManager;
+		public ContentManager LevelContentManager_Old;
+		public List<string> LevelTips;
+		public List<string> Levels = new List<string>();
+		public Classes LoadClasses;
+		public Dictionary<LoadoutCategory, TextureBounds> LoadoutCategoryIcons = new Dictionary<LoadoutCategory, TextureBounds>();
+		public TextureBounds LockedGraphic;
+		public TextureBounds MainMenuButtonBox;
+		public RenderTarget2D MapForeground;
+		public Dictionary<Entity, string> MapHighlightDescriptions = new Dictionary<Entity, string>();
+		public Dictionary<Entity, string> MapHighlightNames = new Dictionary<Entity, string>();
+		public Entity MapHighlightedEnt;
+		public TextureBounds Mouse;
+		public bool NoClip;
+		public bool NoCursor;
+		public bool NoHud;
+		public bool NoShipTransform;
+		public bool NoTarget;
+		public TextureBounds OpenGraphic;
+		public SpriteBatchRenderer ParticleRenderer;
+		public Texture2D ParticleTex;
+		public Vector2 ParticleTexOrigin;
+		public TextureBounds Pixel;
+		public double PlayMoneySound;
+		public Profile Profile;
+		public bool ProfilerMode;
+		public double RealTime;
+		public ScreenEffects ScreenEffects;
+		public float ScreenScale = 1;
+		public float SetPosX;
+		public float SetPosY;
+		public int SetSeed;
+		public string SetShipClass;
+		public string SetShipOption;
+		public List<ShipOption> ShipOptions = new List<ShipOption>();
+		public float ShipSidebarWidth;
+		public SingleplayerSettings SingleplayerSettings;
+		public SkeletonMeshRenderer SkeletonRenderer;
+		public float Slowmo;
+		public SoundBank SoundBank;
+		public SoundBank SoundBankDialog;
+		public SoundBank SoundBank_Ambient;
+		public Soundtrack Soundtrack;
+		public Dictionary<string, Atlas> SpineAtlases = new Dictionary<string, Atlas>();
+		public Dictionary<string, SkeletonData> SpineSkeletonData = new Dictionary<string, SkeletonData>();
+		public SpriteBatch SpriteBatch;
+		public Texture2D StarBackground;
+		public Texture2D StarBackground2;
+		public string StarBackground2Name;
+		public List<string> TechAdvances = new List<string>();
+		public float TestLineSpeed;
+		public List<string> TextureNames = new List<string>();
+		public Texture2D Transparent;
+		public TextureDictionary UIDict;
+		public Color UiBlue;
+		public Color UiGreen;
+		public float UiMargin;
+		public float UiMarginSides;
+		public Color UiPurple;
+		public Color UiRed;
+		public Color UiYellow;
+		public string VersionText;
+		public int ViewDistance;
+		public TextureBounds Wasd;
+		public Texture2D WaypointLine;
+		public Texture2D White;
+		public XnaTextureLoader XnaTextureLoader;
+		public InputHelper _input;
+		public List<GameScreen> _screens = new List<GameScreen>();
+		public IngameConsole console = new IngameConsole();
+
+		private readonly List<GameScreen> screensToUpdate = new List<GameScreen>();
+		private bool isInitialized;
+
+		public Vector2 ScreenSize
+		{
+			get
+			{
+				PresentationParameters pp = GraphicsDevice.PresentationParameters;
+				return new Vector2(pp.BackBufferWidth, pp.BackBufferHeight);
+			}
+		}
+
+		public Vector2 ScreenCenter
+		{
+			get { return ScreenSize * 0.5f; }
+		}
+
+		public ScreenManager(Start game) : base(game)
+		{
+			instance = this;
+			Content = game.Content;
+			GameConfig = new GameConfig();
+			_input = new InputHelper(this);
+		}
+
+		public override void Initialize()
+		{
+			base.Initialize();
+			isInitialized = true;
+		}
+
+		protected override void LoadContent()
+		{
+			SpriteBatch = new SpriteBatch(GraphicsDevice);
+			_input.LoadContent();
+
+			foreach (GameScreen screen in _screens)
+			{
+				screen.LoadContent();
+			}
+		}
+
+		protected override void UnloadContent()
+		{
+			foreach (GameScreen screen in _screens)
+			{
+				screen.UnloadContent();
+			}
+		}
+
+		#region Screen stack
+
+		public void AddScreen(GameScreen screen)
+		{
+			screen.ScreenManager = this;
+			screen.IsExiting = false;
+
+			if (isInitialized)
+			{
+				screen.LoadContent();
+			}
+
+			_screens.Add(screen);
+		}
+
+		public void RemoveScreen(GameScreen screen)
+		{
+			if (isInitialized)
+			{
+				screen.UnloadContent();
+			}
+
+			_screens.Remove(screen);
+			screensToUpdate.Remove(screen);
+		}
+
+		public void RemoveAllScreens()
+		{
+			foreach (GameScreen screen in _screens.ToArray())
+			{
+				RemoveScreen(screen);
+			}
+		}
+
+		/// <summary>
+		/// Every screen starts its off transition.
+		/// </summary>
+		public void ExitAllScreens()
+		{
+			foreach (GameScreen screen in _screens.ToArray())
+			{
+				screen.ExitScreen();
+			}
+		}
+
+		/// <summary>
+		/// Updates the screens from the top down. Only the topmost active screen gets input; a
+		/// screen that is not a popup covers every screen below it.
+		/// </summary>
+		public override void Update(GameTime gameTime)
+		{
+			_input.Update(gameTime);
+
+			screensToUpdate.Clear();
+			screensToUpdate.AddRange(_screens);
+
+			bool otherScreenHasFocus = !Game.IsActive;
+			bool coveredByOtherScreen = false;
+
+			while (screensToUpdate.Count > 0)
+			{
+				GameScreen screen = screensToUpdate[screensToUpdate.Count - 1];
+				screensToUpdate.RemoveAt(screensToUpdate.Count - 1);
+
+				screen.Update(gameTime, otherScreenHasFocus, coveredByOtherScreen);
+
+				if (screen.ScreenState == GameScreen.State.TransitionOn || screen.ScreenState == GameScreen.State.Active)
+				{
+					if (!otherScreenHasFocus)
+					{
+						screen.HandleInput(_input, gameTime);
+						otherScreenHasFocus = true;
+					}
+
+					if (!screen.IsPopup)
+					{
+						coveredByOtherScreen = true;
+					}
+				}
+			}
+		}
+
+		/// <summary>
+		/// Every visible screen gets PreDraw first, then Draw, from the bottom up.
+		/// </summary>
+		public override void Draw(GameTime gameTime)
+		{
+			GameScreen[] screens = _screens.ToArray();
+
+			foreach (GameScreen screen in screens)
+			{
+				if (screen.ScreenState != GameScreen.State.Hidden)
+					screen.PreDraw(gameTime);
+			}
+
+			foreach (GameScreen screen in screens)
+			{
+				if (screen.ScreenState != GameScreen.State.Hidden)
+					screen.Draw(gameTime);
+			}
+		}
+
+		#endregion
+
+		#region Content and game state
+
+		public void LoadGameContent()
+		{
+			throw new NotImplementedException();
+		}
+
+		public void PreloadInGameContent()
+		{
+			throw new NotImplementedException();
+		}
+
+		public void LoadLevel(EnemyOption enemyOption)
+		{
+			throw new NotImplementedException();
+		}
+
+		public void SaveGame()
+		{
+			throw new NotImplementedException();
+		}
+
+		public void SelectPlayerClass(CharacterClass characterClass, PlayerProperties playerProperties, string skinAtlas)
+		{
+			throw new NotImplementedException();
+		}
+
+		public void UnlockArtifact(string artifact, bool display)
+		{
+			throw new NotImplementedException();
+		}
+
+		public void UnlockCharacter(CharacterClass characterClass)
+		{
+			throw new NotImplementedException();
+		}
+
+		public void UnlockCharacterSkin(string skinAtlas)
+		{
+			throw new NotImplementedException();
+		}
+
+		public void DisplayArtifact(ArtifactClass artifact)
+		{
+			throw new NotImplementedException();
+		}
+
+		public void CreateShipSidebar(EnemyOption enemyOption)
+		{
+			throw new NotImplementedException();
+		}
+
+		public void CreateCampaignSummary(Campaign campaign, List<DebriefEntry> entries, float width, bool won, out float height, out Vector2 position)
+		{
+			throw new NotImplementedException();
+		}
+
+		public string GetDialogWrappedText(DialogLine line)
+		{
+			throw new NotImplementedException();
+		}
+
+		public string ConvertTimeToMinutesSeconds(int minuteDigits, double seconds, int secondDigits)
+		{
+			throw new NotImplementedException();
+		}
+
+		#endregion
+
+		#region Sound
+
+		public void PlayUISound(string cueName)
+		{
+			if (SoundBank == null)
+				return;
+
+			SoundBank.PlayCue(cueName);
+		}
+
+		public void PlayUIVoiceSound(string cueName, bool interrupt = false, string secondCueName = null, double secondCueDelay = 0)
+		{
+			throw new NotImplementedException();
+		}
+
+		#endregion
+
+		#region Drawing helpers
+
+		public void DrawBorderedBox(float x, float y, float width, float height, Color color, int borderWidth, bool drawBackground = true)
+		{
+			throw new NotImplementedException();
+		}
+
+		public void DrawScanlines(float x, float y, float width, float height, float intensity, float alpha)
+		{
+			throw new NotImplementedException();
+		}
+
+		public void DrawScreenScanlines(float intensity, float alpha)
+		{
+			throw new NotImplementedException();
+		}
+
+		public void UpdateScanlines(float elapsedSeconds, bool fast)
+		{
+			throw new NotImplementedException();
+		}
+
+		public void DrawSplitText(float x, float y, float width, string leftText, string rightText, float leftScale, float rightScale, Color color)
+		{
+			throw new NotImplementedException();
+		}
+
+		public void DrawCursor(Color color, Vector2 position)
+		{
+			throw new NotImplementedException();
+		}
+
+		public void DrawHealthBar(bool isGlow, float x, float y, bool showText, int health, int maxHealth, float alpha, bool isSelected = false, bool isLoadout = false)
+		{
+			throw new NotImplementedException();
+		}
+
+		public void DrawItemBox(GameObjectClass item, Vector2 position, Color color, float scale = 1f)
+		{
+			throw new NotImplementedException();
+		}
+
+		public float DrawItemInfoPanel(GameObjectClass item, Vector2 position, float width, float alpha, bool isGlow, bool showStats)
+		{
+			throw new NotImplementedException();
+		}
+
+		public void DrawShipSidebar(EnemyOption enemyOption, bool isGlow, float alpha)
+		{
+			throw new NotImplementedException();
+		}
+
+		public void DrawMissionTrack(bool isGlow, float alpha)
+		{
+			throw new NotImplementedException();
+		}
+
+		public void DrawMap(Camera2D camera, float alpha, RenderTarget2D fogOfWar, bool isGlow, bool isMinimap)
+		{
+			throw new NotImplementedException();
+		}
+
+		public void SetupMapBackgroundDraw()
+		{
+			throw new NotImplementedException();
+		}
+
+		public void DrawMapBackground()
+		{
+			throw new NotImplementedException();
+		}
+
+		public void DrawMapBackgroundGlow()
+		{
+			throw new NotImplementedException();
+		}
+
+		public void DrawMapPlayerIcons(Camera2D camera, bool isGlow, float alpha)
+		{
+			throw new NotImplementedException();
+		}
+
+		public void DrawMapSystemIcons(Camera2D camera, float alpha, bool isMinimap, bool isGlow)
+		{
+			throw new NotImplementedException();
+		}
+
+		public void DrawMapWaypointPath(Camera2D camera, bool isGlow = false)
+		{
+			throw new NotImplementedException();
+		}
+
+		public void DrawSystemLinks(Camera2D camera, float alpha, bool isMinimap)
+		{
+			throw new NotImplementedException();
+		}
+
+		#endregion
+	}
+}

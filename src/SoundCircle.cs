@@ -1,0 +1,6 @@
+namespace Medusa
+{
+	public class SoundCircle
+	{
+	}
+}
