@@ -10,26 +10,26 @@ namespace Spine
 	public interface TextureLoader
 	{
 		/// <summary>Returns the texture at the path, or null when there is no such file.</summary>
-		Texture2D Load (string path);
+		Texture2D Load(string path);
 	}
 
 	public class XnaTextureLoader : TextureLoader
 	{
 		GraphicsDevice device;
 
-		public XnaTextureLoader (GraphicsDevice device)
+		public XnaTextureLoader(GraphicsDevice device)
 		{
 			this.device = device;
 		}
 
-		public Texture2D Load (string path)
+		public Texture2D Load(string path)
 		{
-			if (!File.Exists (path))
+			if (!File.Exists(path))
 				return null;
-			using (var stream = File.OpenRead (path))
+			using (var stream = File.OpenRead(path))
 			{
 				// Premultiplied, to match the renderer's AlphaBlend state.
-				return Texture2D.FromStream (device, stream, DefaultColorProcessors.PremultiplyAlpha);
+				return Texture2D.FromStream(device, stream, DefaultColorProcessors.PremultiplyAlpha);
 			}
 		}
 	}
@@ -52,17 +52,17 @@ namespace Spine
 	public class Atlas
 	{
 		public bool HasNormalMap, HasEmissiveMap, HasRefractionMap;
-		List<AtlasPage> pages = new List<AtlasPage> ();
-		List<AtlasRegion> regions = new List<AtlasRegion> ();
+		List<AtlasPage> pages = new List<AtlasPage>();
+		List<AtlasRegion> regions = new List<AtlasRegion>();
 
-		public Atlas (string path, TextureLoader loader)
+		public Atlas(string path, TextureLoader loader)
 		{
-			string dir = Path.GetDirectoryName (path);
+			string dir = Path.GetDirectoryName(path);
 			AtlasPage page = null;
 			AtlasRegion region = null;
-			foreach (string raw in File.ReadAllLines (path))
+			foreach (string raw in File.ReadAllLines(path))
 			{
-				string line = raw.Trim ();
+				string line = raw.Trim();
 				if (line.Length == 0)
 				{
 					// A blank line ends the current page; the next line names a new one.
@@ -70,31 +70,31 @@ namespace Spine
 					region = null;
 					continue;
 				}
-				int colon = line.IndexOf (':');
+				int colon = line.IndexOf(':');
 				if (page == null)
 				{
-					page = LoadPage (Path.Combine (dir, line), loader);
-					pages.Add (page);
+					page = LoadPage(Path.Combine(dir, line), loader);
+					pages.Add(page);
 				}
 				else if (colon < 0)
 				{
 					region = new AtlasRegion { Name = line, Page = page };
-					regions.Add (region);
+					regions.Add(region);
 				}
 				else
 				{
-					string key = line.Substring (0, colon).Trim ();
-					string[] v = line.Substring (colon + 1).Split (',');
+					string key = line.Substring(0, colon).Trim();
+					string[] v = line.Substring(colon + 1).Split(',');
 					// Page header lines (size, format, filter, repeat) are not needed: the texture knows its size.
 					if (region == null)
 						continue;
 					switch (key)
 					{
-					case "rotate": region.Rotate = v [0].Trim () == "true"; break;
-					case "xy": region.X = int.Parse (v [0]); region.Y = int.Parse (v [1]); break;
-					case "size": region.Width = int.Parse (v [0]); region.Height = int.Parse (v [1]); break;
-					case "orig": region.OriginalWidth = int.Parse (v [0]); region.OriginalHeight = int.Parse (v [1]); break;
-					case "offset": region.OffsetX = int.Parse (v [0]); region.OffsetY = int.Parse (v [1]); break;
+					case "rotate": region.Rotate = v[0].Trim() == "true"; break;
+					case "xy": region.X = int.Parse(v[0]); region.Y = int.Parse(v[1]); break;
+					case "size": region.Width = int.Parse(v[0]); region.Height = int.Parse(v[1]); break;
+					case "orig": region.OriginalWidth = int.Parse(v[0]); region.OriginalHeight = int.Parse(v[1]); break;
+					case "offset": region.OffsetX = int.Parse(v[0]); region.OffsetY = int.Parse(v[1]); break;
 					}
 				}
 			}
@@ -106,28 +106,28 @@ namespace Spine
 					r.OriginalHeight = r.Height;
 				}
 			}
-			HasNormalMap = pages.Count > 0 && pages.TrueForAll (p => p.Normal != null);
-			HasEmissiveMap = pages.Count > 0 && pages.TrueForAll (p => p.Emissive != null);
-			HasRefractionMap = pages.Count > 0 && pages.TrueForAll (p => p.Refraction != null);
+			HasNormalMap = pages.Count > 0 && pages.TrueForAll(p => p.Normal != null);
+			HasEmissiveMap = pages.Count > 0 && pages.TrueForAll(p => p.Emissive != null);
+			HasRefractionMap = pages.Count > 0 && pages.TrueForAll(p => p.Refraction != null);
 		}
 
-		static AtlasPage LoadPage (string file, TextureLoader loader)
+		static AtlasPage LoadPage(string file, TextureLoader loader)
 		{
-			string stem = Path.Combine (Path.GetDirectoryName (file), Path.GetFileNameWithoutExtension (file));
-			string ext = Path.GetExtension (file);
-			var page = new AtlasPage ();
-			page.Texture = loader.Load (file);
+			string stem = Path.Combine(Path.GetDirectoryName(file), Path.GetFileNameWithoutExtension(file));
+			string ext = Path.GetExtension(file);
+			var page = new AtlasPage();
+			page.Texture = loader.Load(file);
 			if (page.Texture == null)
-				throw new FileNotFoundException ("Atlas page not found: " + file);
-			page.Normal = loader.Load (stem + "_norm" + ext);
-			page.Emissive = loader.Load (stem + "_emissive" + ext);
-			page.Refraction = loader.Load (stem + "_refract" + ext);
+				throw new FileNotFoundException("Atlas page not found: " + file);
+			page.Normal = loader.Load(stem + "_norm" + ext);
+			page.Emissive = loader.Load(stem + "_emissive" + ext);
+			page.Refraction = loader.Load(stem + "_refract" + ext);
 			return page;
 		}
 
-		internal AtlasRegion FindRegion (string name)
+		internal AtlasRegion FindRegion(string name)
 		{
-			return regions.Find (r => r.Name == name);
+			return regions.Find(r => r.Name == name);
 		}
 	}
 }

@@ -26,50 +26,50 @@ namespace Spine
 		/// (offX, offY) from its bottom left. A rotated rectangle is stored turned a quarter turn
 		/// counter-clockwise on the page.
 		/// </summary>
-		internal void SetRegion (int pageW, int pageH, int x, int y, int w, int h, int origW, int origH, int offX, int offY, bool rotate)
+		internal void SetRegion(int pageW, int pageH, int x, int y, int w, int h, int origW, int origH, int offX, int offY, bool rotate)
 		{
 			float sx = Width / origW, sy = Height / origH;
 			float left = -Width / 2 + offX * sx, bottom = -Height / 2 + offY * sy;
 			float right = left + w * sx, top = bottom + h * sy;
 			float[] local = { left, bottom, left, top, right, top, right, bottom };
-			float cos = (float)Math.Cos (Rotation * Math.PI / 180), sin = (float)Math.Sin (Rotation * Math.PI / 180);
+			float cos = (float)Math.Cos(Rotation * Math.PI / 180), sin = (float)Math.Sin(Rotation * Math.PI / 180);
 			for (int i = 0; i < 8; i += 2)
 			{
-				float lx = local [i] * ScaleX, ly = local [i + 1] * ScaleY;
-				Offsets [i] = X + lx * cos - ly * sin;
-				Offsets [i + 1] = Y + lx * sin + ly * cos;
+				float lx = local[i] * ScaleX, ly = local[i + 1] * ScaleY;
+				Offsets[i] = X + lx * cos - ly * sin;
+				Offsets[i + 1] = Y + lx * sin + ly * cos;
 			}
 			float u = (float)x / pageW, v = (float)y / pageH;
 			if (rotate)
 			{
 				float u2 = (float)(x + h) / pageW, v2 = (float)(y + w) / pageH;
-				SetUVs (u2, v2, u, v2, u, v, u2, v);
+				SetUVs(u2, v2, u, v2, u, v, u2, v);
 			}
 			else
 			{
 				float u2 = (float)(x + w) / pageW, v2 = (float)(y + h) / pageH;
-				SetUVs (u, v2, u, v, u2, v, u2, v2);
+				SetUVs(u, v2, u, v, u2, v, u2, v2);
 			}
 		}
 
-		void SetUVs (params float[] uvs)
+		void SetUVs(params float[] uvs)
 		{
-			Array.Copy (uvs, UVs, 8);
+			Array.Copy(uvs, UVs, 8);
 		}
 
-		internal void ComputeWorldVertices (Bone bone, float[] world)
+		internal void ComputeWorldVertices(Bone bone, float[] world)
 		{
-			Transform (bone, Offsets, world);
+			Transform(bone, Offsets, world);
 		}
 
-		internal static void Transform (Bone bone, float[] local, float[] world)
+		internal static void Transform(Bone bone, float[] local, float[] world)
 		{
 			float x = bone.Skeleton.X + bone.WorldX, y = bone.Skeleton.Y + bone.WorldY;
 			for (int i = 0; i + 1 < local.Length; i += 2)
 			{
-				float lx = local [i], ly = local [i + 1];
-				world [i] = x + lx * bone.M00 + ly * bone.M01;
-				world [i + 1] = y + lx * bone.M10 + ly * bone.M11;
+				float lx = local[i], ly = local[i + 1];
+				world[i] = x + lx * bone.M00 + ly * bone.M01;
+				world[i + 1] = y + lx * bone.M10 + ly * bone.M11;
 			}
 		}
 	}
@@ -80,23 +80,23 @@ namespace Spine
 		public float[] Vertices;
 
 		/// <summary>Writes the polygon in skeleton-world coordinates (skeleton position included).</summary>
-		public void ComputeWorldVertices (Bone bone, float[] worldVertices)
+		public void ComputeWorldVertices(Bone bone, float[] worldVertices)
 		{
-			RegionAttachment.Transform (bone, Vertices, worldVertices);
+			RegionAttachment.Transform(bone, Vertices, worldVertices);
 		}
 	}
 
 	public static class SpriteAttacher
 	{
 		/// <summary>A region attachment that shows a whole texture (with its normal and refraction maps).</summary>
-		public static RegionAttachment NewRegionAttachment (Texture2D texture, Texture2D normal, Texture2D refraction, string name, float x, float y, float scaleX, float scaleY)
+		public static RegionAttachment NewRegionAttachment(Texture2D texture, Texture2D normal, Texture2D refraction, string name, float x, float y, float scaleX, float scaleY)
 		{
 			var a = new RegionAttachment {
 				Name = name, X = x, Y = y, ScaleX = scaleX, ScaleY = scaleY,
 				Width = texture.Width, Height = texture.Height,
 				Texture = texture, Normal = normal, Refraction = refraction
 			};
-			a.SetRegion (texture.Width, texture.Height, 0, 0, texture.Width, texture.Height, texture.Width, texture.Height, 0, 0, false);
+			a.SetRegion(texture.Width, texture.Height, 0, 0, texture.Width, texture.Height, texture.Width, texture.Height, 0, 0, false);
 			return a;
 		}
 	}
@@ -104,30 +104,30 @@ namespace Spine
 	/// <summary>The world polygons of a skeleton's attached bounding boxes, with their bounding rectangle.</summary>
 	public class SkeletonBounds
 	{
-		public List<BoundingBoxAttachment> BoundingBoxes = new List<BoundingBoxAttachment> ();
-		List<float[]> polygons = new List<float[]> ();
+		public List<BoundingBoxAttachment> BoundingBoxes = new List<BoundingBoxAttachment>();
+		List<float[]> polygons = new List<float[]>();
 		float minX, minY, maxX, maxY;
 
-		public void Update (Skeleton skeleton, bool updateAabb)
+		public void Update(Skeleton skeleton, bool updateAabb)
 		{
-			BoundingBoxes.Clear ();
+			BoundingBoxes.Clear();
 			int count = 0;
 			foreach (var slot in skeleton.Slots)
 			{
 				var box = slot.Attachment as BoundingBoxAttachment;
 				if (box == null)
 					continue;
-				if (count == polygons.Count || polygons [count].Length != box.Vertices.Length)
+				if (count == polygons.Count || polygons[count].Length != box.Vertices.Length)
 				{
 					if (count == polygons.Count)
-						polygons.Add (null);
-					polygons [count] = new float[box.Vertices.Length];
+						polygons.Add(null);
+					polygons[count] = new float[box.Vertices.Length];
 				}
-				box.ComputeWorldVertices (slot.Bone, polygons [count]);
-				BoundingBoxes.Add (box);
+				box.ComputeWorldVertices(slot.Bone, polygons[count]);
+				BoundingBoxes.Add(box);
 				count++;
 			}
-			polygons.RemoveRange (count, polygons.Count - count);
+			polygons.RemoveRange(count, polygons.Count - count);
 			if (!updateAabb)
 				return;
 			minX = minY = float.MaxValue;
@@ -136,34 +136,34 @@ namespace Spine
 			{
 				for (int i = 0; i + 1 < p.Length; i += 2)
 				{
-					minX = Math.Min (minX, p [i]);
-					maxX = Math.Max (maxX, p [i]);
-					minY = Math.Min (minY, p [i + 1]);
-					maxY = Math.Max (maxY, p [i + 1]);
+					minX = Math.Min(minX, p[i]);
+					maxX = Math.Max(maxX, p[i]);
+					minY = Math.Min(minY, p[i + 1]);
+					maxY = Math.Max(maxY, p[i + 1]);
 				}
 			}
 		}
 
-		public bool AabbContainsPoint (float x, float y)
+		public bool AabbContainsPoint(float x, float y)
 		{
 			return x >= minX && x <= maxX && y >= minY && y <= maxY;
 		}
 
 		/// <summary>The first bounding box whose polygon holds the point, or null.</summary>
-		public BoundingBoxAttachment ContainsPoint (float x, float y)
+		public BoundingBoxAttachment ContainsPoint(float x, float y)
 		{
 			for (int b = 0; b < polygons.Count; b++)
 			{
-				float[] p = polygons [b];
+				float[] p = polygons[b];
 				bool inside = false;
 				for (int i = 0, j = p.Length - 2; i < p.Length; j = i, i += 2)
 				{
-					float yi = p [i + 1], yj = p [j + 1];
-					if ((yi > y) != (yj > y) && x < p [i] + (y - yi) / (yj - yi) * (p [j] - p [i]))
+					float yi = p[i + 1], yj = p[j + 1];
+					if ((yi > y) != (yj > y) && x < p[i] + (y - yi) / (yj - yi) * (p[j] - p[i]))
 						inside = !inside;
 				}
 				if (inside)
-					return BoundingBoxes [b];
+					return BoundingBoxes[b];
 			}
 			return null;
 		}

@@ -10,93 +10,93 @@ namespace Spine
 	public class Skeleton
 	{
 		public SkeletonData Data;
-		public List<Bone> Bones = new List<Bone> ();
-		public List<Slot> Slots = new List<Slot> ();
-		public List<Slot> DrawOrder = new List<Slot> ();
+		public List<Bone> Bones = new List<Bone>();
+		public List<Slot> Slots = new List<Slot>();
+		public List<Slot> DrawOrder = new List<Slot>();
 		public float X, Y, R = 1, G = 1, B = 1, A = 1;
 		public bool FlipX, FlipY;
 		public bool HasNormalMap, HasEmissiveMap, HasRefractionMap;
 		internal Skin Skin;
 
-		public Skeleton (SkeletonData data)
+		public Skeleton(SkeletonData data)
 		{
 			Data = data;
 			foreach (var bd in data.Bones)
 			{
-				var parent = bd.Parent == null ? null : Bones [data.Bones.IndexOf (bd.Parent)];
-				var bone = new Bone (bd, this, parent);
+				var parent = bd.Parent == null ? null : Bones[data.Bones.IndexOf(bd.Parent)];
+				var bone = new Bone(bd, this, parent);
 				if (parent != null)
-					parent.Children.Add (bone);
-				Bones.Add (bone);
+					parent.Children.Add(bone);
+				Bones.Add(bone);
 			}
 			foreach (var sd in data.Slots)
-				Slots.Add (new Slot (sd, this, Bones [sd.BoneIndex]));
-			SetToSetupPose ();
+				Slots.Add(new Slot(sd, this, Bones[sd.BoneIndex]));
+			SetToSetupPose();
 		}
 
 		public Bone RootBone
 		{
-			get { return Bones.Count == 0 ? null : Bones [0]; }
+			get { return Bones.Count == 0 ? null : Bones[0]; }
 		}
 
-		public Bone FindBone (string name)
+		public Bone FindBone(string name)
 		{
-			return Bones.Find (b => b.Data.Name == name);
+			return Bones.Find(b => b.Data.Name == name);
 		}
 
-		public Slot FindSlot (string name)
+		public Slot FindSlot(string name)
 		{
-			return Slots.Find (s => s.Data.Name == name);
+			return Slots.Find(s => s.Data.Name == name);
 		}
 
 		/// <summary>Switches skin; each slot takes the new skin's attachment of the same name, if it has one.</summary>
-		public void SetSkin (string name)
+		public void SetSkin(string name)
 		{
-			Skin skin = Data.FindSkin (name);
+			Skin skin = Data.FindSkin(name);
 			if (skin == null)
-				throw new ArgumentException ("Skin not found: " + name);
+				throw new ArgumentException("Skin not found: " + name);
 			Skin = skin;
 			for (int i = 0; i < Slots.Count; i++)
 			{
-				string current = Slots [i].Attachment != null ? Slots [i].Attachment.Name : Slots [i].Data.AttachmentName;
+				string current = Slots[i].Attachment != null ? Slots[i].Attachment.Name : Slots[i].Data.AttachmentName;
 				if (current == null)
 					continue;
-				Attachment a = skin.Get (i, current);
+				Attachment a = skin.Get(i, current);
 				if (a != null)
-					Slots [i].Attachment = a;
+					Slots[i].Attachment = a;
 			}
 		}
 
-		internal Attachment GetAttachment (int slotIndex, string name)
+		internal Attachment GetAttachment(int slotIndex, string name)
 		{
-			Attachment a = Skin != null ? Skin.Get (slotIndex, name) : null;
+			Attachment a = Skin != null ? Skin.Get(slotIndex, name) : null;
 			if (a == null && Data.DefaultSkin != null)
-				a = Data.DefaultSkin.Get (slotIndex, name);
+				a = Data.DefaultSkin.Get(slotIndex, name);
 			return a;
 		}
 
-		public void SetToSetupPose ()
+		public void SetToSetupPose()
 		{
 			foreach (var b in Bones)
-				b.SetToSetupPose ();
-			DrawOrder.Clear ();
+				b.SetToSetupPose();
+			DrawOrder.Clear();
 			for (int i = 0; i < Slots.Count; i++)
 			{
-				Slot s = Slots [i];
+				Slot s = Slots[i];
 				s.R = s.Data.R;
 				s.G = s.Data.G;
 				s.B = s.Data.B;
 				s.A = s.Data.A;
-				s.Attachment = s.Data.AttachmentName == null ? null : GetAttachment (i, s.Data.AttachmentName);
-				DrawOrder.Add (s);
+				s.Attachment = s.Data.AttachmentName == null ? null : GetAttachment(i, s.Data.AttachmentName);
+				DrawOrder.Add(s);
 			}
 		}
 
 		/// <summary>Computes every bone's world transform, parents first.</summary>
-		public void UpdateWorldTransform ()
+		public void UpdateWorldTransform()
 		{
 			foreach (var b in Bones)
-				b.UpdateWorldTransform (false);
+				b.UpdateWorldTransform(false);
 		}
 	}
 
@@ -104,7 +104,7 @@ namespace Spine
 	{
 		public BoneData Data;
 		public Bone Parent;
-		public List<Bone> Children = new List<Bone> ();
+		public List<Bone> Children = new List<Bone>();
 		public Skeleton Skeleton;
 		public float X, Y, Rotation;
 		internal float ScaleX, ScaleY;
@@ -120,15 +120,15 @@ namespace Spine
 		/// <summary>Bone space to world space: Flip * Rotate(WorldRotation) * Scale, then y turned down.</summary>
 		internal float M00, M01, M10, M11;
 
-		internal Bone (BoneData data, Skeleton skeleton, Bone parent)
+		internal Bone(BoneData data, Skeleton skeleton, Bone parent)
 		{
 			Data = data;
 			Skeleton = skeleton;
 			Parent = parent;
-			SetToSetupPose ();
+			SetToSetupPose();
 		}
 
-		internal void SetToSetupPose ()
+		internal void SetToSetupPose()
 		{
 			X = Data.X;
 			Y = Data.Y;
@@ -143,7 +143,7 @@ namespace Spine
 		/// Computes the world transform from the local one and the parent's (already current) world
 		/// transform. With keepOriginal the recorded OriginalWorldRotation is left as it was.
 		/// </summary>
-		public void UpdateWorldTransform (bool keepOriginal)
+		public void UpdateWorldTransform(bool keepOriginal)
 		{
 			if (Parent != null)
 			{
@@ -167,14 +167,14 @@ namespace Spine
 			}
 			if (!keepOriginal)
 				OriginalWorldRotation = WorldRotation;
-			UpdateRotation ();
+			UpdateRotation();
 		}
 
 		/// <summary>Rebuilds the world matrix from WorldRotation, world scale and flips (after the game sets WorldRotation).</summary>
-		public void UpdateRotation ()
+		public void UpdateRotation()
 		{
 			double r = WorldRotation * Math.PI / 180;
-			float cos = (float)Math.Cos (r), sin = (float)Math.Sin (r);
+			float cos = (float)Math.Cos(r), sin = (float)Math.Sin(r);
 			M00 = cos * WorldScaleX;
 			M01 = -sin * WorldScaleY;
 			M10 = sin * WorldScaleX;
@@ -204,7 +204,7 @@ namespace Spine
 		/// <summary>Hidden slots are not drawn.</summary>
 		public bool Disabled;
 
-		internal Slot (SlotData data, Skeleton skeleton, Bone bone)
+		internal Slot(SlotData data, Skeleton skeleton, Bone bone)
 		{
 			Data = data;
 			Skeleton = skeleton;

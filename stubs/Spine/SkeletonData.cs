@@ -7,20 +7,20 @@ namespace Spine
 	public class SkeletonData
 	{
 		public string Name;
-		public List<Animation> Animations = new List<Animation> ();
-		internal List<BoneData> Bones = new List<BoneData> ();
-		internal List<SlotData> Slots = new List<SlotData> ();
-		internal List<Skin> Skins = new List<Skin> ();
+		public List<Animation> Animations = new List<Animation>();
+		internal List<BoneData> Bones = new List<BoneData>();
+		internal List<SlotData> Slots = new List<SlotData>();
+		internal List<Skin> Skins = new List<Skin>();
 		internal Skin DefaultSkin;
 
-		public Animation FindAnimation (string name)
+		public Animation FindAnimation(string name)
 		{
-			return Animations.Find (a => a.Name == name);
+			return Animations.Find(a => a.Name == name);
 		}
 
-		internal Skin FindSkin (string name)
+		internal Skin FindSkin(string name)
 		{
-			return Skins.Find (s => s.Name == name);
+			return Skins.Find(s => s.Name == name);
 		}
 	}
 
@@ -45,12 +45,12 @@ namespace Spine
 	internal class Skin
 	{
 		public string Name;
-		public Dictionary<(int, string), Attachment> Attachments = new Dictionary<(int, string), Attachment> ();
+		public Dictionary<(int, string), Attachment> Attachments = new Dictionary<(int, string), Attachment>();
 
-		public Attachment Get (int slotIndex, string name)
+		public Attachment Get(int slotIndex, string name)
 		{
 			Attachment a;
-			Attachments.TryGetValue ((slotIndex, name), out a);
+			Attachments.TryGetValue((slotIndex, name), out a);
 			return a;
 		}
 	}
@@ -63,5 +63,5 @@ namespace Spine
 		public float Float;
 	}
 
-	public delegate void EventDelegate (AnimationState state, int trackIndex, Event e);
+	public delegate void EventDelegate(AnimationState state, int trackIndex, Event e);
 }

@@ -17,78 +17,78 @@ namespace Spine
 		Color? solid;
 		float solidAlpha = 1;
 		Texture2D batchTexture;
-		List<VertexPositionColorTexture> vertices = new List<VertexPositionColorTexture> ();
-		List<short> indices = new List<short> ();
+		List<VertexPositionColorTexture> vertices = new List<VertexPositionColorTexture>();
+		List<short> indices = new List<short>();
 		float[] world = new float[8];
 
-		public SkeletonMeshRenderer (GraphicsDevice device)
+		public SkeletonMeshRenderer(GraphicsDevice device)
 		{
 			this.device = device;
-			ColorEffect = NewEffect ();
-			NormalRotationEffect = NewEffect ();
-			OutlineEffect = NewEffect ();
-			SilhEffect = NewEffect ();
+			ColorEffect = NewEffect();
+			NormalRotationEffect = NewEffect();
+			OutlineEffect = NewEffect();
+			SilhEffect = NewEffect();
 			CurrentEffect = ColorEffect;
 		}
 
-		BasicEffect NewEffect ()
+		BasicEffect NewEffect()
 		{
-			return new BasicEffect (device) { TextureEnabled = true, VertexColorEnabled = true };
+			return new BasicEffect(device) { TextureEnabled = true, VertexColorEnabled = true };
 		}
 
 		/// <summary>Colour pass. A flashing skeleton draws solid white; flatNormal draws the flat "facing the viewer" normal colour.</summary>
-		public void BeginColor (Matrix transform, bool flash = false, bool flatNormal = false)
+		public void BeginColor(Matrix transform, bool flash = false, bool flatNormal = false)
 		{
-			Begin (transform, flash ? Color.White : flatNormal ? new Color (0.5f, 0.5f, 1f) : (Color?)null, 1);
+			Begin(transform, flash ? Color.White : flatNormal ? new Color(0.5f, 0.5f, 1f) : (Color?)null, 1);
 		}
 
 		/// <summary>Normal-map pass (the Draw call asks for the normal textures).</summary>
-		public void BeginNormals (Matrix transform)
+		public void BeginNormals(Matrix transform)
 		{
-			Begin (transform, null, 1);
+			Begin(transform, null, 1);
 		}
 
 		/// <summary>Outline pass in a premultiplied colour; Draw with outline set draws the silhouette shifted around the sprite.</summary>
-		public void BeginOutline (Matrix transform, Color color)
+		public void BeginOutline(Matrix transform, Color color)
 		{
-			var c = color.ToVector4 ();
-			Begin (transform, c.W > 0 ? new Color (c.X / c.W, c.Y / c.W, c.Z / c.W) : Color.Transparent, c.W);
+			var c = color.ToVector4();
+			Begin(transform, c.W > 0 ? new Color(c.X / c.W, c.Y / c.W, c.Z / c.W) : Color.Transparent, c.W);
 		}
 
 		/// <summary>Solid silhouette in a straight (non-premultiplied) colour.</summary>
-		public void BeginSilhouette (Matrix transform, Vector4 color)
+		public void BeginSilhouette(Matrix transform, Vector4 color)
 		{
-			Begin (transform, new Color (color.X, color.Y, color.Z), color.W);
+			Begin(transform, new Color(color.X, color.Y, color.Z), color.W);
 		}
 
-		void Begin (Matrix transform, Color? solid, float solidAlpha)
+		void Begin(Matrix transform, Color? solid, float solidAlpha)
 		{
 			this.transform = transform;
 			this.solid = solid;
 			this.solidAlpha = solidAlpha;
 		}
 
-		public void Draw (Skeleton skeleton)
+		public void Draw(Skeleton skeleton)
 		{
-			Draw (skeleton, false, false, false, false);
+			Draw(skeleton, false, false, false, false);
 		}
 
 		/// <summary>Queues the skeleton's visible regions with the page maps the flags ask for (normal, emissive or refraction; the colour texture otherwise).</summary>
-		public void Draw (Skeleton skeleton, bool normals, bool outline, bool emissive, bool refraction)
+		public void Draw(Skeleton skeleton, bool normals, bool outline, bool emissive, bool refraction)
 		{
 			if (outline)
 			{
 				const float d = 2f;
-				DrawSkeleton (skeleton, normals, emissive, refraction, -d, 0);
-				DrawSkeleton (skeleton, normals, emissive, refraction, d, 0);
-				DrawSkeleton (skeleton, normals, emissive, refraction, 0, -d);
-				DrawSkeleton (skeleton, normals, emissive, refraction, 0, d);
+				DrawSkeleton(skeleton, normals, emissive, refraction, -d, 0);
+				DrawSkeleton(skeleton, normals, emissive, refraction, d, 0);
+				DrawSkeleton(skeleton, normals, emissive, refraction, 0, -d);
+				DrawSkeleton(skeleton, normals, emissive, refraction, 0, d);
 			}
 			else
-				DrawSkeleton (skeleton, normals, emissive, refraction, 0, 0);
+				DrawSkeleton(skeleton, normals, emissive, refraction, 0, 0);
 		}
 
-		void DrawSkeleton (Skeleton skeleton, bool normals, bool emissive, bool refraction, float dx, float dy)
+		void DrawSkeleton(Skeleton skeleton, bool normals, bool emissive, bool refraction, float dx, float dy)
 		{
 			foreach (Slot slot in skeleton.DrawOrder)
 			{
@@ -100,37 +100,37 @@ namespace Spine
 					continue;
 				if (texture != batchTexture)
 				{
-					Flush ();
+					Flush();
 					batchTexture = texture;
 				}
 				float a = skeleton.A * slot.A * slot.CustomA;
 				Color color;
 				if (solid.HasValue)
-					color = new Color (1f, 1f, 1f, a * solidAlpha);
+					color = new Color(1f, 1f, 1f, a * solidAlpha);
 				else
-					color = new Color (skeleton.R * slot.R * a, skeleton.G * slot.G * a, skeleton.B * slot.B * a, a);
-				region.ComputeWorldVertices (slot.Bone, world);
+					color = new Color(skeleton.R * slot.R * a, skeleton.G * slot.G * a, skeleton.B * slot.B * a, a);
+				region.ComputeWorldVertices(slot.Bone, world);
 				short first = (short)vertices.Count;
 				for (int i = 0; i < 8; i += 2)
-					vertices.Add (new VertexPositionColorTexture (new Vector3 (world [i] + dx, world [i + 1] + dy, 0), color, new Vector2 (region.UVs [i], region.UVs [i + 1])));
-				indices.Add (first);
-				indices.Add ((short)(first + 1));
-				indices.Add ((short)(first + 2));
-				indices.Add (first);
-				indices.Add ((short)(first + 2));
-				indices.Add ((short)(first + 3));
+					vertices.Add(new VertexPositionColorTexture(new Vector3(world[i] + dx, world[i + 1] + dy, 0), color, new Vector2(region.UVs[i], region.UVs[i + 1])));
+				indices.Add(first);
+				indices.Add((short)(first + 1));
+				indices.Add((short)(first + 2));
+				indices.Add(first);
+				indices.Add((short)(first + 2));
+				indices.Add((short)(first + 3));
 				if (vertices.Count > short.MaxValue - 4)
-					Flush ();
+					Flush();
 			}
 		}
 
-		public void End ()
+		public void End()
 		{
-			Flush ();
+			Flush();
 			batchTexture = null;
 		}
 
-		void Flush ()
+		void Flush()
 		{
 			if (vertices.Count == 0)
 				return;
@@ -138,29 +138,29 @@ namespace Spine
 			Viewport vp = device.Viewport;
 			effect.World = Matrix.Identity;
 			effect.View = transform;
-			effect.Projection = Matrix.CreateOrthographicOffCenter (0, vp.Width, vp.Height, 0, 0, 1);
+			effect.Projection = Matrix.CreateOrthographicOffCenter(0, vp.Width, vp.Height, 0, 0, 1);
 			effect.Texture = batchTexture;
 			// With start equal to end the effect is fully fogged: every texel takes the fog colour
 			// (scaled by its alpha), which gives the solid passes.
 			effect.FogEnabled = solid.HasValue;
 			if (solid.HasValue)
 			{
-				effect.FogColor = solid.Value.ToVector3 ();
+				effect.FogColor = solid.Value.ToVector3();
 				effect.FogStart = effect.FogEnd = 0;
 			}
 			device.BlendState = BlendState.AlphaBlend;
 			device.DepthStencilState = DepthStencilState.None;
 			device.RasterizerState = RasterizerState.CullNone;
-			device.SamplerStates [0] = SamplerState.LinearClamp;
-			var v = vertices.ToArray ();
-			var ix = indices.ToArray ();
+			device.SamplerStates[0] = SamplerState.LinearClamp;
+			var v = vertices.ToArray();
+			var ix = indices.ToArray();
 			foreach (var pass in effect.CurrentTechnique.Passes)
 			{
-				pass.Apply ();
-				device.DrawUserIndexedPrimitives (PrimitiveType.TriangleList, v, 0, v.Length, ix, 0, ix.Length / 3);
+				pass.Apply();
+				device.DrawUserIndexedPrimitives(PrimitiveType.TriangleList, v, 0, v.Length, ix, 0, ix.Length / 3);
 			}
-			vertices.Clear ();
-			indices.Clear ();
+			vertices.Clear();
+			indices.Clear();
 		}
 	}
 }
