@@ -109,7 +109,11 @@ namespace Medusa
 
 		public GameObject SpawnObject(string Classfile, Vector2 Position)
 		{
-			throw new NotImplementedException();
+			GameObject obj = new GameObject();
+			obj.Classfile = Classfile;
+			obj.Position = Position;
+			AddEntity(obj);
+			return obj;
 		}
 
 		public void FindEntitiesInRange(Vector2 Position, float Range, List<Entity> Results)
@@ -150,7 +154,7 @@ namespace Medusa
 
 		public LevelSection LoadLevelSection(string Filename)
 		{
-			throw new NotImplementedException();
+			return ProjectMercury.Util.DeserializeObject<LevelSection>(Filename);
 		}
 
 		public List<Entity> OrderEntitySpawnList(List<Entity> Entities)
