@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Xml.Serialization;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
+using TexturePolygonLib;
 
 namespace Medusa
 {
@@ -33,6 +34,8 @@ namespace Medusa
 		public int BrushNum;
 		[XmlIgnore]
 		public float BrushLayerDepth;
+		[XmlIgnore]
+		public TexturePolygon TexturePolygon;
 
 		public Brush()
 		{
@@ -40,11 +43,15 @@ namespace Medusa
 		}
 
 		/// <summary>
-		/// Builds the textured polygon drawn for a brush with polygon points.
+		/// Builds the textured polygon drawn for a brush with polygon points (simulation units,
+		/// around the brush position). The texture repeats at its own pixel size.
 		/// </summary>
 		public void SetTexturePolygon()
 		{
-			throw new NotImplementedException();
+			Vector2 textureSize = Vector2.One;
+			if (Texture != null)
+				textureSize = ConvertUnits.ToSimUnits(new Vector2(Texture.Width, Texture.Height));
+			TexturePolygon = new TexturePolygon(PolygonPoints.ToArray(), Vector2.Zero, textureSize, Color.White);
 		}
 	}
 }

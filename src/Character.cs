@@ -248,14 +248,24 @@ namespace Medusa
 			get { return Focus - Position; }
 		}
 
+		/// <summary>
+		/// True while the melee weapon last swung is striking.
+		/// </summary>
 		public bool IsLunging
 		{
-			get { throw new NotImplementedException(); }
+			get { return ActiveMeleeWeapon != null && ActiveMeleeWeapon.MeleeStrike; }
 		}
 
+		/// <summary>
+		/// True while the weapon in the second slot is firing.
+		/// </summary>
 		public bool IsSecondaryFiring
 		{
-			get { throw new NotImplementedException(); }
+			get
+			{
+				InventoryItem item;
+				return Inventory.Items.TryGetValue(InventorySlot.WEAPON_2, out item) && item.WeaponIsFiring;
+			}
 		}
 
 		public InventoryItem AddItem(InventorySlot slot, string classfile, int? quantity = null, int? fullQuantity = null)

@@ -2,6 +2,7 @@ namespace Medusa
 {
 	public enum ConsoleTextType
 	{
+		Normal,
 		Developer,
 		LevelnameText,
 		ObjectiveText,

@@ -3,47 +3,46 @@ using Microsoft.Xna.Framework;
 namespace Medusa
 {
 	/// <summary>
-	/// Converts between display units (pixels) and the physics world's simulation units.
+	/// The physics world works in simulation units, drawing in display units (pixels). Start sets
+	/// how many pixels one simulation unit spans; everything else converts through here.
 	/// </summary>
 	public static class ConvertUnits
 	{
-		private static float _displayUnitsToSimUnitsRatio = 1f;
-		private static float _simUnitsToDisplayUnitsRatio = 1f;
+		public static float DisplayUnitsPerSimUnit = 1f;
 
-		public static void SetDisplayUnitToSimUnitRatio(float displayUnitsPerSimUnit)
+		/// <summary>
+		/// Particles are triggered at simulation positions but their emitters are set up in
+		/// pixels, so the particle library takes the same ratio.
+		/// </summary>
+		public static void SetDisplayUnitToSimUnitRatio(float Ratio)
 		{
-			_displayUnitsToSimUnitsRatio = displayUnitsPerSimUnit;
-			_simUnitsToDisplayUnitsRatio = 1 / displayUnitsPerSimUnit;
+			DisplayUnitsPerSimUnit = Ratio;
+			ProjectMercury.ParticleEffect.PositionScale = Ratio;
 		}
 
-		public static float ToDisplayUnits(float simUnits)
+		public static float ToDisplayUnits(float SimUnits)
 		{
-			return simUnits * _displayUnitsToSimUnitsRatio;
+			return SimUnits * DisplayUnitsPerSimUnit;
 		}
 
-		public static Vector2 ToDisplayUnits(this Vector2 simUnits)
+		public static Vector2 ToDisplayUnits(this Vector2 SimUnits)
 		{
-			return simUnits * _displayUnitsToSimUnitsRatio;
+			return SimUnits * DisplayUnitsPerSimUnit;
 		}
 
-		public static Vector3 ToDisplayUnits(Vector3 simUnits)
+		public static Vector3 ToDisplayUnits(Vector3 SimUnits)
 		{
-			return simUnits * _displayUnitsToSimUnitsRatio;
+			return SimUnits * DisplayUnitsPerSimUnit;
 		}
 
-		public static float ToSimUnits(float displayUnits)
+		public static float ToSimUnits(float DisplayUnits)
 		{
-			return displayUnits * _simUnitsToDisplayUnitsRatio;
+			return DisplayUnits / DisplayUnitsPerSimUnit;
 		}
 
-		public static Vector2 ToSimUnits(Vector2 displayUnits)
+		public static Vector2 ToSimUnits(Vector2 DisplayUnits)
 		{
-			return displayUnits * _simUnitsToDisplayUnitsRatio;
-		}
-
-		public static Vector3 ToSimUnits(Vector3 displayUnits)
-		{
-			return displayUnits * _simUnitsToDisplayUnitsRatio;
+			return DisplayUnits / DisplayUnitsPerSimUnit;
 		}
 	}
 }

@@ -44,8 +44,11 @@ namespace Medusa
 		public bool ToUpdate;
 		[XmlIgnore]
 		public bool KeepUpdatingGrid;
+		/// <summary>
+		/// Entities start off screen; the engine brings those near the camera on screen.
+		/// </summary>
 		[XmlIgnore]
-		public bool OffScreen;
+		public bool OffScreen = true;
 		[XmlIgnore]
 		public bool NoOffscreen;
 		[XmlIgnore]

@@ -15,9 +15,9 @@ namespace Medusa
 		public InventorySlot Slot;
 		public GameObjectClass GameObjectClass;
 
-		public float Ammo;
-		public float FullAmmo;
-		public int ItemQuantity;
+		private float ammo;
+		private float fullAmmo;
+		private int itemQuantity;
 		public bool ItemUsed;
 		public bool CodeComplete;
 		public string AmmoLabel = "";
@@ -83,11 +83,54 @@ namespace Medusa
 		}
 
 		/// <summary>
-		/// Refreshes AmmoLabel and AmmoLabelLowAmmo, the count text the HUD draws for this item.
+		/// The counts keep the HUD label current; ItemUsed and CodeComplete are plain fields, so
+		/// whoever sets them refreshes the label.
+		/// </summary>
+		public float Ammo
+		{
+			get { return ammo; }
+			set { ammo = value; UpdateAmmoLabel(); }
+		}
+
+		public float FullAmmo
+		{
+			get { return fullAmmo; }
+			set { fullAmmo = value; UpdateAmmoLabel(); }
+		}
+
+		public int ItemQuantity
+		{
+			get { return itemQuantity; }
+			set { itemQuantity = value; UpdateAmmoLabel(); }
+		}
+
+		/// <summary>
+		/// Refreshes AmmoLabel and AmmoLabelLowAmmo, the count text the HUD draws for this item:
+		/// ammo (as a percentage for percent weapons) for weapons, the quantity for items. Ammo
+		/// counts as low at a quarter of the full load.
 		/// </summary>
 		public void UpdateAmmoLabel()
 		{
-			throw new NotImplementedException();
+			if (GameObjectClass == null)
+				return;
+
+			if (GameObjectClass.Type == GameObjectType.ITEM)
+			{
+				if (CodeComplete)
+					AmmoLabel = "READY";
+				else if (ItemUsed)
+					AmmoLabel = "ACTIVE";
+				else
+					AmmoLabel = "x" + itemQuantity;
+				AmmoLabelLowAmmo = false;
+				return;
+			}
+
+			if (GameObjectClass.AmmoAsPercent)
+				AmmoLabel = (fullAmmo > 0 ? (int)(ammo / fullAmmo * 100) : 0) + "%";
+			else
+				AmmoLabel = ((int)ammo).ToString();
+			AmmoLabelLowAmmo = fullAmmo > 0 && ammo <= fullAmmo * 0.25f;
 		}
 	}
 }

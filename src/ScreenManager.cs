@@ -15,7 +15,7 @@ namespace Medusa
 	/// The game's screen stack and its shared state: loaded content, fonts, UI textures and
 	/// colours, sounds, settings, the current campaign and the helpers that draw common UI parts.
 	/// </summary>
-	public class ScreenManager : DrawableGameComponent
+	public partial class ScreenManager : DrawableGameComponent
 	{
 		/// <summary>
 		/// The fonts the screens draw with.
@@ -356,11 +356,6 @@ namespace Medusa
 			throw new NotImplementedException();
 		}
 
-		public string GetDialogWrappedText(DialogLine line)
-		{
-			throw new NotImplementedException();
-		}
-
 		public string ConvertTimeToMinutesSeconds(int minuteDigits, double seconds, int secondDigits)
 		{
 			throw new NotImplementedException();
@@ -376,11 +371,6 @@ namespace Medusa
 				return;
 
 			SoundBank.PlayCue(cueName);
-		}
-
-		public void PlayUIVoiceSound(string cueName, bool interrupt = false, string secondCueName = null, double secondCueDelay = 0)
-		{
-			throw new NotImplementedException();
 		}
 
 		#endregion
@@ -417,16 +407,6 @@ namespace Medusa
 			throw new NotImplementedException();
 		}
 
-		public void DrawHealthBar(bool isGlow, float x, float y, bool showText, int health, int maxHealth, float alpha, bool isSelected = false, bool isLoadout = false)
-		{
-			throw new NotImplementedException();
-		}
-
-		public void DrawItemBox(GameObjectClass item, Vector2 position, Color color, float scale = 1f)
-		{
-			throw new NotImplementedException();
-		}
-
 		public float DrawItemInfoPanel(GameObjectClass item, Vector2 position, float width, float alpha, bool isGlow, bool showStats)
 		{
 			throw new NotImplementedException();
@@ -438,46 +418,6 @@ namespace Medusa
 		}
 
 		public void DrawMissionTrack(bool isGlow, float alpha)
-		{
-			throw new NotImplementedException();
-		}
-
-		public void DrawMap(Camera2D camera, float alpha, RenderTarget2D fogOfWar, bool isGlow, bool isMinimap)
-		{
-			throw new NotImplementedException();
-		}
-
-		public void SetupMapBackgroundDraw()
-		{
-			throw new NotImplementedException();
-		}
-
-		public void DrawMapBackground()
-		{
-			throw new NotImplementedException();
-		}
-
-		public void DrawMapBackgroundGlow()
-		{
-			throw new NotImplementedException();
-		}
-
-		public void DrawMapPlayerIcons(Camera2D camera, bool isGlow, float alpha)
-		{
-			throw new NotImplementedException();
-		}
-
-		public void DrawMapSystemIcons(Camera2D camera, float alpha, bool isMinimap, bool isGlow)
-		{
-			throw new NotImplementedException();
-		}
-
-		public void DrawMapWaypointPath(Camera2D camera, bool isGlow = false)
-		{
-			throw new NotImplementedException();
-		}
-
-		public void DrawSystemLinks(Camera2D camera, float alpha, bool isMinimap)
 		{
 			throw new NotImplementedException();
 		}

@@ -196,6 +196,7 @@ namespace Medusa.Physics.Dynamics
 		internal float InvInertia;
 		private float mass;
 		private float inertia;
+		private float setInertia;
 		private Vector2 force;
 		private float torque;
 
@@ -254,16 +255,20 @@ namespace Medusa.Physics.Dynamics
 			get { return mass; }
 		}
 
-		/// <summary>Rotational inertia about the centre of mass. Reset from the shapes when fixtures or densities change.</summary>
+		/// <summary>
+		/// Rotational inertia about the centre of mass, from the shapes unless a value was set. A set value
+		/// is kept whatever the body type, so one set before the body turns dynamic still counts.
+		/// </summary>
 		public float Inertia
 		{
 			get { return inertia; }
 			set
 			{
-				if (bodyType != BodyType.Dynamic || fixedRotation || value <= 0)
+				if (fixedRotation || value <= 0)
 					return;
+				setInertia = value;
 				inertia = value;
-				InvInertia = 1 / value;
+				InvInertia = bodyType == BodyType.Dynamic ? 1 / value : 0;
 			}
 		}
 
@@ -414,6 +419,11 @@ namespace Medusa.Physics.Dynamics
 					inertia = about;
 					InvInertia = 1 / about;
 				}
+			}
+			if (setInertia > 0 && !fixedRotation)
+			{
+				inertia = setInertia;
+				InvInertia = bodyType == BodyType.Dynamic ? 1 / setInertia : 0;
 			}
 			WorldCenter = origin + MathUtils.Multiply(ref rotation, localCenter);
 		}

@@ -61,6 +61,13 @@ namespace ProjectMercury
 	{
 		public string Name;
 
+		/// <summary>
+		/// Display units per unit of the trigger positions. The game triggers in its simulation
+		/// units while emitters (offsets, lengths, speeds, sizes) and the render transform are in
+		/// display units, so Trigger scales the position by this.
+		/// </summary>
+		public static float PositionScale = 1f;
+
 		public int ActiveParticlesCount
 		{
 			get
@@ -117,7 +124,7 @@ namespace ProjectMercury
 		private void Trigger(Vector2 position, Random random, bool randomRotation)
 		{
 			foreach (Emitter e in Emitters)
-				e.Trigger(position, random, randomRotation);
+				e.Trigger(position * PositionScale, random, randomRotation);
 		}
 
 		/// <summary>
