@@ -111,10 +111,10 @@ namespace Medusa
 			SceneUnlitLayer = NewLayer(pp);
 			SceneLitLayer = NewLayer(pp);
 
-			DecalShader = ScreenManager.Content.Load<Effect>("Effects\\Decal");
-			BackgroundShader = ScreenManager.Content.Load<Effect>("Effects\\Background");
-			NormalMapHorizon = ScreenManager.Content.Load<Effect>("Effects\\NormalMapHorizon");
-			BrushShader = ScreenManager.Content.Load<Effect>("Effects\\Brush");
+			DecalShader = ScreenManager.Content.Load<Effect>("DecalShader");
+			BackgroundShader = ScreenManager.Content.Load<Effect>("BackgroundShader");
+			NormalMapHorizon = ScreenManager.Content.Load<Effect>("NormalMapHorizon");
+			BrushShader = ScreenManager.Content.Load<Effect>("BrushShader");
 
 			if (Nemesis.instance != null)
 				Nemesis.instance.SetupEnemyOption();
