@@ -1,10 +1,8 @@
-using System;
-
 namespace Medusa
 {
 	/// <summary>
 	/// Stand-in for the analytics service: it sends nothing anywhere and writes each event to the
-	/// log (the console).
+	/// console log.
 	/// </summary>
 	public class AnalyticsManager
 	{
@@ -17,7 +15,7 @@ namespace Medusa
 		{
 			sessionStarted = true;
 			sessionTime = 0;
-			Console.WriteLine("Analytics: session started");
+			ScreenManager.instance.console.AddToLog("Analytics: session started");
 		}
 
 		public void EndSession()
@@ -26,7 +24,7 @@ namespace Medusa
 				return;
 
 			sessionStarted = false;
-			Console.WriteLine("Analytics: session ended after " + (int)sessionTime + " s");
+			ScreenManager.instance.console.AddToLog("Analytics: session ended after " + (int)sessionTime + " s");
 		}
 
 		public void Update(float elapsedSeconds)
@@ -40,7 +38,7 @@ namespace Medusa
 			string line = "Analytics: " + category + " / " + action + " / " + label;
 			if (value != null)
 				line += " / " + value;
-			Console.WriteLine(line);
+			ScreenManager.instance.console.AddToLog(line);
 		}
 	}
 }

@@ -5,8 +5,11 @@ using Microsoft.Xna.Framework.Graphics;
 namespace Medusa
 {
 	/// <summary>
-	/// The bloom post-process: its settings, its intermediate target and the Gaussian blur helpers
-	/// that Blur shares.
+	/// The glow over the whole frame. Each frame ScreenEffects draws into Scene; Draw then keeps
+	/// the parts brighter than Settings.BloomThreshold, blurs them over Settings.BlurAmount texels
+	/// and lays them back over the frame with their own strength and saturation. A hit writes
+	/// strong Settings (CFunc); every frame they ease back toward Calm by SettingsLerp, which the
+	/// level lowers as the player's health drops, so the flash fades more slowly.
 	/// </summary>
 	public class Bloom
 	{
@@ -19,91 +22,159 @@ namespace Medusa
 			public float BaseSaturation;
 		}
 
-		private const int SampleCount = 15;
-
-		public BloomSettings Settings = new BloomSettings();
-
 		/// <summary>
-		/// How fast the shown settings ease toward Settings, per update.
+		/// Taps of the blur kernel, one texel apart, centred on the pixel.
 		/// </summary>
-		public float SettingsLerp;
+		private const int TapCount = 15;
 
 		/// <summary>
-		/// Standard deviation of the Gaussian blur.
+		/// The look with nothing happening: no glow, full colour.
+		/// </summary>
+		public static readonly BloomSettings Calm = new BloomSettings { BloomThreshold = 1, BlurAmount = 4, BloomIntensity = 0, BloomSaturation = 1, BaseSaturation = 1 };
+
+		public BloomSettings Settings = new BloomSettings { BloomThreshold = Calm.BloomThreshold, BlurAmount = Calm.BlurAmount, BloomIntensity = Calm.BloomIntensity, BloomSaturation = Calm.BloomSaturation, BaseSaturation = Calm.BaseSaturation };
+
+		/// <summary>
+		/// Share of the way from Settings to Calm covered per frame (0 holds the settings).
+		/// </summary>
+		public float SettingsLerp = 0.1f;
+
+		/// <summary>
+		/// Width (standard deviation, in texels) of the kernel SetBlurEffectParameters writes.
 		/// </summary>
 		public float BlurAmount;
 
-		public RenderTarget2D renderTarget1;
-
-		private SpriteBatch spriteBatch;
+		/// <summary>
+		/// The frame as the screens drew it.
+		/// </summary>
+		public RenderTarget2D Scene;
 
 		/// <summary>
-		/// Fills the effect's SampleWeights and SampleOffsets with a Gaussian kernel of
-		/// SampleCount taps along (dx, dy), dx and dy being one texel.
+		/// Half-size work targets: the bright parts, then their blur. Blur borrows renderTarget1.
+		/// </summary>
+		public RenderTarget2D renderTarget1;
+		private RenderTarget2D renderTarget2;
+
+		private GraphicsDevice graphicsDevice;
+		private SpriteBatch spriteBatch;
+		private Effect brightPassEffect;
+		private Effect blurEffect;
+		private Effect mixEffect;
+
+		public void LoadContent(Game game)
+		{
+			graphicsDevice = game.GraphicsDevice;
+			spriteBatch = new SpriteBatch(graphicsDevice);
+			brightPassEffect = game.Content.Load<Effect>("BrightPass");
+			// A copy, because Blur keeps its own weights in the loaded effect.
+			blurEffect = game.Content.Load<Effect>("GaussianBlur").Clone();
+			mixEffect = game.Content.Load<Effect>("BloomMix");
+			Reload();
+		}
+
+		public void Reload()
+		{
+			PresentationParameters pp = graphicsDevice.PresentationParameters;
+			if (Scene != null)
+			{
+				Scene.Dispose();
+				renderTarget1.Dispose();
+				renderTarget2.Dispose();
+			}
+
+			// Scene keeps its contents while screens switch to their own targets in between.
+			Scene = new RenderTarget2D(graphicsDevice, pp.BackBufferWidth, pp.BackBufferHeight, false, pp.BackBufferFormat, pp.DepthStencilFormat, pp.MultiSampleCount, RenderTargetUsage.PreserveContents);
+			renderTarget1 = new RenderTarget2D(graphicsDevice, pp.BackBufferWidth / 2, pp.BackBufferHeight / 2, false, pp.BackBufferFormat, DepthFormat.None);
+			renderTarget2 = new RenderTarget2D(graphicsDevice, pp.BackBufferWidth / 2, pp.BackBufferHeight / 2, false, pp.BackBufferFormat, DepthFormat.None);
+		}
+
+		/// <summary>
+		/// Eases Settings toward Calm and draws Scene with its glow onto the bound target. While
+		/// the glow is off only the saturation pass runs.
+		/// </summary>
+		public void Draw()
+		{
+			Settings.BloomThreshold = MathHelper.Lerp(Settings.BloomThreshold, Calm.BloomThreshold, SettingsLerp);
+			Settings.BlurAmount = MathHelper.Lerp(Settings.BlurAmount, Calm.BlurAmount, SettingsLerp);
+			Settings.BloomIntensity = MathHelper.Lerp(Settings.BloomIntensity, Calm.BloomIntensity, SettingsLerp);
+			Settings.BloomSaturation = MathHelper.Lerp(Settings.BloomSaturation, Calm.BloomSaturation, SettingsLerp);
+			Settings.BaseSaturation = MathHelper.Lerp(Settings.BaseSaturation, Calm.BaseSaturation, SettingsLerp);
+
+			Viewport viewport = graphicsDevice.Viewport;
+			GraphicsDeviceHelpers.PushRenderTargets(graphicsDevice);
+
+			if (Settings.BloomIntensity > 0.001f)
+			{
+				brightPassEffect.Parameters["BloomThreshold"].SetValue(Settings.BloomThreshold);
+				DrawFullscreenQuad(Scene, renderTarget1, brightPassEffect, IntermediateBuffer.BlurredHorizontally);
+
+				BlurAmount = Settings.BlurAmount;
+				blurEffect.CurrentTechnique = blurEffect.Techniques["HorizontalGaussianBlur"];
+				SetBlurEffectParameters(1f / renderTarget1.Width, 0, blurEffect);
+				DrawFullscreenQuad(renderTarget1, renderTarget2, blurEffect, IntermediateBuffer.BlurredHorizontally);
+				blurEffect.CurrentTechnique = blurEffect.Techniques["VerticalGaussianBlur"];
+				SetBlurEffectParameters(0, 1f / renderTarget2.Height, blurEffect);
+				DrawFullscreenQuad(renderTarget2, renderTarget1, blurEffect, IntermediateBuffer.BlurredHorizontally);
+			}
+			else
+			{
+				graphicsDevice.SetRenderTarget(renderTarget1);
+				graphicsDevice.Clear(Color.Transparent);
+			}
+
+			GraphicsDeviceHelpers.PopRenderTargets(graphicsDevice);
+
+			// The mix reads the glow from slot 1; the batch puts the frame in slot 0.
+			graphicsDevice.Textures[1] = renderTarget1;
+			mixEffect.Parameters["BloomIntensity"].SetValue(Settings.BloomIntensity);
+			mixEffect.Parameters["BloomSaturation"].SetValue(Settings.BloomSaturation);
+			mixEffect.Parameters["BaseSaturation"].SetValue(Settings.BaseSaturation);
+			DrawFullscreenQuad(Scene, viewport.Width, viewport.Height, mixEffect, IntermediateBuffer.FinalResult);
+		}
+
+		/// <summary>
+		/// Loads the blur effect with a one-dimensional bell-curve kernel along (dx, dy), dx and dy
+		/// being one texel of the source: TapCount taps a whole texel apart, centred on the pixel,
+		/// weighted by the curve of width BlurAmount and scaled to add up to one.
 		/// </summary>
 		public void SetBlurEffectParameters(float dx, float dy, Effect effect)
 		{
-			float[] weights = new float[SampleCount];
-			Vector2[] offsets = new Vector2[SampleCount];
+			float[] weights = new float[TapCount];
+			Vector2[] offsets = new Vector2[TapCount];
+			float total = 0;
 
-			weights[0] = ComputeGaussian(0);
-			offsets[0] = Vector2.Zero;
-			float totalWeights = weights[0];
-
-			for (int i = 0; i < SampleCount / 2; i++)
+			for (int i = 0; i < TapCount; i++)
 			{
-				float weight = ComputeGaussian(i + 1);
-				weights[i * 2 + 1] = weight;
-				weights[i * 2 + 2] = weight;
-				totalWeights += weight * 2;
-
-				// Sampling between two texels lets the linear filter average both.
-				float sampleOffset = i * 2 + 1.5f;
-				Vector2 delta = new Vector2(dx, dy) * sampleOffset;
-				offsets[i * 2 + 1] = delta;
-				offsets[i * 2 + 2] = -delta;
+				int step = i - TapCount / 2;
+				weights[i] = (float)Math.Exp(-0.5 * step * step / (BlurAmount * BlurAmount));
+				offsets[i] = new Vector2(dx, dy) * step;
+				total += weights[i];
+			}
+			for (int i = 0; i < TapCount; i++)
+			{
+				weights[i] /= total;
 			}
 
-			for (int i = 0; i < weights.Length; i++)
-			{
-				weights[i] /= totalWeights;
-			}
-
-			EffectParameter weightsParameter = effect.Parameters["SampleWeights"];
-			EffectParameter offsetsParameter = effect.Parameters["SampleOffsets"];
-			if (weightsParameter != null)
-				weightsParameter.SetValue(weights);
-			if (offsetsParameter != null)
-				offsetsParameter.SetValue(offsets);
+			effect.Parameters["Weights"].SetValue(weights);
+			effect.Parameters["Offsets"].SetValue(offsets);
 		}
 
 		/// <summary>
-		/// Unnormalised Gaussian at n; the weights are normalised after.
-		/// </summary>
-		private float ComputeGaussian(float n)
-		{
-			return (float)Math.Exp(-(n * n) / (2 * BlurAmount * BlurAmount));
-		}
-
-		/// <summary>
-		/// Draws the texture through the effect into the render target, at the target's size.
+		/// Binds the render target and fills it with the texture drawn through the effect.
 		/// </summary>
 		public void DrawFullscreenQuad(Texture2D texture, RenderTarget2D renderTarget, Effect effect, IntermediateBuffer currentBuffer)
 		{
-			texture.GraphicsDevice.SetRenderTarget(renderTarget);
+			graphicsDevice.SetRenderTarget(renderTarget);
 			DrawFullscreenQuad(texture, renderTarget.Width, renderTarget.Height, effect, currentBuffer);
 		}
 
 		/// <summary>
-		/// Draws the texture through the effect over a width by height rectangle of the bound
-		/// target.
+		/// Draws the texture through the effect, stretched over width by height pixels of the bound
+		/// target from its corner, replacing what was there.
 		/// </summary>
 		public void DrawFullscreenQuad(Texture2D texture, int width, int height, Effect effect, IntermediateBuffer currentBuffer)
 		{
-			if (spriteBatch == null)
-				spriteBatch = new SpriteBatch(texture.GraphicsDevice);
-
-			spriteBatch.Begin(SpriteSortMode.Immediate, BlendState.Opaque, null, null, null, effect);
+			spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.Opaque, SamplerState.LinearClamp, null, null, effect);
 			spriteBatch.Draw(texture, new Rectangle(0, 0, width, height), Color.White);
 			spriteBatch.End();
 		}

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Text;
+using ProjectMercury;
 
 namespace Medusa
 {
@@ -16,19 +18,43 @@ namespace Medusa
 		public static Dictionary<string, ShipOption> ShipOptions = new Dictionary<string, ShipOption>();
 
 		/// <summary>
-		/// Loads an object class file unless it is already registered.
+		/// Registers Content\Classes\&lt;classfile&gt;.xml under its key ("Items\none") unless it
+		/// is registered already or has no file; callers check the registry after. Both loaders
+		/// may run on the preload thread and the game's thread at once.
 		/// </summary>
 		public void TryLoadGameObjectClassFile(string classfile)
 		{
-			if (classfile == null || GameObjectClasses.ContainsKey(classfile))
-				return;
+			lock (GameObjectClasses)
+			{
+				if (classfile == null || GameObjectClasses.ContainsKey(classfile) || !File.Exists(ClassPath("Classes", classfile)))
+					return;
 
-			throw new NotImplementedException();
+				GameObjectClass gameObjectClass = Util.DeserializeObject<GameObjectClass>(ClassPath("Classes", classfile));
+				gameObjectClass.Classfile = classfile;
+				GameObjectClasses[classfile] = gameObjectClass;
+			}
 		}
 
+		/// <summary>
+		/// Registers Content\Characters\&lt;classname&gt;.xml under its key ("Players\Gunhead"),
+		/// the same way.
+		/// </summary>
 		public void LoadCharacterFile(string classname)
 		{
-			throw new NotImplementedException();
+			lock (CharacterClasses)
+			{
+				if (CharacterClasses.ContainsKey(classname) || !File.Exists(ClassPath("Characters", classname)))
+					return;
+
+				CharacterClass characterClass = Util.DeserializeObject<CharacterClass>(ClassPath("Characters", classname));
+				characterClass.Classfile = classname;
+				CharacterClasses[classname] = characterClass;
+			}
+		}
+
+		private static string ClassPath(string folder, string key)
+		{
+			return Path.Combine("Content", folder, key.Replace('\\', Path.DirectorySeparatorChar) + ".xml");
 		}
 
 		/// <summary>

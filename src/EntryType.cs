@@ -32,5 +32,12 @@ namespace Medusa
 		ExitCampaign,
 		ViewArtifacts,
 		ViewStatsScreen,
+		NewGame,
+		ContinueGame,
+		GameHistory,
+		Map,
+		AbandonMission,
+		RestartLevel,
+		Exit,
 	}
 }

@@ -22,6 +22,8 @@ namespace Medusa
 			this.message = message;
 			this.largeBox = largeBox;
 			IsPopup = true;
+			TransitionOnTime = TimeSpan.FromSeconds(0.2);
+			TransitionOffTime = TimeSpan.FromSeconds(0.2);
 		}
 
 		public MessageBoxScreen(string message, string subText, Action<object> accepted, object argument)
@@ -30,44 +32,70 @@ namespace Medusa
 		}
 
 		public MessageBoxScreen(string message, string subText, Action<object> accepted, Action<object> cancelled, object argument)
+			: this(message, false)
 		{
-			this.message = message;
 			this.subText = subText;
 			this.accepted = accepted;
 			this.cancelled = cancelled;
 			this.argument = argument;
-			IsPopup = true;
 		}
 
 		public override void HandleInput(InputHelper input, GameTime gameTime)
 		{
 			if (input.IsMenuSelect())
 			{
+				ScreenManager.PlayUISound("UI_ST_Menu_SelectA");
 				if (accepted != null)
 					accepted(argument);
 				ExitScreen();
 			}
 			else if (input.IsMenuCancel())
 			{
+				ScreenManager.PlayUISound("UI_ST_Menu_Back");
 				if (cancelled != null)
 					cancelled(argument);
 				ExitScreen();
 			}
 		}
 
+		/// <summary>
+		/// A bordered panel in the middle of the screen over a dimmed backdrop: the message, the
+		/// sub text below it and the keys that answer it.
+		/// </summary>
 		public override void Draw(GameTime gameTime)
 		{
-			SpriteFont font = ScreenManager.Fonts.VCR_16;
-			if (font == null || ScreenManager.SpriteBatch == null)
-				return;
+			ScreenManager manager = ScreenManager;
+			SpriteBatch spriteBatch = manager.SpriteBatch;
+			SpriteFont font = manager.Fonts.VCR_22;
+			float scale = manager.ScreenScale;
+			float alpha = TransitionAlpha;
+			float margin = 30 * scale;
 
-			string text = string.IsNullOrEmpty(subText) ? message : message + "\n" + subText;
-			float scale = ScreenManager.ScreenScale;
-			Vector2 size = font.MeasureString(text) * scale;
+			string keys = accepted == null ? "继续：ENTER" : "确定：ENTER    取消：ESC";
+			Vector2 messageSize = font.MeasureString(message) * scale;
+			Vector2 subSize = string.IsNullOrEmpty(subText) ? Vector2.Zero : font.MeasureString(subText) * scale * 0.8f;
+			Vector2 keysSize = font.MeasureString(keys) * scale * 0.8f;
 
-			ScreenManager.SpriteBatch.Begin();
-			ScreenManager.SpriteBatch.DrawString(font, text, ScreenManager.ScreenCenter - size * 0.5f, Color.White * TransitionAlpha, 0, Vector2.Zero, scale, SpriteEffects.None, 0);
-			ScreenManager.SpriteBatch.End();
+			float width = Math.Max(Math.Max(messageSize.X, subSize.X), keysSize.X) + margin * 2;
+			width = Math.Max(width, (largeBox ? 1000 : 600) * scale);
+			float height = messageSize.Y + subSize.Y + keysSize.Y + margin * 4;
+			Vector2 corner = manager.ScreenCenter - new Vector2(width, height) * 0.5f;
+
+			spriteBatch.Begin();
+			spriteBatch.Draw(manager.UIDict.Texture, new Rectangle(0, 0, (int)manager.ScreenSize.X, (int)manager.ScreenSize.Y), manager.Pixel.Location, Color.Black * 0.5f * alpha);
+			manager.DrawBorderedBox(corner.X, corner.Y, width, height, manager.UiGreen * alpha, (int)Math.Max(4 * scale, 2));
+			manager.DrawScanlines(corner.X, corner.Y, width, height, 0.1f, alpha);
+
+			Vector2 position = corner + new Vector2(margin, margin);
+			spriteBatch.DrawString(font, message, position, Color.White * alpha, 0, Vector2.Zero, scale, SpriteEffects.None, 0);
+			position.Y += messageSize.Y + margin;
+			if (subSize != Vector2.Zero)
+			{
+				spriteBatch.DrawString(font, subText, position, Color.LightGray * alpha, 0, Vector2.Zero, scale * 0.8f, SpriteEffects.None, 0);
+				position.Y += subSize.Y + margin;
+			}
+			spriteBatch.DrawString(font, keys, new Vector2(corner.X + width - margin - keysSize.X, position.Y), manager.UiGreen * alpha, 0, Vector2.Zero, scale * 0.8f, SpriteEffects.None, 0);
+			spriteBatch.End();
 		}
 	}
 }

@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using Medusa.Physics.Common;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
+using ProjectMercury;
 using ProjectMercury.Renderers;
 using Spine;
 using TexturePackingRuntime;
@@ -34,6 +37,48 @@ namespace Medusa
 		public static ScreenManager instance;
 
 		public static string SelectButtonText = "A";
+
+		/// <summary>
+		/// The config and the profile live beside the binary.
+		/// </summary>
+		public static readonly string ConfigPath = Path.Combine(AppContext.BaseDirectory, "GameConfig.xml");
+		public static readonly string ProfilePath = Path.Combine(AppContext.BaseDirectory, "Profile.xml");
+
+		/// <summary>
+		/// The keybinds a new config starts with: every name the game reads, each on a keyboard key
+		/// or mouse button and on a pad button.
+		/// </summary>
+		public static readonly List<Keybind> DefaultKeyBinds = new List<Keybind>
+		{
+			new Keybind("Up", KeySection.Movement, Buttons.LeftThumbstickUp, Keys.W),
+			new Keybind("下", KeySection.Movement, Buttons.LeftThumbstickDown, Keys.S),
+			new Keybind("左", KeySection.Movement, Buttons.LeftThumbstickLeft, Keys.A),
+			new Keybind("右", KeySection.Movement, Buttons.LeftThumbstickRight, Keys.D),
+			new Keybind("攻击1", KeySection.Weapons, Buttons.RightTrigger, MouseButtons.LeftButton),
+			new Keybind("攻击2", KeySection.Weapons, Buttons.LeftTrigger, MouseButtons.RightButton),
+			new Keybind("攻击3", KeySection.Weapons, Buttons.RightShoulder, Keys.Q),
+			new Keybind("攻击4", KeySection.Weapons, Buttons.LeftShoulder, Keys.R),
+			new Keybind("能力", KeySection.Weapons, Buttons.Y, Keys.F),
+			new Keybind("道具1", KeySection.Items, Buttons.DPadUp, Keys.D1),
+			new Keybind("道具2", KeySection.Items, Buttons.DPadRight, Keys.D2),
+			new Keybind("道具3", KeySection.Items, Buttons.DPadDown, Keys.D3),
+			new Keybind("道具4", KeySection.Items, Buttons.DPadLeft, Keys.D4),
+			new Keybind("道具5", KeySection.Items, Buttons.B, Keys.D5),
+			new Keybind("道具6", KeySection.Items, Buttons.LeftStick, Keys.D6),
+			new Keybind("互动", KeySection.Other, Buttons.X, Keys.E),
+			new Keybind("本地地图", KeySection.Other, Buttons.Back, Keys.Tab),
+			new Keybind("查看四周", KeySection.Other, Buttons.RightStick, Keys.LeftShift),
+		};
+
+		/// <summary>
+		/// The pad buttons that have a picture in UIDict ("Buttons\A"...).
+		/// </summary>
+		private static readonly Buttons[] PadButtons =
+		{
+			Buttons.A, Buttons.B, Buttons.X, Buttons.Y, Buttons.LeftShoulder, Buttons.RightShoulder,
+			Buttons.LeftTrigger, Buttons.RightTrigger, Buttons.LeftStick, Buttons.RightStick, Buttons.Back,
+			Buttons.Start, Buttons.DPadUp, Buttons.DPadDown, Buttons.DPadLeft, Buttons.DPadRight,
+		};
 
 		public AudioEngine AudEngine;
 		public string AudioVarInWater;
@@ -108,6 +153,7 @@ namespace Medusa
 		public int SetSeed;
 		public string SetShipClass;
 		public string SetShipOption;
+		public List<ResolutionOption> Resolutions = new List<ResolutionOption>();
 		public List<ShipOption> ShipOptions = new List<ShipOption>();
 		public float ShipSidebarWidth;
 		public SingleplayerSettings SingleplayerSettings;
@@ -119,6 +165,7 @@ namespace Medusa
 		public Soundtrack Soundtrack;
 		public Dictionary<string, Atlas> SpineAtlases = new Dictionary<string, Atlas>();
 		public Dictionary<string, SkeletonData> SpineSkeletonData = new Dictionary<string, SkeletonData>();
+		public WaveBank WaveBank;
 		public SpriteBatch SpriteBatch;
 		public Texture2D StarBackground;
 		public Texture2D StarBackground2;
@@ -147,6 +194,7 @@ namespace Medusa
 
 		private readonly List<GameScreen> screensToUpdate = new List<GameScreen>();
 		private bool isInitialized;
+		private float scanlineOffset;
 
 		public Vector2 ScreenSize
 		{
@@ -166,8 +214,41 @@ namespace Medusa
 		{
 			instance = this;
 			Content = game.Content;
-			GameConfig = new GameConfig();
+			if (File.Exists(ConfigPath))
+			{
+				GameConfig = Util.DeserializeObject<GameConfig>(ConfigPath);
+				if (GameConfig.KeyBinds == null)
+					GameConfig.KeyBinds = new List<Keybind>();
+				// A config saved before a keybind existed gets that bind's default.
+				foreach (Keybind bind in DefaultKeyBinds)
+				{
+					if (!GameConfig.KeyBinds.Exists(b => b.Name == bind.Name))
+						GameConfig.KeyBinds.Add(SerializeHelper.CloneObject(bind));
+				}
+			}
+			else
+			{
+				GameConfig = new GameConfig(DefaultKeyBinds);
+				SaveConfig();
+			}
+			foreach (Keybind bind in GameConfig.KeyBinds)
+			{
+				KeysBinds[bind.Name] = bind;
+			}
 			_input = new InputHelper(this);
+			_input.GamepadMode = GameConfig.GamepadMode;
+		}
+
+		public void SaveConfig()
+		{
+			using (FileStream file = File.Create(ConfigPath))
+				Util.GetXmlSerializer<GameConfig>().Serialize(file, GameConfig);
+		}
+
+		public void SaveProfile()
+		{
+			using (FileStream file = File.Create(ProfilePath))
+				Util.GetXmlSerializer<Profile>().Serialize(file, Profile);
 		}
 
 		public override void Initialize()
@@ -180,6 +261,7 @@ namespace Medusa
 		{
 			SpriteBatch = new SpriteBatch(GraphicsDevice);
 			_input.LoadContent();
+			ResizeScreen();
 
 			foreach (GameScreen screen in _screens)
 			{
@@ -247,6 +329,17 @@ namespace Medusa
 		public override void Update(GameTime gameTime)
 		{
 			_input.Update(gameTime);
+			RealTime += gameTime.ElapsedGameTime.TotalSeconds;
+
+			if (GameContentLoaded)
+			{
+				AudEngine.Update();
+				Soundtrack.Update(gameTime);
+
+				// With -profile no logo screen opens the main menu.
+				if (ProfilerMode && _screens.Count == 0)
+					((Start)Game).MainMenu();
+			}
 
 			screensToUpdate.Clear();
 			screensToUpdate.AddRange(_screens);
@@ -278,11 +371,23 @@ namespace Medusa
 		}
 
 		/// <summary>
-		/// Every visible screen gets PreDraw first, then Draw, from the bottom up.
+		/// Every visible screen gets PreDraw first, then Draw, from the bottom up. Once the content is
+		/// loaded, screens draw their glow copies into InterfaceGlow.GlowSource during PreDraw, and
+		/// the blurred glow goes over all of them; the mouse cursor is drawn last unless the top
+		/// screen draws its own.
 		/// </summary>
 		public override void Draw(GameTime gameTime)
 		{
 			GameScreen[] screens = _screens.ToArray();
+			GraphicsDevice.Clear(Color.Black);
+
+			if (GameContentLoaded)
+			{
+				GraphicsDeviceHelpers.PushRenderTargets(GraphicsDevice);
+				GraphicsDevice.SetRenderTarget(ScreenEffects.InterfaceGlow.GlowSource);
+				GraphicsDevice.Clear(Color.Transparent);
+				GraphicsDeviceHelpers.PopRenderTargets(GraphicsDevice);
+			}
 
 			foreach (GameScreen screen in screens)
 			{
@@ -290,10 +395,27 @@ namespace Medusa
 					screen.PreDraw(gameTime);
 			}
 
+			if (GameContentLoaded)
+				ScreenEffects.InterfaceGlow.PreDraw(gameTime);
+
 			foreach (GameScreen screen in screens)
 			{
 				if (screen.ScreenState != GameScreen.State.Hidden)
 					screen.Draw(gameTime);
+			}
+
+			if (GameContentLoaded)
+			{
+				ScreenEffects.InterfaceGlow.Draw(gameTime);
+
+				if (!_input.GamepadMode && screens.Length > 0 && !screens[screens.Length - 1].HasCursor)
+				{
+					SpriteBatch.Begin();
+					DrawCursor(GameConfig.CursorColor, _input.Cursor);
+					SpriteBatch.End();
+				}
+
+				ScreenEffects.EndDraw();
 			}
 		}
 
@@ -301,14 +423,240 @@ namespace Medusa
 
 		#region Content and game state
 
+		/// <summary>
+		/// Runs on Start's loading thread while the logo shows: fonts, UI pictures and colours,
+		/// sounds, screen effects, particles, dialogs, settings, profile and the lists of levels,
+		/// ship options, ship classes, artifacts and campaigns. GameContentLoaded is set last.
+		/// </summary>
 		public void LoadGameContent()
 		{
-			throw new NotImplementedException();
+			Fonts.VCR_16 = Content.Load<SpriteFont>("Fonts\\VCR_16");
+			Fonts.VCR_22 = Content.Load<SpriteFont>("Fonts\\VCR_22");
+			Fonts.VCR_28 = Content.Load<SpriteFont>("Fonts\\VCR_28");
+			Fonts.VCR_34 = Content.Load<SpriteFont>("Fonts\\VCR_34");
+			Fonts.IngameFont = Content.Load<SpriteFont>("Fonts\\IngameFont");
+			Fonts.TimesNewRoman = Content.Load<SpriteFont>("Fonts\\TimesNewRoman");
+			Fonts.TimesNewRoman10 = Content.Load<SpriteFont>("Fonts\\TimesNewRoman10");
+
+			UIDict = Content.Load<TextureDictionary>("UIDict");
+			GibsDict = Content.Load<TextureDictionary>("GibsDict");
+			DecalsDict = Content.Load<TextureDictionary>("DecalsDict");
+			Pixel = UIDict["white_pixel"];
+			BlackPixel = UIDict["black_pixel"];
+			MainMenuButtonBox = UIDict["Menu\\button-box"];
+			ItemBox = UIDict["Hud\\item-box"];
+			Mouse = UIDict["Dialog\\mouse"];
+			Wasd = UIDict["Dialog\\wasd"];
+			OpenGraphic = UIDict["Hud\\open"];
+			LockedGraphic = UIDict["Hud\\locked"];
+			InteractCodeUp = UIDict["Hud\\code-up"];
+			InteractCodeDown = UIDict["Hud\\code-down"];
+			InteractCodeLeft = UIDict["Hud\\code-left"];
+			InteractCodeRight = UIDict["Hud\\code-right"];
+			foreach (Buttons button in PadButtons)
+			{
+				ButtonTextures[button] = UIDict["Buttons\\" + button];
+			}
+			foreach (LoadoutCategory category in Enum.GetValues(typeof(LoadoutCategory)))
+			{
+				LoadoutCategoryIcons[category] = UIDict["Loadout\\" + category];
+			}
+			// The order is the one the cursor option names: default, brackets, circle, cross,
+			// triangle.
+			foreach (string name in new[] { "default", "brackets", "circle", "cross", "triangle" })
+			{
+				Cursors.Add(UIDict["Cursors\\" + name]);
+			}
+			Cursor = Cursors[GameConfig.Cursor];
+			CursorColors.AddRange(new[] { Color.White, Color.Lime, Color.Cyan, Color.Yellow, Color.Orange, Color.Red, Color.Magenta });
+
+			StarBackground = Content.Load<Texture2D>("Brushes\\stars");
+			Circle64 = Content.Load<Texture2D>("UI\\Misc\\circle64");
+			WaypointLine = Content.Load<Texture2D>("UI\\Ingame\\waypoint-line");
+			ParticleTex = Content.Load<Texture2D>("GameObjects\\fluid-particle");
+			ParticleTexOrigin = new Vector2(ParticleTex.Width, ParticleTex.Height) * 0.5f;
+			White = SolidTexture(Color.White);
+			Black = SolidTexture(Color.Black);
+			Transparent = SolidTexture(Color.Transparent);
+			// A normal pointing straight out of the screen.
+			BlankNormal = SolidTexture(new Color(128, 128, 255));
+
+			UiGreen = new Color(90, 255, 150);
+			UiBlue = new Color(70, 180, 255);
+			UiRed = new Color(255, 70, 60);
+			UiYellow = new Color(255, 210, 60);
+			UiPurple = new Color(190, 100, 255);
+			UiMargin = 20;
+			UiMarginSides = 40;
+
+			AudEngine = new AudioEngine("Content\\Audio\\Audio.xgs");
+			WaveBank = new WaveBank(AudEngine, "Content\\Audio\\Waves.xwb");
+			SoundBank = new SoundBank(AudEngine, "Content\\Audio\\Sounds.xsb");
+			SoundBank_Ambient = new SoundBank(AudEngine, "Content\\Audio\\Ambient.xsb");
+			SoundBankDialog = new SoundBank(AudEngine, "Content\\Audio\\Dialog.xsb");
+			AudioVarPitch = "AudioVarPitch";
+			AudioVarInWater = "AudioVarInWater";
+			SetVolumes();
+			Soundtrack = new Soundtrack(this);
+
+			ScreenEffects = new ScreenEffects();
+			ScreenEffects.LoadContent(Game);
+			SkeletonRenderer = new SkeletonMeshRenderer(GraphicsDevice);
+			XnaTextureLoader = new XnaTextureLoader(GraphicsDevice);
+			ParticleRenderer = new SpriteBatchRenderer();
+			ParticleRenderer.LoadContent(Content);
+			LevelContentManager = new ContentManager(Game.Services, "Content");
+			Particles.LoadParticles(this);
+
+			foreach (DisplayMode mode in GraphicsAdapter.DefaultAdapter.SupportedDisplayModes)
+			{
+				Resolutions.Add(new ResolutionOption { Width = mode.Width, Height = mode.Height });
+			}
+
+			SingleplayerSettings = Util.DeserializeObject<SingleplayerSettings>("Content\\SingleplayerSettings.xml");
+			SingleplayerSettings.Instance = SingleplayerSettings;
+			VersionText = "Version " + SingleplayerSettings.CurrentVersion;
+			new Dialogs(this).LoadAllDialogEvents();
+
+			if (File.Exists(ProfilePath))
+			{
+				Profile = Util.DeserializeObject<Profile>(ProfilePath);
+			}
+			else
+			{
+				Profile = new Profile();
+				Profile.ArtifactSave.UnlockedCharacters.AddRange(Profile.ArtifactSave.DefaultUnlockedCharacters);
+				Profile.ArtifactSave.UnlockedSkins.AddRange(Profile.ArtifactSave.DefaultUnlockedSkins);
+				SaveProfile();
+			}
+
+			LoadClasses = new Classes();
+			foreach (string name in DataFiles("Levels", "*.xml"))
+			{
+				Levels.Add(name);
+			}
+			foreach (string name in DataFiles("Brushes", "*.xnb"))
+			{
+				TextureNames.Add(name);
+			}
+			// Tech pickups are drawn from the item classes.
+			foreach (string name in DataFiles("Classes\\Items", "*.xml"))
+			{
+				TechAdvances.Add("Items\\" + name);
+			}
+			foreach (string name in DataFiles("ShipOptions", "*.xml"))
+			{
+				ShipOption shipOption = Util.DeserializeObject<ShipOption>("Content\\ShipOptions\\" + name + ".xml");
+				shipOption.OptionName = name;
+				ShipOptions.Add(shipOption);
+				Classes.ShipOptions[name] = shipOption;
+			}
+			foreach (string name in DataFiles("Ships", "*.xml"))
+			{
+				ShipClass shipClass = Util.DeserializeObject<ShipClass>("Content\\Ships\\" + name + ".xml");
+				shipClass.File = name;
+				Classes.ShipClasses[name] = shipClass;
+			}
+			foreach (string name in DataFiles("Artifacts", "*.xml"))
+			{
+				ArtifactClass artifact = Util.DeserializeObject<ArtifactClass>("Content\\Artifacts\\" + name + ".xml");
+				artifact.File = name;
+				artifact.Texture = Content.Load<Texture2D>(artifact.TextureName);
+				Classes.ArtifactClasses[name] = artifact;
+			}
+			foreach (string name in DataFiles("Campaigns", "*.xml"))
+			{
+				Campaigns.Add(Util.DeserializeObject<Campaign>("Content\\Campaigns\\" + name + ".xml"));
+			}
+
+			GameContentLoaded = true;
 		}
 
+		/// <summary>
+		/// Runs on a thread each time the main menu opens: registers every object and character
+		/// class file, so the levels and the campaign find them all. Classes already registered are
+		/// skipped.
+		/// </summary>
 		public void PreloadInGameContent()
 		{
-			throw new NotImplementedException();
+			foreach (string name in DataFiles("Classes", "*.xml"))
+			{
+				LoadClasses.TryLoadGameObjectClassFile(name);
+			}
+			foreach (string name in DataFiles("Characters", "*.xml"))
+			{
+				LoadClasses.LoadCharacterFile(name);
+			}
+		}
+
+		/// <summary>
+		/// The files of a folder under Content and its subfolders, as names relative to that folder
+		/// without extension ("1\\Small Size"); none when the folder is absent.
+		/// </summary>
+		private static List<string> DataFiles(string folder, string pattern)
+		{
+			List<string> names = new List<string>();
+			DirectoryInfo directory = Util.GetDirectoryInfo("Content\\" + folder);
+			if (!directory.Exists)
+				return names;
+
+			foreach (FileInfo file in directory.GetFiles(pattern, SearchOption.AllDirectories))
+			{
+				string name = Path.GetRelativePath(directory.FullName, file.FullName);
+				names.Add(name.Substring(0, name.Length - file.Extension.Length).Replace(Path.DirectorySeparatorChar, '\\'));
+			}
+			names.Sort(StringComparer.Ordinal);
+			return names;
+		}
+
+		private Texture2D SolidTexture(Color color)
+		{
+			Texture2D texture = new Texture2D(GraphicsDevice, 1, 1);
+			texture.SetData(new[] { color });
+			return texture;
+		}
+
+		/// <summary>
+		/// Effects take their volume from the config; music reads it itself (Soundtrack).
+		/// </summary>
+		public void SetVolumes()
+		{
+			AudEngine.GetCategory("Default").SetVolume(GameConfig.EffectsVolume / 100f);
+			AudEngine.GetCategory("Voice").SetVolume(GameConfig.VoiceVolume / 100f);
+		}
+
+		/// <summary>
+		/// Sizes what follows the back buffer: the UI scale (1 at 1080 lines) and the target the
+		/// level is composed in.
+		/// </summary>
+		private void ResizeScreen()
+		{
+			PresentationParameters pp = GraphicsDevice.PresentationParameters;
+			ScreenScale = pp.BackBufferHeight / 1080f;
+			if (FinalScreen != null)
+				FinalScreen.Dispose();
+			FinalScreen = new RenderTarget2D(GraphicsDevice, pp.BackBufferWidth, pp.BackBufferHeight, false, pp.BackBufferFormat, pp.DepthStencilFormat, pp.MultiSampleCount, RenderTargetUsage.PreserveContents);
+		}
+
+		/// <summary>
+		/// Applies the config's resolution and full-screen setting and resizes everything that
+		/// follows the back buffer, the open menus included.
+		/// </summary>
+		public void ApplyResolution()
+		{
+			GraphicsManager.PreferredBackBufferWidth = GameConfig.Width;
+			GraphicsManager.PreferredBackBufferHeight = GameConfig.Height;
+			GraphicsManager.IsFullScreen = GameConfig.FullScreen;
+			GraphicsManager.ApplyChanges();
+
+			ResizeScreen();
+			_input.LoadContent();
+			ScreenEffects.Reload();
+			foreach (GameScreen screen in _screens)
+			{
+				if (screen is MenuScreen)
+					((MenuScreen)screen).CalculatePosition(true);
+			}
 		}
 
 		public void LoadLevel(EnemyOption enemyOption)
@@ -387,34 +735,68 @@ namespace Medusa
 
 		#region Drawing helpers
 
+		/// <summary>
+		/// A frame of borderWidth pixels inside the rectangle in the colour, over a dark fill that
+		/// fades with the colour's alpha (glow passes leave the fill out). Inside a begun batch.
+		/// </summary>
 		public void DrawBorderedBox(float x, float y, float width, float height, Color color, int borderWidth, bool drawBackground = true)
 		{
-			throw new NotImplementedException();
+			Rectangle box = new Rectangle((int)x, (int)y, (int)width, (int)height);
+			if (drawBackground)
+				SpriteBatch.Draw(UIDict.Texture, box, Pixel.Location, Color.Black * (color.A / 255f) * 0.8f);
+
+			SpriteBatch.Draw(UIDict.Texture, new Rectangle(box.X, box.Y, box.Width, borderWidth), Pixel.Location, color);
+			SpriteBatch.Draw(UIDict.Texture, new Rectangle(box.X, box.Bottom - borderWidth, box.Width, borderWidth), Pixel.Location, color);
+			SpriteBatch.Draw(UIDict.Texture, new Rectangle(box.X, box.Y + borderWidth, borderWidth, box.Height - borderWidth * 2), Pixel.Location, color);
+			SpriteBatch.Draw(UIDict.Texture, new Rectangle(box.Right - borderWidth, box.Y + borderWidth, borderWidth, box.Height - borderWidth * 2), Pixel.Location, color);
 		}
 
+		/// <summary>
+		/// Faint horizontal lines every few pixels over the rectangle, drifting down with
+		/// UpdateScanlines. Inside a begun batch.
+		/// </summary>
 		public void DrawScanlines(float x, float y, float width, float height, float intensity, float alpha)
 		{
-			throw new NotImplementedException();
+			float spacing = 4 * Math.Max(ScreenScale, 0.5f);
+			Color color = Color.White * intensity * alpha;
+			for (float line = y + scanlineOffset * spacing; line < y + height; line += spacing)
+			{
+				SpriteBatch.Draw(UIDict.Texture, new Rectangle((int)x, (int)line, (int)width, 1), Pixel.Location, color);
+			}
 		}
 
 		public void DrawScreenScanlines(float intensity, float alpha)
 		{
-			throw new NotImplementedException();
+			DrawScanlines(0, 0, ScreenSize.X, ScreenSize.Y, intensity, alpha);
 		}
 
+		/// <summary>
+		/// Moves the scanlines on by a fraction of their spacing; fast moves them four times as
+		/// quickly.
+		/// </summary>
 		public void UpdateScanlines(float elapsedSeconds, bool fast)
 		{
-			throw new NotImplementedException();
+			scanlineOffset = (scanlineOffset + elapsedSeconds * (fast ? 2f : 0.5f)) % 1f;
 		}
 
+		/// <summary>
+		/// One row of width: the left text from x, the right text ending at x + width.
+		/// </summary>
 		public void DrawSplitText(float x, float y, float width, string leftText, string rightText, float leftScale, float rightScale, Color color)
 		{
-			throw new NotImplementedException();
+			SpriteFont font = Fonts.VCR_28;
+			if (leftText != null)
+				SpriteBatch.DrawString(font, leftText, new Vector2(x, y), color, 0, Vector2.Zero, leftScale, SpriteEffects.None, 0);
+			if (rightText != null)
+				SpriteBatch.DrawString(font, rightText, new Vector2(x + width - font.MeasureString(rightText).X * rightScale, y), color, 0, Vector2.Zero, rightScale, SpriteEffects.None, 0);
 		}
 
+		/// <summary>
+		/// The chosen cursor picture centred on the position. Inside a begun batch.
+		/// </summary>
 		public void DrawCursor(Color color, Vector2 position)
 		{
-			throw new NotImplementedException();
+			SpriteBatch.Draw(UIDict.Texture, position, Cursor.Location, color, 0, new Vector2(Cursor.Width, Cursor.Height) * 0.5f, ScreenScale, SpriteEffects.None, 0);
 		}
 
 		public void DrawHealthBar(bool isGlow, float x, float y, bool showText, int health, int maxHealth, float alpha, bool isSelected = false, bool isLoadout = false)

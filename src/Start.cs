@@ -146,7 +146,7 @@ namespace Medusa
             SM.console.SendLog();
             // Every screen is discarded, leaving only the notice.
             SM.RemoveAllScreens();
-            SM.AddScreen(new MessageBoxScreen("Error occured - logs sent to developers. Hit 'continue' to keep playing.", false));
+            SM.AddScreen(new MessageBoxScreen("Error occured - written to the log. Hit 'continue' to keep playing.", false));
         }
 
         protected override bool BeginDraw()
