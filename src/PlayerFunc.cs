@@ -22,16 +22,11 @@ namespace Medusa
 		const float DashSpeedMultiply = 2.5f;
 		// Gamepad states are read without a dead zone, so small stick readings are dropped here.
 		const float StickDeadZone = 0.2f;
-		// Interactable entities are looked for within this range; each one's own
-		// InteractionDistance then decides.
-		const float InteractSearchRange = 20f;
 		// On a gamepad the "xhold" objects of the player's own ship take a held button (real time).
 		const float InteractHoldTime = 1f;
 		// Input is ignored this long after another screen had the focus, so the press that closed
 		// it does not also act in the game.
 		const double InputDelayAfterScreen = 0.25;
-
-		static readonly List<Entity> InteractCandidates = new List<Entity>();
 
 		/// <summary>
 		/// True while the bound key, mouse button or wheel turn, or the gamepad button, is held.
@@ -431,17 +426,15 @@ namespace Medusa
 		}
 
 		/// <summary>
-		/// The nearest entity the player can act on: it has an Interact handler and the player is
-		/// within its InteractionDistance; used, sealed or disabled objects, and doors still
-		/// opening or closing, are passed over.
+		/// The nearest entity on screen the player can act on: it has an Interact handler and the
+		/// player is within its InteractionDistance; used, sealed or disabled objects, and doors
+		/// still opening or closing, are passed over.
 		/// </summary>
 		static Entity FindInteraction(Character C)
 		{
 			Entity best = null;
 			float bestDistance = float.MaxValue;
-			InteractCandidates.Clear();
-			Engine.instance.FindEntitiesInRange(C.Position, InteractSearchRange, InteractCandidates);
-			foreach (Entity e in InteractCandidates)
+			foreach (Entity e in Engine.instance.OnScreenUpdatableEntities)
 			{
 				float distance = Vector2.Distance(C.Position, e.Position);
 				if (e == C || distance > e.InteractionDistance || distance >= bestDistance)

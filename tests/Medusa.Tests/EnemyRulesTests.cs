@@ -1,0 +1,126 @@
+using System.Collections.Generic;
+using Microsoft.Xna.Framework;
+using Spine;
+using Xunit;
+
+namespace Medusa.Tests
+{
+	[Collection("Engine.instance")]
+	public class EnemyRulesTests
+	{
+		static Character Enemy(Engine engine, CharacterType type)
+		{
+			Character c = PlayerRulesTests.Character(engine, new CharacterClass { Type = type, MinCombatDistance = 40 });
+			c.CharPlayer = null;
+			return c;
+		}
+
+		static InventoryItem Weapon(Character c, InventorySlot slot, GameObjectClass cls)
+		{
+			var item = new InventoryItem(c.Inventory, slot) { GameObjectClass = cls };
+			c.Inventory.Items[slot] = item;
+			return item;
+		}
+
+		[Fact]
+		public void PicketsOpenInCombatFlakBarrelsTakeTurnsAndAJockeysAimLocksNearFullCharge()
+		{
+			Engine engine = PlayerRulesTests.Game();
+			Character picket = Enemy(engine, CharacterType.Picket);
+			var rig = new SkeletonData();
+			foreach (string clip in new[] { "idle", "open", "idle_open", "close" })
+				rig.Animations.Add(new Spine.Animation { Name = clip, Duration = 1 });
+			picket.AnimationState = new AnimationState(new AnimationStateData(rig));
+			picket.AIState = AIState.COMBAT;
+			PicketFunc.PicketAnimation(picket);
+			Assert.Equal("open", picket.AnimationState.GetCurrent(0).Animation.Name);
+
+			Character flak = Enemy(engine, CharacterType.FlakTurret);
+			InventoryItem flakGun = Weapon(flak, InventorySlot.WEAPON_1, new GameObjectClass());
+			FlakTurretFunc.FlakTurretUpdate(flak);
+			Assert.Equal("left_muzzle", flak.FlakCurrentMuzzle);
+			flakGun.NumShotsThisReload = 3;
+			FlakTurretFunc.FlakTurretUpdate(flak);
+			Assert.Equal("right_muzzle", flak.FlakCurrentMuzzle);
+
+			Character jockey = Enemy(engine, CharacterType.Jockey);
+			InventoryItem cannon = Weapon(jockey, InventorySlot.WEAPON_1, new GameObjectClass { MaxCharge = 4 });
+			cannon.IsWeaponCharging = true;
+			cannon.CurrentWeaponCharge = 2;
+			JockeyFunc.JockeyUpdate(jockey);
+			Assert.True(jockey.NoAIAimingTime < engine.Time);
+			cannon.CurrentWeaponCharge = 3.5f;
+			JockeyFunc.JockeyUpdate(jockey);
+			Assert.True(jockey.NoAIAimingTime > engine.Time);
+		}
+
+		[Fact]
+		public void ATankHoldsFireBehindItsShieldAndADeadBlacksuitStopsShieldingThePod()
+		{
+			Engine engine = PlayerRulesTests.Game();
+			Character tank = Enemy(engine, CharacterType.Tank);
+			tank.CurrentShield = new InventoryItem(tank.Inventory, InventorySlot.ABILITY);
+			TankFunc.Update(tank);
+			Assert.True(tank.NoFiringTime > engine.Time);
+			Assert.Equal(0.5f, tank.SpeedMaxMultiplier);
+			tank.CurrentShield = null;
+			TankFunc.Update(tank);
+			Assert.Equal(1f, tank.SpeedMaxMultiplier);
+
+			Character suit = Enemy(engine, CharacterType.Blacksuit);
+			engine.Blacksuits = new List<Character> { suit };
+			BlacksuitFunc.BlacksuitDie(suit);
+			Assert.Empty(engine.Blacksuits);
+		}
+
+		[Fact]
+		public void ABomberLeavesItsWallForATargetAndBacksAwayWhenItComesClose()
+		{
+			Engine engine = PlayerRulesTests.Game();
+			Character bomber = Enemy(engine, CharacterType.Bomber);
+			bomber.State = CharacterState.ON_WALL;
+			bomber.MinCombatDistance = 40;
+			bomber.FindCharacter = Enemy(engine, CharacterType.Player);
+			bomber.FindCharacter.Position = new Vector2(30, 0);
+
+			BomberFunc.BomberAI(bomber);
+			Assert.Equal(CharacterState.UP, bomber.State);
+			Assert.True(bomber.NoFiringTime > engine.Time);
+			Assert.True(bomber.AIRetreatTime < engine.Time);
+
+			bomber.FindCharacter.Position = new Vector2(10, 0);
+			BomberFunc.BomberAI(bomber);
+			Assert.True(bomber.AIRetreatTime > engine.Time);
+			Assert.Equal(new Vector2(10, 0), bomber.RetreatFrom);
+		}
+
+		[Fact]
+		public void ABeeFacesItsTargetInCombatAndItsWayOtherwiseAndAPirateHoldsItsOtherTriggersInCombat()
+		{
+			Engine engine = PlayerRulesTests.Game();
+			Character bee = Enemy(engine, CharacterType.Bee);
+			bee.FindCharacter = Enemy(engine, CharacterType.Player);
+			bee.FindCharacter.Position = new Vector2(0, 20);
+			bee.AIState = AIState.COMBAT;
+			BeeFunc.BeeUpdate(bee);
+			Assert.Equal(new Vector2(0, 20), bee.Focus);
+			bee.AIState = AIState.FINDENEMY;
+			bee.Body.LinearVelocity = new Vector2(-5, 0);
+			BeeFunc.BeeUpdate(bee);
+			Assert.Equal(new Vector2(-1, 0), bee.Focus);
+
+			Character pirate = Enemy(engine, CharacterType.Pirate);
+			pirate.NoFiringTime = 20;
+			InventoryItem first = Weapon(pirate, InventorySlot.WEAPON_1, new GameObjectClass());
+			InventoryItem second = Weapon(pirate, InventorySlot.WEAPON_2, new GameObjectClass());
+			pirate.AIState = AIState.COMBAT;
+			pirate.AimRotationMix = 1;
+			PirateFunc.PirateAI(pirate);
+			Assert.True(second.WeaponIsFiring);
+			Assert.False(first.WeaponIsFiring);
+			pirate.AIState = AIState.FINDENEMY;
+			PirateFunc.PirateAI(pirate);
+			Assert.False(second.WeaponIsFiring);
+		}
+	}
+}
