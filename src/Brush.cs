@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Xml.Serialization;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
@@ -14,7 +13,7 @@ namespace Medusa
 	public class Brush : Entity
 	{
 		public string TextureName;
-		public List<Vector2> PolygonPoints;
+		public Vector2[] PolygonPoints;
 		public string BrushColor;
 		public bool Solid;
 		public bool Shadow;
@@ -51,7 +50,7 @@ namespace Medusa
 			Vector2 textureSize = Vector2.One;
 			if (Texture != null)
 				textureSize = ConvertUnits.ToSimUnits(new Vector2(Texture.Width, Texture.Height));
-			TexturePolygon = new TexturePolygon(PolygonPoints.ToArray(), Vector2.Zero, textureSize, Color.White);
+			TexturePolygon = new TexturePolygon(PolygonPoints, Vector2.Zero, textureSize, Color.White);
 		}
 	}
 }

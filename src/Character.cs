@@ -14,8 +14,21 @@ namespace Medusa
 	public class Character : Entity
 	{
 		public string Classname;
+		private CharacterClass characterClass;
+
+		/// <summary>
+		/// The registered class of Classname (the engine only checks that it is registered).
+		/// </summary>
 		[XmlIgnore]
-		public CharacterClass Class;
+		public CharacterClass Class
+		{
+			get
+			{
+				if (characterClass == null || characterClass.Classfile != Classname)
+					characterClass = Classes.CharacterClasses[Classname];
+				return characterClass;
+			}
+		}
 		[XmlIgnore]
 		public CharPlayer CharPlayer;
 		public bool Player;

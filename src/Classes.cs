@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using ProjectMercury;
+using TexturePackingRuntime;
 
 namespace Medusa
 {
@@ -31,6 +32,12 @@ namespace Medusa
 
 				GameObjectClass gameObjectClass = Util.DeserializeObject<GameObjectClass>(ClassPath("Classes", classfile));
 				gameObjectClass.Classfile = classfile;
+				// The class's pictures in UIDict go by its key: "Hud\<key>" and "Map\<key>".
+				TextureBounds picture;
+				if (ScreenManager.instance.UIDict.TextureCollection.TryGetValue("Hud\\" + classfile, out picture))
+					gameObjectClass.HudTexture = picture;
+				if (ScreenManager.instance.UIDict.TextureCollection.TryGetValue("Map\\" + classfile, out picture))
+					gameObjectClass.MinimapTexture = picture;
 				GameObjectClasses[classfile] = gameObjectClass;
 			}
 		}

@@ -778,6 +778,8 @@ namespace Medusa
 				Entity ent = OnScreenSpatialEntities[i];
 				if (visible.Contains(ent) || ent.NoOffscreen || (ent.Type == EntityType.CHARACTER && OffscreenChasingCharacters.Contains(ent.Character)))
 					continue;
+				if (ent.Type == EntityType.OBJECT && ent.GameObject.OffScreenRemove && ent.NoOffscreenRemoveUntil < Time)
+					RemoveEntity(ent);
 				ent.OffScreen = true;
 				if (ent.Body != null)
 					ent.Body.Enabled = false;
@@ -811,7 +813,9 @@ namespace Medusa
 		}
 
 		/// <summary>
-		/// Runs the behaviour of every entity on screen, and the off-screen update of those off it.
+		/// Runs the behaviour of every entity on screen. The off-screen updates run on and off
+		/// screen alike (tripwires and hazard systems have no other); entities kept on screen got
+		/// no place in that list, so theirs runs with the rest of their behaviour.
 		/// </summary>
 		private void UpdateEntities()
 		{
@@ -820,6 +824,11 @@ namespace Medusa
 				Entity ent = OnScreenUpdatableEntities[i];
 				if (ent.Removed)
 					continue;
+				if (ent.RemoveTime > 0 && ent.RemoveTime <= Time)
+				{
+					RemoveEntity(ent);
+					continue;
+				}
 
 				if (ent.Body != null)
 				{
@@ -846,6 +855,8 @@ namespace Medusa
 					if (ent.Type == EntityType.OBJECT && ent.GameObject.Animation != null)
 						ent.GameObject.Animation(ent);
 				}
+				if (ent.NoOffscreen && ent.OffScreenUpdate != null && !ent.Removed)
+					ent.OffScreenUpdate(ent);
 
 				if (ent.skeleton != null && !ent.Removed)
 					SpineFunc.AnimationUpdate(ent);
@@ -864,13 +875,14 @@ namespace Medusa
 			for (int i = 0; i < OffscreenUpdateEntities.Count; i++)
 			{
 				Entity ent = OffscreenUpdateEntities[i];
-				if (ent.OffScreen && !ent.Removed)
-				{
-					if (ent.Body != null)
-						ent.Position = ent.Body.Position;
-					ent.OffScreenUpdate(ent);
-				}
+				if (ent.Removed)
+					continue;
+				if (ent.Body != null)
+					ent.Position = ent.Body.Position;
+				ent.OffScreenUpdate(ent);
 			}
+
+			GibbedSkeletons.RemoveAll(g => g.RemoveTime <= Time);
 		}
 
 		#endregion
