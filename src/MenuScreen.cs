@@ -249,6 +249,26 @@ namespace Medusa
 					Hidden = true;
 					ScreenManager.AddScreen(new ViewStatsScreen { ParentMenu = this });
 					break;
+				case EntryType.Map:
+					// The map hides the HUD; it comes back when this menu closes.
+					ScreenManager.PlayUISound("UI_ST_Menu_SelectA");
+					Hidden = true;
+					OnExit = CryptarkGame.instance_crypt.OnControllerExit;
+					ScreenManager.AddScreen(new MapScreen { ParentMenu = this });
+					break;
+				case EntryType.AbandonMission:
+					// A level opened from the command line has no mission to score: it is only left.
+					ScreenManager.PlayUISound("UI_ST_Menu_SelectA");
+					if (ScreenManager.LastEnemyOption != null)
+					{
+						CryptarkGame.instance_crypt.EndLevel(ScreenManager.LastEnemyOption, false, true);
+					}
+					else
+					{
+						ScreenManager.ExitAllScreens();
+						((Start)ScreenManager.Game).MainMenu();
+					}
+					break;
 				case EntryType.ExitCampaign:
 					ScreenManager.PlayUISound("UI_ST_Menu_SelectA");
 					ScreenManager.SaveGame();
