@@ -165,7 +165,6 @@ namespace Medusa
 		public Soundtrack Soundtrack;
 		public Dictionary<string, Atlas> SpineAtlases = new Dictionary<string, Atlas>();
 		public Dictionary<string, SkeletonData> SpineSkeletonData = new Dictionary<string, SkeletonData>();
-		public WaveBank WaveBank;
 		public SpriteBatch SpriteBatch;
 		public Texture2D StarBackground;
 		public Texture2D StarBackground2;
@@ -490,7 +489,8 @@ namespace Medusa
 			UiMarginSides = 40;
 
 			AudEngine = new AudioEngine("Content\\Audio\\Audio.xgs");
-			WaveBank = new WaveBank(AudEngine, "Content\\Audio\\Waves.xwb");
+			// The sound banks find their wave bank through the engine.
+			new WaveBank(AudEngine, "Content\\Audio\\Waves.xwb");
 			SoundBank = new SoundBank(AudEngine, "Content\\Audio\\Sounds.xsb");
 			SoundBank_Ambient = new SoundBank(AudEngine, "Content\\Audio\\Ambient.xsb");
 			SoundBankDialog = new SoundBank(AudEngine, "Content\\Audio\\Dialog.xsb");

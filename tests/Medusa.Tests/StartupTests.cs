@@ -101,6 +101,7 @@ namespace Medusa.Tests
 			ScreenManager manager = Loaded();
 			Assert.True(manager.GameContentLoaded);
 			Assert.Same(manager.SingleplayerSettings, typeof(SingleplayerSettings).GetField("Instance", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
+			Assert.NotNull(manager.SingleplayerSettings.EnemySelectLights);
 			Assert.Equal(5, manager.Cursors.Count);
 
 			manager.AddScreen(new LogoScreen(TimeSpan.Zero));
