@@ -5,7 +5,6 @@ using Xunit;
 
 namespace Medusa.Tests
 {
-	[Collection("Engine.instance")]
 	public class EnemyRulesTests
 	{
 		static Character Enemy(Engine engine, CharacterType type)

@@ -6,8 +6,6 @@ using Xunit;
 
 namespace Medusa.Tests
 {
-	// These tests share Engine.instance, so they run one after another.
-	[Collection("Engine.instance")]
 	public class PlayerRulesTests
 	{
 		/// <summary>
@@ -25,7 +23,10 @@ namespace Medusa.Tests
 
 		public static Character Character(Engine engine, CharacterClass cls)
 		{
-			var c = new Character { Class = cls, CharPlayer = new CharPlayer(), Position = Vector2.Zero, Focus = new Vector2(10, 0) };
+			// A character reads its class from the registry by name.
+			cls.Classfile = "Tests\\" + Classes.CharacterClasses.Count;
+			Classes.CharacterClasses[cls.Classfile] = cls;
+			var c = new Character { Classname = cls.Classfile, CharPlayer = new CharPlayer(), Position = Vector2.Zero, Focus = new Vector2(10, 0) };
 			c.Body = BodyFactory.CreateEllipse(engine.World, 1, 1, 8, 1);
 			c.Body.BodyType = BodyType.Dynamic;
 			c.Character = c;

@@ -5,8 +5,8 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using Xunit;
 
-// The tests share one graphics device and the static ScreenManager.instance.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
+// The tests share one graphics device and the static ScreenManager.instance (parallel runs are
+// turned off once for the assembly, in EngineTests.cs).
 
 namespace Medusa.Tests
 {
