@@ -33,10 +33,11 @@ namespace Medusa
 				GameObjectClass gameObjectClass = Util.DeserializeObject<GameObjectClass>(ClassPath("Classes", classfile));
 				gameObjectClass.Classfile = classfile;
 				// The class's pictures in UIDict go by its key: "Hud\<key>" and "Map\<key>".
+				TextureDictionary ui = ScreenManager.instance.UIDict;
 				TextureBounds picture;
-				if (ScreenManager.instance.UIDict.TextureCollection.TryGetValue("Hud\\" + classfile, out picture))
+				if (ui != null && ui.TextureCollection.TryGetValue("Hud\\" + classfile, out picture))
 					gameObjectClass.HudTexture = picture;
-				if (ScreenManager.instance.UIDict.TextureCollection.TryGetValue("Map\\" + classfile, out picture))
+				if (ui != null && ui.TextureCollection.TryGetValue("Map\\" + classfile, out picture))
 					gameObjectClass.MinimapTexture = picture;
 				GameObjectClasses[classfile] = gameObjectClass;
 			}

@@ -742,15 +742,15 @@ namespace Medusa
 		}
 
 		/// <summary>
-		/// Brings the entities near the camera (within the view distance) on screen: their bodies
-		/// run, they draw and update. Those that left the area go off screen. Entities flagged
-		/// NoOffscreen and the off-screen chasers stay as they are.
+		/// Brings the entities in view (the screen widened by the settings' off-screen margin) on
+		/// screen: their bodies run, they draw and update. Those that left it go off screen.
+		/// Entities flagged NoOffscreen and the off-screen chasers stay as they are.
 		/// </summary>
 		private void UpdateOnScreen()
 		{
-			float range = ScreenManager.ViewDistance;
-			Vector2 lower = Camera._currentPosition - new Vector2(range);
-			Vector2 upper = Camera._currentPosition + new Vector2(range);
+			Vector2 half = ConvertUnits.ToSimUnits(ScreenManager.ScreenSize / 2 + new Vector2(SingleplayerSettings.Instance.OffscreenMargin)) / Camera.Zoom;
+			Vector2 lower = Camera._currentPosition - half;
+			Vector2 upper = Camera._currentPosition + half;
 
 			var visible = new HashSet<Entity>();
 			for (int i = GetEntityGridI(lower.X); i <= GetEntityGridI(upper.X); i++)

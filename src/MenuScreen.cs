@@ -541,6 +541,7 @@ namespace Medusa
 			menu.Title.InitializePosition = false;
 			menu.Title.Position = title.Position;
 			menu.Title.Spacing = 30;
+			menu.Title.TextScale = 1.25f;
 			return menu;
 		}
 

@@ -2,13 +2,7 @@ using System;
 using System.Linq;
 using System.Threading;
 using Microsoft.Xna.Framework;
-using Microsoft.Xna.Framework.Content;
-using Microsoft.Xna.Framework.Graphics;
-using Spine;
 using Xunit;
-
-// The tests that make a game each open a graphics device; two at once fail.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Medusa.Tests
 {
@@ -29,21 +23,13 @@ namespace Medusa.Tests
 		[Fact]
 		public void TheShippedLevelLoadsAndRunsAndItsWallsStopRays()
 		{
-			Environment.SetEnvironmentVariable("SDL_VIDEODRIVER", "offscreen");
-			Start game = new Start(new string[0]);
-			((IGraphicsDeviceManager)game.Services.GetService(typeof(IGraphicsDeviceManager))).CreateDevice();
-			ScreenManager sm = game.ScreenManager;
-			sm.UIDict = game.Content.Load<TextureDictionary>("UIDict");
-			sm.LoadClasses = new Classes();
-			sm.XnaTextureLoader = new XnaTextureLoader(game.GraphicsDevice);
-			sm.LevelContentManager = new ContentManager(game.Services, "Content");
-			sm.SingleplayerSettings = SingleplayerSettings.Instance = new SingleplayerSettings { FluidLight = new Light() };
-			sm.ViewDistance = 85;
-			Particles.LoadParticles(sm);
+			ScreenManager sm = StartupTests.Loaded();
 
 			LevelEngine engine = new LevelEngine("test");
 			sm.AddScreen(engine);
 			engine.LoadContent();
+			engine.Camera.Position = ConvertUnits.ToDisplayUnits(new Vector2(40, -40));
+			engine.Camera.Jump2Target();
 			GameTime frame = new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(1 / 60.0));
 			engine.Update(frame, false, false);
 			Character player = engine.CharacterList.Single();

@@ -1,0 +1,250 @@
+using System;
+using System.IO;
+using System.Reflection;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
+using Xunit;
+
+// The tests share one graphics device and the static ScreenManager.instance.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Medusa.Tests
+{
+	public class StartupTests
+	{
+		static Start game;
+		static readonly GameTime frame = new GameTime(TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1 / 60.0));
+
+		/// <summary>
+		/// The game as Start makes it, with a device and the content loaded as on its loading
+		/// thread.
+		/// </summary>
+		internal static ScreenManager Loaded()
+		{
+			if (game == null)
+			{
+				game = new Start(new[] { "-window" });
+				((IGraphicsDeviceManager)game.Services.GetService(typeof(IGraphicsDeviceManager))).CreateDevice();
+				game.ScreenManager.Initialize();
+				game.ScreenManager.LoadGameContent();
+			}
+			ScreenManager.instance = game.ScreenManager;
+			InputHelper.instance = game.ScreenManager._input;
+			return game.ScreenManager;
+		}
+
+		/// <summary>
+		/// Gives the screen a frame in which the key has just gone down, updated before and after
+		/// as the ScreenManager does from frame to frame.
+		/// </summary>
+		static void Press(GameScreen screen, Keys key)
+		{
+			InputHelper input = screen.ScreenManager._input;
+			typeof(InputHelper).GetField("_lastKeyboardState", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(input, new KeyboardState());
+			typeof(InputHelper).GetField("_currentKeyboardState", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(input, new KeyboardState(key));
+			screen.Update(frame, false, false);
+			screen.HandleInput(input, frame);
+			screen.Update(frame, false, false);
+		}
+
+		static GameScreen Top(ScreenManager manager)
+		{
+			return manager._screens[manager._screens.Count - 1];
+		}
+
+		/// <summary>
+		/// Runs the body with the config beside the binary put back afterwards.
+		/// </summary>
+		static void KeepingConfig(Action body)
+		{
+			string saved = File.Exists(ScreenManager.ConfigPath) ? File.ReadAllText(ScreenManager.ConfigPath) : null;
+			try
+			{
+				body();
+			}
+			finally
+			{
+				if (saved == null)
+					File.Delete(ScreenManager.ConfigPath);
+				else
+					File.WriteAllText(ScreenManager.ConfigPath, saved);
+			}
+		}
+
+		[Fact]
+		public void AConfigWithoutKeybindsGetsTheDefaultsAndWhatIsSavedIsReadBackAtTheNextStart()
+		{
+			KeepingConfig(() =>
+			{
+				File.WriteAllText(ScreenManager.ConfigPath, "<GameConfig><Width>1280</Width><Height>720</Height></GameConfig>");
+				// The games are not disposed: that would close the display the other tests draw on.
+				ScreenManager first = new Start(new string[0]).ScreenManager;
+				foreach (Keybind bind in ScreenManager.DefaultKeyBinds)
+					Assert.True(first.KeysBinds.ContainsKey(bind.Name), bind.Name);
+				Assert.Equal(1280, first.GameConfig.Width);
+
+				first.GameConfig.MusicVolume = 40;
+				first.KeysBinds["攻击3"].Key = Keys.G;
+				first.SaveConfig();
+
+				ScreenManager second = new Start(new[] { "-dev" }).ScreenManager;
+				Assert.Equal(40, second.GameConfig.MusicVolume);
+				Assert.Equal(Keys.G, second.KeysBinds["攻击3"].Key);
+				Assert.Same(second.GameConfig.KeyBinds.Find(b => b.Name == "攻击3"), second.KeysBinds["攻击3"]);
+				Assert.True(second.GameConfig.DeveloperMode);
+			});
+		}
+
+		[Fact]
+		public void TheLoadedContentLetsTheLogoOpenTheMainMenu()
+		{
+			ScreenManager manager = Loaded();
+			Assert.True(manager.GameContentLoaded);
+			Assert.Same(manager.SingleplayerSettings, typeof(SingleplayerSettings).GetField("Instance", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
+			Assert.Equal(5, manager.Cursors.Count);
+
+			manager.AddScreen(new LogoScreen(TimeSpan.Zero));
+			manager.Update(frame);
+			manager.Draw(frame);
+
+			MenuScreen menu = Assert.IsType<MenuScreen>(Top(manager));
+			Assert.Equal("新游戏", menu._menuEntries[0].Text);
+			Assert.Equal(EntryType.Exit, menu._menuEntries[menu._menuEntries.Count - 1].Type);
+			manager.RemoveAllScreens();
+		}
+
+		[Fact]
+		public void ArrowKeysAndEnterMoveThroughTheMenusAndAKeybindIsCapturedAndSaved()
+		{
+			ScreenManager manager = Loaded();
+			KeepingConfig(() =>
+			{
+				MenuScreen main = MenuScreen.CreateMainMenu();
+				manager.AddScreen(main);
+
+				Press(main, Keys.Up);
+				Assert.True(main._menuEntries[6].IsSelected);
+				Press(main, Keys.Down);
+				Press(main, Keys.Down);
+				Assert.True(main._menuEntries[1].IsSelected);
+				Press(main, Keys.Escape);
+				Assert.True(main._menuEntries[6].IsSelected);
+
+				Press(main, Keys.Up);
+				Press(main, Keys.Enter);
+				MenuScreen options = Assert.IsType<MenuScreen>(Top(manager));
+				Assert.Equal("选项", options.Title.Text);
+				manager.Draw(frame);
+
+				Press(options, Keys.Down);
+				Press(options, Keys.Down);
+				Press(options, Keys.Down);
+				Press(options, Keys.Enter);
+				MenuScreen sections = (MenuScreen)Top(manager);
+				Press(sections, Keys.Down);
+				Press(sections, Keys.Enter);
+				MenuScreen weapons = (MenuScreen)Top(manager);
+				Press(weapons, Keys.Down);
+				Press(weapons, Keys.Down);
+				Press(weapons, Keys.Enter);
+				Assert.True(weapons._menuEntries[2].SettingKey);
+				Press(weapons, Keys.H);
+
+				Assert.Equal(Keys.H, manager.KeysBinds["攻击3"].Key);
+				Assert.Contains("<Key>H</Key>", File.ReadAllText(ScreenManager.ConfigPath));
+
+				Press(weapons, Keys.Escape);
+				Assert.True(weapons.IsExiting);
+				manager.KeysBinds["攻击3"].Key = Keys.Q;
+				manager.RemoveAllScreens();
+			});
+		}
+
+		[Fact]
+		public void AMessageBoxHandsItsObjectToTheAnswerChosenAndCloses()
+		{
+			ScreenManager manager = Loaded();
+			object argument = new object(), accepted = null, cancelled = null;
+
+			MessageBoxScreen question = new MessageBoxScreen("?", "", o => accepted = o, o => cancelled = o, argument);
+			manager.AddScreen(question);
+			manager.Draw(frame);
+			Press(question, Keys.Escape);
+			Assert.Same(argument, cancelled);
+			Assert.Null(accepted);
+			Assert.True(question.IsExiting);
+
+			MessageBoxScreen notice = new MessageBoxScreen("!", false);
+			manager.AddScreen(notice);
+			Press(notice, Keys.Enter);
+			Assert.True(notice.IsExiting);
+			manager.RemoveAllScreens();
+		}
+
+		[Fact]
+		public void ABloomFlashHoldsWhileSettingsLerpIsZeroAndEasesBackOtherwise()
+		{
+			ScreenEffects effects = Loaded().ScreenEffects;
+			Bloom bloom = effects.Bloom;
+
+			bloom.Settings.BloomIntensity = 2;
+			bloom.SettingsLerp = 0;
+			effects.BeginDraw();
+			effects.EndDraw();
+			Assert.Equal(2, bloom.Settings.BloomIntensity);
+
+			bloom.SettingsLerp = 0.5f;
+			effects.BeginDraw();
+			effects.EndDraw();
+			Assert.Equal(1, bloom.Settings.BloomIntensity, 3);
+			bloom.SettingsLerp = 0.1f;
+		}
+
+		[Fact]
+		public void ACrashLeavesOnlyItsNoticeAndWritesTheLog()
+		{
+			ScreenManager manager = Loaded();
+			manager.AddScreen(MenuScreen.CreateMainMenu());
+
+			try
+			{
+				throw new InvalidOperationException("test crash");
+			}
+			catch (Exception e)
+			{
+				Start.Crash(manager, "Update", e);
+			}
+
+			Assert.IsType<MessageBoxScreen>(Assert.Single(manager._screens));
+			Assert.Contains("test crash", File.ReadAllText(IngameConsole.LogPath));
+			manager.RemoveAllScreens();
+		}
+
+		[Fact]
+		public void TheClassRegistryReadsAClassFileUnderItsKeyOnceAndSkipsAMissingOne()
+		{
+			string folder = Path.Combine("Content", "Classes", "Tests");
+			Directory.CreateDirectory(folder);
+			File.WriteAllText(Path.Combine(folder, "probe.xml"), "<GameObjectClass><Displayname>Probe</Displayname></GameObjectClass>");
+			try
+			{
+				Classes classes = new Classes();
+				classes.TryLoadGameObjectClassFile("Tests\\probe");
+				classes.TryLoadGameObjectClassFile("Tests\\missing");
+
+				GameObjectClass probe = Classes.GameObjectClasses["Tests\\probe"];
+				Assert.Equal("Probe", probe.Displayname);
+				Assert.Equal("Tests\\probe", probe.Classfile);
+				Assert.False(Classes.GameObjectClasses.ContainsKey("Tests\\missing"));
+
+				classes.TryLoadGameObjectClassFile("Tests\\probe");
+				Assert.Same(probe, Classes.GameObjectClasses["Tests\\probe"]);
+			}
+			finally
+			{
+				Directory.Delete(folder, true);
+				Classes.GameObjectClasses.Remove("Tests\\probe");
+			}
+		}
+	}
+}
