@@ -227,7 +227,10 @@ namespace Medusa
                 {
                     if (ScreenManager.Levels.Contains(ScreenManager.ExecArgs[1]))
                     {
-                        ScreenManager.CurrentCampaign = ScreenManager.Campaigns[0];
+                        // The level is played in a copy of the first campaign, with one player of
+                        // the default properties (the level needs them for the player it holds).
+                        ScreenManager.CurrentCampaign = Medusa.Physics.Common.SerializeHelper.CloneObject(ScreenManager.Campaigns[0]);
+                        ScreenManager.CurrentCampaign.ActivePlayerProperties.Add(new PlayerProperties());
                         ScreenManager.AddScreen(new CryptarkGame(ScreenManager.ExecArgs[1], false));
                     }
                 }
