@@ -5,8 +5,8 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using Xunit;
 
-// The tests share one graphics device and the static ScreenManager.instance (parallel runs are
-// turned off once for the assembly, in EngineTests.cs).
+// The tests share one graphics device and the static ScreenManager.instance.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Medusa.Tests
 {
@@ -19,7 +19,7 @@ namespace Medusa.Tests
 		/// The game as Start makes it, with a device and the content loaded as on its loading
 		/// thread.
 		/// </summary>
-		static ScreenManager Loaded()
+		internal static ScreenManager Loaded()
 		{
 			if (game == null)
 			{
