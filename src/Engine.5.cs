@@ -93,6 +93,13 @@ namespace Medusa
 			FluidSimulation = new FluidSimulation(World);
 			SwarmManager = new SwarmManager(this);
 
+			// The path searches take their nodes from these pools; they are filled once, to the
+			// capacity their lists were made with.
+			while (EnemyFunc._pooledPaths.Count < EnemyFunc._pooledPaths.Capacity)
+				EnemyFunc._pooledPaths.Add(new AIPath());
+			while (PlayerWaypoints._pooledPaths.Count < PlayerWaypoints._pooledPaths.Capacity)
+				PlayerWaypoints._pooledPaths.Add(new AIPath());
+
 			White = new Texture2D(graphicsDevice, 1, 1);
 			White.SetData(new[] { Color.White });
 
