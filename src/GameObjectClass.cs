@@ -430,7 +430,7 @@ namespace Medusa
 		public string SpawnOnDeathAnim;
 		public string SpawnOnItemUse;
 		public string SpineAnimation;
-		public float SpineAnimationScale;
+		public float SpineAnimationScale = 1f;
 		public string SpineAnimationSkin;
 		public string SpineAtlas;
 		[XmlIgnore]
