@@ -39,6 +39,9 @@ namespace Medusa
 		public Brush()
 		{
 			this.Type = EntityType.BRUSH;
+			// Walls belong to no team (-1), so no side's projectiles pass through them as through
+			// a team mate.
+			this.Team = -1;
 		}
 
 		/// <summary>
