@@ -95,11 +95,14 @@ namespace Medusa
 		}
 
 		/// <summary>
-		/// Off screen a turret forgets its target and lets go of the trigger.
+		/// Runs on and off screen, like every OffScreenUpdate: off screen a turret forgets its
+		/// target and lets go of the trigger.
 		/// </summary>
 		public static void TurretOffscreenUpdate(Entity Ent)
 		{
 			Character C = Ent.Character;
+			if (!C.OffScreen)
+				return;
 			C.FindCharacter = null;
 			C.AIState = C.AIState_Start;
 			PlayerFunc.HoldTrigger(C, C.Inventory.Items[InventorySlot.WEAPON_1], false);
