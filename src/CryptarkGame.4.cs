@@ -102,6 +102,10 @@ public partial class CryptarkGame : Engine {
 		Campaign campaign = ScreenManager.CurrentCampaign;
 		Character player = instance.Player;
 
+		// A level opened without an enemy (from the command line) has no tech to hand out.
+		if (campaign.LastEnemyOption == null)
+			return;
+
 		// Tech advances list
 		List<string> techAdvance = new List<string>();
 		List<string> usedTechAdvance = new List<string>();
