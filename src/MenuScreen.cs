@@ -254,7 +254,7 @@ namespace Medusa
 					ScreenManager.PlayUISound("UI_ST_Menu_SelectA");
 					Hidden = true;
 					OnExit = CryptarkGame.instance_crypt.OnControllerExit;
-					ScreenManager.AddScreen(new MapScreen { ParentMenu = this });
+					ScreenManager.AddScreen(new MapScreen { ParentMenu = this, Owner = Engine.instance.Player.CharPlayer });
 					break;
 				case EntryType.AbandonMission:
 					// A level opened from the command line has no mission to score: it is only left.
