@@ -253,12 +253,15 @@ namespace Medusa
 		}
 
 		/// <summary>
-		/// Draws the level map with the camera. The minimap passes its fog target: then only the
-		/// ground around the players (FogTextureScale times the circle) and the places they have
-		/// been stays visible.
+		/// Draws the level map with the camera, after building the camera's view from where the
+		/// map screens put it (they move and zoom it without updating it); the icons drawn after
+		/// the map use that view too. The minimap passes its fog target: then only the ground
+		/// around the players (FogTextureScale times the circle) and the places they have been
+		/// stays visible.
 		/// </summary>
 		public void DrawMap(Camera2D camera, float alpha, RenderTarget2D fogOfWar, bool isGlow, bool isMinimap)
 		{
+			camera.SetView();
 			if (MapForeground == null)
 				return;
 
