@@ -493,6 +493,7 @@ namespace Medusa
             }
 
             #endregion
+            DrawConsole(gameTime, false);
             base.Draw(gameTime);
         }
 
