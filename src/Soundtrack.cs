@@ -52,7 +52,7 @@ namespace Medusa
             Enabled = true;
             this.AudEngine = new AudioEngine("Content\\Music\\MusicSettings.xgs");
             this.SoundBank_Soundtrack = new SoundBank(AudEngine, "Content\\Music\\Music.xsb");
-            this.WaveBank = new WaveBank(AudEngine, "Content\\Music\\Music.xwb", 0, 16);
+            this.WaveBank = new WaveBank(AudEngine, "Content\\Music\\Music.xwb");
             MusicCategory = AudEngine.GetCategory("Music");
             MusicCombatCategory = AudEngine.GetCategory("Music_Combat");
             // A config MusicVolume of 50 maps to category volume 1.0, and 25 maps to 0.5.
