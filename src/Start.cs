@@ -231,6 +231,9 @@ namespace Medusa
                         // the default properties (the level needs them for the player it holds).
                         ScreenManager.CurrentCampaign = Medusa.Physics.Common.SerializeHelper.CloneObject(ScreenManager.Campaigns[0]);
                         ScreenManager.CurrentCampaign.ActivePlayerProperties.Add(new PlayerProperties());
+                        // The level equips its loadout on its first frame, before the preload
+                        // thread below could register the classes it names.
+                        ScreenManager.PreloadInGameContent();
                         ScreenManager.AddScreen(new CryptarkGame(ScreenManager.ExecArgs[1], false));
                     }
                 }
