@@ -1,8 +1,8 @@
 using System;
-using System.Collections.Generic;
 using System.Xml.Serialization;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
+using TexturePolygonLib;
 
 namespace Medusa
 {
@@ -13,7 +13,7 @@ namespace Medusa
 	public class Brush : Entity
 	{
 		public string TextureName;
-		public List<Vector2> PolygonPoints;
+		public Vector2[] PolygonPoints;
 		public string BrushColor;
 		public bool Solid;
 		public bool Shadow;
@@ -33,6 +33,8 @@ namespace Medusa
 		public int BrushNum;
 		[XmlIgnore]
 		public float BrushLayerDepth;
+		[XmlIgnore]
+		public TexturePolygon TexturePolygon;
 
 		public Brush()
 		{
@@ -40,11 +42,15 @@ namespace Medusa
 		}
 
 		/// <summary>
-		/// Builds the textured polygon drawn for a brush with polygon points.
+		/// Builds the textured polygon drawn for a brush with polygon points (simulation units,
+		/// around the brush position). The texture repeats at its own pixel size.
 		/// </summary>
 		public void SetTexturePolygon()
 		{
-			throw new NotImplementedException();
+			Vector2 textureSize = Vector2.One;
+			if (Texture != null)
+				textureSize = ConvertUnits.ToSimUnits(new Vector2(Texture.Width, Texture.Height));
+			TexturePolygon = new TexturePolygon(PolygonPoints, Vector2.Zero, textureSize, Color.White);
 		}
 	}
 }

@@ -14,8 +14,21 @@ namespace Medusa
 	public class Character : Entity
 	{
 		public string Classname;
+		private CharacterClass characterClass;
+
+		/// <summary>
+		/// The registered class of Classname (the engine only checks that it is registered).
+		/// </summary>
 		[XmlIgnore]
-		public CharacterClass Class;
+		public CharacterClass Class
+		{
+			get
+			{
+				if (characterClass == null || characterClass.Classfile != Classname)
+					characterClass = Classes.CharacterClasses[Classname];
+				return characterClass;
+			}
+		}
 		[XmlIgnore]
 		public CharPlayer CharPlayer;
 		public bool Player;
@@ -248,14 +261,24 @@ namespace Medusa
 			get { return Focus - Position; }
 		}
 
+		/// <summary>
+		/// True while the melee weapon last swung is striking.
+		/// </summary>
 		public bool IsLunging
 		{
-			get { throw new NotImplementedException(); }
+			get { return ActiveMeleeWeapon != null && ActiveMeleeWeapon.MeleeStrike; }
 		}
 
+		/// <summary>
+		/// True while the weapon in the second slot is firing.
+		/// </summary>
 		public bool IsSecondaryFiring
 		{
-			get { throw new NotImplementedException(); }
+			get
+			{
+				InventoryItem item;
+				return Inventory.Items.TryGetValue(InventorySlot.WEAPON_2, out item) && item.WeaponIsFiring;
+			}
 		}
 
 		public InventoryItem AddItem(InventorySlot slot, string classfile, int? quantity = null, int? fullQuantity = null)

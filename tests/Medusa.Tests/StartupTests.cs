@@ -19,7 +19,7 @@ namespace Medusa.Tests
 		/// The game as Start makes it, with a device and the content loaded as on its loading
 		/// thread.
 		/// </summary>
-		static ScreenManager Loaded()
+		internal static ScreenManager Loaded()
 		{
 			if (game == null)
 			{
