@@ -13,6 +13,12 @@ namespace Medusa.Tests
 	public class StartupTests
 	{
 		static Start game;
+		static readonly System.Collections.Generic.List<Start> kept = new System.Collections.Generic.List<Start>();
+		static Start Kept(Start start)
+		{
+			kept.Add(start);
+			return start;
+		}
 		static readonly GameTime frame = new GameTime(TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1 / 60.0));
 
 		/// <summary>
@@ -78,7 +84,9 @@ namespace Medusa.Tests
 			{
 				File.WriteAllText(ScreenManager.ConfigPath, "<GameConfig><Width>1280</Width><Height>720</Height></GameConfig>");
 				// The games are not disposed: that would close the display the other tests draw on.
-				ScreenManager first = new Start(new string[0]).ScreenManager;
+				// Nor may they be collected: their finalizers close it as well (the test host
+				// crashed in the next GL call whenever a collection came in the run).
+				ScreenManager first = Kept(new Start(new string[0])).ScreenManager;
 				foreach (Keybind bind in ScreenManager.DefaultKeyBinds)
 					Assert.True(first.KeysBinds.ContainsKey(bind.Name), bind.Name);
 				Assert.Equal(1280, first.GameConfig.Width);
@@ -87,7 +95,7 @@ namespace Medusa.Tests
 				first.KeysBinds["攻击3"].Key = Keys.G;
 				first.SaveConfig();
 
-				ScreenManager second = new Start(new[] { "-dev" }).ScreenManager;
+				ScreenManager second = Kept(new Start(new[] { "-dev" })).ScreenManager;
 				Assert.Equal(40, second.GameConfig.MusicVolume);
 				Assert.Equal(Keys.G, second.KeysBinds["攻击3"].Key);
 				Assert.Same(second.GameConfig.KeyBinds.Find(b => b.Name == "攻击3"), second.KeysBinds["攻击3"]);
