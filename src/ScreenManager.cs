@@ -346,9 +346,53 @@ namespace Medusa
 			throw new NotImplementedException();
 		}
 
+		/// <summary>
+		/// Builds the enemy's sidebar down the right edge: class, reward, bonuses, tech advances,
+		/// in its own level the drone and sentry counts, and the systems. The tech title, the tech
+		/// row and the spacers on each side of it follow each other, as
+		/// ShipSidebar.RemoveTechAdvances expects.
+		/// </summary>
 		public void CreateShipSidebar(EnemyOption enemyOption)
 		{
-			throw new NotImplementedException();
+			ShipSidebarWidth = 400 * ScreenScale;
+			ShipSidebar sidebar = new ShipSidebar(enemyOption, ScreenSize.X - ShipSidebarWidth, ShipSidebarWidth);
+			bool inLevel = CurrentCampaign.StartedMission && Nemesis.instance != null && Nemesis.instance.Enemy == enemyOption;
+			float y = 100 * ScreenScale;
+
+			ShipSidebarEntry Add(ShipSidebarEntry entry)
+			{
+				sidebar.AddEntry(entry);
+				y += entry.Height + entry.Spacing;
+				return entry;
+			}
+
+			Add(new ShipSidebarClassEntry(sidebar, y));
+			Add(new ShipSidebarTextEntry(sidebar, y, "REWARD:", "$" + enemyOption.Money + "k"));
+			Add(new ShipSidebarEntry(sidebar, y));
+			if (enemyOption.Objectives.Count > 0)
+			{
+				Add(new ShipSidebarTextEntry(sidebar, y, "BONUSES:", ""));
+				foreach (AdditionalObjective objective in enemyOption.Objectives)
+					Add(new ShipSidebarBonusEntry(sidebar, y, objective));
+				Add(new ShipSidebarEntry(sidebar, y));
+			}
+
+			int techLeft = enemyOption.TechAdvanceNum - (inLevel ? CurrentCampaign.NewTechAdvances.Count : 0);
+			sidebar.TechTitleEntry = (ShipSidebarTextEntry)Add(new ShipSidebarTextEntry(sidebar, y, "TECH ADVANCES:", techLeft.ToString()));
+			Add(new ShipSidebarEntry(sidebar, y));
+			Add(new ShipSidebarTechEntry(sidebar, y));
+			Add(new ShipSidebarEntry(sidebar, y));
+
+			if (inLevel)
+			{
+				sidebar.DroneCountEntry = (ShipSidebarTextEntry)Add(new ShipSidebarTextEntry(sidebar, y, "DRONES:", ""));
+				sidebar.SentryCountEntry = (ShipSidebarTextEntry)Add(new ShipSidebarTextEntry(sidebar, y, "SENTRIES:", ""));
+				sidebar.RefreshEnemyCounts();
+				Add(new ShipSidebarEntry(sidebar, y));
+			}
+			Add(new ShipSidebarSystemsEntry(sidebar, y));
+
+			enemyOption.ShipSidebar = sidebar;
 		}
 
 		public void CreateCampaignSummary(Campaign campaign, List<DebriefEntry> entries, float width, bool won, out float height, out Vector2 position)
@@ -427,14 +471,50 @@ namespace Medusa
 			throw new NotImplementedException();
 		}
 
+		/// <summary>
+		/// A bordered box with the item's name over its wrapped description and, with showStats,
+		/// the ammo it comes with. Returns the box's height.
+		/// </summary>
 		public float DrawItemInfoPanel(GameObjectClass item, Vector2 position, float width, float alpha, bool isGlow, bool showStats)
 		{
-			throw new NotImplementedException();
+			SpriteFont font = Fonts.VCR_28;
+			float margin = UiMargin * ScreenScale;
+			float titleScale = 0.8f * ScreenScale;
+			float textScale = 0.5f * ScreenScale;
+			Color color = (isGlow ? UiGreen : Color.White) * alpha;
+
+			string title = item.Displayname.ToUpper();
+			string text = MiscFunc.textWrap(font, item.ItemInfo, width - margin * 2, textScale);
+			float textY = margin + font.MeasureString(title).Y * titleScale + margin * 0.5f;
+			float statsY = textY + font.MeasureString(text).Y * textScale;
+			bool hasStats = showStats && item.AmmoBoxQuantity > 0 && !item.AmmoAsPercent;
+			float height = statsY + (hasStats ? font.MeasureString("M").Y * textScale : 0) + margin;
+
+			DrawBorderedBox(position.X, position.Y, width, height, color, (int)(5 * ScreenScale), !isGlow);
+			if (!isGlow)
+				DrawScanlines(position.X, position.Y, width, height, 0.1f, alpha);
+
+			SpriteBatch.DrawString(font, title, position + new Vector2(margin, margin), color, 0, Vector2.Zero, titleScale, SpriteEffects.None, 0);
+			SpriteBatch.DrawString(font, text, position + new Vector2(margin, textY), color, 0, Vector2.Zero, textScale, SpriteEffects.None, 0);
+			if (hasStats)
+				DrawSplitText(position.X + margin, position.Y + statsY, width - margin * 2, item.AmmoName + ":", "x" + (item.StartingAmmoBoxes * item.AmmoBoxQuantity), textScale, textScale, color);
+
+			return height;
 		}
 
+		/// <summary>
+		/// Draws the enemy's sidebar, building it the first time it is shown.
+		/// </summary>
 		public void DrawShipSidebar(EnemyOption enemyOption, bool isGlow, float alpha)
 		{
-			throw new NotImplementedException();
+			if (enemyOption == null)
+				return;
+
+			if (enemyOption.ShipSidebar == null)
+				CreateShipSidebar(enemyOption);
+
+			enemyOption.ShipSidebar.Alpha = alpha;
+			enemyOption.ShipSidebar.Draw(isGlow);
 		}
 
 		public void DrawMissionTrack(bool isGlow, float alpha)
