@@ -140,9 +140,9 @@ namespace Medusa
 
 		/// <summary>
 		/// What the armoury offers in a category: the empty slot items, the starting and base
-		/// loadouts of the players' suits, and the tech advances found so far (every tech advance
-		/// with AccessAll). Dev-only items are offered only in developer mode. The list is new on
-		/// every call, so the caller may sort it.
+		/// loadouts of the players' suits, and the tech advances found so far (with AccessAll every
+		/// class a tech pickup can hold). Dev-only items are offered only in developer mode. The
+		/// list is new on every call, so the caller may sort it.
 		/// </summary>
 		public List<string> GetAvailableLoadoutItems(LoadoutCategory category)
 		{
@@ -158,7 +158,13 @@ namespace Medusa
 			}
 			names.AddRange(TechAdvances);
 			if (ScreenManager.instance.GameConfig.AccessAll)
-				names.AddRange(ScreenManager.instance.TechAdvances);
+			{
+				foreach (string name in ScreenManager.instance.TechAdvances)
+				{
+					if (Classes.GameObjectClasses[name].TechChanceNumber > 0)
+						names.Add(name);
+				}
+			}
 
 			List<string> available = new List<string>();
 			foreach (string name in names)

@@ -542,10 +542,13 @@ namespace Medusa
 			{
 				TextureNames.Add(name);
 			}
-			// Tech pickups are drawn from the item classes.
-			foreach (string name in DataFiles("Classes\\Items", "*.xml"))
+			// Tech pickups are drawn from the item and weapon classes.
+			foreach (string folder in new[] { "Items", "Weapons" })
 			{
-				TechAdvances.Add("Items\\" + name);
+				foreach (string name in DataFiles("Classes\\" + folder, "*.xml"))
+				{
+					TechAdvances.Add(folder + "\\" + name);
+				}
 			}
 			foreach (string name in DataFiles("ShipOptions", "*.xml"))
 			{
