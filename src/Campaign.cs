@@ -27,7 +27,16 @@ namespace Medusa
 		public Vector2 PlayerShipMapPosition;
 		public float PlayerShipMapRotation;
 
+		/// <summary>
+		/// The save slot the campaign is written to; an arcade run has none (-1).
+		/// </summary>
+		public int CampaignSlotIndex = -1;
+
 		public int WaveNumber;
+		/// <summary>
+		/// Waves before the mothership's, from the campaign's settings.
+		/// </summary>
+		public int TotalWaves;
 		public List<Wave> Waves = new List<Wave>();
 		public List<int> WaveVictories = new List<int>();
 		public List<int> WaveFailures = new List<int>();
@@ -116,9 +125,15 @@ namespace Medusa
 			throw new NotImplementedException();
 		}
 
+		/// <summary>
+		/// An arcade run has its five fixed waves (small, medium, large, huge, mothership), counted
+		/// from 1.
+		/// </summary>
 		public int GetTotalWaves()
 		{
-			throw new NotImplementedException();
+			if (ArcadeMode)
+				return 5;
+			return TotalWaves;
 		}
 
 		public float GetLoadPrice(Character character)

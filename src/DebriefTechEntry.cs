@@ -1,11 +1,11 @@
-using System;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 
 namespace Medusa
 {
 	/// <summary>
-	/// Debrief row showing the tech advances found in the mission.
+	/// Debrief row showing the tech advances found in the mission, as item boxes in rows that wrap
+	/// at the box width.
 	/// </summary>
 	public class DebriefTechEntry : DebriefEntry
 	{
@@ -17,9 +17,24 @@ namespace Medusa
 			this.techAdvances = techAdvances;
 		}
 
+		private float boxWidth { get { return screenManager.ItemBox.Width * screenScale + margin * 0.5f; } }
+		private float boxHeight { get { return screenManager.ItemBox.Height * screenScale + margin * 0.5f; } }
+		private int perRow { get { return System.Math.Max((int)((containerWidth - margin * 2) / boxWidth), 1); } }
+
+		public override float Height
+		{
+			get { return (techAdvances.Count + perRow - 1) / perRow * boxHeight; }
+		}
+
 		public override void Draw(Vector2 boxPos, bool isGlow)
 		{
-			throw new NotImplementedException();
+			Color col = (isGlow ? glowColor : Color.White) * Alpha * ParentAlpha;
+
+			for (int i = 0; i < techAdvances.Count; i++)
+			{
+				Vector2 pos = new Vector2(boxPos.X + margin + i % perRow * boxWidth, boxPos.Y + y + i / perRow * boxHeight);
+				screenManager.DrawItemBox(techAdvances[i], pos, col, 1f);
+			}
 		}
 	}
 }

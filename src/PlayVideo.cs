@@ -4,7 +4,7 @@ namespace Medusa
 {
 	/// <summary>
 	/// Screen that plays a video. MonoGame DesktopGL has no video playback, so the screen ends on
-	/// its first update without loading the video.
+	/// its first update without loading the video, and the game goes back to the main menu.
 	/// </summary>
 	public class PlayVideo : GameScreen
 	{
@@ -25,6 +25,7 @@ namespace Medusa
 			if (!IsExiting)
 			{
 				ExitScreen();
+				((Start)ScreenManager.Game).MainMenu();
 			}
 		}
 

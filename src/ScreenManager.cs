@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
@@ -313,37 +314,90 @@ namespace Medusa
 
 		public void LoadLevel(EnemyOption enemyOption)
 		{
-			throw new NotImplementedException();
+			LastEnemyOption = enemyOption;
+			ExitAllScreens();
+			AddScreen(new CryptarkGame(enemyOption.Levelname));
 		}
 
 		public void SaveGame()
 		{
-			throw new NotImplementedException();
+			// An arcade run has no slot: only the profile is kept.
+			if (CurrentCampaign.CampaignSlotIndex >= 0)
+			{
+				WriteXml(CampaignSavePath(CurrentCampaign.CampaignSlotIndex), CurrentCampaign);
+			}
+			SaveProfile();
+		}
+
+		/// <summary>
+		/// Each campaign slot is saved in its own file beside the binary.
+		/// </summary>
+		public static string CampaignSavePath(int slot)
+		{
+			return "Campaign" + slot + ".xml";
+		}
+
+		/// <summary>
+		/// The last ended campaign of a slot.
+		/// </summary>
+		public static string HistorySavePath(int slot)
+		{
+			return "History" + slot + ".xml";
+		}
+
+		public void SaveProfile()
+		{
+			WriteXml("Profile.xml", Profile);
+		}
+
+		public static void WriteXml<T>(string path, T value)
+		{
+			using (FileStream file = File.Create(path))
+			{
+				ProjectMercury.Util.GetXmlSerializer<T>().Serialize(file, value);
+			}
 		}
 
 		public void SelectPlayerClass(CharacterClass characterClass, PlayerProperties playerProperties, string skinAtlas)
 		{
-			throw new NotImplementedException();
+			playerProperties.SelectedClass = characterClass;
+			playerProperties.SelectedClassName = characterClass.Classfile;
+			playerProperties.SelectedSkinName = skinAtlas ?? characterClass.SkinAtlases[0].Atlas;
+			CurrentCampaign.SetLoadout(playerProperties);
 		}
 
 		public void UnlockArtifact(string artifact, bool display)
 		{
-			throw new NotImplementedException();
+			if (!Profile.ArtifactSave.UnlockedArtifacts.Contains(artifact))
+			{
+				Profile.ArtifactSave.UnlockedArtifacts.Add(artifact);
+				SaveProfile();
+			}
+			if (display)
+			{
+				DisplayArtifact(Classes.ArtifactClasses[artifact]);
+			}
 		}
 
 		public void UnlockCharacter(CharacterClass characterClass)
 		{
-			throw new NotImplementedException();
+			Profile.ArtifactSave.SpentArtifacts += characterClass.ArtifactCost;
+			Profile.ArtifactSave.UnlockedCharacters.Add(characterClass.PlayerType);
+			SaveProfile();
 		}
 
 		public void UnlockCharacterSkin(string skinAtlas)
 		{
-			throw new NotImplementedException();
+			// A skin costs one artifact.
+			Profile.ArtifactSave.SpentArtifacts++;
+			Profile.ArtifactSave.UnlockedSkins.Add(skinAtlas);
+			SaveProfile();
 		}
 
 		public void DisplayArtifact(ArtifactClass artifact)
 		{
-			throw new NotImplementedException();
+			// The artifact's transmission is shown again however often it was seen.
+			DialogsFunc.DisplayEvent(artifact.DialogEvent, true);
 		}
 
 		public void CreateShipSidebar(EnemyOption enemyOption)
@@ -353,7 +407,34 @@ namespace Medusa
 
 		public void CreateCampaignSummary(Campaign campaign, List<DebriefEntry> entries, float width, bool won, out float height, out Vector2 position)
 		{
-			throw new NotImplementedException();
+			float margin = UiMargin * ScreenScale;
+			float y = margin;
+			Color color = won ? UiGreen : UiRed;
+
+			entries.Add(new DebriefEntry(DebriefEntryType.Text, width, color, y, "WAVE", campaign.WaveNumber + "/" + campaign.GetTotalWaves()));
+			y += entries[entries.Count - 1].Height + entries[entries.Count - 1].Spacing;
+
+			entries.Add(new DebriefEntry(DebriefEntryType.Text, width, color, y, "时间", MiscFunc.ConvertTimeToHoursMinutes(campaign.TotalGameTime, 1)));
+			y += entries[entries.Count - 1].Height + entries[entries.Count - 1].Spacing;
+
+			// Money only counts outside arcade runs.
+			if (!campaign.ArcadeMode)
+			{
+				entries.Add(new DebriefMoneyEntry(width, color, y, "收入", campaign.TotalRevenue, false, 0f, true, false));
+				y += entries[entries.Count - 1].Height + entries[entries.Count - 1].Spacing;
+
+				entries.Add(new DebriefGraphEntry(campaign.EarningsGraphData, campaign.WaveGraphData, width, color, y, true));
+				y += entries[entries.Count - 1].Height + entries[entries.Count - 1].Spacing;
+
+				entries.Add(new DebriefMoneyEntry(width, color, y, "银行", campaign.Money, false, 0f, true, false));
+				y += entries[entries.Count - 1].Height + entries[entries.Count - 1].Spacing;
+			}
+
+			entries.Add(new DebriefEntry(DebriefEntryType.Text, width, color, y, "击杀", campaign.Kills.ToString()));
+			y += entries[entries.Count - 1].Height + margin;
+
+			height = y;
+			position = ScreenCenter - new Vector2(width, height) * 0.5f;
 		}
 
 		public string GetDialogWrappedText(DialogLine line)
@@ -363,7 +444,9 @@ namespace Medusa
 
 		public string ConvertTimeToMinutesSeconds(int minuteDigits, double seconds, int secondDigits)
 		{
-			throw new NotImplementedException();
+			int minutes = (int)Math.Floor(seconds / 60);
+			int wholeSeconds = (int)Math.Floor(seconds - minutes * 60);
+			return minutes.ToString().PadLeft(minuteDigits, '0') + ":" + wholeSeconds.ToString().PadLeft(secondDigits, '0');
 		}
 
 		#endregion
@@ -439,7 +522,25 @@ namespace Medusa
 
 		public void DrawMissionTrack(bool isGlow, float alpha)
 		{
-			throw new NotImplementedException();
+			// One mark per wave along the top of the screen, filled up to the current wave.
+			int totalWaves = CurrentCampaign.GetTotalWaves();
+			float width = 600 * ScreenScale;
+			float height = 20 * ScreenScale;
+			int border = (int)(5 * ScreenScale);
+			Vector2 pos = new Vector2(ScreenCenter.X - width * 0.5f, UiMargin * ScreenScale);
+			Color color = (isGlow ? UiGreen : Color.White) * alpha;
+			float fill = Math.Min((float)CurrentCampaign.WaveNumber / totalWaves, 1f);
+
+			DrawBorderedBox(pos.X, pos.Y, width, height, color, border, !isGlow);
+			SpriteBatch.Draw(UIDict.Texture, new Rectangle((int)pos.X, (int)pos.Y, (int)(width * fill), (int)height), Pixel.Location, color);
+			for (int i = 1; i < totalWaves; i++)
+			{
+				SpriteBatch.Draw(UIDict.Texture, new Rectangle((int)(pos.X + width * i / totalWaves), (int)pos.Y, border, (int)height), Pixel.Location, color * 0.5f);
+			}
+
+			string text = "WAVE " + CurrentCampaign.WaveNumber + "/" + totalWaves;
+			float textScale = 0.6f * ScreenScale;
+			SpriteBatch.DrawString(Fonts.VCR_28, text, new Vector2(pos.X, pos.Y + height + border), color, 0, Vector2.Zero, textScale, SpriteEffects.None, 0);
 		}
 
 		public void DrawMap(Camera2D camera, float alpha, RenderTarget2D fogOfWar, bool isGlow, bool isMinimap)
