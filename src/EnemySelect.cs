@@ -344,6 +344,8 @@ namespace Medusa
                 {
                     characterSelect.OnFinished = StartShipIntro;
                 }
+                // Without the intro video nothing else would show the selection.
+                characterSelect.Visible = !showIntroVideo;
             }
 
             originalPlayerShipPos = ScreenManager.CurrentCampaign.PlayerShipMapPosition;

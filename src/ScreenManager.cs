@@ -358,6 +358,46 @@ namespace Medusa
 			}
 		}
 
+		/// <summary>
+		/// Reads a slot's campaign and opens its star map. What the save leaves out is set again:
+		/// the players' suits and the artifacts of the objectives. A mission left after its
+		/// loadout was paid counts as failed and is debriefed.
+		/// </summary>
+		public void ContinueGame(int slot)
+		{
+			Campaign campaign = ProjectMercury.Util.DeserializeObject<Campaign>(CampaignSavePath(slot));
+			CurrentCampaign = campaign;
+			foreach (PlayerProperties player in campaign.ActivePlayerProperties)
+			{
+				player.SelectedClass = Classes.CharacterClasses[player.SelectedClassName];
+			}
+			foreach (Wave wave in campaign.Waves)
+			{
+				foreach (EnemyOption enemy in wave.Enemies)
+				{
+					foreach (AdditionalObjective objective in enemy.Objectives)
+					{
+						if (objective.Artifact)
+							objective.ArtifactClass = Classes.ArtifactClasses[objective.ArtifactClassName];
+					}
+				}
+			}
+
+			EnemySelect enemySelect = new EnemySelect(this);
+			// The save holds a copy of the last enemy; the map's own is found by its seed.
+			LastEnemyOption = campaign.LastEnemyOption == null ? null : enemySelect.CurrentWave.Enemies.Find(enemy => enemy.Seed == campaign.LastEnemyOption.Seed);
+			if (campaign.FailMissionOnContinueGame && LastEnemyOption != null)
+			{
+				campaign.WaveFailures.Add(campaign.WaveNumber);
+				campaign.StartedMission = false;
+				campaign.FailMissionOnContinueGame = false;
+				LastEnemyOption.Abandoned = true;
+				enemySelect.ShowDebrief = true;
+				enemySelect.LastLevelLoadoutConfirmed = true;
+			}
+			AddScreen(enemySelect);
+		}
+
 		public void SelectPlayerClass(CharacterClass characterClass, PlayerProperties playerProperties, string skinAtlas)
 		{
 			playerProperties.SelectedClass = characterClass;

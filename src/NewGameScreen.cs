@@ -1,0 +1,57 @@
+using System;
+using Medusa.Physics.Common;
+using Microsoft.Xna.Framework;
+
+namespace Medusa
+{
+	/// <summary>
+	/// Starts a new campaign from the campaign definition: in the slot the properties name, or,
+	/// for an arcade run, in none. On its first update it hands over to the star map with the
+	/// intro and the suit select.
+	/// </summary>
+	public class NewGameScreen : GameScreen
+	{
+		private readonly NewGameProperties properties;
+		private readonly bool arcadeMode;
+
+		public NewGameScreen(NewGameProperties properties, bool arcadeMode = false)
+		{
+			this.properties = properties;
+			this.arcadeMode = arcadeMode;
+		}
+
+		public override void Update(GameTime gameTime, bool otherScreenHasFocus, bool coveredByOtherScreen)
+		{
+			base.Update(gameTime, otherScreenHasFocus, coveredByOtherScreen);
+			if (IsExiting)
+				return;
+
+			Campaign campaign = SerializeHelper.CloneObject(ScreenManager.Campaigns[0]);
+			campaign.ArcadeMode = arcadeMode;
+			campaign.CampaignSlotIndex = arcadeMode ? -1 : properties.CampaignSlotIndex;
+			// Arcade waves count from 1 (see Campaign.GetTotalWaves).
+			campaign.WaveNumber = arcadeMode ? 1 : 0;
+			campaign.Seed = Environment.TickCount;
+			campaign.Money = ScreenManager.SingleplayerSettings.StartMoney;
+			campaign.Date = DateTime.UtcNow.ToFileTimeUtc();
+			campaign.Coop = properties.NumPlayers > 1;
+			campaign.BankGraphData.Add(new GraphData(0, campaign.Money));
+			campaign.WaveGraphData.Add(new GraphData(0, campaign.WaveNumber));
+
+			ScreenManager.CurrentCampaign = campaign;
+			ScreenManager.LastEnemyOption = null;
+			for (int i = 0; i < properties.NumPlayers; i++)
+			{
+				PlayerProperties player = new PlayerProperties { PlayerSlot = i };
+				ScreenManager.SelectPlayerClass(Classes.CharacterClasses["Players\\Gunhead"], player, null);
+				campaign.ActivePlayerProperties.Add(player);
+			}
+
+			CryptarkGame.GenerateWave(Vector2.Zero);
+			ScreenManager.SaveGame();
+
+			ExitScreen();
+			ScreenManager.AddScreen(new EnemySelect(ScreenManager, true, true));
+		}
+	}
+}
