@@ -248,6 +248,8 @@ namespace Medusa
 		public override void Update(GameTime gameTime)
 		{
 			_input.Update(gameTime);
+			RealTime += gameTime.ElapsedGameTime.TotalSeconds;
+			UpdateDialogs(gameTime);
 
 			screensToUpdate.Clear();
 			screensToUpdate.AddRange(_screens);
@@ -296,6 +298,78 @@ namespace Medusa
 				if (screen.ScreenState != GameScreen.State.Hidden)
 					screen.Draw(gameTime);
 			}
+
+			DrawDialog();
+		}
+
+		/// <summary>
+		/// Delayed transmissions start once their time has come; the one at the head of the queue
+		/// plays.
+		/// </summary>
+		private void UpdateDialogs(GameTime gameTime)
+		{
+			foreach (DialogEvent dialogEvent in DelayedDialogEvents.ToArray())
+			{
+				if (dialogEvent.StartTime <= RealTime)
+				{
+					DelayedDialogEvents.Remove(dialogEvent);
+					DialogsFunc.DisplayEvent(dialogEvent);
+				}
+			}
+			DialogsFunc.UpdateEvents(gameTime);
+		}
+
+		/// <summary>
+		/// The playing transmission: a box that drops in at the top of the screen, with the static
+		/// of the line, the speaker, the text typed so far, an artifact's picture and the line's
+		/// instruction.
+		/// </summary>
+		private void DrawDialog()
+		{
+			DialogEvent dialogEvent = DialogsFunc.GetCurrentDialogEvent();
+			if (dialogEvent == null || dialogEvent.FirstUpdate)
+				return;
+
+			DialogLine line = dialogEvent.CurrentDialogLine;
+			float margin = UiMargin * ScreenScale;
+			float width = 900 * ScreenScale;
+			float height = 200 * ScreenScale;
+			Vector2 pos = new Vector2(ScreenCenter.X - width * 0.5f, margin - (1 - dialogEvent.CurrentDropProgress) * (height + margin));
+			Color color = Color.White * dialogEvent.CurrentAlpha;
+			float textScale = 0.8f * ScreenScale;
+			Vector2 textPos = pos + new Vector2(margin, margin);
+
+			SpriteBatch.Begin();
+			DrawBorderedBox(pos.X, pos.Y, width, height, UiGreen * dialogEvent.CurrentAlpha, (int)(5 * ScreenScale));
+			DrawScanlines(pos.X, pos.Y, width, height, dialogEvent.CurrentStaticAlpha, dialogEvent.CurrentAlpha);
+
+			if (dialogEvent.ArtifactClass != null)
+			{
+				Texture2D artifact = dialogEvent.ArtifactClass.Texture;
+				SpriteBatch.Draw(artifact, textPos, null, color, 0, Vector2.Zero, ScreenScale, SpriteEffects.None, 0);
+				textPos.X += artifact.Width * ScreenScale + margin;
+			}
+			if (!string.IsNullOrEmpty(dialogEvent.CharacterName))
+			{
+				SpriteBatch.DrawString(Fonts.VCR_22, dialogEvent.CharacterName, textPos, UiGreen * dialogEvent.CurrentAlpha, 0, Vector2.Zero, textScale, SpriteEffects.None, 0);
+				textPos.Y += Fonts.VCR_22.LineSpacing * textScale;
+			}
+
+			string text = GetDialogWrappedText(line);
+			text = text.Substring(0, Math.Min(line.CurrentCharCount, text.Length));
+			SpriteBatch.DrawString(Fonts.VCR_22, text, textPos, color, 0, Vector2.Zero, textScale, SpriteEffects.None, 0);
+
+			if (!string.IsNullOrEmpty(line.InstructionLine))
+			{
+				Vector2 instructionPos = new Vector2(textPos.X, pos.Y + height - margin - Fonts.VCR_22.LineSpacing * textScale);
+				if (line.InstructionGraphicTex != null)
+				{
+					SpriteBatch.Draw(UIDict.Texture, instructionPos, line.InstructionGraphicTex.Location, color, 0, Vector2.Zero, line.InstructionGraphicScale * ScreenScale, SpriteEffects.None, 0);
+					instructionPos.X += (line.InstructionGraphicTex.Width * line.InstructionGraphicScale * ScreenScale) + margin;
+				}
+				SpriteBatch.DrawString(Fonts.VCR_22, line.InstructionLine, instructionPos, UiYellow * dialogEvent.CurrentAlpha, 0, Vector2.Zero, textScale, SpriteEffects.None, 0);
+			}
+			SpriteBatch.End();
 		}
 
 		#endregion
