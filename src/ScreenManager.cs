@@ -433,14 +433,12 @@ namespace Medusa
 		}
 
 		/// <summary>
-		/// Reads a slot's campaign and opens its star map. What the save leaves out is set again:
-		/// the players' suits and the artifacts of the objectives. A mission left after its
-		/// loadout was paid counts as failed and is debriefed.
+		/// Reads a slot's campaign. What the save leaves out is set again: the players' suits and
+		/// the artifacts of the objectives.
 		/// </summary>
-		public void ContinueGame(int slot)
+		public Campaign LoadCampaign(int slot)
 		{
 			Campaign campaign = ProjectMercury.Util.DeserializeObject<Campaign>(CampaignSavePath(slot));
-			CurrentCampaign = campaign;
 			foreach (PlayerProperties player in campaign.ActivePlayerProperties)
 			{
 				player.SelectedClass = Classes.CharacterClasses[player.SelectedClassName];
@@ -457,6 +455,17 @@ namespace Medusa
 				}
 			}
 
+			return campaign;
+		}
+
+		/// <summary>
+		/// Opens the star map of a slot's campaign. A mission left after its loadout was paid
+		/// counts as failed and is debriefed.
+		/// </summary>
+		public void ContinueGame(int slot)
+		{
+			Campaign campaign = LoadCampaign(slot);
+			CurrentCampaign = campaign;
 			EnemySelect enemySelect = new EnemySelect(this);
 			// The save holds a copy of the last enemy; the map's own is found by its seed.
 			LastEnemyOption = campaign.LastEnemyOption == null ? null : enemySelect.CurrentWave.Enemies.Find(enemy => enemy.Seed == campaign.LastEnemyOption.Seed);
