@@ -408,7 +408,7 @@ namespace Medusa
 		/// </summary>
 		public static string CampaignSavePath(int slot)
 		{
-			return "Campaign" + slot + ".xml";
+			return Path.Combine(AppContext.BaseDirectory, "Campaign" + slot + ".xml");
 		}
 
 		/// <summary>
@@ -416,7 +416,7 @@ namespace Medusa
 		/// </summary>
 		public static string HistorySavePath(int slot)
 		{
-			return "History" + slot + ".xml";
+			return Path.Combine(AppContext.BaseDirectory, "History" + slot + ".xml");
 		}
 
 		public void SaveProfile()

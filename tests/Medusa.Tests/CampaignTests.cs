@@ -1,7 +1,12 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using Microsoft.Xna.Framework;
 using Xunit;
+
+// The tests that make a game each open a graphics device; two at once fail.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Medusa.Tests
 {
@@ -12,7 +17,10 @@ namespace Medusa.Tests
 		static ScreenManager MakeGame()
 		{
 			System.Environment.SetEnvironmentVariable("SDL_VIDEODRIVER", "offscreen");
-			return new Start(new string[0]).ScreenManager;
+			Start game = new Start(new string[0]);
+			((IGraphicsDeviceManager)game.Services.GetService(typeof(IGraphicsDeviceManager))).CreateDevice();
+			game.ScreenManager.Fonts.VCR_28 = game.Content.Load<Microsoft.Xna.Framework.Graphics.SpriteFont>("Fonts\\VCR_28");
+			return game.ScreenManager;
 		}
 
 		static ShipOption Option(string name, int tier)
@@ -76,6 +84,40 @@ namespace Medusa.Tests
 			Assert.Equal(0, saved.CurrentArtifactCount);
 			Assert.Contains(PlayerType.Enforcer, saved.UnlockedCharacters);
 			Assert.Contains("suit_enforcer_02", saved.UnlockedSkins);
+		}
+	
+		/// <summary>
+		/// The debrief the star map opens after a level, made as EnemySelect.LoadContent makes it.
+		/// </summary>
+		static void Debrief(bool victory)
+		{
+			var enemySelect = (EnemySelect)RuntimeHelpers.GetUninitializedObject(typeof(EnemySelect));
+			enemySelect.ScreenManager = screenManager;
+			enemySelect.LastLevelVictory = victory;
+			typeof(EnemySelect).GetMethod("StartDebrief", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(enemySelect, null);
+		}
+
+		[Fact]
+		public void ADebriefPaysRewardTimeAndObjectiveBonusesIntoTheBankAndALossCostsThePilotsRecovery()
+		{
+			screenManager.SingleplayerSettings = SingleplayerSettings.Instance = new SingleplayerSettings();
+			new Dialogs(screenManager);
+			Engine.instance = new CryptarkGame("test") { LoadoutConfirmedTime = 50 };
+			screenManager.LastEnemyOption = new EnemyOption
+			{
+				Money = 300, GoalTime = 100, ShipOption = new ShipOption { Bounty = 400 }, ShipClass = new ShipClass(),
+				Objectives = new List<AdditionalObjective> { new AdditionalObjective { NoStations = true, Money = 40, Complete = true } },
+			};
+			screenManager.CurrentCampaign = new Campaign { Money = 500 };
+
+			Debrief(true);
+			// 300 reward, half of it again for half the goal time left, 40 for the objective and
+			// a quarter of the bounty for all objectives.
+			Assert.Equal(500 + 300 + 150 + 40 + 100, screenManager.CurrentCampaign.Money);
+			Assert.Equal(590, screenManager.CurrentCampaign.TotalRevenue);
+
+			Debrief(false);
+			Assert.Equal(1090 - 100, screenManager.CurrentCampaign.Money);
 		}
 	}
 }
