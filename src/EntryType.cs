@@ -35,6 +35,7 @@ namespace Medusa
 		NewGame,
 		ContinueGame,
 		GameHistory,
+		Arcade,
 		Map,
 		AbandonMission,
 		RestartLevel,

@@ -255,6 +255,37 @@ namespace Medusa
 					ScreenManager.ExitAllScreens();
 					((Start)ScreenManager.Game).MainMenu();
 					break;
+				case EntryType.NewGame:
+				case EntryType.Arcade:
+					ScreenManager.PlayUISound("UI_ST_Menu_StartGame");
+					ScreenManager.ExitAllScreens();
+					ScreenManager.AddScreen(new NewGameScreen(new NewGameProperties { CampaignSlotIndex = entry.CampaignSlotIndex, NumPlayers = entry.IsCoop ? 2 : 1 }, entry.Type == EntryType.Arcade));
+					break;
+				case EntryType.RestartCampaign:
+					Campaign campaign = ScreenManager.CurrentCampaign;
+					ScreenManager.PlayUISound("UI_ST_Menu_StartGame");
+					ScreenManager.ExitAllScreens();
+					ScreenManager.AddScreen(new NewGameScreen(new NewGameProperties { CampaignSlotIndex = campaign.CampaignSlotIndex, NumPlayers = campaign.ActivePlayerProperties.Count }, campaign.ArcadeMode));
+					break;
+				case EntryType.ContinueGame:
+					if (!System.IO.File.Exists(ScreenManager.CampaignSavePath(entry.CampaignSlotIndex)))
+					{
+						ScreenManager.PlayUISound("unavailable");
+						break;
+					}
+					ScreenManager.PlayUISound("UI_ST_Menu_StartGame");
+					ScreenManager.ExitAllScreens();
+					ScreenManager.ContinueGame(entry.CampaignSlotIndex);
+					break;
+				case EntryType.GameHistory:
+					if (!System.IO.File.Exists(ScreenManager.HistorySavePath(entry.HistorySlotIndex)))
+					{
+						ScreenManager.PlayUISound("unavailable");
+						break;
+					}
+					ScreenManager.PlayUISound("UI_ST_Menu_SelectA");
+					ScreenManager.AddScreen(new GameHistoryScreen(ProjectMercury.Util.DeserializeObject<Campaign>(ScreenManager.HistorySavePath(entry.HistorySlotIndex))));
+					break;
 				case EntryType.Exit:
 					ScreenManager.Game.Exit();
 					break;
@@ -546,6 +577,7 @@ namespace Medusa
 			AddSubmenuEntry(menu, "继续", (title, callback) => CreateSlotMenu(title, callback, EntryType.ContinueGame, false));
 			AddSubmenuEntry(menu, "合作", (title, callback) => CreateSlotMenu(title, callback, EntryType.NewGame, true));
 			AddSubmenuEntry(menu, "历史", (title, callback) => CreateSlotMenu(title, callback, EntryType.GameHistory, false));
+			AddEntry(menu, "街机", EntryType.Arcade);
 			AddEntry(menu, "神器", EntryType.ViewArtifacts);
 			AddSubmenuEntry(menu, "选项", CreateIngameOptionsMenu);
 			AddEntry(menu, "退出", EntryType.Exit).SelectOnExit = true;
