@@ -18,7 +18,7 @@ namespace Medusa
 	/// The game's screen stack and its shared state: loaded content, fonts, UI textures and
 	/// colours, sounds, settings, the current campaign and the helpers that draw common UI parts.
 	/// </summary>
-	public class ScreenManager : DrawableGameComponent
+	public partial class ScreenManager : DrawableGameComponent
 	{
 		/// <summary>
 		/// The fonts the screens draw with.
@@ -944,11 +944,6 @@ namespace Medusa
 			position = ScreenCenter - new Vector2(width, height) * 0.5f;
 		}
 
-		public string GetDialogWrappedText(DialogLine line)
-		{
-			throw new NotImplementedException();
-		}
-
 		public string ConvertTimeToMinutesSeconds(int minuteDigits, double seconds, int secondDigits)
 		{
 			int minutes = (int)Math.Floor(seconds / 60);
@@ -966,11 +961,6 @@ namespace Medusa
 				return;
 
 			SoundBank.PlayCue(cueName);
-		}
-
-		public void PlayUIVoiceSound(string cueName, bool interrupt = false, string secondCueName = null, double secondCueDelay = 0)
-		{
-			throw new NotImplementedException();
 		}
 
 		#endregion
@@ -1041,16 +1031,6 @@ namespace Medusa
 			SpriteBatch.Draw(UIDict.Texture, position, Cursor.Location, color, 0, new Vector2(Cursor.Width, Cursor.Height) * 0.5f, ScreenScale, SpriteEffects.None, 0);
 		}
 
-		public void DrawHealthBar(bool isGlow, float x, float y, bool showText, int health, int maxHealth, float alpha, bool isSelected = false, bool isLoadout = false)
-		{
-			throw new NotImplementedException();
-		}
-
-		public void DrawItemBox(GameObjectClass item, Vector2 position, Color color, float scale = 1f)
-		{
-			throw new NotImplementedException();
-		}
-
 		/// <summary>
 		/// A bordered box with the item's name over its wrapped description and, with showStats,
 		/// the ammo it comes with. Returns the box's height.
@@ -1118,46 +1098,6 @@ namespace Medusa
 			string text = "WAVE " + CurrentCampaign.WaveNumber + "/" + totalWaves;
 			float textScale = 0.6f * ScreenScale;
 			SpriteBatch.DrawString(Fonts.VCR_28, text, new Vector2(pos.X, pos.Y + height + border), color, 0, Vector2.Zero, textScale, SpriteEffects.None, 0);
-		}
-
-		public void DrawMap(Camera2D camera, float alpha, RenderTarget2D fogOfWar, bool isGlow, bool isMinimap)
-		{
-			throw new NotImplementedException();
-		}
-
-		public void SetupMapBackgroundDraw()
-		{
-			throw new NotImplementedException();
-		}
-
-		public void DrawMapBackground()
-		{
-			throw new NotImplementedException();
-		}
-
-		public void DrawMapBackgroundGlow()
-		{
-			throw new NotImplementedException();
-		}
-
-		public void DrawMapPlayerIcons(Camera2D camera, bool isGlow, float alpha)
-		{
-			throw new NotImplementedException();
-		}
-
-		public void DrawMapSystemIcons(Camera2D camera, float alpha, bool isMinimap, bool isGlow)
-		{
-			throw new NotImplementedException();
-		}
-
-		public void DrawMapWaypointPath(Camera2D camera, bool isGlow = false)
-		{
-			throw new NotImplementedException();
-		}
-
-		public void DrawSystemLinks(Camera2D camera, float alpha, bool isMinimap)
-		{
-			throw new NotImplementedException();
 		}
 
 		#endregion
