@@ -439,9 +439,9 @@ namespace Medusa
 		}
 
 		/// <summary>
-		/// The playing transmission: a box that drops in at the top of the screen, with the static
-		/// of the line, the speaker, the text typed so far, an artifact's picture and the line's
-		/// instruction.
+		/// The playing transmission: a box that rises in at the bottom left of the screen, with the
+		/// speaker's portrait, the static of the line, the speaker's name, the text typed so far, an
+		/// artifact's picture and the line's instruction.
 		/// </summary>
 		private void DrawDialog()
 		{
@@ -452,14 +452,16 @@ namespace Medusa
 			DialogLine line = dialogEvent.CurrentDialogLine;
 			float margin = UiMargin * ScreenScale;
 			float width = 900 * ScreenScale;
-			float height = 200 * ScreenScale;
-			Vector2 pos = new Vector2(ScreenCenter.X - width * 0.5f, margin - (1 - dialogEvent.CurrentDropProgress) * (height + margin));
+			Vector2 portraitSize = new Vector2(DialogsFunc.PORTRAIT_SIZE_X, DialogsFunc.PORTRAIT_SIZE_Y) * ScreenScale;
+			float height = portraitSize.Y + margin * 2;
+			Vector2 pos = new Vector2(margin, ScreenSize.Y - margin - (height + margin) * dialogEvent.CurrentDropProgress);
 			Color color = Color.White * dialogEvent.CurrentAlpha;
 			float textScale = 0.8f * ScreenScale;
-			Vector2 textPos = pos + new Vector2(margin, margin);
+			Vector2 textPos = pos + new Vector2(portraitSize.X + margin * 2, margin);
 
 			SpriteBatch.Begin();
 			DrawBorderedBox(pos.X, pos.Y, width, height, UiGreen * dialogEvent.CurrentAlpha, (int)(5 * ScreenScale));
+			DrawBorderedBox(pos.X + margin, pos.Y + margin, portraitSize.X, portraitSize.Y, UiGreen * dialogEvent.CurrentAlpha, (int)(2 * ScreenScale), false);
 			DrawScanlines(pos.X, pos.Y, width, height, dialogEvent.CurrentStaticAlpha, dialogEvent.CurrentAlpha);
 
 			if (dialogEvent.ArtifactClass != null)
@@ -489,6 +491,14 @@ namespace Medusa
 				SpriteBatch.DrawString(Fonts.VCR_22, line.InstructionLine, instructionPos, UiYellow * dialogEvent.CurrentAlpha, 0, Vector2.Zero, textScale, SpriteEffects.None, 0);
 			}
 			SpriteBatch.End();
+
+			if (dialogEvent.Skeleton != null)
+			{
+				Vector2 portraitCenter = pos + new Vector2(margin, margin) + portraitSize * 0.5f;
+				SkeletonRenderer.BeginColor(Matrix.CreateScale(ScreenScale) * Matrix.CreateTranslation(portraitCenter.X, portraitCenter.Y, 0));
+				SkeletonRenderer.Draw(dialogEvent.Skeleton);
+				SkeletonRenderer.End();
+			}
 		}
 
 		#endregion
