@@ -5,9 +5,6 @@ using System.Runtime.CompilerServices;
 using Microsoft.Xna.Framework;
 using Xunit;
 
-// The tests that make a game each open a graphics device; two at once fail.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace Medusa.Tests
 {
 	public class CampaignTests

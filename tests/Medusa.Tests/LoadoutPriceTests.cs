@@ -25,8 +25,10 @@ namespace Medusa.Tests
 				Weapon1 = "Test\\gun", Weapon1AmmoBox = 3, Weapon2 = "Test\\blade", Weapon3 = "Test\\gun", Weapon3AmmoBox = 1, Weapon4 = "Test\\none",
 				Item1 = "Test\\pack", Item2 = "Test\\pack", Item3 = "Test\\none", Item4 = "Test\\none", Item5 = "Test\\pack", Item6 = "Test\\none",
 			});
-			var gunhead = new Character { ActivePlayerSlot = 1, Class = new CharacterClass { PlayerType = PlayerType.Gunhead } };
-			var engineer = new Character { ActivePlayerSlot = 1, Class = new CharacterClass { PlayerType = PlayerType.Engineer } };
+			Classes.CharacterClasses["Test\\gunhead"] = new CharacterClass { Classfile = "Test\\gunhead", PlayerType = PlayerType.Gunhead };
+			Classes.CharacterClasses["Test\\engineer"] = new CharacterClass { Classfile = "Test\\engineer", PlayerType = PlayerType.Engineer };
+			var gunhead = new Character { ActivePlayerSlot = 1, Classname = "Test\\gunhead" };
+			var engineer = new Character { ActivePlayerSlot = 1, Classname = "Test\\engineer" };
 
 			Assert.Equal(45f, Campaign.GetArmorPrice(gunhead.Class, 9));
 			Assert.Equal(12 + 15 + 4 + 12 + 45f, campaign.GetLoadPrice(gunhead));

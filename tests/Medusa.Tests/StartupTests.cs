@@ -124,12 +124,12 @@ namespace Medusa.Tests
 				manager.AddScreen(main);
 
 				Press(main, Keys.Up);
-				Assert.True(main._menuEntries[6].IsSelected);
+				Assert.True(main._menuEntries[7].IsSelected);
 				Press(main, Keys.Down);
 				Press(main, Keys.Down);
 				Assert.True(main._menuEntries[1].IsSelected);
 				Press(main, Keys.Escape);
-				Assert.True(main._menuEntries[6].IsSelected);
+				Assert.True(main._menuEntries[7].IsSelected);
 
 				Press(main, Keys.Up);
 				Press(main, Keys.Enter);
