@@ -411,9 +411,7 @@ namespace Medusa
 
 				if (!_input.GamepadMode && screens.Length > 0 && !screens[screens.Length - 1].HasCursor)
 				{
-					SpriteBatch.Begin();
 					DrawCursor(GameConfig.CursorColor, _input.Cursor);
-					SpriteBatch.End();
 				}
 
 				ScreenEffects.EndDraw();
@@ -1037,11 +1035,14 @@ namespace Medusa
 		}
 
 		/// <summary>
-		/// The chosen cursor picture centred on the position. Inside a begun batch.
+		/// The chosen cursor picture centred on the position, in a batch of its own (the HUD draws
+		/// its cursors after its batches end).
 		/// </summary>
 		public void DrawCursor(Color color, Vector2 position)
 		{
+			SpriteBatch.Begin();
 			SpriteBatch.Draw(UIDict.Texture, position, Cursor.Location, color, 0, new Vector2(Cursor.Width, Cursor.Height) * 0.5f, ScreenScale, SpriteEffects.None, 0);
+			SpriteBatch.End();
 		}
 
 		/// <summary>

@@ -9,38 +9,23 @@ namespace Medusa.Tests
 {
 	public class CampaignTests
 	{
-		static readonly ScreenManager screenManager = MakeGame();
-
-		static ScreenManager MakeGame()
-		{
-			System.Environment.SetEnvironmentVariable("SDL_VIDEODRIVER", "offscreen");
-			Start game = new Start(new string[0]);
-			((IGraphicsDeviceManager)game.Services.GetService(typeof(IGraphicsDeviceManager))).CreateDevice();
-			game.ScreenManager.Fonts.VCR_28 = game.Content.Load<Microsoft.Xna.Framework.Graphics.SpriteFont>("Fonts\\VCR_28");
-			return game.ScreenManager;
-		}
-
-		static ShipOption Option(string name, int tier)
-		{
-			return new ShipOption { OptionName = name, Tier = tier, Classes = { "Hulk" }, LevelNames = { "test" }, Bounty = 400, Mothership = name.Contains("Mothership") };
-		}
+		static ScreenManager screenManager { get { return StartupTests.Loaded(); } }
 
 		[Fact]
 		public void WavesTakeTheShipOptionsOfTheirTierAndTheLastWaveOneMothership()
 		{
-			screenManager.SingleplayerSettings = SingleplayerSettings.Instance = new SingleplayerSettings { StartEnemies = 3, Tier2Start = 2, Tier3Start = 9 };
-			Classes.ShipClasses["Hulk"] = new ShipClass { Name = "Hulk" };
-			screenManager.ShipOptions.Clear();
-			screenManager.ShipOptions.AddRange(new[] { Option("1\\Small Size", 1), Option("2\\Large", 2), Option("Mothership\\MothershipArcade", 3) });
-			screenManager.CurrentCampaign = new Campaign { TotalWaves = 3, WaveNumber = 2 };
+			// The shipped settings: three enemies a wave, tier 2 from wave 3.
+			screenManager.CurrentCampaign = new Campaign { TotalWaves = 7, WaveNumber = 3 };
+			screenManager.LastEnemyOption = null;
 
 			CryptarkGame.GenerateWave(Vector2.Zero);
-			screenManager.CurrentCampaign.WaveNumber = 3;
+			screenManager.CurrentCampaign.WaveNumber = 7;
 			CryptarkGame.GenerateWave(new Vector2(2000, 0));
 
 			List<Wave> waves = screenManager.CurrentCampaign.Waves;
 			Assert.Equal(3, waves[0].Enemies.Count);
-			Assert.All(waves[0].Enemies, enemy => Assert.Equal("2\\Large", enemy.ShipOption.OptionName));
+			Assert.All(waves[0].Enemies, enemy => Assert.Equal(2, enemy.ShipOption.Tier));
+			Assert.All(waves[0].Enemies, enemy => Assert.Contains("core_2", enemy.IncludedSystems));
 			EnemyOption mothership = Assert.Single(waves[1].Enemies);
 			Assert.True(mothership.ShipOption.Mothership);
 			Assert.Equal(1500, mothership.Money);
@@ -50,13 +35,11 @@ namespace Medusa.Tests
 		[Fact]
 		public void ASavedCampaignContinuesAtItsWaveWithItsSuitAndArtifacts()
 		{
-			screenManager.Profile = new Profile();
-			Classes.CharacterClasses["Players\\Gunhead"] = new CharacterClass { Classfile = "Players\\Gunhead" };
-			Classes.ArtifactClasses["Story\\starchart"] = new ArtifactClass { File = "Story\\starchart" };
+			Classes.CharacterClasses["Players\\Tester"] = new CharacterClass { Classfile = "Players\\Tester" };
 			var enemy = new EnemyOption { Seed = 5, ShipOption = new ShipOption(), ShipClass = new ShipClass(), Objectives = new List<AdditionalObjective> { new AdditionalObjective { Artifact = true, ArtifactClassName = "Story\\starchart" } } };
 			screenManager.CurrentCampaign = new Campaign { CampaignSlotIndex = 7, WaveNumber = 4, Money = 321 };
 			screenManager.CurrentCampaign.Waves.Add(new Wave(Vector2.One, new List<EnemyOption> { enemy }));
-			screenManager.CurrentCampaign.ActivePlayerProperties.Add(new PlayerProperties { SelectedClassName = "Players\\Gunhead" });
+			screenManager.CurrentCampaign.ActivePlayerProperties.Add(new PlayerProperties { SelectedClassName = "Players\\Tester" });
 
 			screenManager.SaveGame();
 			Campaign loaded = screenManager.LoadCampaign(7);
@@ -64,20 +47,23 @@ namespace Medusa.Tests
 
 			Assert.Equal(4, loaded.WaveNumber);
 			Assert.Equal(321, loaded.Money);
-			Assert.Same(Classes.CharacterClasses["Players\\Gunhead"], loaded.ActivePlayerProperties[0].SelectedClass);
+			Assert.Same(Classes.CharacterClasses["Players\\Tester"], loaded.ActivePlayerProperties[0].SelectedClass);
 			Assert.Same(Classes.ArtifactClasses["Story\\starchart"], loaded.Waves[0].Enemies[0].Objectives[0].ArtifactClass);
 		}
 
 		[Fact]
 		public void UnlockingASuitAndASkinSpendsArtifactsAndSavesTheProfile()
 		{
+			Profile profile = screenManager.Profile;
 			screenManager.Profile = new Profile();
 			screenManager.Profile.ArtifactSave.UnlockedArtifacts.AddRange(new[] { "a", "b", "c" });
 
 			screenManager.UnlockCharacter(new CharacterClass { PlayerType = PlayerType.Enforcer, ArtifactCost = 2 });
 			screenManager.UnlockCharacterSkin("suit_enforcer_02");
 
-			ArtifactSave saved = ProjectMercury.Util.DeserializeObject<Profile>("Profile.xml").ArtifactSave;
+			ArtifactSave saved = ProjectMercury.Util.DeserializeObject<Profile>(ScreenManager.ProfilePath).ArtifactSave;
+			screenManager.Profile = profile;
+			screenManager.SaveProfile();
 			Assert.Equal(0, saved.CurrentArtifactCount);
 			Assert.Contains(PlayerType.Enforcer, saved.UnlockedCharacters);
 			Assert.Contains("suit_enforcer_02", saved.UnlockedSkins);
@@ -97,8 +83,6 @@ namespace Medusa.Tests
 		[Fact]
 		public void ADebriefPaysRewardTimeAndObjectiveBonusesIntoTheBankAndALossCostsThePilotsRecovery()
 		{
-			screenManager.SingleplayerSettings = SingleplayerSettings.Instance = new SingleplayerSettings();
-			new Dialogs(screenManager);
 			Engine.instance = new CryptarkGame("test") { LoadoutConfirmedTime = 50 };
 			screenManager.LastEnemyOption = new EnemyOption
 			{
