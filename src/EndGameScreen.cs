@@ -40,7 +40,7 @@ namespace Medusa
 			}
 			else if (GameHistoryScreen.Instance == null && !IsExiting)
 			{
-				ScreenManager.ExitAllScreens();
+				ScreenManager.RemoveAllScreens();
 				((Start)ScreenManager.Game).MainMenu();
 			}
 		}

@@ -272,7 +272,9 @@ namespace Medusa
 				case EntryType.ExitCampaign:
 					ScreenManager.PlayUISound("UI_ST_Menu_SelectA");
 					ScreenManager.SaveGame();
-					ScreenManager.ExitAllScreens();
+					// Removed at once: a star map left to fade out would start its transmissions
+					// again over the main menu.
+					ScreenManager.RemoveAllScreens();
 					((Start)ScreenManager.Game).MainMenu();
 					break;
 				case EntryType.NewGame:
