@@ -37,6 +37,7 @@ namespace Medusa
 			mainThread = Thread.CurrentThread;
 			graphicsDevice = ScreenManager.GraphicsDevice;
 			Spritebatch = ScreenManager.SpriteBatch;
+			Black = ScreenManager.Black;
 			EntIDRandom = new Random(Seed);
 
 			Entities = new List<Entity>();
