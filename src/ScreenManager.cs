@@ -436,7 +436,7 @@ namespace Medusa
 		}
 
 		/// <summary>
-		/// The playing transmission: a box that rises in at the bottom left of the screen, with the
+		/// The playing transmission: a box that drops in at the top left of the screen, with the
 		/// speaker's portrait, the static of the line, the speaker's name, the text typed so far, an
 		/// artifact's picture and the line's instruction.
 		/// </summary>
@@ -451,7 +451,8 @@ namespace Medusa
 			float width = 900 * ScreenScale;
 			Vector2 portraitSize = new Vector2(DialogsFunc.PORTRAIT_SIZE_X, DialogsFunc.PORTRAIT_SIZE_Y) * ScreenScale;
 			float height = portraitSize.Y + margin * 2;
-			Vector2 pos = new Vector2(margin, ScreenSize.Y - margin - (height + margin) * dialogEvent.CurrentDropProgress);
+			float top = 100 * ScreenScale;
+			Vector2 pos = new Vector2(margin, top - (1 - dialogEvent.CurrentDropProgress) * (height + top));
 			Color color = Color.White * dialogEvent.CurrentAlpha;
 			float textScale = 0.8f * ScreenScale;
 			Vector2 textPos = pos + new Vector2(portraitSize.X + margin * 2, margin);
