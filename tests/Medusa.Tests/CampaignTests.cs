@@ -83,8 +83,9 @@ namespace Medusa.Tests
 		[Fact]
 		public void ADebriefPaysRewardTimeAndObjectiveBonusesIntoTheBankAndALossCostsThePilotsRecovery()
 		{
+			ScreenManager sm = screenManager;
 			Engine.instance = new CryptarkGame("test") { LoadoutConfirmedTime = 50 };
-			screenManager.LastEnemyOption = new EnemyOption
+			sm.LastEnemyOption = new EnemyOption
 			{
 				Money = 300, GoalTime = 100, ShipOption = new ShipOption { Bounty = 400 }, ShipClass = new ShipClass(),
 				Objectives = new List<AdditionalObjective> { new AdditionalObjective { NoStations = true, Money = 40, Complete = true } },
@@ -99,6 +100,11 @@ namespace Medusa.Tests
 
 			Debrief(false);
 			Assert.Equal(1090 - 100, screenManager.CurrentCampaign.Money);
+
+			// The game the other tests load is left without this level and its transmissions.
+			sm.LastEnemyOption = null;
+			Engine.instance = null;
+			sm.DialogEvents.Clear();
 		}
 	}
 }
