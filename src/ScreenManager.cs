@@ -193,6 +193,7 @@ namespace Medusa
 
 		private readonly List<GameScreen> screensToUpdate = new List<GameScreen>();
 		private bool isInitialized;
+		private LoadingScreen levelLoadingScreen;
 		private float scanlineOffset;
 
 		public Vector2 ScreenSize
@@ -330,6 +331,15 @@ namespace Medusa
 			_input.Update(gameTime);
 			RealTime += gameTime.ElapsedGameTime.TotalSeconds;
 
+			// The level is made once the loading screen shows alone: a level still fading out would
+			// draw its HUD for the new one.
+			if (levelLoadingScreen != null && _screens.Count == 1 && levelLoadingScreen.ScreenState == GameScreen.State.Active)
+			{
+				AddScreen(new CryptarkGame(LastEnemyOption.Levelname));
+				levelLoadingScreen.loadfinished = true;
+				levelLoadingScreen = null;
+			}
+
 			if (GameContentLoaded)
 			{
 				AudEngine.Update();
@@ -451,7 +461,7 @@ namespace Medusa
 			float width = 900 * ScreenScale;
 			Vector2 portraitSize = new Vector2(DialogsFunc.PORTRAIT_SIZE_X, DialogsFunc.PORTRAIT_SIZE_Y) * ScreenScale;
 			float height = portraitSize.Y + margin * 2;
-			float top = 100 * ScreenScale;
+			float top = 140 * ScreenScale;
 			Vector2 pos = new Vector2(margin, top - (1 - dialogEvent.CurrentDropProgress) * (height + top));
 			Color color = Color.White * dialogEvent.CurrentAlpha;
 			float textScale = 0.8f * ScreenScale;
@@ -746,11 +756,17 @@ namespace Medusa
 			}
 		}
 
+		/// <summary>
+		/// The screens make way for the loading screen; the level itself is made once they are gone
+		/// and the loading screen has been shown (see Update), not now: the screen asking may be a
+		/// level still in its own update.
+		/// </summary>
 		public void LoadLevel(EnemyOption enemyOption)
 		{
 			LastEnemyOption = enemyOption;
 			ExitAllScreens();
-			AddScreen(new CryptarkGame(enemyOption.Levelname));
+			levelLoadingScreen = new LoadingScreen();
+			AddScreen(levelLoadingScreen);
 		}
 
 		public void SaveGame()
