@@ -24,6 +24,9 @@ namespace Medusa.Tests
 		public void TheShippedLevelLoadsAndRunsAndItsWallsStopRays()
 		{
 			ScreenManager sm = StartupTests.Loaded();
+			// The level's player plays without campaign properties, whatever campaign an earlier
+			// test left in the shared game.
+			sm.CurrentCampaign = null;
 
 			LevelEngine engine = new LevelEngine("test");
 			sm.AddScreen(engine);

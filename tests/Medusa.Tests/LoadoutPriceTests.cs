@@ -7,7 +7,9 @@ namespace Medusa.Tests
 		static GameObjectClass AddClass(string name, float price, float ammoBoxQuantity = 0, int startItemQuantity = 0)
 		{
 			var objClass = new GameObjectClass { Classfile = name, Price = price, AmmoBoxQuantity = ammoBoxQuantity, StartItemQuantity = startItemQuantity };
-			Classes.GameObjectClasses[name] = objClass;
+			// The registry is shared with the game's class preload thread, which locks it the same way.
+			lock (Classes.GameObjectClasses)
+				Classes.GameObjectClasses[name] = objClass;
 			return objClass;
 		}
 
@@ -25,8 +27,11 @@ namespace Medusa.Tests
 				Weapon1 = "Test\\gun", Weapon1AmmoBox = 3, Weapon2 = "Test\\blade", Weapon3 = "Test\\gun", Weapon3AmmoBox = 1, Weapon4 = "Test\\none",
 				Item1 = "Test\\pack", Item2 = "Test\\pack", Item3 = "Test\\none", Item4 = "Test\\none", Item5 = "Test\\pack", Item6 = "Test\\none",
 			});
-			Classes.CharacterClasses["Test\\Gunhead"] = new CharacterClass { Classfile = "Test\\Gunhead", PlayerType = PlayerType.Gunhead };
-			Classes.CharacterClasses["Test\\Engineer"] = new CharacterClass { Classfile = "Test\\Engineer", PlayerType = PlayerType.Engineer };
+			lock (Classes.CharacterClasses)
+			{
+				Classes.CharacterClasses["Test\\Gunhead"] = new CharacterClass { Classfile = "Test\\Gunhead", PlayerType = PlayerType.Gunhead };
+				Classes.CharacterClasses["Test\\Engineer"] = new CharacterClass { Classfile = "Test\\Engineer", PlayerType = PlayerType.Engineer };
+			}
 			var gunhead = new Character { ActivePlayerSlot = 1, Classname = "Test\\Gunhead" };
 			var engineer = new Character { ActivePlayerSlot = 1, Classname = "Test\\Engineer" };
 
