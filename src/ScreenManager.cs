@@ -193,6 +193,7 @@ namespace Medusa
 
 		private readonly List<GameScreen> screensToUpdate = new List<GameScreen>();
 		private bool isInitialized;
+		private LoadingScreen levelLoadingScreen;
 		private float scanlineOffset;
 
 		public Vector2 ScreenSize
@@ -330,10 +331,20 @@ namespace Medusa
 			_input.Update(gameTime);
 			RealTime += gameTime.ElapsedGameTime.TotalSeconds;
 
+			// The level is made once the loading screen shows alone: a level still fading out would
+			// draw its HUD for the new one.
+			if (levelLoadingScreen != null && _screens.Count == 1 && levelLoadingScreen.ScreenState == GameScreen.State.Active)
+			{
+				AddScreen(new CryptarkGame(LastEnemyOption.Levelname));
+				levelLoadingScreen.loadfinished = true;
+				levelLoadingScreen = null;
+			}
+
 			if (GameContentLoaded)
 			{
 				AudEngine.Update();
 				Soundtrack.Update(gameTime);
+				UpdateDialogs(gameTime);
 
 				// With -profile no logo screen opens the main menu.
 				if (ProfilerMode && _screens.Count == 0)
@@ -406,15 +417,95 @@ namespace Medusa
 			if (GameContentLoaded)
 			{
 				ScreenEffects.InterfaceGlow.Draw(gameTime);
+				DrawDialog();
 
 				if (!_input.GamepadMode && screens.Length > 0 && !screens[screens.Length - 1].HasCursor)
 				{
-					SpriteBatch.Begin();
 					DrawCursor(GameConfig.CursorColor, _input.Cursor);
-					SpriteBatch.End();
 				}
 
 				ScreenEffects.EndDraw();
+			}
+		}
+
+		/// <summary>
+		/// Delayed transmissions start once their time has come; the one at the head of the queue
+		/// plays.
+		/// </summary>
+		private void UpdateDialogs(GameTime gameTime)
+		{
+			foreach (DialogEvent dialogEvent in DelayedDialogEvents.ToArray())
+			{
+				if (dialogEvent.StartTime <= RealTime)
+				{
+					DelayedDialogEvents.Remove(dialogEvent);
+					DialogsFunc.DisplayEvent(dialogEvent);
+				}
+			}
+			DialogsFunc.UpdateEvents(gameTime);
+		}
+
+		/// <summary>
+		/// The playing transmission: a box that drops in at the top left of the screen, with the
+		/// speaker's portrait, the static of the line, the speaker's name, the text typed so far, an
+		/// artifact's picture and the line's instruction.
+		/// </summary>
+		private void DrawDialog()
+		{
+			DialogEvent dialogEvent = DialogsFunc.GetCurrentDialogEvent();
+			if (dialogEvent == null || dialogEvent.FirstUpdate)
+				return;
+
+			DialogLine line = dialogEvent.CurrentDialogLine;
+			float margin = UiMargin * ScreenScale;
+			float width = 900 * ScreenScale;
+			Vector2 portraitSize = new Vector2(DialogsFunc.PORTRAIT_SIZE_X, DialogsFunc.PORTRAIT_SIZE_Y) * ScreenScale;
+			float height = portraitSize.Y + margin * 2;
+			float top = 140 * ScreenScale;
+			Vector2 pos = new Vector2(margin, top - (1 - dialogEvent.CurrentDropProgress) * (height + top));
+			Color color = Color.White * dialogEvent.CurrentAlpha;
+			float textScale = 0.8f * ScreenScale;
+			Vector2 textPos = pos + new Vector2(portraitSize.X + margin * 2, margin);
+
+			SpriteBatch.Begin();
+			DrawBorderedBox(pos.X, pos.Y, width, height, UiGreen * dialogEvent.CurrentAlpha, (int)(5 * ScreenScale));
+			DrawBorderedBox(pos.X + margin, pos.Y + margin, portraitSize.X, portraitSize.Y, UiGreen * dialogEvent.CurrentAlpha, (int)(2 * ScreenScale), false);
+			DrawScanlines(pos.X, pos.Y, width, height, dialogEvent.CurrentStaticAlpha, dialogEvent.CurrentAlpha);
+
+			if (dialogEvent.ArtifactClass != null)
+			{
+				Texture2D artifact = dialogEvent.ArtifactClass.Texture;
+				SpriteBatch.Draw(artifact, textPos, null, color, 0, Vector2.Zero, ScreenScale, SpriteEffects.None, 0);
+				textPos.X += artifact.Width * ScreenScale + margin;
+			}
+			if (!string.IsNullOrEmpty(dialogEvent.CharacterName))
+			{
+				SpriteBatch.DrawString(Fonts.VCR_22, dialogEvent.CharacterName, textPos, UiGreen * dialogEvent.CurrentAlpha, 0, Vector2.Zero, textScale, SpriteEffects.None, 0);
+				textPos.Y += Fonts.VCR_22.LineSpacing * textScale;
+			}
+
+			string text = GetDialogWrappedText(line);
+			text = text.Substring(0, Math.Min(line.CurrentCharCount, text.Length));
+			SpriteBatch.DrawString(Fonts.VCR_22, text, textPos, color, 0, Vector2.Zero, textScale, SpriteEffects.None, 0);
+
+			if (!string.IsNullOrEmpty(line.InstructionLine))
+			{
+				Vector2 instructionPos = new Vector2(textPos.X, pos.Y + height - margin - Fonts.VCR_22.LineSpacing * textScale);
+				if (line.InstructionGraphicTex != null)
+				{
+					SpriteBatch.Draw(UIDict.Texture, instructionPos, line.InstructionGraphicTex.Location, color, 0, Vector2.Zero, line.InstructionGraphicScale * ScreenScale, SpriteEffects.None, 0);
+					instructionPos.X += (line.InstructionGraphicTex.Width * line.InstructionGraphicScale * ScreenScale) + margin;
+				}
+				SpriteBatch.DrawString(Fonts.VCR_22, line.InstructionLine, instructionPos, UiYellow * dialogEvent.CurrentAlpha, 0, Vector2.Zero, textScale, SpriteEffects.None, 0);
+			}
+			SpriteBatch.End();
+
+			if (dialogEvent.Skeleton != null)
+			{
+				Vector2 portraitCenter = pos + new Vector2(margin, margin) + portraitSize * 0.5f;
+				SkeletonRenderer.BeginColor(Matrix.CreateScale(ScreenScale) * Matrix.CreateTranslation(portraitCenter.X, portraitCenter.Y, 0));
+				SkeletonRenderer.Draw(dialogEvent.Skeleton);
+				SkeletonRenderer.End();
 			}
 		}
 
@@ -542,10 +633,13 @@ namespace Medusa
 			{
 				TextureNames.Add(name);
 			}
-			// Tech pickups are drawn from the item classes.
-			foreach (string name in DataFiles("Classes\\Items", "*.xml"))
+			// Tech pickups are drawn from the item and weapon classes.
+			foreach (string folder in new[] { "Items", "Weapons" })
 			{
-				TechAdvances.Add("Items\\" + name);
+				foreach (string name in DataFiles("Classes\\" + folder, "*.xml"))
+				{
+					TechAdvances.Add(folder + "\\" + name);
+				}
 			}
 			foreach (string name in DataFiles("ShipOptions", "*.xml"))
 			{
@@ -662,54 +756,230 @@ namespace Medusa
 			}
 		}
 
+		/// <summary>
+		/// The screens make way for the loading screen; the level itself is made once they are gone
+		/// and the loading screen has been shown (see Update), not now: the screen asking may be a
+		/// level still in its own update.
+		/// </summary>
 		public void LoadLevel(EnemyOption enemyOption)
 		{
-			throw new NotImplementedException();
+			LastEnemyOption = enemyOption;
+			ExitAllScreens();
+			levelLoadingScreen = new LoadingScreen();
+			AddScreen(levelLoadingScreen);
 		}
 
 		public void SaveGame()
 		{
-			throw new NotImplementedException();
+			// An arcade run has no slot: only the profile is kept.
+			if (CurrentCampaign.CampaignSlotIndex >= 0)
+			{
+				WriteXml(CampaignSavePath(CurrentCampaign.CampaignSlotIndex), CurrentCampaign);
+			}
+			SaveProfile();
+		}
+
+		/// <summary>
+		/// Each campaign slot is saved in its own file beside the binary.
+		/// </summary>
+		public static string CampaignSavePath(int slot)
+		{
+			return Path.Combine(AppContext.BaseDirectory, "Campaign" + slot + ".xml");
+		}
+
+		/// <summary>
+		/// The last ended campaign of a slot.
+		/// </summary>
+		public static string HistorySavePath(int slot)
+		{
+			return Path.Combine(AppContext.BaseDirectory, "History" + slot + ".xml");
+		}
+
+		public static void WriteXml<T>(string path, T value)
+		{
+			using (FileStream file = File.Create(path))
+			{
+				ProjectMercury.Util.GetXmlSerializer<T>().Serialize(file, value);
+			}
+		}
+
+		/// <summary>
+		/// Reads a slot's campaign. What the save leaves out is set again: the players' suits and
+		/// the artifacts of the objectives.
+		/// </summary>
+		public Campaign LoadCampaign(int slot)
+		{
+			Campaign campaign = ProjectMercury.Util.DeserializeObject<Campaign>(CampaignSavePath(slot));
+			foreach (PlayerProperties player in campaign.ActivePlayerProperties)
+			{
+				player.SelectedClass = Classes.CharacterClasses[player.SelectedClassName];
+			}
+			foreach (Wave wave in campaign.Waves)
+			{
+				foreach (EnemyOption enemy in wave.Enemies)
+				{
+					foreach (AdditionalObjective objective in enemy.Objectives)
+					{
+						if (objective.Artifact)
+							objective.ArtifactClass = Classes.ArtifactClasses[objective.ArtifactClassName];
+					}
+				}
+			}
+
+			return campaign;
+		}
+
+		/// <summary>
+		/// Opens the star map of a slot's campaign. A mission left after its loadout was paid
+		/// counts as failed and is debriefed.
+		/// </summary>
+		public void ContinueGame(int slot)
+		{
+			Campaign campaign = LoadCampaign(slot);
+			CurrentCampaign = campaign;
+			EnemySelect enemySelect = new EnemySelect(this);
+			// The save holds a copy of the last enemy; the map's own is found by its seed.
+			LastEnemyOption = campaign.LastEnemyOption == null ? null : enemySelect.CurrentWave.Enemies.Find(enemy => enemy.Seed == campaign.LastEnemyOption.Seed);
+			if (campaign.FailMissionOnContinueGame && LastEnemyOption != null)
+			{
+				campaign.WaveFailures.Add(campaign.WaveNumber);
+				campaign.StartedMission = false;
+				campaign.FailMissionOnContinueGame = false;
+				LastEnemyOption.Abandoned = true;
+				enemySelect.ShowDebrief = true;
+				enemySelect.LastLevelLoadoutConfirmed = true;
+			}
+			AddScreen(enemySelect);
 		}
 
 		public void SelectPlayerClass(CharacterClass characterClass, PlayerProperties playerProperties, string skinAtlas)
 		{
-			throw new NotImplementedException();
+			playerProperties.SelectedClass = characterClass;
+			playerProperties.SelectedClassName = characterClass.Classfile;
+			playerProperties.SelectedSkinName = skinAtlas ?? characterClass.SkinAtlases[0].Atlas;
+			CurrentCampaign.SetLoadout(playerProperties);
 		}
 
 		public void UnlockArtifact(string artifact, bool display)
 		{
-			throw new NotImplementedException();
+			if (!Profile.ArtifactSave.UnlockedArtifacts.Contains(artifact))
+			{
+				Profile.ArtifactSave.UnlockedArtifacts.Add(artifact);
+				SaveProfile();
+			}
+			if (display)
+			{
+				DisplayArtifact(Classes.ArtifactClasses[artifact]);
+			}
 		}
 
 		public void UnlockCharacter(CharacterClass characterClass)
 		{
-			throw new NotImplementedException();
+			Profile.ArtifactSave.SpentArtifacts += characterClass.ArtifactCost;
+			Profile.ArtifactSave.UnlockedCharacters.Add(characterClass.PlayerType);
+			SaveProfile();
 		}
 
 		public void UnlockCharacterSkin(string skinAtlas)
 		{
-			throw new NotImplementedException();
+			// A skin costs one artifact.
+			Profile.ArtifactSave.SpentArtifacts++;
+			Profile.ArtifactSave.UnlockedSkins.Add(skinAtlas);
+			SaveProfile();
 		}
 
 		public void DisplayArtifact(ArtifactClass artifact)
 		{
-			throw new NotImplementedException();
+			// The artifact's transmission is shown again however often it was seen.
+			DialogsFunc.DisplayEvent(artifact.DialogEvent, true);
 		}
 
+		/// <summary>
+		/// Builds the enemy's sidebar down the right edge: class, reward, bonuses, tech advances,
+		/// in its own level the drone and sentry counts, and the systems. The tech title, the tech
+		/// row and the spacers on each side of it follow each other, as
+		/// ShipSidebar.RemoveTechAdvances expects.
+		/// </summary>
 		public void CreateShipSidebar(EnemyOption enemyOption)
 		{
-			throw new NotImplementedException();
+			ShipSidebarWidth = 400 * ScreenScale;
+			ShipSidebar sidebar = new ShipSidebar(enemyOption, ScreenSize.X - ShipSidebarWidth, ShipSidebarWidth);
+			bool inLevel = CurrentCampaign.StartedMission && Nemesis.instance != null && Nemesis.instance.Enemy == enemyOption;
+			float y = 100 * ScreenScale;
+
+			ShipSidebarEntry Add(ShipSidebarEntry entry)
+			{
+				sidebar.AddEntry(entry);
+				y += entry.Height + entry.Spacing;
+				return entry;
+			}
+
+			Add(new ShipSidebarClassEntry(sidebar, y));
+			Add(new ShipSidebarTextEntry(sidebar, y, "REWARD:", "$" + enemyOption.Money + "k"));
+			Add(new ShipSidebarEntry(sidebar, y));
+			if (enemyOption.Objectives.Count > 0)
+			{
+				Add(new ShipSidebarTextEntry(sidebar, y, "BONUSES:", ""));
+				foreach (AdditionalObjective objective in enemyOption.Objectives)
+					Add(new ShipSidebarBonusEntry(sidebar, y, objective));
+				Add(new ShipSidebarEntry(sidebar, y));
+			}
+
+			int techLeft = enemyOption.TechAdvanceNum - (inLevel ? CurrentCampaign.NewTechAdvances.Count : 0);
+			sidebar.TechTitleEntry = (ShipSidebarTextEntry)Add(new ShipSidebarTextEntry(sidebar, y, "TECH ADVANCES:", techLeft.ToString()));
+			Add(new ShipSidebarEntry(sidebar, y));
+			Add(new ShipSidebarTechEntry(sidebar, y));
+			Add(new ShipSidebarEntry(sidebar, y));
+
+			if (inLevel)
+			{
+				sidebar.DroneCountEntry = (ShipSidebarTextEntry)Add(new ShipSidebarTextEntry(sidebar, y, "DRONES:", ""));
+				sidebar.SentryCountEntry = (ShipSidebarTextEntry)Add(new ShipSidebarTextEntry(sidebar, y, "SENTRIES:", ""));
+				sidebar.RefreshEnemyCounts();
+				Add(new ShipSidebarEntry(sidebar, y));
+			}
+			Add(new ShipSidebarSystemsEntry(sidebar, y));
+
+			enemyOption.ShipSidebar = sidebar;
 		}
 
 		public void CreateCampaignSummary(Campaign campaign, List<DebriefEntry> entries, float width, bool won, out float height, out Vector2 position)
 		{
-			throw new NotImplementedException();
+			float margin = UiMargin * ScreenScale;
+			float y = margin;
+			Color color = won ? UiGreen : UiRed;
+
+			entries.Add(new DebriefEntry(DebriefEntryType.Text, width, color, y, "WAVE", campaign.WaveNumber + "/" + campaign.GetTotalWaves()));
+			y += entries[entries.Count - 1].Height + entries[entries.Count - 1].Spacing;
+
+			entries.Add(new DebriefEntry(DebriefEntryType.Text, width, color, y, "时间", MiscFunc.ConvertTimeToHoursMinutes(campaign.TotalGameTime, 1)));
+			y += entries[entries.Count - 1].Height + entries[entries.Count - 1].Spacing;
+
+			// Money only counts outside arcade runs.
+			if (!campaign.ArcadeMode)
+			{
+				entries.Add(new DebriefMoneyEntry(width, color, y, "收入", campaign.TotalRevenue, false, 0f, true, false));
+				y += entries[entries.Count - 1].Height + entries[entries.Count - 1].Spacing;
+
+				entries.Add(new DebriefGraphEntry(campaign.EarningsGraphData, campaign.WaveGraphData, width, color, y, true));
+				y += entries[entries.Count - 1].Height + entries[entries.Count - 1].Spacing;
+
+				entries.Add(new DebriefMoneyEntry(width, color, y, "银行", campaign.Money, false, 0f, true, false));
+				y += entries[entries.Count - 1].Height + entries[entries.Count - 1].Spacing;
+			}
+
+			entries.Add(new DebriefEntry(DebriefEntryType.Text, width, color, y, "击杀", campaign.Kills.ToString()));
+			y += entries[entries.Count - 1].Height + margin;
+
+			height = y;
+			position = ScreenCenter - new Vector2(width, height) * 0.5f;
 		}
 
 		public string ConvertTimeToMinutesSeconds(int minuteDigits, double seconds, int secondDigits)
 		{
-			throw new NotImplementedException();
+			int minutes = (int)Math.Floor(seconds / 60);
+			int wholeSeconds = (int)Math.Floor(seconds - minutes * 60);
+			return minutes.ToString().PadLeft(minuteDigits, '0') + ":" + wholeSeconds.ToString().PadLeft(secondDigits, '0');
 		}
 
 		#endregion
@@ -785,26 +1055,83 @@ namespace Medusa
 		}
 
 		/// <summary>
-		/// The chosen cursor picture centred on the position. Inside a begun batch.
+		/// The chosen cursor picture centred on the position, in a batch of its own (the HUD draws
+		/// its cursors after its batches end).
 		/// </summary>
 		public void DrawCursor(Color color, Vector2 position)
 		{
+			SpriteBatch.Begin();
 			SpriteBatch.Draw(UIDict.Texture, position, Cursor.Location, color, 0, new Vector2(Cursor.Width, Cursor.Height) * 0.5f, ScreenScale, SpriteEffects.None, 0);
+			SpriteBatch.End();
 		}
 
+		/// <summary>
+		/// A bordered box with the item's name over its wrapped description and, with showStats,
+		/// the ammo it comes with. Returns the box's height.
+		/// </summary>
 		public float DrawItemInfoPanel(GameObjectClass item, Vector2 position, float width, float alpha, bool isGlow, bool showStats)
 		{
-			throw new NotImplementedException();
+			SpriteFont font = Fonts.VCR_28;
+			float margin = UiMargin * ScreenScale;
+			float titleScale = 0.8f * ScreenScale;
+			float textScale = 0.5f * ScreenScale;
+			Color color = (isGlow ? UiGreen : Color.White) * alpha;
+
+			string title = item.Displayname.ToUpper();
+			string text = MiscFunc.textWrap(font, item.ItemInfo, width - margin * 2, textScale);
+			float textY = margin + font.MeasureString(title).Y * titleScale + margin * 0.5f;
+			float statsY = textY + font.MeasureString(text).Y * textScale;
+			bool hasStats = showStats && item.AmmoBoxQuantity > 0 && !item.AmmoAsPercent;
+			float height = statsY + (hasStats ? font.MeasureString("M").Y * textScale : 0) + margin;
+
+			DrawBorderedBox(position.X, position.Y, width, height, color, (int)(5 * ScreenScale), !isGlow);
+			if (!isGlow)
+				DrawScanlines(position.X, position.Y, width, height, 0.1f, alpha);
+
+			SpriteBatch.DrawString(font, title, position + new Vector2(margin, margin), color, 0, Vector2.Zero, titleScale, SpriteEffects.None, 0);
+			SpriteBatch.DrawString(font, text, position + new Vector2(margin, textY), color, 0, Vector2.Zero, textScale, SpriteEffects.None, 0);
+			if (hasStats)
+				DrawSplitText(position.X + margin, position.Y + statsY, width - margin * 2, item.AmmoName + ":", "x" + (item.StartingAmmoBoxes * item.AmmoBoxQuantity), textScale, textScale, color);
+
+			return height;
 		}
 
+		/// <summary>
+		/// Draws the enemy's sidebar, building it the first time it is shown.
+		/// </summary>
 		public void DrawShipSidebar(EnemyOption enemyOption, bool isGlow, float alpha)
 		{
-			throw new NotImplementedException();
+			if (enemyOption == null)
+				return;
+
+			if (enemyOption.ShipSidebar == null)
+				CreateShipSidebar(enemyOption);
+
+			enemyOption.ShipSidebar.Alpha = alpha;
+			enemyOption.ShipSidebar.Draw(isGlow);
 		}
 
 		public void DrawMissionTrack(bool isGlow, float alpha)
 		{
-			throw new NotImplementedException();
+			// One mark per wave along the top of the screen, filled up to the current wave.
+			int totalWaves = CurrentCampaign.GetTotalWaves();
+			float width = 600 * ScreenScale;
+			float height = 20 * ScreenScale;
+			int border = (int)(5 * ScreenScale);
+			Vector2 pos = new Vector2(ScreenCenter.X - width * 0.5f, UiMargin * ScreenScale);
+			Color color = (isGlow ? UiGreen : Color.White) * alpha;
+			float fill = Math.Min((float)CurrentCampaign.WaveNumber / totalWaves, 1f);
+
+			DrawBorderedBox(pos.X, pos.Y, width, height, color, border, !isGlow);
+			SpriteBatch.Draw(UIDict.Texture, new Rectangle((int)pos.X, (int)pos.Y, (int)(width * fill), (int)height), Pixel.Location, color);
+			for (int i = 1; i < totalWaves; i++)
+			{
+				SpriteBatch.Draw(UIDict.Texture, new Rectangle((int)(pos.X + width * i / totalWaves), (int)pos.Y, border, (int)height), Pixel.Location, color * 0.5f);
+			}
+
+			string text = "WAVE " + CurrentCampaign.WaveNumber + "/" + totalWaves;
+			float textScale = 0.6f * ScreenScale;
+			SpriteBatch.DrawString(Fonts.VCR_28, text, new Vector2(pos.X, pos.Y + height + border), color, 0, Vector2.Zero, textScale, SpriteEffects.None, 0);
 		}
 
 		#endregion

@@ -1,0 +1,110 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using Microsoft.Xna.Framework;
+using Xunit;
+
+namespace Medusa.Tests
+{
+	public class CampaignTests
+	{
+		static ScreenManager screenManager { get { return StartupTests.Loaded(); } }
+
+		[Fact]
+		public void WavesTakeTheShipOptionsOfTheirTierAndTheLastWaveOneMothership()
+		{
+			// The shipped settings: three enemies a wave, tier 2 from wave 3.
+			screenManager.CurrentCampaign = new Campaign { TotalWaves = 7, WaveNumber = 3 };
+			screenManager.LastEnemyOption = null;
+
+			CryptarkGame.GenerateWave(Vector2.Zero);
+			screenManager.CurrentCampaign.WaveNumber = 7;
+			CryptarkGame.GenerateWave(new Vector2(2000, 0));
+
+			List<Wave> waves = screenManager.CurrentCampaign.Waves;
+			Assert.Equal(3, waves[0].Enemies.Count);
+			Assert.All(waves[0].Enemies, enemy => Assert.Equal(2, enemy.ShipOption.Tier));
+			Assert.All(waves[0].Enemies, enemy => Assert.Contains("core_2", enemy.IncludedSystems));
+			EnemyOption mothership = Assert.Single(waves[1].Enemies);
+			Assert.True(mothership.ShipOption.Mothership);
+			Assert.Equal(1500, mothership.Money);
+			Assert.Equal(new Vector2(2500, 0), mothership.MapPosition);
+		}
+
+		[Fact]
+		public void ASavedCampaignContinuesAtItsWaveWithItsSuitAndArtifacts()
+		{
+			Classes.CharacterClasses["Players\\Tester"] = new CharacterClass { Classfile = "Players\\Tester" };
+			var enemy = new EnemyOption { Seed = 5, ShipOption = new ShipOption(), ShipClass = new ShipClass(), Objectives = new List<AdditionalObjective> { new AdditionalObjective { Artifact = true, ArtifactClassName = "Story\\starchart" } } };
+			screenManager.CurrentCampaign = new Campaign { CampaignSlotIndex = 7, WaveNumber = 4, Money = 321 };
+			screenManager.CurrentCampaign.Waves.Add(new Wave(Vector2.One, new List<EnemyOption> { enemy }));
+			screenManager.CurrentCampaign.ActivePlayerProperties.Add(new PlayerProperties { SelectedClassName = "Players\\Tester" });
+
+			screenManager.SaveGame();
+			Campaign loaded = screenManager.LoadCampaign(7);
+			File.Delete(ScreenManager.CampaignSavePath(7));
+
+			Assert.Equal(4, loaded.WaveNumber);
+			Assert.Equal(321, loaded.Money);
+			Assert.Same(Classes.CharacterClasses["Players\\Tester"], loaded.ActivePlayerProperties[0].SelectedClass);
+			Assert.Same(Classes.ArtifactClasses["Story\\starchart"], loaded.Waves[0].Enemies[0].Objectives[0].ArtifactClass);
+		}
+
+		[Fact]
+		public void UnlockingASuitAndASkinSpendsArtifactsAndSavesTheProfile()
+		{
+			Profile profile = screenManager.Profile;
+			screenManager.Profile = new Profile();
+			screenManager.Profile.ArtifactSave.UnlockedArtifacts.AddRange(new[] { "a", "b", "c" });
+
+			screenManager.UnlockCharacter(new CharacterClass { PlayerType = PlayerType.Enforcer, ArtifactCost = 2 });
+			screenManager.UnlockCharacterSkin("suit_enforcer_02");
+
+			ArtifactSave saved = ProjectMercury.Util.DeserializeObject<Profile>(ScreenManager.ProfilePath).ArtifactSave;
+			screenManager.Profile = profile;
+			screenManager.SaveProfile();
+			Assert.Equal(0, saved.CurrentArtifactCount);
+			Assert.Contains(PlayerType.Enforcer, saved.UnlockedCharacters);
+			Assert.Contains("suit_enforcer_02", saved.UnlockedSkins);
+		}
+	
+		/// <summary>
+		/// The debrief the star map opens after a level, made as EnemySelect.LoadContent makes it.
+		/// </summary>
+		static void Debrief(bool victory)
+		{
+			var enemySelect = (EnemySelect)RuntimeHelpers.GetUninitializedObject(typeof(EnemySelect));
+			enemySelect.ScreenManager = screenManager;
+			enemySelect.LastLevelVictory = victory;
+			typeof(EnemySelect).GetMethod("StartDebrief", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(enemySelect, null);
+		}
+
+		[Fact]
+		public void ADebriefPaysRewardTimeAndObjectiveBonusesIntoTheBankAndALossCostsThePilotsRecovery()
+		{
+			ScreenManager sm = screenManager;
+			Engine.instance = new CryptarkGame("test") { LoadoutConfirmedTime = 50 };
+			sm.LastEnemyOption = new EnemyOption
+			{
+				Money = 300, GoalTime = 100, ShipOption = new ShipOption { Bounty = 400 }, ShipClass = new ShipClass(),
+				Objectives = new List<AdditionalObjective> { new AdditionalObjective { NoStations = true, Money = 40, Complete = true } },
+			};
+			screenManager.CurrentCampaign = new Campaign { Money = 500 };
+
+			Debrief(true);
+			// 300 reward, half of it again for half the goal time left, 40 for the objective and
+			// a quarter of the bounty for all objectives.
+			Assert.Equal(500 + 300 + 150 + 40 + 100, screenManager.CurrentCampaign.Money);
+			Assert.Equal(590, screenManager.CurrentCampaign.TotalRevenue);
+
+			Debrief(false);
+			Assert.Equal(1090 - 100, screenManager.CurrentCampaign.Money);
+
+			// The game the other tests load is left without this level and its transmissions.
+			sm.LastEnemyOption = null;
+			Engine.instance = null;
+			sm.DialogEvents.Clear();
+		}
+	}
+}
