@@ -30,6 +30,7 @@ namespace Medusa.Tests
 			Assert.True(mothership.ShipOption.Mothership);
 			Assert.Equal(1500, mothership.Money);
 			Assert.Equal(new Vector2(2500, 0), mothership.MapPosition);
+			screenManager.CurrentCampaign = null;
 		}
 
 		[Fact]
@@ -44,6 +45,8 @@ namespace Medusa.Tests
 			screenManager.SaveGame();
 			Campaign loaded = screenManager.LoadCampaign(7);
 			File.Delete(ScreenManager.CampaignSavePath(7));
+			// A level the other tests load would take this campaign's player.
+			screenManager.CurrentCampaign = null;
 
 			Assert.Equal(4, loaded.WaveNumber);
 			Assert.Equal(321, loaded.Money);
@@ -101,9 +104,11 @@ namespace Medusa.Tests
 			Debrief(false);
 			Assert.Equal(1090 - 100, screenManager.CurrentCampaign.Money);
 
-			// The game the other tests load is left without this level and its transmissions.
+			// The game the other tests load is left without this campaign, level and transmissions.
+			sm.CurrentCampaign = null;
 			sm.LastEnemyOption = null;
 			Engine.instance = null;
+			CryptarkGame.instance_crypt = null;
 			sm.DialogEvents.Clear();
 		}
 	}
