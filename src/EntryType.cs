@@ -36,6 +36,7 @@ namespace Medusa
 		ContinueGame,
 		GameHistory,
 		Arcade,
+		Finale,
 		Map,
 		AbandonMission,
 		RestartLevel,

@@ -279,9 +279,10 @@ namespace Medusa
 					break;
 				case EntryType.NewGame:
 				case EntryType.Arcade:
+				case EntryType.Finale:
 					ScreenManager.PlayUISound("UI_ST_Menu_StartGame");
 					ScreenManager.ExitAllScreens();
-					ScreenManager.AddScreen(new NewGameScreen(new NewGameProperties { CampaignSlotIndex = entry.CampaignSlotIndex, NumPlayers = entry.IsCoop ? 2 : 1 }, entry.Type == EntryType.Arcade));
+					ScreenManager.AddScreen(new NewGameScreen(new NewGameProperties { CampaignSlotIndex = entry.CampaignSlotIndex, NumPlayers = entry.IsCoop ? 2 : 1 }, entry.Type == EntryType.Arcade, entry.Type == EntryType.Finale));
 					break;
 				case EntryType.RestartCampaign:
 					Campaign campaign = ScreenManager.CurrentCampaign;
@@ -601,6 +602,10 @@ namespace Medusa
 			AddSubmenuEntry(menu, "合作", (title, callback) => CreateSlotMenu(title, callback, EntryType.NewGame, true));
 			AddSubmenuEntry(menu, "历史", (title, callback) => CreateSlotMenu(title, callback, EntryType.GameHistory, false));
 			AddEntry(menu, "街机", EntryType.Arcade);
+			// The finale opens once a campaign or an arcade run has beaten its mothership.
+			Profile profile = ScreenManager.instance.Profile;
+			if (profile.CampaignComplete || profile.RoguemodeComplete)
+				AddEntry(menu, "终局", EntryType.Finale);
 			AddEntry(menu, "神器", EntryType.ViewArtifacts);
 			AddSubmenuEntry(menu, "选项", CreateIngameOptionsMenu);
 			AddEntry(menu, "退出", EntryType.Exit).SelectOnExit = true;

@@ -6,18 +6,20 @@ namespace Medusa
 {
 	/// <summary>
 	/// Starts a new campaign from the campaign definition: in the slot the properties name, or,
-	/// for an arcade run, in none. On its first update it hands over to the star map with the
-	/// intro and the suit select.
+	/// for an arcade run or the finale (an arcade run of its one ship), in none. On its first
+	/// update it hands over to the star map with the intro and the suit select.
 	/// </summary>
 	public class NewGameScreen : GameScreen
 	{
 		private readonly NewGameProperties properties;
 		private readonly bool arcadeMode;
+		private readonly bool finale;
 
-		public NewGameScreen(NewGameProperties properties, bool arcadeMode = false)
+		public NewGameScreen(NewGameProperties properties, bool arcadeMode = false, bool finale = false)
 		{
 			this.properties = properties;
-			this.arcadeMode = arcadeMode;
+			this.arcadeMode = arcadeMode || finale;
+			this.finale = finale;
 		}
 
 		public override void Update(GameTime gameTime, bool otherScreenHasFocus, bool coveredByOtherScreen)
@@ -28,6 +30,7 @@ namespace Medusa
 
 			Campaign campaign = SerializeHelper.CloneObject(ScreenManager.Campaigns[0]);
 			campaign.ArcadeMode = arcadeMode;
+			campaign.Finale = finale;
 			campaign.CampaignSlotIndex = arcadeMode ? -1 : properties.CampaignSlotIndex;
 			// Arcade waves count from 1 (see Campaign.GetTotalWaves).
 			campaign.WaveNumber = arcadeMode ? 1 : 0;
