@@ -23,7 +23,7 @@ namespace Medusa
             //Iterate through all the levels
             foreach (string Level in ScreenManager.Levels)
             {
-                string levelpath = "Content\\Levels\\" + Level + ".xml";
+                string levelpath = "Content/Levels/" + Level + ".xml";
                 // A failure on one level is logged and the loop goes on to the next level.
                 try
                 {

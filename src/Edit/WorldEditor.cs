@@ -281,7 +281,7 @@ namespace Medusa.Edit
 
             prefab.Entities = Editor.SelectedEntities.ToArray();
 
-            string FilePathName = "Content\\Prefabs\\" + Prefabfolder + "\\" + lname + ".xml";
+            string FilePathName = "Content/Prefabs/" + Prefabfolder + "/" + lname + ".xml";
 
             FileStream serfs = File.Open(FilePathName, FileMode.Create);
             XmlSerializer ser = Util.GetXmlSerializer<Prefab>();
@@ -307,7 +307,7 @@ namespace Medusa.Edit
 
             // GetFiles throws if this folder is missing, so each layer folder has to exist under
             // Content\Prefabs.
-            var dirInfo = new DirectoryInfo("Content\\Prefabs\\" + Prefabfolder + "\\");
+            var dirInfo = Util.GetDirectoryInfo("Content\\Prefabs\\" + Prefabfolder + "\\");
 
             List<FileInfo> files = new List<FileInfo>();
 
@@ -526,7 +526,7 @@ namespace Medusa.Edit
                 ClipboardText = Regex.Replace(ClipboardText, @"^\s+$[\r\n]*", string.Empty, RegexOptions.Multiline);
 
                 Thread thread = new Thread(new ThreadStart(SetClipboardText));
-                thread.SetApartmentState(ApartmentState.STA);
+                thread.TrySetApartmentState(ApartmentState.STA);
                 thread.Start();
             };
 
@@ -563,8 +563,8 @@ namespace Medusa.Edit
         [STAThread]
         private void SetClipboardText()
         {
-            // Clipboard access needs an STA thread, which is why this runs on its own thread with
-            // its apartment set to STA.
+            // Clipboard access needs an STA thread on Windows, which is why this runs on its own
+            // thread with its apartment set to STA where the platform has apartments.
             System.Windows.Forms.Clipboard.SetText(ClipboardText);
             Engine.instance.AddConsoleText("Light Info Copied to Clipboard");
         }
