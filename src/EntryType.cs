@@ -39,5 +39,7 @@ namespace Medusa
 		AbandonMission,
 		RestartLevel,
 		Exit,
+		EditLevel,
+		LevelsOperation,
 	}
 }

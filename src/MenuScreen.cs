@@ -258,6 +258,14 @@ namespace Medusa
 				case EntryType.Exit:
 					ScreenManager.Game.Exit();
 					break;
+				case EntryType.EditLevel:
+					ScreenManager.PlayUISound("UI_ST_Menu_SelectA");
+					ScreenManager.AddScreen(new Medusa.Edit.Editor(entry.Tag));
+					break;
+				case EntryType.LevelsOperation:
+					ScreenManager.PlayUISound("UI_ST_Menu_SelectA");
+					Levels.PerformLevelsOperation(ScreenManager);
+					break;
 				default:
 					ChangeSetting(entry, 1);
 					break;
@@ -549,10 +557,27 @@ namespace Medusa
 			AddSubmenuEntry(menu, "历史", (title, callback) => CreateSlotMenu(title, callback, EntryType.GameHistory, false));
 			AddEntry(menu, "神器", EntryType.ViewArtifacts);
 			AddSubmenuEntry(menu, "选项", CreateIngameOptionsMenu);
+			if (ScreenManager.instance.GameConfig.DeveloperMode)
+				AddSubmenuEntry(menu, "编辑器", CreateLevelsMenu);
 			AddEntry(menu, "退出", EntryType.Exit).SelectOnExit = true;
 
 			menu.CalculatePosition(false);
 			return menu;
+		}
+
+		/// <summary>
+		/// Developer mode: one entry per level (named by its Tag) that opens it in the editor, and
+		/// one that rewrites every level file.
+		/// </summary>
+		private static MenuScreen CreateLevelsMenu(MenuEntry title, Action<MenuScreen> callback)
+		{
+			MenuScreen menu = NewSubmenu(title);
+			foreach (string level in ScreenManager.instance.Levels)
+			{
+				AddEntry(menu, level, EntryType.EditLevel).Tag = level;
+			}
+			AddEntry(menu, "重写关卡文件", EntryType.LevelsOperation);
+			return FinishSubmenu(menu, callback);
 		}
 
 		/// <summary>

@@ -86,8 +86,25 @@ namespace Medusa.Edit
 
 		#region Input
 
-		public override void HandleInput(InputHelper input, GameTime gameTime)
+		/// <summary>
+		/// Escape leaves the editor, unless a text box of the GUI has the keys.
+		/// </summary>
+		public override bool CanPlayerOpenIngameMenu()
 		{
+			return Gui.Screen.FocusedControl == null;
+		}
+
+		public override void IngameMenu()
+		{
+			ExitScreen();
+		}
+
+		/// <summary>
+		/// The editing runs here, under the physics lock, as it adds, removes and reshapes bodies.
+		/// </summary>
+		public override void PhysicsThreadLocked()
+		{
+			InputHelper input = InputHelper.instance;
 			Gui.Update();
 
 			Point mouse = new Point(input.MouseState.X, input.MouseState.Y);
@@ -101,14 +118,7 @@ namespace Medusa.Edit
 
 			// Keys go to a focused text box instead.
 			if (Gui.Screen.FocusedControl == null)
-			{
-				if (input.IsNewKeyPress(Keys.Escape))
-				{
-					ExitScreen();
-					return;
-				}
 				HandleKeys(input, mouseWorld);
-			}
 
 			int wheel = input.MouseState.ScrollWheelValue - input.PreviousMouseState.ScrollWheelValue;
 			if (wheel != 0 && !overGui)
@@ -331,6 +341,13 @@ namespace Medusa.Edit
 			ent.Body.SetTransform(ref ent.Position, ent.Rotation);
 			SetupBody(ent);
 			UpdateEntityGrid(ent);
+			// A waypoint is filed under the cell of its position only.
+			if (ent.Type == EntityType.OBJECT && WaypointList.Contains(ent.GameObject))
+			{
+				foreach (List<GameObject> cell in WaypointGrid.Values)
+					cell.Remove(ent.GameObject);
+				UpdateWaypointGrid(ent.GameObject);
+			}
 		}
 
 		#endregion
@@ -502,7 +519,7 @@ namespace Medusa.Edit
 		/// </summary>
 		public void SaveLevel()
 		{
-			LevelSection.Entities = Entities.FindAll(ent => ent.Parent == null).ToArray();
+			LevelSection.Entities = Entities.ToArray();
 			LevelSection.Width = WorldEditor.Width;
 			LevelSection.Height = WorldEditor.Height;
 
