@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using ProjectMercury;
+using TexturePackingRuntime;
 
 namespace Medusa
 {
@@ -31,6 +32,13 @@ namespace Medusa
 
 				GameObjectClass gameObjectClass = Util.DeserializeObject<GameObjectClass>(ClassPath("Classes", classfile));
 				gameObjectClass.Classfile = classfile;
+				// The class's pictures in UIDict go by its key: "Hud\<key>" and "Map\<key>".
+				TextureDictionary ui = ScreenManager.instance.UIDict;
+				TextureBounds picture;
+				if (ui != null && ui.TextureCollection.TryGetValue("Hud\\" + classfile, out picture))
+					gameObjectClass.HudTexture = picture;
+				if (ui != null && ui.TextureCollection.TryGetValue("Map\\" + classfile, out picture))
+					gameObjectClass.MinimapTexture = picture;
 				GameObjectClasses[classfile] = gameObjectClass;
 			}
 		}
