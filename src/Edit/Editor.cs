@@ -289,7 +289,7 @@ namespace Medusa.Edit
 					ent.Height *= scale.Y;
 					if (ent.Type == EntityType.BRUSH && ent.Brush.PolygonPoints != null)
 					{
-						for (int i = 0; i < ent.Brush.PolygonPoints.Count; i++)
+						for (int i = 0; i < ent.Brush.PolygonPoints.Length; i++)
 							ent.Brush.PolygonPoints[i] *= scale;
 					}
 					UpdateEntity(ent, true);
@@ -373,7 +373,7 @@ namespace Medusa.Edit
 			{
 				SaveUndoState(SelectedEntities);
 				float w = brush.Width / 2, h = brush.Height / 2;
-				brush.PolygonPoints = new List<Vector2> { new Vector2(-w, -h), new Vector2(w, -h), new Vector2(w, h), new Vector2(-w, h) };
+				brush.PolygonPoints = new[] { new Vector2(-w, -h), new Vector2(w, -h), new Vector2(w, h), new Vector2(-w, h) };
 				UpdateEntity(brush, true);
 			}
 			VertexEditing = brush;
@@ -630,11 +630,11 @@ namespace Medusa.Edit
 			}
 			foreach (Entity ent in SelectedEntities)
 			{
-				List<Vector2> outline = ent.Type == EntityType.BRUSH && ent.Brush.PolygonPoints != null ? ent.Brush.PolygonPoints :
-					new List<Vector2> { new Vector2(-ent.Width, -ent.Height) / 2, new Vector2(ent.Width, -ent.Height) / 2, new Vector2(ent.Width, ent.Height) / 2, new Vector2(-ent.Width, ent.Height) / 2 };
-				for (int i = 0; i < outline.Count; i++)
+				Vector2[] outline = ent.Type == EntityType.BRUSH && ent.Brush.PolygonPoints != null ? ent.Brush.PolygonPoints :
+					new[] { new Vector2(-ent.Width, -ent.Height) / 2, new Vector2(ent.Width, -ent.Height) / 2, new Vector2(ent.Width, ent.Height) / 2, new Vector2(-ent.Width, ent.Height) / 2 };
+				for (int i = 0; i < outline.Length; i++)
 				{
-					DrawLine(ent.Position + Util.RotateZ(outline[i], ent.Rotation), ent.Position + Util.RotateZ(outline[(i + 1) % outline.Count], ent.Rotation), Color.Yellow, 2);
+					DrawLine(ent.Position + Util.RotateZ(outline[i], ent.Rotation), ent.Position + Util.RotateZ(outline[(i + 1) % outline.Length], ent.Rotation), Color.Yellow, 2);
 				}
 			}
 			if (EditorVertices != null)
