@@ -42,7 +42,8 @@ namespace Medusa.Edit
 
 		/// <summary>
 		/// The entity the mouse holds while moving, rotating or scaling the selection, with the
-		/// mouse position, its own position and size when it was grabbed.
+		/// mouse position, its own position and size when it was grabbed (the position is the
+		/// vertex's when a vertex is held).
 		/// </summary>
 		private Entity grabbed;
 		private Vector2 grabMouse;
@@ -54,6 +55,9 @@ namespace Medusa.Edit
 			instance_editor = this;
 			this.Levelname = Levelname;
 			this.GameType = GameType.Editor;
+			// Leaving takes the editor off at once, from its input, and not in the middle of its
+			// update.
+			TransitionOffTime = TimeSpan.Zero;
 			// The settings window's grid list starts on "50".
 			SnapToGrid = ConvertUnits.ToSimUnits(50);
 			UndoStates = new List<SavedChanges>();
@@ -64,6 +68,10 @@ namespace Medusa.Edit
 		public override void LoadContent()
 		{
 			base.LoadContent();
+
+			// The view opens on the whole level, whose centre is (Width / 2, -Height / 2).
+			Camera.MoveCamera(new Vector2(LevelSection.Width / 2, -LevelSection.Height / 2));
+			Camera.Zoom = Math.Min(ScreenManager.ScreenSize.X / ConvertUnits.ToDisplayUnits(LevelSection.Width), ScreenManager.ScreenSize.Y / ConvertUnits.ToDisplayUnits(LevelSection.Height));
 
 			// The settings window's lists start on the Game layer and on "All".
 			World.SelectLayer = Layer.GAME;
@@ -248,7 +256,8 @@ namespace Medusa.Edit
 		{
 			if (Mouse_Moving)
 			{
-				Vector2 delta = Snap(grabPosition + mouseWorld - grabMouse) - grabbed.Position;
+				// The selection moves in whole grid steps, so a click alone leaves it in place.
+				Vector2 delta = grabPosition + Snap(mouseWorld - grabMouse) - grabbed.Position;
 				foreach (Entity ent in SelectedEntities)
 				{
 					ent.Position += delta;
@@ -280,8 +289,8 @@ namespace Medusa.Edit
 				Vector2 from = Util.RotateZ(grabMouse - grabPosition, -OriginalRotation);
 				Vector2 to = Util.RotateZ(mouseWorld - grabPosition, -OriginalRotation);
 				Vector2 size = grabSize;
-				if (Math.Abs(from.X) > 0.01f) size.X = Math.Max(Snap(grabSize.X * Math.Abs(to.X / from.X)), 0.1f);
-				if (Math.Abs(from.Y) > 0.01f) size.Y = Math.Max(Snap(grabSize.Y * Math.Abs(to.Y / from.Y)), 0.1f);
+				if (Math.Abs(from.X) > 0.01f) size.X = Math.Max(grabSize.X * Math.Abs(to.X / from.X), 0.1f);
+				if (Math.Abs(from.Y) > 0.01f) size.Y = Math.Max(grabSize.Y * Math.Abs(to.Y / from.Y), 0.1f);
 				Vector2 scale = size / new Vector2(grabbed.Width, grabbed.Height);
 				foreach (Entity ent in SelectedEntities)
 				{
@@ -391,6 +400,8 @@ namespace Medusa.Edit
 				{
 					SaveUndoState(SelectedEntities);
 					EditorVertices_Selected = vertex;
+					grabMouse = mouseWorld;
+					grabPosition = vertex;
 					return;
 				}
 			}
@@ -399,7 +410,7 @@ namespace Medusa.Edit
 		private void MoveVertex(Vector2 mouseWorld)
 		{
 			int index = EditorVertices.IndexOf(EditorVertices_Selected);
-			Vector2 vertex = Snap(mouseWorld);
+			Vector2 vertex = grabPosition + Snap(mouseWorld - grabMouse);
 			EditorVertices[index] = vertex;
 			EditorVertices_Selected = vertex;
 			VertexEditing.PolygonPoints[index] = Util.RotateZ(vertex - VertexEditing.Position, -VertexEditing.Rotation);
@@ -609,7 +620,7 @@ namespace Medusa.Edit
 
 		/// <summary>
 		/// Over the level: icons for lights, particle and sound entities, outlines of the selection
-		/// and the vertices being edited; then the GUI.
+		/// and the vertices being edited; then the console text and the GUI.
 		/// </summary>
 		public override void Draw(GameTime gameTime)
 		{
@@ -648,6 +659,7 @@ namespace Medusa.Edit
 			}
 			Spritebatch.End();
 
+			DrawConsole(gameTime, false);
 			Gui.Draw();
 		}
 

@@ -519,7 +519,9 @@ namespace Medusa.Edit
 
                 ClipboardText = textWriter.ToString();
 
-                int charsToSkip = 3;
+                // Skips the declaration and the root line (with its namespaces), and where the new
+                // line is "\r\n" the empty piece the split leaves between them.
+                int charsToSkip = Environment.NewLine.Length + 1;
                 var lines = ClipboardText.Split(Environment.NewLine.ToCharArray()).Skip(charsToSkip).ToArray();
                 ClipboardText = "<ClassLighting>\n" + string.Join(Environment.NewLine, lines);
 
