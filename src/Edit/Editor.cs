@@ -43,12 +43,13 @@ namespace Medusa.Edit
 		/// <summary>
 		/// The entity the mouse holds while moving, rotating or scaling the selection, with the
 		/// mouse position, its own position and size when it was grabbed (the position is the
-		/// vertex's when a vertex is held).
+		/// vertex's when a vertex is held), and whether the grab has changed anything yet.
 		/// </summary>
 		private Entity grabbed;
 		private Vector2 grabMouse;
 		private Vector2 grabPosition;
 		private Vector2 grabSize;
+		private bool grabChanged;
 
 		public Editor(string Levelname)
 		{
@@ -214,8 +215,8 @@ namespace Medusa.Edit
 			if (ent == null || !SelectedEntities.Contains(ent))
 				return;
 
-			SaveUndoState(SelectedEntities);
 			grabbed = ent;
+			grabChanged = false;
 			grabMouse = mouseWorld;
 			grabPosition = ent.Position;
 			grabSize = new Vector2(ent.Width, ent.Height);
@@ -258,6 +259,9 @@ namespace Medusa.Edit
 			{
 				// The selection moves in whole grid steps, so a click alone leaves it in place.
 				Vector2 delta = grabPosition + Snap(mouseWorld - grabMouse) - grabbed.Position;
+				if (delta == Vector2.Zero)
+					return;
+				BeginChange();
 				foreach (Entity ent in SelectedEntities)
 				{
 					ent.Position += delta;
@@ -274,6 +278,9 @@ namespace Medusa.Edit
 					angle = (float)Math.Round(angle / step) * step;
 				}
 				float delta = angle - grabbed.Rotation;
+				if (delta == 0)
+					return;
+				BeginChange();
 				// The selection turns as one piece about the grabbed entity.
 				foreach (Entity ent in SelectedEntities)
 				{
@@ -292,6 +299,9 @@ namespace Medusa.Edit
 				if (Math.Abs(from.X) > 0.01f) size.X = Math.Max(grabSize.X * Math.Abs(to.X / from.X), 0.1f);
 				if (Math.Abs(from.Y) > 0.01f) size.Y = Math.Max(grabSize.Y * Math.Abs(to.Y / from.Y), 0.1f);
 				Vector2 scale = size / new Vector2(grabbed.Width, grabbed.Height);
+				if (scale == Vector2.One)
+					return;
+				BeginChange();
 				foreach (Entity ent in SelectedEntities)
 				{
 					ent.Width *= scale.X;
@@ -304,6 +314,16 @@ namespace Medusa.Edit
 					UpdateEntity(ent, true);
 				}
 			}
+		}
+
+		/// <summary>
+		/// The first change after a grab keeps the undo step, so a click alone adds none.
+		/// </summary>
+		private void BeginChange()
+		{
+			if (!grabChanged)
+				SaveUndoState(SelectedEntities);
+			grabChanged = true;
 		}
 
 		private static float Angle(Vector2 v)
@@ -398,8 +418,8 @@ namespace Medusa.Edit
 				// Within 8 pixels of the screen.
 				if (Vector2.Distance(vertex, mouseWorld) < ConvertUnits.ToSimUnits(8) / Camera.Zoom)
 				{
-					SaveUndoState(SelectedEntities);
 					EditorVertices_Selected = vertex;
+					grabChanged = false;
 					grabMouse = mouseWorld;
 					grabPosition = vertex;
 					return;
@@ -411,6 +431,9 @@ namespace Medusa.Edit
 		{
 			int index = EditorVertices.IndexOf(EditorVertices_Selected);
 			Vector2 vertex = grabPosition + Snap(mouseWorld - grabMouse);
+			if (vertex == EditorVertices_Selected)
+				return;
+			BeginChange();
 			EditorVertices[index] = vertex;
 			EditorVertices_Selected = vertex;
 			VertexEditing.PolygonPoints[index] = Util.RotateZ(vertex - VertexEditing.Position, -VertexEditing.Rotation);
@@ -490,12 +513,12 @@ namespace Medusa.Edit
 			if (SelectedEntities.Count == 0)
 				return;
 			SaveUndoState(SelectedEntities);
-			foreach (Entity ent in SelectedEntities)
+			// Removing an entity also takes it out of the selection.
+			foreach (Entity ent in SelectedEntities.ToArray())
 			{
 				RemovedEntities.Add(ent.ID);
 				RemoveEntity(ent, true);
 			}
-			SelectedEntities.Clear();
 		}
 
 		#endregion
