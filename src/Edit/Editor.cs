@@ -643,7 +643,7 @@ namespace Medusa.Edit
 
 		/// <summary>
 		/// Over the level: icons for lights, particle and sound entities, outlines of the selection
-		/// and the vertices being edited; then the console text and the GUI.
+		/// and the vertices being edited; then the GUI.
 		/// </summary>
 		public override void Draw(GameTime gameTime)
 		{
@@ -682,7 +682,6 @@ namespace Medusa.Edit
 			}
 			Spritebatch.End();
 
-			DrawConsole(gameTime, false);
 			Gui.Draw();
 		}
 
