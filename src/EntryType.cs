@@ -41,5 +41,7 @@ namespace Medusa
 		AbandonMission,
 		RestartLevel,
 		Exit,
+		EditLevel,
+		LevelsOperation,
 	}
 }
