@@ -307,16 +307,24 @@ namespace Medusa
 				else
 				{
 					string textureName = "GameObjects\\" + obj.Classfile;
-					if (ScreenManager.TextureNames.Contains(textureName))
+					if (ContentExists(textureName))
 					{
 						obj.Texture = ScreenManager.LevelContentManager.Load<Texture2D>(textureName);
-						obj.NormalmapTexture = ScreenManager.TextureNames.Contains(textureName + "_norm") ? ScreenManager.LevelContentManager.Load<Texture2D>(textureName + "_norm") : ScreenManager.BlankNormal;
+						obj.NormalmapTexture = ContentExists(textureName + "_norm") ? ScreenManager.LevelContentManager.Load<Texture2D>(textureName + "_norm") : ScreenManager.BlankNormal;
 					}
 					Ent.Draw = LevelObjects.DrawGameObject;
 				}
 				if (!String.IsNullOrEmpty(obj.Class.AmbientSound))
 					Ent.Update += LevelObjects.ObjectAmbientSoundUpdate;
 			}
+		}
+
+		/// <summary>
+		/// Whether the content folder holds the asset (a name as Content.Load takes it).
+		/// </summary>
+		private static bool ContentExists(string assetName)
+		{
+			return System.IO.File.Exists(System.IO.Path.Combine("Content", assetName.Replace('\\', '/') + ".xnb"));
 		}
 
 		public virtual void SetCollision(Body body)

@@ -227,13 +227,16 @@ namespace Medusa
                 {
                     if (ScreenManager.Levels.Contains(ScreenManager.ExecArgs[1]))
                     {
-                        // The level is played in a copy of the first campaign, with one player of
-                        // the default properties (the level needs them for the player it holds).
-                        ScreenManager.CurrentCampaign = Medusa.Physics.Common.SerializeHelper.CloneObject(ScreenManager.Campaigns[0]);
-                        ScreenManager.CurrentCampaign.ActivePlayerProperties.Add(new PlayerProperties());
                         // The level equips its loadout on its first frame, before the preload
                         // thread below could register the classes it names.
                         ScreenManager.PreloadInGameContent();
+                        // The level is played in a copy of the first campaign, with one player of
+                        // the default suit and its start loadout (the level needs them for the
+                        // player it holds).
+                        ScreenManager.CurrentCampaign = Medusa.Physics.Common.SerializeHelper.CloneObject(ScreenManager.Campaigns[0]);
+                        PlayerProperties player = new PlayerProperties();
+                        ScreenManager.SelectPlayerClass(Classes.CharacterClasses[player.SelectedClassName], player, null);
+                        ScreenManager.CurrentCampaign.ActivePlayerProperties.Add(player);
                         ScreenManager.AddScreen(new CryptarkGame(ScreenManager.ExecArgs[1], false));
                     }
                 }
