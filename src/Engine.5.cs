@@ -23,6 +23,11 @@ namespace Medusa
 		/// </summary>
 		private Dictionary<Entity, List<long>> EntityGridKeys = new Dictionary<Entity, List<long>>();
 		private HashSet<Entity> OnScreenSpatialSet = new HashSet<Entity>();
+		/// <summary>
+		/// Set by the physics thread once it has taken its step, cleared by the update that hands
+		/// it the next one.
+		/// </summary>
+		private bool PhysicsStepDone;
 		private AudioEmitter SoundEmitter = new AudioEmitter();
 
 		#region Screen
@@ -183,18 +188,18 @@ namespace Medusa
 		/// <summary>
 		/// One frame of play. Nothing moves while another screen has the focus. The entity work
 		/// runs under the physics lock; the pulse at its end lets the physics thread take its step
-		/// while the frame is drawn.
+		/// while the frame is drawn, and the next update waits for that step.
 		/// </summary>
 		public override void Update(GameTime gameTime, bool otherScreenHasFocus, bool coveredByOtherScreen)
 		{
 			base.Update(gameTime, otherScreenHasFocus, coveredByOtherScreen);
+			// The end of the off transition took the screen away, and its level with it.
+			if (instance != this)
+				return;
 
 			GameTime = gameTime;
 			OtherScreenHasFocus = otherScreenHasFocus;
 			RealTime += gameTime.ElapsedGameTime.TotalSeconds;
-
-			if (PhysicsException != null)
-				throw new Exception("Physics thread failed", PhysicsException);
 
 			if (!LevelLoaded)
 			{
@@ -214,6 +219,13 @@ namespace Medusa
 
 			lock (physicsSimLock)
 			{
+				// The step the last update handed on is taken first (the first update waits for
+				// the thread's first step).
+				while (!PhysicsStepDone && PhysicsException == null)
+					Monitor.Wait(physicsSimLock);
+				if (PhysicsException != null)
+					throw new Exception("Physics thread failed", PhysicsException);
+
 				ElapsedTime = (float)gameTime.ElapsedGameTime.TotalSeconds * World.SlowMo;
 				Time += ElapsedTime;
 				TotalGameTime += ElapsedTime;
@@ -252,6 +264,7 @@ namespace Medusa
 				DebugCircle.RemoveAll(dc => dc.Time < RealTime);
 				OverlayFadeIn = MathHelper.Lerp(OverlayFadeIn, (GameType == GameType.Editor || DebugView.Flags > 0) ? 1f : 0f, 0.1f);
 
+				PhysicsStepDone = false;
 				Monitor.Pulse(physicsSimLock);
 			}
 		}
@@ -760,10 +773,19 @@ namespace Medusa
 		/// <summary>
 		/// Brings the entities in view (the screen widened by the settings' off-screen margin) on
 		/// screen: their bodies run, they draw and update. Those that left it go off screen.
-		/// Entities flagged NoOffscreen and the off-screen chasers stay as they are.
+		/// Entities flagged NoOffscreen and the off-screen chasers stay as they are. The movable
+		/// entities are refiled first, on screen or off, so one that code moved (the level start
+		/// places the player) is looked for where it now is.
 		/// </summary>
 		private void UpdateOnScreen()
 		{
+			foreach (Entity ent in MovableEntities)
+			{
+				if (ent.Body != null)
+					ent.Position = ent.Body.Position;
+				ent.UpdateGrid(ent);
+			}
+
 			Vector2 half = ConvertUnits.ToSimUnits(ScreenManager.ScreenSize / 2 + new Vector2(SingleplayerSettings.Instance.OffscreenMargin)) / Camera.Zoom;
 			Vector2 lower = Camera._currentPosition - half;
 			Vector2 upper = Camera._currentPosition + half;
@@ -863,6 +885,10 @@ namespace Medusa
 						character.Update(character);
 					if (character.Animation != null)
 						character.Animation(character);
+					// What the next frame's behaviour compares with: the state this one ended in,
+					// and the way the character faces (towards its focus).
+					character.AIStateLast = character.AIState;
+					character.FocusRotation = (float)Math.Atan2(character.FocusDistance.Y, character.FocusDistance.X);
 				}
 				else
 				{
@@ -884,8 +910,6 @@ namespace Medusa
 					ent.BoundingBox.Update();
 					ent.GameObject.ForceBoundingBoxUpdate = false;
 				}
-				if (ent.KeepUpdatingGrid && ent.UpdateGrid != null)
-					ent.UpdateGrid(ent);
 			}
 
 			for (int i = 0; i < OffscreenUpdateEntities.Count; i++)

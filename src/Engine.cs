@@ -653,6 +653,8 @@ namespace Medusa
 						// Wait releases physicsSimLock until another thread pulses it. The step is
 						// done while the lock is held, so a thread that takes the lock never sees
 						// a step half finished.
+						PhysicsStepDone = true;
+						Monitor.Pulse(physicsSimLock);
 						Monitor.Wait(physicsSimLock); //Wait until the physics thread is called again
 					}
 					finally
@@ -668,7 +670,11 @@ namespace Medusa
 			{
 				// Once an exception is stored here, later calls to PhysicsThreadProc return at
 				// once without simulating.
-				PhysicsException = e;
+				lock (physicsSimLock)
+				{
+					PhysicsException = e;
+					Monitor.Pulse(physicsSimLock);
+				}
 			}
 		}
 		

@@ -56,9 +56,6 @@ namespace Medusa.Edit
 			instance_editor = this;
 			this.Levelname = Levelname;
 			this.GameType = GameType.Editor;
-			// Leaving takes the editor off at once, from its input, and not in the middle of its
-			// update.
-			TransitionOffTime = TimeSpan.Zero;
 			// The settings window's grid list starts on "50".
 			SnapToGrid = ConvertUnits.ToSimUnits(50);
 			UndoStates = new List<SavedChanges>();

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Threading;
 using Microsoft.Xna.Framework;
 using Xunit;
 
@@ -38,16 +37,23 @@ namespace Medusa.Tests
 			Character player = engine.CharacterList.Single();
 			Vector2 start = player.Position;
 			player.Body.LinearVelocity = new Vector2(6, 0);
-			// The physics thread steps while a frame is drawn, between two updates.
+			// The physics thread steps between two updates, once for each.
 			for (int i = 0; i < 30; i++)
-			{
 				engine.Update(frame, false, false);
-				Thread.Sleep(10);
-			}
-			Vector2 hit = engine.Raycast(new Vector2(20, -60), new Vector2(100, -60), player.Body);
+			float travelled = player.Position.X - start.X;
+			// A body that code moves while it is off screen (the level start places the player)
+			// is refiled where it now is, and comes on screen there.
+			player.Body.Position = new Vector2(400, -40);
+			engine.Update(frame, false, false);
+			engine.Update(frame, false, false);
+			bool wentOff = player.OffScreen;
+			player.Body.Position = new Vector2(40, -40);
+			engine.Update(frame, false, false);
 			engine.UnloadContent();
+			Vector2 hit = engine.Raycast(new Vector2(20, -60), new Vector2(100, -60), player.Body);
 
-			Assert.InRange(player.Position.X - start.X, 1f, 3.2f);
+			Assert.InRange(travelled, 1f, 3.2f);
+			Assert.True(wentOff && !player.OffScreen);
 			Assert.Contains(player, engine.EntityGrid[Engine.GetEntityGridKey(player.Position)]);
 			Assert.Equal(8, engine.WaypointGrid.Values.Sum(cell => cell.Count));
 			GameObject leftRoom = engine.WaypointList.Single(w => w.Position == new Vector2(30, -60));
