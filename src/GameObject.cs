@@ -139,6 +139,10 @@ namespace Medusa
 		[XmlIgnore]
 		public float Timer;
 		[XmlIgnore]
+		public float NextHitWallEffect;
+		[XmlIgnore]
+		public bool CrusherPistonEnabled;
+		[XmlIgnore]
 		public bool TimerSet;
 		[XmlIgnore]
 		public bool Used;

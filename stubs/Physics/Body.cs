@@ -166,8 +166,8 @@ namespace Medusa.Physics.Dynamics
 		private HashSet<Body> ignored;
 
 		public List<Fixture> FixtureList { get; private set; }
-		/// <summary>The game's entity owning this body. Typed dynamic because that class lives in the game, which builds on this library.</summary>
-		public dynamic UserData;
+		/// <summary>The game's entity owning this body (the game reads it without casts, so this library is built into the game).</summary>
+		public Entity UserData;
 		public event OnCollisionEventHandler OnCollision;
 
 		public Vector2 LinearVelocity;

@@ -213,7 +213,7 @@ namespace Medusa.Physics.Dynamics.Contacts
 			Body a = FixtureA.Body, b = FixtureB.Body;
 			float mA = InvMass(a), mB = InvMass(b), iA = InvInertia(a), iB = InvInertia(b);
 			friction = (float)Math.Sqrt(FixtureA.Friction * FixtureB.Friction);
-			restitution = Math.Max(FixtureA.Restitution, FixtureB.Restitution);
+			restitution = FixtureA.Restitution * FixtureB.Restitution;
 			startA = a.WorldCenter;
 			startB = b.WorldCenter;
 			Vector2 tangent = new Vector2(normal.Y, -normal.X);

@@ -1,5 +1,5 @@
 // Replacement for the game's 2D physics engine (namespaces Medusa.Physics.*): own minimal code written from the game's calls.
-// This file: the explosion helper that finds the dynamic fixtures in a blast radius and pushes their bodies away.
+// This file: the explosion helper that finds the fixtures of moving bodies in a blast radius and pushes them away.
 using System;
 using System.Collections.Generic;
 using Medusa.Physics.Collision;
@@ -35,10 +35,10 @@ namespace Medusa.Physics.Common.PhysicsLogic
 		}
 
 		/// <summary>
-		/// Fills ExplodedOn with the dynamic fixtures within radius of the centre, leaving out the source body and
-		/// bodies whose user data (the game's entity) is on the given team; the game passes a team no one has to
-		/// reach everybody. Each body reached gets an impulse of up to maxForce away from the centre, fading to
-		/// nothing at the edge.
+		/// Fills ExplodedOn with the fixtures of non-static bodies within radius of the centre (the game damages the
+		/// static ones by distance itself), leaving out the source body and bodies whose user data (the game's
+		/// entity) is on the given team; the game passes a team no one has to reach everybody. Each body reached
+		/// gets an impulse of up to maxForce away from the centre, fading to nothing at the edge.
 		/// </summary>
 		public void Activate(Vector2 position, float radius, float maxForce, Body source, int team)
 		{
@@ -47,7 +47,7 @@ namespace Medusa.Physics.Common.PhysicsLogic
 			world.QueryAABB(fixture =>
 			{
 				Body body = fixture.Body;
-				if (body == source || body.BodyType != BodyType.Dynamic || (body.UserData != null && body.UserData.Team == team))
+				if (body == source || body.BodyType == BodyType.Static || (body.UserData != null && body.UserData.Team == team))
 					return true;
 				Vector2 closest = fixture.ClosestPoint(position);
 				if (Vector2.Distance(closest, position) <= radius)

@@ -21,7 +21,7 @@ namespace Medusa.Physics.Factories
 		public static Body CreateRectangle(World world, float width, float height, float density, object userData)
 		{
 			Body body = new Body(world);
-			body.UserData = userData;
+			body.UserData = userData as Entity;
 			FixtureFactory.AttachPolygon(FixtureFactory.Rectangle(width, height), density, body);
 			return body;
 		}
