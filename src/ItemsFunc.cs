@@ -357,7 +357,8 @@ namespace Medusa
                 }
 
                 // Using a repair kit permanently fails any "no repair kits" objective for this
-                // run.
+                // run (a level opened from the command line has no enemy and no objectives).
+                if (ScreenManager.instance.LastEnemyOption != null)
                 foreach (AdditionalObjective clpObjective in ScreenManager.instance.LastEnemyOption.Objectives)
                 {
                     if (clpObjective.ObjectiveType == ObjectiveType.NoRepairKits)
