@@ -190,10 +190,12 @@ namespace Medusa
 
 		/// <summary>
 		/// An arcade run has its five fixed waves (small, medium, large, huge, mothership), counted
-		/// from 1.
+		/// from 1; the finale (an arcade run of its one ship) has one.
 		/// </summary>
 		public int GetTotalWaves()
 		{
+			if (Finale)
+				return 1;
 			if (ArcadeMode)
 				return 5;
 			return TotalWaves;

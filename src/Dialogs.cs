@@ -52,7 +52,10 @@ namespace Medusa
 
                         // Construct a unique ID based on the hash of the first
                         // dialog line
-                        dialogEvent.ID = dialogEvent.DialogLines[0].Text.GetHashCode();
+                        // (string.GetHashCode differs from run to run here, and the IDs are
+                        // saved with the campaign's displayed events.)
+                        foreach (char c in dialogEvent.DialogLines[0].Text)
+                            dialogEvent.ID = dialogEvent.ID * 31 + c;
 
                         // The list is static, so constructing a second Dialogs empties it for
                         // every user.

@@ -458,6 +458,9 @@ namespace Medusa
 		{
 			this.Type = EntityType.OBJECT;
 			this.Layer = Layer.GAME;
+			// Like walls, objects belong to no team (-1) until the engine puts them on one
+			// (systems, enemy hazards), so the player's shots and blades hit doors and targets.
+			this.Team = -1;
 		}
 	}
 }

@@ -7,7 +7,8 @@ namespace Medusa
 	/// <summary>
 	/// Starts a new campaign from the campaign definition: in the slot the properties name, or,
 	/// for an arcade run or the finale (an arcade run of its one ship), in none. On its first
-	/// update it hands over to the star map with the intro and the suit select.
+	/// update it hands over to the star map with the intro and the suit select. A campaign (not
+	/// an arcade run) gives the tutorial as the config and profile say.
 	/// </summary>
 	public class NewGameScreen : GameScreen
 	{
@@ -31,6 +32,9 @@ namespace Medusa
 			Campaign campaign = SerializeHelper.CloneObject(ScreenManager.Campaigns[0]);
 			campaign.ArcadeMode = arcadeMode;
 			campaign.Finale = finale;
+			// A campaign gives the tutorial until the profile has completed it, unless the config
+			// turns it off; ForcedTutorial gives it every time.
+			campaign.GiveTutorial = !arcadeMode && (ScreenManager.GameConfig.ForcedTutorial || (!ScreenManager.GameConfig.NoTutorial && !ScreenManager.Profile.TutorialCompleted));
 			campaign.CampaignSlotIndex = arcadeMode ? -1 : properties.CampaignSlotIndex;
 			// Arcade waves count from 1 (see Campaign.GetTotalWaves).
 			campaign.WaveNumber = arcadeMode ? 1 : 0;

@@ -16,6 +16,8 @@ namespace Medusa
 		KeepNumSystems,
 		NoTrippedAlarms,
 		NoRepairKits,
-		BarMaxLoadout
+		// Another name of the loadout cap: the debrief tells a met cap by it, and the wave
+		// generator, drawing from every value, then draws the cap twice as often.
+		BarMaxLoadout = NoLoadout
 	}
 }

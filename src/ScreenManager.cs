@@ -194,6 +194,8 @@ namespace Medusa
 		private readonly List<GameScreen> screensToUpdate = new List<GameScreen>();
 		private bool isInitialized;
 		private LoadingScreen levelLoadingScreen;
+		// The last time text of each ConvertTimeToMinutesSeconds slot.
+		private readonly Dictionary<int, (int Seconds, int Fields, string Text)> TimeTexts = new Dictionary<int, (int Seconds, int Fields, string Text)>();
 		private float scanlineOffset;
 
 		public Vector2 ScreenSize
@@ -446,9 +448,10 @@ namespace Medusa
 		}
 
 		/// <summary>
-		/// The playing transmission: a box that drops in at the top left of the screen, with the
-		/// speaker's portrait, the static of the line, the speaker's name, the text typed so far, an
-		/// artifact's picture and the line's instruction.
+		/// The playing transmission: a box that drops in at the left of the screen, below the HUD's
+		/// weapons and clear of the debrief box in the middle, with the speaker's portrait, the
+		/// static of the line, the speaker's name, the text typed so far, an artifact's picture and
+		/// the line's instruction.
 		/// </summary>
 		private void DrawDialog()
 		{
@@ -457,26 +460,27 @@ namespace Medusa
 				return;
 
 			DialogLine line = dialogEvent.CurrentDialogLine;
-			float margin = UiMargin * ScreenScale;
-			float width = 900 * ScreenScale;
-			Vector2 portraitSize = new Vector2(DialogsFunc.PORTRAIT_SIZE_X, DialogsFunc.PORTRAIT_SIZE_Y) * ScreenScale;
+			float scale = 0.75f * ScreenScale;
+			float margin = UiMargin * scale;
+			float width = 900 * scale;
+			Vector2 portraitSize = new Vector2(DialogsFunc.PORTRAIT_SIZE_X, DialogsFunc.PORTRAIT_SIZE_Y) * scale;
 			float height = portraitSize.Y + margin * 2;
-			float top = 140 * ScreenScale;
+			float top = 240 * ScreenScale;
 			Vector2 pos = new Vector2(margin, top - (1 - dialogEvent.CurrentDropProgress) * (height + top));
 			Color color = Color.White * dialogEvent.CurrentAlpha;
-			float textScale = 0.8f * ScreenScale;
+			float textScale = 0.8f * scale;
 			Vector2 textPos = pos + new Vector2(portraitSize.X + margin * 2, margin);
 
 			SpriteBatch.Begin();
-			DrawBorderedBox(pos.X, pos.Y, width, height, UiGreen * dialogEvent.CurrentAlpha, (int)(5 * ScreenScale));
-			DrawBorderedBox(pos.X + margin, pos.Y + margin, portraitSize.X, portraitSize.Y, UiGreen * dialogEvent.CurrentAlpha, (int)(2 * ScreenScale), false);
+			DrawBorderedBox(pos.X, pos.Y, width, height, UiGreen * dialogEvent.CurrentAlpha, (int)(5 * scale));
+			DrawBorderedBox(pos.X + margin, pos.Y + margin, portraitSize.X, portraitSize.Y, UiGreen * dialogEvent.CurrentAlpha, (int)(2 * scale), false);
 			DrawScanlines(pos.X, pos.Y, width, height, dialogEvent.CurrentStaticAlpha, dialogEvent.CurrentAlpha);
 
 			if (dialogEvent.ArtifactClass != null)
 			{
 				Texture2D artifact = dialogEvent.ArtifactClass.Texture;
-				SpriteBatch.Draw(artifact, textPos, null, color, 0, Vector2.Zero, ScreenScale, SpriteEffects.None, 0);
-				textPos.X += artifact.Width * ScreenScale + margin;
+				SpriteBatch.Draw(artifact, textPos, null, color, 0, Vector2.Zero, scale, SpriteEffects.None, 0);
+				textPos.X += artifact.Width * scale + margin;
 			}
 			if (!string.IsNullOrEmpty(dialogEvent.CharacterName))
 			{
@@ -493,8 +497,8 @@ namespace Medusa
 				Vector2 instructionPos = new Vector2(textPos.X, pos.Y + height - margin - Fonts.VCR_22.LineSpacing * textScale);
 				if (line.InstructionGraphicTex != null)
 				{
-					SpriteBatch.Draw(UIDict.Texture, instructionPos, line.InstructionGraphicTex.Location, color, 0, Vector2.Zero, line.InstructionGraphicScale * ScreenScale, SpriteEffects.None, 0);
-					instructionPos.X += (line.InstructionGraphicTex.Width * line.InstructionGraphicScale * ScreenScale) + margin;
+					SpriteBatch.Draw(UIDict.Texture, instructionPos, line.InstructionGraphicTex.Location, color, 0, Vector2.Zero, line.InstructionGraphicScale * scale, SpriteEffects.None, 0);
+					instructionPos.X += (line.InstructionGraphicTex.Width * line.InstructionGraphicScale * scale) + margin;
 				}
 				SpriteBatch.DrawString(Fonts.VCR_22, line.InstructionLine, instructionPos, UiYellow * dialogEvent.CurrentAlpha, 0, Vector2.Zero, textScale, SpriteEffects.None, 0);
 			}
@@ -503,7 +507,7 @@ namespace Medusa
 			if (dialogEvent.Skeleton != null)
 			{
 				Vector2 portraitCenter = pos + new Vector2(margin, margin) + portraitSize * 0.5f;
-				SkeletonRenderer.BeginColor(Matrix.CreateScale(ScreenScale) * Matrix.CreateTranslation(portraitCenter.X, portraitCenter.Y, 0));
+				SkeletonRenderer.BeginColor(Matrix.CreateScale(scale) * Matrix.CreateTranslation(portraitCenter.X, portraitCenter.Y, 0));
 				SkeletonRenderer.Draw(dialogEvent.Skeleton);
 				SkeletonRenderer.End();
 			}
@@ -975,11 +979,23 @@ namespace Medusa
 			position = ScreenCenter - new Vector2(width, height) * 0.5f;
 		}
 
-		public string ConvertTimeToMinutesSeconds(int minuteDigits, double seconds, int secondDigits)
+		/// <summary>
+		/// A time as minutes and seconds ("4:05"), or with one field as whole seconds ("5", the
+		/// powerup icons). The callers draw their times every frame, each under its own slot (the
+		/// minimap 1, the map 2, the debrief 4, the HUD's timers and powerups their index), and a
+		/// slot's text is made anew only when what it shows changes.
+		/// </summary>
+		public string ConvertTimeToMinutesSeconds(int slot, double seconds, int fields)
 		{
-			int minutes = (int)Math.Floor(seconds / 60);
-			int wholeSeconds = (int)Math.Floor(seconds - minutes * 60);
-			return minutes.ToString().PadLeft(minuteDigits, '0') + ":" + wholeSeconds.ToString().PadLeft(secondDigits, '0');
+			int wholeSeconds = (int)seconds;
+			(int Seconds, int Fields, string Text) cached;
+			if (!TimeTexts.TryGetValue(slot, out cached) || cached.Seconds != wholeSeconds || cached.Fields != fields)
+			{
+				string text = fields == 1 ? wholeSeconds.ToString() : wholeSeconds / 60 + ":" + (wholeSeconds % 60).ToString("00");
+				cached = (wholeSeconds, fields, text);
+				TimeTexts[slot] = cached;
+			}
+			return cached.Text;
 		}
 
 		#endregion

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
@@ -31,6 +32,37 @@ namespace Medusa.Tests
 			Assert.Equal(1500, mothership.Money);
 			Assert.Equal(new Vector2(2500, 0), mothership.MapPosition);
 			screenManager.CurrentCampaign = null;
+		}
+
+		/// <summary>
+		/// A new game in slot 7, as the main menu starts one, with the profile given.
+		/// </summary>
+		static Campaign NewCampaign(Profile profile)
+		{
+			screenManager.Profile = profile;
+			new NewGameScreen(new NewGameProperties { CampaignSlotIndex = 7, NumPlayers = 1 }) { ScreenManager = screenManager }
+				.Update(new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(1 / 60.0)), false, false);
+			screenManager.RemoveAllScreens();
+			File.Delete(ScreenManager.CampaignSavePath(7));
+			return screenManager.CurrentCampaign;
+		}
+
+		[Fact]
+		public void ANewCampaignGivesTheTutorialShipUntilTheProfileHasCompletedTheTutorial()
+		{
+			// The classes the main menu's preload registers.
+			screenManager.PreloadInGameContent();
+			Profile profile = screenManager.Profile;
+			Campaign first = NewCampaign(new Profile());
+			Campaign later = NewCampaign(new Profile { TutorialCompleted = true });
+			screenManager.Profile = profile;
+			screenManager.SaveProfile();
+			screenManager.CurrentCampaign = null;
+
+			Assert.True(first.GiveTutorial);
+			Assert.True(Assert.Single(first.Waves[0].Enemies).ShipOption.Tutorial);
+			Assert.False(later.GiveTutorial);
+			Assert.All(later.Waves[0].Enemies, enemy => Assert.False(enemy.ShipOption.Tutorial));
 		}
 
 		[Fact]
