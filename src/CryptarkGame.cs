@@ -260,6 +260,9 @@ namespace Medusa
                     ScreenManager.instance.SpineSkeletonData.Add(S + scale.ToString(), skeletonData);
                 }
             }
+
+            // The level starts once the game mode's content is in, before its first update.
+            StartLevel();
         }
 
         public override void UnloadContent()

@@ -34,7 +34,8 @@ namespace Medusa
 
 		/// <summary>
 		/// Makes the world, camera, targets and lists, then reads the level and adds its entities.
-		/// The level starts on the first update, once the game mode has loaded its own content.
+		/// The level starts on the first update unless the game mode started it once its own content
+		/// was in.
 		/// </summary>
 		public override void LoadContent()
 		{
@@ -203,7 +204,9 @@ namespace Medusa
 
 			if (!LevelLoaded)
 			{
-				StartLevel();
+				// A game mode may have started its level when its content was loaded.
+				if (!StartedGame)
+					StartLevel();
 				LevelLoaded = true;
 				physicsThread = new Thread(PhysicsThreadProc);
 				physicsThread.IsBackground = true;
