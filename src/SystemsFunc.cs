@@ -1004,6 +1004,26 @@ namespace Medusa
         #region Sentry System
 
         /// <summary>
+        /// The sentry rig's keyed events: "tracking" ends the wake-up (the top follows the target
+        /// and the first charge comes 2 seconds later), "fire" ends the charge and fires for the
+        /// event's Float seconds.
+        /// </summary>
+        public static void SentrySystemAnimationEvent(GameObject obj, Event e)
+        {
+            if (e.Name == "tracking")
+            {
+                obj.SentryTrackingAllowed = true;
+                obj.SentryStartChargingAt = (float)Engine.instance.Time + 2;
+            }
+            else if (e.Name == "fire")
+            {
+                obj.SentryIsCharging = false;
+                obj.SentryIsFiring = true;
+                obj.SentryStopFiringAt = (float)Engine.instance.Time + e.Float;
+            }
+        }
+
+        /// <summary>
         /// Sentry behaviour. It wakes on seeing a player within 100 units, charges 2 seconds after
         /// each burst, fires up to SystemLevel beams and sleeps 5 seconds after losing sight.
         /// </summary>
