@@ -143,5 +143,50 @@ namespace Medusa.Tests
 			CryptarkGame.instance_crypt = null;
 			sm.DialogEvents.Clear();
 		}
+
+		[Fact]
+		public void DestroyingTheLastCoreEndsTheLevelWon()
+		{
+			ScreenManager sm = screenManager;
+			sm.PreloadInGameContent();
+			// The first wave's first enemy, played with the default suit as the star map starts it.
+			sm.CurrentCampaign = new Campaign { TotalWaves = 7 };
+			sm.LastEnemyOption = null;
+			CryptarkGame.GenerateWave(Vector2.Zero);
+			EnemyOption enemy = sm.CurrentCampaign.Waves[0].Enemies[0];
+			var player = new PlayerProperties();
+			sm.SelectPlayerClass(Classes.CharacterClasses[player.SelectedClassName], player, null);
+			sm.CurrentCampaign.ActivePlayerProperties.Add(player);
+			sm.LastEnemyOption = enemy;
+			var game = new CryptarkGame(enemy.Levelname);
+			sm.AddScreen(game);
+			game.LoadContent();
+			GameTime frame = new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(1 / 60.0));
+			game.Update(frame, false, false);
+
+			// The core's parts are shot in the order it allows, a part at a time.
+			GameObject core = Assert.Single(Nemesis.instance.Cores);
+			for (int i = 0; i < 200 && !game.EndedGame; i++)
+			{
+				GameObject part = core.Children.Find(child => !child.ImmuneToProjectiles && child.Health > 0);
+				if (part != null)
+					OFunc.ObjectDamage(part, 100, part.Position, Vector2.UnitX);
+				game.Update(frame, false, false);
+			}
+			bool ended = game.EndedGame;
+			// The level closes once the last core has been down for seven seconds and its
+			// transmission is over.
+			game.EndedGameTime -= 8;
+			sm.DialogEvents.Clear();
+			game.Update(frame, false, false);
+			Campaign campaign = sm.CurrentCampaign;
+			sm.RemoveAllScreens();
+			sm.CurrentCampaign = null;
+			sm.LastEnemyOption = null;
+
+			Assert.True(ended);
+			Assert.True(enemy.Destroyed);
+			Assert.Contains(0, campaign.WaveVictories);
+		}
 	}
 }
