@@ -233,6 +233,9 @@ namespace Medusa
 				Time += ElapsedTime;
 				TotalGameTime += ElapsedTime;
 				MapTime += ElapsedTime;
+				// The mission's clock (the goal time's) runs once the loadout is paid for.
+				if (LoadoutPaid)
+					LoadoutConfirmedTime += ElapsedTime;
 				WaypointSearchesInFrame = 0;
 
 				for (int i = 0; i < OnCollision.Count; i++)

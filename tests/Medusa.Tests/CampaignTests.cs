@@ -163,6 +163,9 @@ namespace Medusa.Tests
 			game.LoadContent();
 			GameTime frame = new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(1 / 60.0));
 			game.Update(frame, false, false);
+			double unpaidClock = game.LoadoutConfirmedTime;
+			// The player has left the ship: the loadout is paid and the mission's clock runs.
+			game.LoadoutPaid = true;
 
 			// The core's parts are shot in the order it allows, a part at a time.
 			GameObject core = Assert.Single(Nemesis.instance.Cores);
@@ -184,6 +187,8 @@ namespace Medusa.Tests
 			sm.CurrentCampaign = null;
 			sm.LastEnemyOption = null;
 
+			Assert.Equal(0, unpaidClock);
+			Assert.InRange(game.LoadoutConfirmedTime, 0.05, 1);
 			Assert.True(ended);
 			Assert.True(enemy.Destroyed);
 			Assert.Contains(0, campaign.WaveVictories);
