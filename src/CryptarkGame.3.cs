@@ -572,14 +572,12 @@ namespace Medusa
                     ob.Update += new EntityFunc(SystemsFunc.SentrySystemAI);
                     ob.AnimationRotate += new EntityFunc(SystemsFunc.SentrySystemAnimationRotate);
                     ob.AnimationEvent = (state, track, e) => SystemsFunc.SentrySystemAnimationEvent(ob, e);
-                    ob.AnimationState.Event += ob.AnimationEvent;
                 }
                 else if(ob.Class.Type == GameObjectType.SYSTEM_FLAKCANNON)
                 {
                     ob.Update += new EntityFunc(SystemsFunc.SentrySystemAI);
                     ob.AnimationRotate += new EntityFunc(SystemsFunc.SentrySystemAnimationRotate);
                     ob.AnimationEvent = (state, track, e) => SystemsFunc.SentrySystemAnimationEvent(ob, e);
-                    ob.AnimationState.Event += ob.AnimationEvent;
                 }
                 else if (ob.Class.Type == GameObjectType.SYSTEM_FACTORY)
                 {

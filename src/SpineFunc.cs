@@ -831,7 +831,9 @@ namespace Medusa
 				Ent.BonePosOffsets.Add (b.Data.Name, Vector2.Zero);
 			}
 
-			Ent.AnimationState.Event += Ent.AnimationEvent;
+			// The entity's handler is looked up when an event fires, so a game mode may assign it
+			// after the rig is loaded.
+			Ent.AnimationState.Event += (state, trackIndex, e) => { if (Ent.AnimationEvent != null) Ent.AnimationEvent(state, trackIndex, e); };
 			Ent.PreviousFacingLeft = Ent.FacingLeft;
 
 			// This root FlipX is the reference that GetBoneRotation compares the current facing
