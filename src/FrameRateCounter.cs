@@ -58,6 +58,9 @@ namespace Medusa
         public override void Draw(GameTime gameTime)
         {
             _frameCounter++;
+            // The font comes with the content, loaded on a thread after the first frames.
+            if (!ScreenManager.GameContentLoaded)
+                return;
 
             ScreenManager.SpriteBatch.Begin();
             // Black copy one pixel down-right first, then white on top, to give a drop shadow.

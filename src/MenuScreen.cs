@@ -149,10 +149,7 @@ namespace Medusa
 
 			int hovered = GetEntryAt(input.Cursor);
 			if (input.IsCursorMoved && hovered >= 0 && hovered != selectedEntry)
-			{
-				selectedEntry = hovered;
-				ScreenManager.PlayUISound("UI_ST_Menu_Hover");
-			}
+				SetSelectedEntry(hovered);
 
 			if (input.IsMenuUp())
 				MoveSelection(-1);
@@ -185,13 +182,46 @@ namespace Medusa
 				if (!entry.IsSelectable())
 					continue;
 
-				float width = Math.Max(entry.GetWidth(), entry.font.MeasureString(entry.Text).X * entry.TextScale * entry.Scale * ScreenManager.ScreenScale);
-				float height = entry.GetHeight();
-				float top = entry.BackgroundTexture != null ? entry.Position.Y : entry.Position.Y - height * 0.5f;
+				float top, width, height;
+				GetEntryBounds(entry, out top, out width, out height);
 				if (Math.Abs(point.X - entry.Position.X) <= width * 0.5f && point.Y >= top && point.Y <= top + height)
 					return i;
 			}
 			return -1;
+		}
+
+		/// <summary>
+		/// The top, width and height of the entry's row (its background or its text).
+		/// </summary>
+		private void GetEntryBounds(MenuEntry entry, out float top, out float width, out float height)
+		{
+			width = Math.Max(entry.GetWidth(), entry.font.MeasureString(entry.Text).X * entry.TextScale * entry.Scale * ScreenManager.ScreenScale);
+			height = entry.GetHeight();
+			top = entry.BackgroundTexture != null ? entry.Position.Y : entry.Position.Y - height * 0.5f;
+		}
+
+		/// <summary>
+		/// Selects the entry; over the trail background white trails leave its row.
+		/// </summary>
+		private void SetSelectedEntry(int index)
+		{
+			selectedEntry = index;
+			ScreenManager.PlayUISound("UI_ST_Menu_Hover");
+			if (!IsPopup)
+			{
+				float top, width, height;
+				GetEntryBounds(_menuEntries[index], out top, out width, out height);
+				ScreenManager.BackgroundEffect.Highlight(top, width, height);
+			}
+		}
+
+		/// <summary>
+		/// The main menu and its submenus (the menus that are no popup) share the trail background:
+		/// the lowest of them on screen updates and draws it.
+		/// </summary>
+		private bool OwnsBackground()
+		{
+			return !IsPopup && ScreenManager._screens.Find(s => s is MenuScreen && !s.IsPopup && s.ScreenState != State.Hidden) == this;
 		}
 
 		/// <summary>
@@ -206,8 +236,7 @@ namespace Medusa
 			}
 			while (!_menuEntries[index].IsSelectable());
 
-			selectedEntry = index;
-			ScreenManager.PlayUISound("UI_ST_Menu_Hover");
+			SetSelectedEntry(index);
 		}
 
 		private void SelectEntry(MenuEntry entry)
@@ -488,10 +517,7 @@ namespace Medusa
 			if (exitEntry >= 0)
 			{
 				if (exitEntry != selectedEntry)
-				{
-					selectedEntry = exitEntry;
-					ScreenManager.PlayUISound("UI_ST_Menu_Hover");
-				}
+					SetSelectedEntry(exitEntry);
 				return;
 			}
 
@@ -509,6 +535,8 @@ namespace Medusa
 		public override void Update(GameTime gameTime, bool otherScreenHasFocus, bool coveredByOtherScreen)
 		{
 			base.Update(gameTime, otherScreenHasFocus, coveredByOtherScreen);
+			if (OwnsBackground())
+				ScreenManager.BackgroundEffect.Update(gameTime);
 
 			if (selectedEntry < 0)
 				selectedEntry = _menuEntries.FindIndex(e => e.IsSelectable());
@@ -531,6 +559,8 @@ namespace Medusa
 		public override void Draw(GameTime gameTime)
 		{
 			SpriteBatch spriteBatch = ScreenManager.SpriteBatch;
+			if (OwnsBackground())
+				ScreenManager.BackgroundEffect.Draw(gameTime);
 			spriteBatch.Begin();
 
 			if (Scanlines)

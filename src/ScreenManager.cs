@@ -83,6 +83,10 @@ namespace Medusa
 		public AudioEngine AudEngine;
 		public string AudioVarInWater;
 		public string AudioVarPitch;
+		/// <summary>
+		/// The trails behind the main menu and its submenus (MenuScreen updates and draws it).
+		/// </summary>
+		public BackgroundEffect BackgroundEffect;
 		public Texture2D Black;
 		public TextureBounds BlackPixel;
 		public Texture2D BlankNormal;
@@ -599,6 +603,7 @@ namespace Medusa
 
 			ScreenEffects = new ScreenEffects();
 			ScreenEffects.LoadContent(Game);
+			BackgroundEffect = new BackgroundEffect();
 			SkeletonRenderer = new SkeletonMeshRenderer(GraphicsDevice);
 			XnaTextureLoader = new XnaTextureLoader(GraphicsDevice);
 			ParticleRenderer = new SpriteBatchRenderer();

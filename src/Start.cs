@@ -99,6 +99,9 @@ namespace Medusa
             Components.Add(ScreenManager);
             ScreenManager.GraphicsManager = _graphics;
             Components.Add( new VibrationManager( this ) );
+            // Added after the ScreenManager, so the counter draws over the screens.
+            if (ScreenManager.ProfilerMode)
+                Components.Add(new FrameRateCounter(ScreenManager));
             Window.Title = "Cryptark";
 
         }
