@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
+using ProjectMercury.Renderers;
 using ProjectMercury;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Input;

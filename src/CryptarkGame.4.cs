@@ -10,6 +10,7 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
 using ProjectMercury;
+using ProjectMercury.Renderers;
 
 public partial class CryptarkGame : Engine {
 

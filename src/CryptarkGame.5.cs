@@ -12,6 +12,8 @@ using Microsoft.Xna.Framework.Audio;
 using Medusa.Physics.Dynamics.Joints;
 using System.Net.Sockets;
 using Steamworks;
+using ProjectMercury.Renderers;
+using System.Windows.Forms;
 using System.Runtime;
 using Spine;
 

@@ -9,6 +9,7 @@ using Microsoft.Xna.Framework.Input;
 using Spine;
 using Encoding = System.Text.Encoding;
 #if WINDOWS
+using System.Windows.Forms;
 #endif
 
 namespace Medusa

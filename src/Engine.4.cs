@@ -1,6 +1,8 @@
 using System.Security.Cryptography.X509Certificates;
+using System.Windows.Forms;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Input;
+using ProjectMercury.Renderers;
 using Steamworks;
 using Spine;
 using System;

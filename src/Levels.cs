@@ -6,7 +6,9 @@ using System.IO;
 using ProjectMercury;
 using ProjectMercury.Emitters;
 using ProjectMercury.Modifiers;
+using ProjectMercury.Renderers;
 
+using System.Windows.Forms;
 
 namespace Medusa
 {

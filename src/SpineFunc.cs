@@ -1,4 +1,5 @@
 using System;
+using ProjectMercury.Renderers;
 using Spine;
 using Microsoft.Xna.Framework;
 using Medusa;

@@ -5,6 +5,7 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using ProjectMercury;
 using ProjectMercury.Emitters;
+using ProjectMercury.Renderers;
 using ProjectMercury.Modifiers;
 using Medusa.Physics;
 using Medusa.Physics.Dynamics;
