@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using Microsoft.Xna.Framework;
@@ -146,7 +147,7 @@ namespace Medusa
             SM.console.SendLog();
             // Every screen is discarded, leaving only the notice.
             SM.RemoveAllScreens();
-            SM.AddScreen(new MessageBoxScreen("Error occured - written to the log. Hit 'continue' to keep playing.", false));
+            SM.AddScreen(new MessageBoxScreen("Error occured - logs sent to developers. Hit 'continue' to keep playing.", false));
         }
 
         protected override bool BeginDraw()
@@ -227,13 +228,13 @@ namespace Medusa
                 {
                     if (ScreenManager.Levels.Contains(ScreenManager.ExecArgs[1]))
                     {
-                        // The level equips its loadout on its first frame, before the preload
-                        // thread below could register the classes it names.
+                        ScreenManager.CurrentCampaign = ScreenManager.Campaigns[0];
+                        // The level is played in a copy of that campaign (a new game copies it too), with
+                        // one player of the default suit and its start loadout, whose classes are
+                        // registered first: the level equips it on its first frame, before the preload
+                        // thread below could.
+                        ScreenManager.CurrentCampaign = Medusa.Physics.Common.SerializeHelper.CloneObject(ScreenManager.CurrentCampaign);
                         ScreenManager.PreloadInGameContent();
-                        // The level is played in a copy of the first campaign, with one player of
-                        // the default suit and its start loadout (the level needs them for the
-                        // player it holds).
-                        ScreenManager.CurrentCampaign = Medusa.Physics.Common.SerializeHelper.CloneObject(ScreenManager.Campaigns[0]);
                         PlayerProperties player = new PlayerProperties();
                         ScreenManager.SelectPlayerClass(Classes.CharacterClasses[player.SelectedClassName], player, null);
                         ScreenManager.CurrentCampaign.ActivePlayerProperties.Add(player);
