@@ -34,15 +34,6 @@ namespace Medusa.Physics.Common
 		{
 		}
 
-		/// <summary>Positive when the points wind counter-clockwise (x right, y up).</summary>
-		internal float GetSignedArea()
-		{
-			float area = 0;
-			for (int i = 0; i < Count; i++)
-				area += MathUtils.Cross(this[i], this[(i + 1) % Count]);
-			return area / 2;
-		}
-
 		public Vector2 GetCentroid()
 		{
 			float area = 0;
