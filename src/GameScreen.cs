@@ -53,47 +53,36 @@ namespace Medusa
 		public virtual void UnloadContent() { }
 
 		/// <summary>
-		/// Runs the transitions; an exiting screen is removed once its off transition ends.
+		/// Slides the screen on or off. A screen that is leaving, or that a full screen above hides,
+		/// slides off over TransitionOffTime; a leaving one then drops out of the stack and a hidden
+		/// one stops drawing. Any other slides on over TransitionOnTime.
 		/// </summary>
 		public virtual void Update(GameTime gameTime, bool otherScreenHasFocus, bool coveredByOtherScreen)
 		{
-			if (IsExiting)
-			{
+			bool goingOff = IsExiting || coveredByOtherScreen;
+			bool sliding = Slide(gameTime, goingOff ? TransitionOffTime : TransitionOnTime, goingOff);
+
+			if (!goingOff)
+				ScreenState = sliding ? State.TransitionOn : State.Active;
+			else if (sliding || IsExiting)
 				ScreenState = State.TransitionOff;
-				if (!UpdateTransition(gameTime, TransitionOffTime, 1))
-				{
-					ScreenManager.RemoveScreen(this);
-				}
-			}
-			else if (coveredByOtherScreen)
-			{
-				ScreenState = UpdateTransition(gameTime, TransitionOffTime, 1) ? State.TransitionOff : State.Hidden;
-			}
 			else
-			{
-				ScreenState = UpdateTransition(gameTime, TransitionOnTime, -1) ? State.TransitionOn : State.Active;
-			}
+				ScreenState = State.Hidden;
+
+			if (IsExiting && !sliding)
+				ScreenManager.RemoveScreen(this);
 		}
 
 		/// <summary>
-		/// Moves TransitionPosition toward its end; returns false once it got there.
+		/// One frame's step of TransitionPosition towards 1 (off) or 0 (on), taking the given time
+		/// for the whole way (none: at once). True while the end is not yet reached.
 		/// </summary>
-		private bool UpdateTransition(GameTime gameTime, TimeSpan time, int direction)
+		private bool Slide(GameTime gameTime, TimeSpan duration, bool off)
 		{
-			float delta;
-			if (time == TimeSpan.Zero)
-				delta = 1;
-			else
-				delta = (float)(gameTime.ElapsedGameTime.TotalMilliseconds / time.TotalMilliseconds);
-
-			TransitionPosition += delta * direction;
-
-			if ((direction < 0 && TransitionPosition <= 0) || (direction > 0 && TransitionPosition >= 1))
-			{
-				TransitionPosition = MathHelper.Clamp(TransitionPosition, 0, 1);
-				return false;
-			}
-			return true;
+			float step = duration > TimeSpan.Zero ? (float)(gameTime.ElapsedGameTime.TotalSeconds / duration.TotalSeconds) : 1;
+			float end = off ? 1 : 0;
+			TransitionPosition = off ? Math.Min(end, TransitionPosition + step) : Math.Max(end, TransitionPosition - step);
+			return TransitionPosition != end;
 		}
 
 		public virtual void HandleInput(InputHelper input, GameTime gameTime) { }
@@ -106,18 +95,15 @@ namespace Medusa
 		public virtual void Draw(GameTime gameTime) { }
 
 		/// <summary>
-		/// Starts the off transition; with no off time the screen is removed at once.
+		/// The screen leaves: it slides off first when it has an off time, else it drops out of the
+		/// stack now.
 		/// </summary>
 		public virtual void ExitScreen()
 		{
-			if (TransitionOffTime == TimeSpan.Zero)
-			{
-				ScreenManager.RemoveScreen(this);
-			}
-			else
-			{
+			if (TransitionOffTime > TimeSpan.Zero)
 				IsExiting = true;
-			}
+			else
+				ScreenManager.RemoveScreen(this);
 		}
 	}
 }

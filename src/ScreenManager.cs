@@ -191,8 +191,6 @@ namespace Medusa
 		public List<GameScreen> _screens = new List<GameScreen>();
 		public IngameConsole console = new IngameConsole();
 
-		private readonly List<GameScreen> screensToUpdate = new List<GameScreen>();
-		private bool isInitialized;
 		private LoadingScreen levelLoadingScreen;
 		// The last time text of each ConvertTimeToMinutesSeconds slot.
 		private readonly Dictionary<int, (int Seconds, int Fields, string Text)> TimeTexts = new Dictionary<int, (int Seconds, int Fields, string Text)>();
@@ -253,12 +251,6 @@ namespace Medusa
 				Util.GetXmlSerializer<Profile>().Serialize(file, Profile);
 		}
 
-		public override void Initialize()
-		{
-			base.Initialize();
-			isInitialized = true;
-		}
-
 		protected override void LoadContent()
 		{
 			SpriteBatch = new SpriteBatch(GraphicsDevice);
@@ -285,24 +277,17 @@ namespace Medusa
 		{
 			screen.ScreenManager = this;
 			screen.IsExiting = false;
-
-			if (isInitialized)
-			{
+			// Before the manager's own content a screen waits for LoadContent below.
+			if (SpriteBatch != null)
 				screen.LoadContent();
-			}
-
 			_screens.Add(screen);
 		}
 
 		public void RemoveScreen(GameScreen screen)
 		{
-			if (isInitialized)
-			{
+			if (SpriteBatch != null)
 				screen.UnloadContent();
-			}
-
 			_screens.Remove(screen);
-			screensToUpdate.Remove(screen);
 		}
 
 		public void RemoveAllScreens()
@@ -325,8 +310,9 @@ namespace Medusa
 		}
 
 		/// <summary>
-		/// Updates the screens from the top down. Only the topmost active screen gets input; a
-		/// screen that is not a popup covers every screen below it.
+		/// Updates the screens from the top down. The topmost screen that is on (or coming on) takes
+		/// the input, unless the window is in the background; one that is on and no popup hides the
+		/// screens beneath it.
 		/// </summary>
 		public override void Update(GameTime gameTime)
 		{
@@ -353,32 +339,22 @@ namespace Medusa
 					((Start)Game).MainMenu();
 			}
 
-			screensToUpdate.Clear();
-			screensToUpdate.AddRange(_screens);
-
-			bool otherScreenHasFocus = !Game.IsActive;
-			bool coveredByOtherScreen = false;
-
-			while (screensToUpdate.Count > 0)
+			GameScreen[] stack = _screens.ToArray();
+			bool inputTaken = !Game.IsActive;
+			bool hidden = false;
+			for (int i = stack.Length - 1; i >= 0; i--)
 			{
-				GameScreen screen = screensToUpdate[screensToUpdate.Count - 1];
-				screensToUpdate.RemoveAt(screensToUpdate.Count - 1);
-
-				screen.Update(gameTime, otherScreenHasFocus, coveredByOtherScreen);
-
-				if (screen.ScreenState == GameScreen.State.TransitionOn || screen.ScreenState == GameScreen.State.Active)
-				{
-					if (!otherScreenHasFocus)
-					{
-						screen.HandleInput(_input, gameTime);
-						otherScreenHasFocus = true;
-					}
-
-					if (!screen.IsPopup)
-					{
-						coveredByOtherScreen = true;
-					}
-				}
+				GameScreen screen = stack[i];
+				// A screen taken away by one above is not updated any more.
+				if (!_screens.Contains(screen))
+					continue;
+				screen.Update(gameTime, inputTaken, hidden);
+				if (screen.ScreenState != GameScreen.State.TransitionOn && screen.ScreenState != GameScreen.State.Active)
+					continue;
+				if (!inputTaken)
+					screen.HandleInput(_input, gameTime);
+				inputTaken = true;
+				hidden |= !screen.IsPopup;
 			}
 		}
 
