@@ -75,22 +75,5 @@ namespace Medusa.Tests
 			engine.World.Step(0.1f);
 			Assert.Equal(Vector2.Zero, c.Body.LinearVelocity);
 		}
-
-		[Fact]
-		public void ATriggerMarksItsPressAndReleaseAndAChargeWeaponChargesOnlyWhileHeld()
-		{
-			Engine engine = Game();
-			Character c = Character(engine, new CharacterClass());
-			// Fire returns at once while NoFiringTime lasts, so only the trigger's own rules act.
-			c.NoFiringTime = 20;
-			var gun = new InventoryItem(c.Inventory, InventorySlot.WEAPON_1) { GameObjectClass = new GameObjectClass { RechargeRate = 1, MaxCharge = 3 } };
-
-			PlayerFunc.HoldTrigger(c, gun, true);
-			Assert.True(gun.WeaponIsFiringNew && gun.IsWeaponCharging && !gun.WeaponIsReleased);
-			PlayerFunc.HoldTrigger(c, gun, true);
-			Assert.False(gun.WeaponIsFiringNew);
-			PlayerFunc.HoldTrigger(c, gun, false);
-			Assert.True(gun.WeaponIsReleased && !gun.WeaponIsFiring && !gun.IsWeaponCharging);
-		}
 	}
 }

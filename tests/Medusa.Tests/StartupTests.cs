@@ -83,9 +83,8 @@ namespace Medusa.Tests
 			KeepingConfig(() =>
 			{
 				File.WriteAllText(ScreenManager.ConfigPath, "<GameConfig><Width>1280</Width><Height>720</Height></GameConfig>");
-				// The games are not disposed: that would close the display the other tests draw on.
-				// Nor may they be collected: their finalizers close it as well (the test host
-				// crashed in the next GL call whenever a collection came in the run).
+				// The games are kept and not disposed: disposing or finalizing one closes the
+				// display the other tests draw on.
 				ScreenManager first = Kept(new Start(new string[0])).ScreenManager;
 				foreach (Keybind bind in ScreenManager.DefaultKeyBinds)
 					Assert.True(first.KeysBinds.ContainsKey(bind.Name), bind.Name);
