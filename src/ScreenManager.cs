@@ -241,6 +241,7 @@ namespace Medusa
 			}
 			_input = new InputHelper(this);
 			_input.GamepadMode = GameConfig.GamepadMode;
+			game.Window.TextInput += (sender, e) => console.OnCharacter(e.Character);
 		}
 
 		public void SaveConfig()
@@ -321,6 +322,7 @@ namespace Medusa
 		public override void Update(GameTime gameTime)
 		{
 			_input.Update(gameTime);
+			console.HandleInput(_input);
 			RealTime += gameTime.ElapsedGameTime.TotalSeconds;
 
 			// The level is made once the loading screen shows alone: a level still fading out would
@@ -344,7 +346,8 @@ namespace Medusa
 			}
 
 			GameScreen[] stack = _screens.ToArray();
-			bool inputTaken = !Game.IsActive;
+			// The open console takes the input (and the focus, which holds a level still).
+			bool inputTaken = !Game.IsActive || console.Active;
 			bool hidden = false;
 			for (int i = stack.Length - 1; i >= 0; i--)
 			{
@@ -407,6 +410,7 @@ namespace Medusa
 				}
 
 				ScreenEffects.EndDraw();
+				console.Draw(this);
 			}
 		}
 
