@@ -83,6 +83,10 @@ namespace Medusa
 		public AudioEngine AudEngine;
 		public string AudioVarInWater;
 		public string AudioVarPitch;
+		/// <summary>
+		/// The trails behind the main menu and its submenus (MenuScreen updates and draws it).
+		/// </summary>
+		public BackgroundEffect BackgroundEffect;
 		public Texture2D Black;
 		public TextureBounds BlackPixel;
 		public Texture2D BlankNormal;
@@ -237,6 +241,7 @@ namespace Medusa
 			}
 			_input = new InputHelper(this);
 			_input.GamepadMode = GameConfig.GamepadMode;
+			game.Window.TextInput += (sender, e) => console.OnCharacter(e.Character);
 		}
 
 		public void SaveConfig()
@@ -317,6 +322,7 @@ namespace Medusa
 		public override void Update(GameTime gameTime)
 		{
 			_input.Update(gameTime);
+			console.HandleInput(_input);
 			RealTime += gameTime.ElapsedGameTime.TotalSeconds;
 
 			// The level is made once the loading screen shows alone: a level still fading out would
@@ -340,7 +346,8 @@ namespace Medusa
 			}
 
 			GameScreen[] stack = _screens.ToArray();
-			bool inputTaken = !Game.IsActive;
+			// The open console takes the input (and the focus, which holds a level still).
+			bool inputTaken = !Game.IsActive || console.Active;
 			bool hidden = false;
 			for (int i = stack.Length - 1; i >= 0; i--)
 			{
@@ -403,6 +410,7 @@ namespace Medusa
 				}
 
 				ScreenEffects.EndDraw();
+				console.Draw(this);
 			}
 		}
 
@@ -575,6 +583,7 @@ namespace Medusa
 
 			ScreenEffects = new ScreenEffects();
 			ScreenEffects.LoadContent(Game);
+			BackgroundEffect = new BackgroundEffect();
 			SkeletonRenderer = new SkeletonMeshRenderer(GraphicsDevice);
 			XnaTextureLoader = new XnaTextureLoader(GraphicsDevice);
 			ParticleRenderer = new SpriteBatchRenderer();
