@@ -230,12 +230,11 @@ namespace Medusa
 					charIcons.Add(screenManager.Content.Load<Texture2D>("UI\\Ingame\\char-gunhead"));
 				}
 				// Runs on every class iteration, but only one class survives the filter for a
-				// non-lead player. The index is into PlayerClasses, not charClasses, so it is only
-				// correct while every class before the lead's is also filtered out.
+				// non-lead player, so the lead's class is the one entry of charClasses.
 				if (playerProperties.PlayerSlot != 0)
 				{
 					PlayerProperties playerProperties2 = screenManager.CurrentCampaign.ActivePlayerProperties[0];
-					selectedCharacterIndex = SingleplayerSettings.Instance.PlayerClasses.IndexOf(playerProperties2.SelectedClassName.Replace("Players\\", ""));
+					selectedCharacterIndex = charClasses.IndexOf(playerProperties2.SelectedClass);
 				}
 			}
 		}

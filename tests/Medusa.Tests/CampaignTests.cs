@@ -4,6 +4,7 @@ using System.IO;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
 using Xunit;
 
 namespace Medusa.Tests
@@ -102,6 +103,76 @@ namespace Medusa.Tests
 			Assert.Equal(0, saved.CurrentArtifactCount);
 			Assert.Contains(PlayerType.Enforcer, saved.UnlockedCharacters);
 			Assert.Contains("suit_enforcer_02", saved.UnlockedSkins);
+		}
+
+		[Fact]
+		public void InCoopPlayerTwoTakesAnotherSkinOfTheLeadsSuitAndPlaysOnTheSecondPad()
+		{
+			ScreenManager sm = screenManager;
+			sm.PreloadInGameContent();
+			Profile profile = sm.Profile;
+			// Every suit unlocked, with the skins a new profile starts with.
+			var coopProfile = new Profile { TutorialCompleted = true };
+			coopProfile.ArtifactSave.UnlockedCharacters.AddRange(new[] { PlayerType.Gunhead, PlayerType.Enforcer });
+			coopProfile.ArtifactSave.UnlockedSkins.AddRange(coopProfile.ArtifactSave.DefaultUnlockedSkins);
+			sm.Profile = coopProfile;
+			GameTime frame = new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(1 / 60.0));
+			new NewGameScreen(new NewGameProperties { CampaignSlotIndex = 7, NumPlayers = 2 }) { ScreenManager = sm }.Update(frame, false, false);
+			sm.RemoveAllScreens();
+			File.Delete(ScreenManager.CampaignSavePath(7));
+			Campaign campaign = sm.CurrentCampaign;
+			PlayerProperties lead = campaign.ActivePlayerProperties[0], second = campaign.ActivePlayerProperties[1];
+			InputHelper input = sm._input;
+			FieldInfo last = typeof(InputHelper).GetField("_lastKeyboardState", BindingFlags.NonPublic | BindingFlags.Instance);
+			FieldInfo current = typeof(InputHelper).GetField("_currentKeyboardState", BindingFlags.NonPublic | BindingFlags.Instance);
+
+			// Whichever shipped suit the lead wears in its first skin, player 2's suit select
+			// offers that suit in another skin, and Enter takes it.
+			var skins = new List<string>();
+			foreach (string suit in sm.SingleplayerSettings.PlayerClasses)
+			{
+				CharacterClass suitClass = Classes.CharacterClasses["Players\\" + suit];
+				sm.SelectPlayerClass(suitClass, lead, suitClass.SkinAtlases[0].Atlas);
+				var select = new CharacterSelect(second, true) { Visible = true, OnFinished = delegate { } };
+				select.Update(frame);
+				last.SetValue(input, new KeyboardState());
+				current.SetValue(input, new KeyboardState(Keys.Enter));
+				select.HandleInput(input);
+				select.Unload();
+				Assert.True(select.DoneSelecting);
+				Assert.Same(suitClass, second.SelectedClass);
+				skins.Add(second.SelectedSkinName);
+			}
+			current.SetValue(input, new KeyboardState());
+
+			// In the level player 2 joins the lead and steers with the second pad's left stick.
+			sm.LastEnemyOption = campaign.Waves[0].Enemies[0];
+			var game = new CryptarkGame(sm.LastEnemyOption.Levelname);
+			sm.AddScreen(game);
+			for (int i = 0; i < 120; i++)
+				game.Update(frame, false, false);
+			Character leader = game.Players[0], partner = game.Players[1];
+			Vector2 leaderStart = leader.Position, partnerStart = partner.Position;
+			input.CurrentGamePadStates[1] = new GamePadState(new Vector2(1, 0), Vector2.Zero, 0, 0, new Buttons[0]);
+			for (int i = 0; i < 30; i++)
+			{
+				game.HandleInput(input, frame);
+				game.Update(frame, false, false);
+			}
+			input.CurrentGamePadStates[1] = new GamePadState();
+			sm.RemoveAllScreens();
+			sm.CurrentCampaign = null;
+			sm.LastEnemyOption = null;
+			Engine.instance = null;
+			CryptarkGame.instance_crypt = null;
+			sm.DialogEvents.Clear();
+			sm.Profile = profile;
+			sm.SaveProfile();
+
+			Assert.Equal(new[] { "gunhead_04", "suit_enforcer_03" }, skins);
+			Assert.Equal(1, partner.CharPlayer.GamepadPlayer);
+			Assert.True(partner.Position.X - partnerStart.X > 1);
+			Assert.Equal(leaderStart, leader.Position);
 		}
 	
 		/// <summary>
