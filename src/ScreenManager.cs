@@ -506,10 +506,25 @@ namespace Medusa
 
 			if (dialogEvent.Skeleton != null)
 			{
-				Vector2 portraitCenter = pos + new Vector2(margin, margin) + portraitSize * 0.5f;
-				SkeletonRenderer.BeginColor(Matrix.CreateScale(scale) * Matrix.CreateTranslation(portraitCenter.X, portraitCenter.Y, 0));
+				// The portrait is drawn around the middle of DialogPortrait, the lip-sync animator
+				// over it where the rig's lips bone put it (DialogsFunc.UpdateEvents), and the
+				// whole shown in the portrait box.
+				GraphicsDeviceHelpers.PushRenderTargets(GraphicsDevice);
+				GraphicsDevice.SetRenderTarget((RenderTarget2D)DialogPortrait);
+				GraphicsDevice.Clear(Color.Transparent);
+				SkeletonRenderer.BeginColor(Matrix.CreateTranslation(DialogPortrait.Width / 2, DialogPortrait.Height / 2, 0));
 				SkeletonRenderer.Draw(dialogEvent.Skeleton);
 				SkeletonRenderer.End();
+				if (dialogEvent.SpriterAnim != null)
+				{
+					SpriteBatch.Begin();
+					dialogEvent.SpriterAnim.Draw(SpriteBatch);
+					SpriteBatch.End();
+				}
+				GraphicsDeviceHelpers.PopRenderTargets(GraphicsDevice);
+				SpriteBatch.Begin();
+				SpriteBatch.Draw(DialogPortrait, pos + new Vector2(margin, margin), null, color, 0, Vector2.Zero, scale, SpriteEffects.None, 0);
+				SpriteBatch.End();
 			}
 		}
 
@@ -604,6 +619,7 @@ namespace Medusa
 			ParticleRenderer = new SpriteBatchRenderer();
 			ParticleRenderer.LoadContent(Content);
 			LevelContentManager = new ContentManager(Game.Services, "Content");
+			DialogPortrait = new RenderTarget2D(GraphicsDevice, DialogsFunc.PORTRAIT_SIZE_X, DialogsFunc.PORTRAIT_SIZE_Y);
 			Particles.LoadParticles(this);
 
 			foreach (DisplayMode mode in GraphicsAdapter.DefaultAdapter.SupportedDisplayModes)
