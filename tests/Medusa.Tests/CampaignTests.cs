@@ -231,7 +231,6 @@ namespace Medusa.Tests
 			sm.LastEnemyOption = enemy;
 			var game = new CryptarkGame(enemy.Levelname);
 			sm.AddScreen(game);
-			game.LoadContent();
 			GameTime frame = new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(1 / 60.0));
 			game.Update(frame, false, false);
 			double unpaidClock = game.LoadoutConfirmedTime;

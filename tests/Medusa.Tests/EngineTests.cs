@@ -29,7 +29,6 @@ namespace Medusa.Tests
 
 			LevelEngine engine = new LevelEngine("test");
 			sm.AddScreen(engine);
-			engine.LoadContent();
 			engine.Camera.Position = ConvertUnits.ToDisplayUnits(new Vector2(40, -40));
 			engine.Camera.Jump2Target();
 			GameTime frame = new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(1 / 60.0));
