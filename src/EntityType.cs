@@ -9,7 +9,6 @@ namespace Medusa
 		PARTICLE,
 		SOUNDEFFECT,
 		ZAP,
-		STATIC,
 		WORLD
 	}
 }

@@ -24,6 +24,8 @@ namespace Medusa
 		public string Trigger;
 		public bool Locked;
 		public bool Sealed;
+		// Placed debris that stays where it is (its body is made static).
+		public bool Fixed;
 		[XmlIgnore]
 		public bool LockedAtStart;
 		public bool FlippedHorizontal;
@@ -154,8 +156,6 @@ namespace Medusa
 		public bool ForceKill;
 		[XmlIgnore]
 		public bool IsOpen;
-		[XmlIgnore]
-		public bool Fixed;
 		[XmlIgnore]
 		public bool RotatingWallObject;
 		[XmlIgnore]

@@ -67,6 +67,9 @@ namespace Medusa
         public MeshEffect CreateEffect(Entity owner, string classfile)
         {
             GameObjectClass effectClass = Classes.GameObjectClasses[classfile];
+            // The effect's texture goes by its class key, as an object's does (GameObjects\<key>).
+            if (effectClass.MeshEffectTexture == null)
+                effectClass.MeshEffectTexture = screenManager.Content.Load<Texture2D>("GameObjects\\" + classfile);
             if (effectClass.MeshEffectType == MeshEffectType.Cone) {
                 return CreateConeEffect(owner, effectClass);
             } else if (effectClass.MeshEffectType == MeshEffectType.Circle) {

@@ -156,13 +156,13 @@ namespace Medusa
             if (obj.Class.Type == GameObjectType.GIB)
             {
                 //if this is a gib, make another noise
-                if (ent.Type == EntityType.STATIC && obj.NextHitWallEffect < Engine.instance.Time)
+                if (ent.Type == EntityType.BRUSH && obj.NextHitWallEffect < Engine.instance.Time)
                 {
                     Engine.instance.PlaySound("Combat_M_Enemy_WallHit", obj);
                     obj.NextHitWallEffect = (float)Engine.instance.Time + 1f;
                 }
             }
-            else if (obj.Class.Type == GameObjectType.CASING && ent.Type == EntityType.STATIC && obj.NextHitWallEffect < Engine.instance.Time)
+            else if (obj.Class.Type == GameObjectType.CASING && ent.Type == EntityType.BRUSH && obj.NextHitWallEffect < Engine.instance.Time)
             {
                 Engine.instance.PlaySound("FX_M_Shells", obj);
                 obj.NextHitWallEffect = (float)Engine.instance.Time + 1f;
@@ -270,7 +270,7 @@ namespace Medusa
             // Casings only collide with static geometry.
             if (obj.Class.Type == GameObjectType.CASING)
             {
-                if (ent.Type != EntityType.STATIC)
+                if (ent.Type != EntityType.BRUSH)
                     return false;
             }
 

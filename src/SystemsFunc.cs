@@ -1599,6 +1599,21 @@ namespace Medusa
                 Object.VortexTeleportEntities.Remove(playerEnt);
                 CryptarkGame.instance_crypt.TeleportPlayer(Engine.instance.Player, Loc.Position, 0f, 20f, act);
             }
+            else
+            {
+                // With no player among them, a warp at the spot moves them once it has grown;
+                // meanwhile the vortex does not take them again.
+                GameObject warp = new GameObject();
+                warp.Classfile = "Spawn\\warp_spawner";
+                warp.Position = Loc.Position;
+                warp.WarpSpawnerScale = 0.7f;
+                warp.WarpTeleportEntities = new List<Entity>(Object.VortexTeleportEntities);
+                warp.WarpTeleportLocation = Loc;
+                foreach (var ent in warp.WarpTeleportEntities)
+                    ent.AllowVortexWarp = false;
+                Engine.instance.AddEntity(warp);
+                Object.VortexTeleportEntities.Clear();
+            }
         }
 
         /// <summary>

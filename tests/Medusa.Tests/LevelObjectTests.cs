@@ -1,0 +1,130 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Medusa.Physics.Dynamics;
+using Microsoft.Xna.Framework;
+using Xunit;
+
+namespace Medusa.Tests
+{
+	public class LevelObjectTests
+	{
+		static readonly GameTime frame = new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(1 / 60.0));
+
+		/// <summary>
+		/// The first wave's first enemy (the derelict level), played with the default suit as the
+		/// star map starts it.
+		/// </summary>
+		static CryptarkGame Level()
+		{
+			ScreenManager sm = StartupTests.Loaded();
+			sm.PreloadInGameContent();
+			sm.CurrentCampaign = new Campaign { TotalWaves = 7 };
+			sm.LastEnemyOption = null;
+			CryptarkGame.GenerateWave(Vector2.Zero);
+			var player = new PlayerProperties();
+			sm.SelectPlayerClass(Classes.CharacterClasses[player.SelectedClassName], player, null);
+			sm.CurrentCampaign.ActivePlayerProperties.Add(player);
+			sm.LastEnemyOption = sm.CurrentCampaign.Waves[0].Enemies[0];
+			var game = new CryptarkGame(sm.LastEnemyOption.Levelname);
+			sm.AddScreen(game);
+			game.Update(frame, false, false);
+			return game;
+		}
+
+		static void Leave()
+		{
+			ScreenManager sm = ScreenManager.instance;
+			sm.RemoveAllScreens();
+			sm.CurrentCampaign = null;
+			sm.LastEnemyOption = null;
+			Engine.instance = CryptarkGame.instance_crypt = null;
+			sm.DialogEvents.Clear();
+		}
+
+		/// <summary>
+		/// Puts the player (and the camera) at the spot and runs the frames.
+		/// </summary>
+		static void RunAt(CryptarkGame game, Vector2 spot, int frames)
+		{
+			game.Player.Body.Position = spot;
+			game.Camera.Position = ConvertUnits.ToDisplayUnits(spot);
+			game.Camera.Jump2Target();
+			for (int i = 0; i < frames; i++)
+				game.Update(frame, false, false);
+		}
+
+		static GameObject Placed(CryptarkGame game, string classfile)
+		{
+			return game.GameObjectsList.Find(o => o.Classfile == classfile);
+		}
+
+		[Fact]
+		public void ABlastBreaksACrateIntoDebrisPlacedFixedDebrisStaysAndAViperTrailsItsTail()
+		{
+			CryptarkGame game = Level();
+			GameObject crate = Placed(game, "Destroyable\\crate");
+			RunAt(game, crate.Position + new Vector2(0, -8), 2);
+			int debris = game.GameObjectsList.Count(o => o.Class.Type == GameObjectType.DEBRIS);
+			OFunc.ObjectDamage(crate, 10, crate.Position, Vector2.UnitX, true);
+			RunAt(game, crate.Position + new Vector2(0, -8), 2);
+			int broken = game.GameObjectsList.Count(o => o.Class.Type == GameObjectType.DEBRIS) - debris;
+			BodyType strut = Placed(game, "Debris\\strut").Body.BodyType, panel = Placed(game, "Debris\\panel").Body.BodyType;
+			Character viper = game.CharacterList.Find(c => c.Class.Type == CharacterType.Viper);
+			RunAt(game, viper.Position, 10);
+			GameObject tail = viper.Children.Single(o => o.Class.Type == GameObjectType.VERLET_TAIL);
+			Vector2 pin = SpineFunc.GetBonePosition(viper, "tail");
+			Leave();
+
+			Assert.True(crate.Removed);
+			Assert.Equal(4, broken);
+			Assert.Equal(BodyType.Static, strut);
+			Assert.Equal(BodyType.Dynamic, panel);
+			Assert.Equal(8, tail.VerletPoints.Length);
+			Assert.True(Vector2.Distance(tail.VerletPoints[0].Position, pin) < 0.5f);
+			Assert.True(Vector2.Distance(tail.VerletPoints[7].Position, pin) > 2);
+		}
+
+		[Fact]
+		public void TheMuleSkiffFiresOnAPlayerInRangeAndBreaksUpWithItsHullAndTheHiveOpens()
+		{
+			CryptarkGame game = Level();
+			GameObject mule = Placed(game, "Hazards\\mule_skiff"), hive = Placed(game, "Hazards\\bee_hive");
+			RunAt(game, mule.Position + new Vector2(-12, 0), 90);
+			bool fired = mule.LastFire > 0;
+			string lid = hive.AnimationState.GetCurrent(0).Animation.Name;
+			OFunc.ObjectDamage(mule.Children[0], 100, mule.Position, Vector2.UnitX);
+			RunAt(game, mule.Position + new Vector2(-12, 0), 3);
+			Leave();
+
+			Assert.True(fired);
+			Assert.Contains(lid, new[] { "open", "idle_open" });
+			Assert.True(mule.Removed);
+		}
+
+		[Fact]
+		public void AWarpMovesWhatAVortexTookWithoutThePlayerToARoomAndCasingsStopOnlyAtWalls()
+		{
+			CryptarkGame game = Level();
+			GameObject rubble = Placed(game, "Props\\rubble");
+			RunAt(game, rubble.Position, 1);
+			SystemsFunc.VortexTeleport(new GameObject { VortexTeleportEntities = new List<Entity> { rubble } });
+			GameObject warp = game.GameObjectsList.Single(o => o.Class.Type == GameObjectType.WARP_SPAWNER);
+			Vector2 before = rubble.Position;
+			RunAt(game, rubble.Position, 150);
+
+			InventoryItem gun = game.Player.Inventory.Items.Values.First(i => i.GameObjectClass.CasingClassfile != null);
+			WeaponsFunc.Fire(game.Player, gun);
+			GameObject casing = game.GameObjectsList.Last(o => o.Class.Type == GameObjectType.CASING);
+			Fixture wall = game.BrushEntities.First(b => b.Solid).Body.FixtureList[0];
+			bool wallStops = OFunc.ObjectBeforeCollision(casing.Body.FixtureList[0], wall);
+			bool playerStops = OFunc.ObjectBeforeCollision(casing.Body.FixtureList[0], game.Player.Body.FixtureList[0]);
+			Leave();
+
+			Assert.True(Vector2.Distance(rubble.Position, warp.WarpTeleportLocation.Position) < 8);
+			Assert.True(Vector2.Distance(before, rubble.Position) > 8);
+			Assert.True(wallStops);
+			Assert.False(playerStops);
+		}
+	}
+}
