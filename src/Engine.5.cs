@@ -538,6 +538,10 @@ namespace Medusa
 			{
 				GameObject obj = Ent.GameObject;
 				OFunc.CauseExplosion(obj);
+				// What the class spawns where the object goes, for the same owner (a translocator
+				// disc its translocator), unless this removal was told to spawn nothing.
+				if (!obj.DisableSpawnOnRemove && !String.IsNullOrEmpty(obj.Class.SpawnObjectOnRemove))
+					AddEntity(new GameObject { Classfile = obj.Class.SpawnObjectOnRemove, Position = obj.Position, Owner = obj.Owner });
 
 				GameObjectsList.Remove(obj);
 				GameObjectsOnMapList.Remove(obj);

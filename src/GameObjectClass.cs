@@ -427,6 +427,7 @@ namespace Medusa
 		public SpawnLocationType SpawnLocationType;
 		public string SpawnObjectOnAdd;
 		public string SpawnObjectOnDamaged;
+		public string SpawnObjectOnRemove;
 		public string SpawnOnDeathAnim;
 		public string SpawnOnItemUse;
 		public string SpineAnimation;

@@ -145,6 +145,18 @@ namespace Medusa
 				if (released || Weapon.CurrentWeaponCharge >= weaponClass.MaxCharge)
 					WeaponsFunc.Fire(C, Weapon);
 			}
+			else if (weaponClass.RecoverAmmoOnSecondFire && Weapon.Projectiles.Count > 0)
+			{
+				// A second pull takes back what the weapon has out, with the ammo each shot cost.
+				if (Weapon.WeaponIsFiringNew)
+				{
+					foreach (GameObject proj in Weapon.Projectiles)
+					{
+						Engine.instance.RemoveEntity(proj);
+						Weapon.Ammo += proj.Class.AmmoPerShot;
+					}
+				}
+			}
 			else if (Held || (released && weaponClass.GrappleOnFire))
 			{
 				WeaponsFunc.Fire(C, Weapon);

@@ -113,7 +113,7 @@ namespace Medusa.Tests
 			Profile profile = sm.Profile;
 			// Every suit unlocked, with the skins a new profile starts with.
 			var coopProfile = new Profile { TutorialCompleted = true };
-			coopProfile.ArtifactSave.UnlockedCharacters.AddRange(new[] { PlayerType.Gunhead, PlayerType.Enforcer });
+			coopProfile.ArtifactSave.UnlockedCharacters.AddRange(new[] { PlayerType.Gunhead, PlayerType.Enforcer, PlayerType.Spy });
 			coopProfile.ArtifactSave.UnlockedSkins.AddRange(coopProfile.ArtifactSave.DefaultUnlockedSkins);
 			sm.Profile = coopProfile;
 			GameTime frame = new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(1 / 60.0));
@@ -169,7 +169,7 @@ namespace Medusa.Tests
 			sm.Profile = profile;
 			sm.SaveProfile();
 
-			Assert.Equal(new[] { "gunhead_04", "suit_enforcer_03" }, skins);
+			Assert.Equal(new[] { "gunhead_04", "suit_enforcer_03", "suit_spy_03" }, skins);
 			Assert.Equal(1, partner.CharPlayer.GamepadPlayer);
 			Assert.True(partner.Position.X - partnerStart.X > 1);
 			Assert.Equal(leaderStart, leader.Position);

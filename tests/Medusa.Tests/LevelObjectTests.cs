@@ -12,10 +12,10 @@ namespace Medusa.Tests
 		static readonly GameTime frame = new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(1 / 60.0));
 
 		/// <summary>
-		/// The first wave's first enemy (the derelict level), played with the default suit as the
-		/// star map starts it.
+		/// The first wave's first enemy (the derelict level), played with the suit (the default
+		/// one if none) as the star map starts it.
 		/// </summary>
-		static CryptarkGame Level()
+		static CryptarkGame Level(string suit = null)
 		{
 			ScreenManager sm = StartupTests.Loaded();
 			sm.PreloadInGameContent();
@@ -23,7 +23,7 @@ namespace Medusa.Tests
 			sm.LastEnemyOption = null;
 			CryptarkGame.GenerateWave(Vector2.Zero);
 			var player = new PlayerProperties();
-			sm.SelectPlayerClass(Classes.CharacterClasses[player.SelectedClassName], player, null);
+			sm.SelectPlayerClass(Classes.CharacterClasses[suit ?? player.SelectedClassName], player, null);
 			sm.CurrentCampaign.ActivePlayerProperties.Add(player);
 			sm.LastEnemyOption = sm.CurrentCampaign.Waves[0].Enemies[0];
 			var game = new CryptarkGame(sm.LastEnemyOption.Levelname);
@@ -50,6 +50,11 @@ namespace Medusa.Tests
 			game.Player.Body.Position = spot;
 			game.Camera.Position = ConvertUnits.ToDisplayUnits(spot);
 			game.Camera.Jump2Target();
+			Run(game, frames);
+		}
+
+		static void Run(CryptarkGame game, int frames)
+		{
 			for (int i = 0; i < frames; i++)
 				game.Update(frame, false, false);
 		}
@@ -125,6 +130,30 @@ namespace Medusa.Tests
 			Assert.True(Vector2.Distance(before, rubble.Position) > 8);
 			Assert.True(wallStops);
 			Assert.False(playerStops);
+		}
+
+		[Fact]
+		public void TheSpysSecondPullTakesBackItsTranslocatorDiscAndTheSpyArrivesWhereItWas()
+		{
+			CryptarkGame game = Level("Players\\Spy");
+			Character spy = game.Player;
+			RunAt(game, new Vector2(30, -40), 2);
+			InventoryItem translocator = spy.Inventory.Items[InventorySlot.ABILITY];
+			spy.Focus = spy.Position + new Vector2(-20, 0);
+			PlayerFunc.HoldTrigger(spy, translocator, true);
+			PlayerFunc.HoldTrigger(spy, translocator, false);
+			GameObject disc = translocator.Projectiles.Single();
+			Run(game, 20);
+			Vector2 thrown = disc.Position;
+			PlayerFunc.HoldTrigger(spy, translocator, true);
+			Run(game, 3);
+			Vector2 arrived = spy.Body.Position;
+			Leave();
+
+			Assert.True(thrown.X < 25);
+			Assert.True(disc.Removed);
+			Assert.Equal(1, translocator.Ammo);
+			Assert.True(Vector2.Distance(arrived, thrown) < 1);
 		}
 	}
 }
