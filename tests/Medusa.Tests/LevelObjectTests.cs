@@ -65,9 +65,11 @@ namespace Medusa.Tests
 		}
 
 		[Fact]
-		public void ABlastBreaksACrateIntoDebrisPlacedFixedDebrisStaysAndAViperTrailsItsTail()
+		public void ABlastBreaksACrateIntoDebrisPlacedFixedDebrisStaysASectionIsFilledAndAViperTrailsItsTail()
 		{
 			CryptarkGame game = Level();
+			GameObject section = (GameObject)game.Entities.Single(e => e.Type == EntityType.OBJECT && e.GameObject.Classfile == "Level\\section_cargo");
+			int filled = section.InSection.Count;
 			GameObject crate = Placed(game, "Destroyable\\crate");
 			RunAt(game, crate.Position + new Vector2(0, -8), 2);
 			int debris = game.GameObjectsList.Count(o => o.Class.Type == GameObjectType.DEBRIS);
@@ -81,6 +83,7 @@ namespace Medusa.Tests
 			Vector2 pin = SpineFunc.GetBonePosition(viper, "tail");
 			Leave();
 
+			Assert.Equal(3, filled);
 			Assert.True(crate.Removed);
 			Assert.Equal(4, broken);
 			Assert.Equal(BodyType.Static, strut);
