@@ -262,6 +262,8 @@ namespace Medusa
 				{
 					particleEffect.Update(ElapsedTime);
 				}
+				// The mesh effects (rings, beams, tails) are rebuilt where their owners now are.
+				ScreenManager.ScreenEffects.MeshEffects.Update(gameTime);
 				FluidSimulation.UpdateLights(ElapsedTime);
 				SwarmManager.Update();
 				ScreenManager.UpdateUIVoiceSound();

@@ -120,6 +120,7 @@ namespace Medusa.Tests
 			GameObject warp = game.GameObjectsList.Single(o => o.Class.Type == GameObjectType.WARP_SPAWNER);
 			Vector2 before = rubble.Position;
 			RunAt(game, rubble.Position, 150);
+			bool ringsBuilt = warp.MeshEffects.All(ring => ring.NumVertices > 0);
 
 			InventoryItem gun = game.Player.Inventory.Items.Values.First(i => i.GameObjectClass.CasingClassfile != null);
 			WeaponsFunc.Fire(game.Player, gun);
@@ -131,6 +132,7 @@ namespace Medusa.Tests
 
 			Assert.True(Vector2.Distance(rubble.Position, warp.WarpTeleportLocation.Position) < 8);
 			Assert.True(Vector2.Distance(before, rubble.Position) > 8);
+			Assert.True(ringsBuilt);
 			Assert.True(wallStops);
 			Assert.False(playerStops);
 		}
