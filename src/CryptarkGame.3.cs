@@ -689,35 +689,42 @@ namespace Medusa
                 {
                     ob.AnimationRotate += new EntityFunc(OFunc.AnimationRotate);
                     ob.Update += new EntityFunc(LevelObjects.StasisArmUpdate);
+                    ob.AnimationEvent = (state, track, e) => LevelObjects.HazardAnimationEvent(ob, e);
                 }
                 else if (ob.Class.Type == GameObjectType.INCINERATOR_WHEEL)
                 {
                     ob.AnimationRotate += new EntityFunc(OFunc.AnimationRotate);
                     ob.Update += new EntityFunc(LevelObjects.IncineratorWheelUpdate);
+                    ob.AnimationEvent = (state, track, e) => LevelObjects.HazardAnimationEvent(ob, e);
                 }
                 else if (ob.Class.Type == GameObjectType.INCINERATOR_STATIONARY)
                 {
                     ob.AnimationRotate += new EntityFunc(OFunc.AnimationRotate);
                     ob.Update += new EntityFunc(LevelObjects.IncineratorStationaryUpdate);
+                    ob.AnimationEvent = (state, track, e) => LevelObjects.HazardAnimationEvent(ob, e);
                 }
                 else if (ob.Class.Type == GameObjectType.INCINERATOR_FORK)
                 {
                     // Fork incinerators share the wheel incinerator's update.
                     ob.AnimationRotate += new EntityFunc(OFunc.AnimationRotate);
                     ob.Update += new EntityFunc(LevelObjects.IncineratorWheelUpdate);
+                    ob.AnimationEvent = (state, track, e) => LevelObjects.HazardAnimationEvent(ob, e);
                 }
                 else if (ob.Class.Type == GameObjectType.CAGE_GENERATOR)
                 {
                     ob.OffScreenUpdate += new EntityFunc(LevelObjects.CageGeneratorUpdate);
+                    ob.AnimationEvent = (state, track, e) => LevelObjects.HazardAnimationEvent(ob, e);
                 }
                 else if (ob.Class.Type == GameObjectType.CRUSHER_SINGLE)
                 {
                     ob.Update += new EntityFunc(LevelObjects.CrusherHazardUpdate);
+                    ob.AnimationEvent = (state, track, e) => LevelObjects.HazardAnimationEvent(ob, e);
                     ob.AnimationRotate += new EntityFunc(OFunc.AnimationRotate);
                 }
                 else if (ob.Class.Type == GameObjectType.CRUSHER_TRIPLE)
                 {
                     ob.Update += new EntityFunc(LevelObjects.CrusherHazardUpdate);
+                    ob.AnimationEvent = (state, track, e) => LevelObjects.HazardAnimationEvent(ob, e);
                     ob.AnimationRotate += new EntityFunc(OFunc.AnimationRotate);
                 }
                 else if (ob.Class.Type == GameObjectType.SAWBLADE_SINGLE)

@@ -2318,6 +2318,32 @@ namespace Medusa
             }
         }
 
+        /// <summary>
+        /// The hazard rigs' keyed events set the states their updates read, on (Int 1) or off (Int
+        /// 0): "spraying" (IsSpraying: incinerator wheel and fork, stasis arm), "open" (IsOpen: the
+        /// stationary incinerator), "cage_active" (CageActive: the cage generator) and "piston"
+        /// (CrusherPistonEnabled of the crusher child on the bone the event's String names, or of
+        /// every one when it names none).
+        /// </summary>
+        public static void HazardAnimationEvent(GameObject obj, Event e)
+        {
+            bool on = e.Int != 0;
+            if (e.Name == "spraying")
+                obj.IsSpraying = on;
+            else if (e.Name == "open")
+                obj.IsOpen = on;
+            else if (e.Name == "cage_active")
+                obj.CageActive = on;
+            else if (e.Name == "piston")
+            {
+                foreach (GameObject child in obj.Children)
+                {
+                    if (child.Class.Type == GameObjectType.CRUSHER_CHILD && (string.IsNullOrEmpty(e.String) || child.BoneToFollow.Data.Name == e.String))
+                        child.CrusherPistonEnabled = on;
+                }
+            }
+        }
+
         public static void PlayershipDoodadUpdate(Entity ent)
         {
             GameObject obj = ent.GameObject;
