@@ -672,6 +672,7 @@ namespace Medusa
                     // Shields add AnimationRotate to Update rather than AnimationRotate, so it
                     // runs in the update pass.
                     ob.Update += new EntityFunc(OFunc.AnimationRotate);
+                    ob.Update += new EntityFunc(WeaponsFunc.ShieldUpdate);
                 }
                 else if (ob.Class.Type == GameObjectType.WARP_SPAWNER)
                 {

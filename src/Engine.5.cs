@@ -838,7 +838,8 @@ namespace Medusa
 				if (OnScreenSpatialSet.Contains(ent) || ent.Removed)
 					continue;
 				ent.OffScreen = false;
-				if (ent.Body != null && !ent.Teleporting)
+				// A lowered shield's body stays off until ActivateShield turns it on.
+				if (ent.Body != null && !ent.Teleporting && !(ent.Type == EntityType.OBJECT && ent.GameObject.Class.Type == GameObjectType.SHIELD && !ent.GameObject.DrawShield))
 					ent.Body.Enabled = true;
 				if (!RenderableEntities.Contains(ent))
 					RenderableEntities.Add(ent);

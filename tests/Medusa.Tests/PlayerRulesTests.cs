@@ -1,7 +1,10 @@
+using System;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using Medusa.Physics.Dynamics;
 using Medusa.Physics.Factories;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
 using Xunit;
 
 namespace Medusa.Tests
@@ -91,6 +94,55 @@ namespace Medusa.Tests
 			Assert.False(gun.WeaponIsFiringNew);
 			PlayerFunc.HoldTrigger(c, gun, false);
 			Assert.True(gun.WeaponIsReleased && !gun.WeaponIsFiring && !gun.IsWeaponCharging);
+		}
+
+		[Fact]
+		public void ARaisedShieldHoldsTheOtherTriggersTillItsUpdateClearsItOnceLoweredAndThenTheyFire()
+		{
+			// The test level as -map opens it: the default suit with its start loadout (a shield on
+			// Q, grenades on R).
+			ScreenManager sm = StartupTests.Loaded();
+			sm.PreloadInGameContent();
+			sm.CurrentCampaign = Medusa.Physics.Common.SerializeHelper.CloneObject(sm.Campaigns[0]);
+			var properties = new PlayerProperties();
+			sm.SelectPlayerClass(Classes.CharacterClasses[properties.SelectedClassName], properties, null);
+			sm.CurrentCampaign.ActivePlayerProperties.Add(properties);
+			sm.LastEnemyOption = null;
+			var game = new CryptarkGame("test", true);
+			sm.AddScreen(game);
+			GameTime frame = new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(1 / 60.0));
+			// A frame as the ScreenManager gives it: the update, then the input.
+			Action<int> play = frames =>
+			{
+				for (int i = 0; i < frames; i++)
+				{
+					game.Update(frame, false, false);
+					game.HandleInput(InputHelper.instance, frame);
+				}
+			};
+			// The players' input is read from a quarter second in.
+			play(20);
+			InventoryItem shield = game.Player.Inventory.Items.Values.Single(item => item.GameObjectClass.Type == GameObjectType.SHIELD);
+			InventoryItem grenades = game.Player.Inventory.Items.Values.Single(item => item.GameObjectClass.Classfile == "Weapons\\bomb_launcher");
+			float grenadesBefore = grenades.Ammo;
+
+			StartupTests.HoldKeys(Keys.Q, Keys.R);
+			play(10);
+			bool raised = game.Player.CurrentShield == shield && shield.ShieldObject.Body.Enabled;
+			float grenadesRaised = grenades.Ammo;
+			// Let go: the shield is cleared once its deactivation has played.
+			StartupTests.HoldKeys(Keys.R);
+			play(40);
+			InventoryItem cleared = game.Player.CurrentShield;
+			play(70);
+			StartupTests.HoldKeys();
+			sm.RemoveAllScreens();
+			sm.CurrentCampaign = null;
+
+			Assert.True(raised);
+			Assert.Equal(grenadesBefore, grenadesRaised);
+			Assert.Null(cleared);
+			Assert.True(grenades.Ammo < grenadesBefore);
 		}
 	}
 }

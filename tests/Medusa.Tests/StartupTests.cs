@@ -43,14 +43,22 @@ namespace Medusa.Tests
 		/// Gives the screen a frame in which the key has just gone down, updated before and after
 		/// as the ScreenManager does from frame to frame.
 		/// </summary>
-		static void Press(GameScreen screen, Keys key)
+		internal static void Press(GameScreen screen, Keys key)
 		{
 			InputHelper input = screen.ScreenManager._input;
 			typeof(InputHelper).GetField("_lastKeyboardState", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(input, new KeyboardState());
-			typeof(InputHelper).GetField("_currentKeyboardState", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(input, new KeyboardState(key));
+			HoldKeys(key);
 			screen.Update(frame, false, false);
 			screen.HandleInput(input, frame);
 			screen.Update(frame, false, false);
+		}
+
+		/// <summary>
+		/// The keys the input reads as held down until the next call.
+		/// </summary>
+		internal static void HoldKeys(params Keys[] keys)
+		{
+			typeof(InputHelper).GetField("_currentKeyboardState", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(InputHelper.instance, new KeyboardState(keys));
 		}
 
 		static GameScreen Top(ScreenManager manager)
