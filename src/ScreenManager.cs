@@ -593,9 +593,6 @@ namespace Medusa
 			AudioVarInWater = "AudioVarInWater";
 			SetVolumes();
 			Soundtrack = new Soundtrack(this);
-			// DesktopGL cannot stream the music wave bank Soundtrack opens: playing a music cue
-			// would throw from every AudioEngine update, so none is tried.
-			Soundtrack.Error = true;
 
 			ScreenEffects = new ScreenEffects();
 			ScreenEffects.LoadContent(Game);
