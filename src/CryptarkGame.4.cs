@@ -227,6 +227,7 @@ public partial class CryptarkGame : Engine {
 		if (enemy.DemoEnemy) {
 			ScreenManager.ExitAllScreens();
 			ScreenManager.AddScreen(new MessageBoxScreen("You beat the Cryptark demo! Congrats!", false));
+			ScreenManager.MainMenuWhenEmpty = true;
 			return;
 		}
 

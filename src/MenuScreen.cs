@@ -277,6 +277,10 @@ namespace Medusa
 					ScreenManager.RemoveAllScreens();
 					((Start)ScreenManager.Game).MainMenu();
 					break;
+				case EntryType.RestartLevel:
+					ScreenManager.PlayUISound("UI_ST_Menu_StartGame");
+					ScreenManager.LoadLevel(ScreenManager.LastEnemyOption);
+					break;
 				case EntryType.NewGame:
 				case EntryType.Arcade:
 				case EntryType.Finale:

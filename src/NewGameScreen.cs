@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Medusa.Physics.Common;
 using Microsoft.Xna.Framework;
 
@@ -55,6 +56,14 @@ namespace Medusa
 			}
 
 			CryptarkGame.GenerateWave(Vector2.Zero);
+			// A demo (the settings hold a demo enemy) plays its enemy, the tutorial one while the
+			// tutorial is due, as the campaign's first wave.
+			EnemyOption demo = campaign.GiveTutorial ? ScreenManager.SingleplayerSettings.DemoEnemyTutorial : ScreenManager.SingleplayerSettings.DemoEnemy;
+			if (demo != null && !arcadeMode)
+			{
+				campaign.Waves[0].Enemies = new List<EnemyOption> { SerializeHelper.CloneObject(demo) };
+				campaign.Waves[0].Enemies[0].DemoEnemy = true;
+			}
 			ScreenManager.SaveGame();
 
 			ExitScreen();

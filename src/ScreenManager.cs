@@ -127,6 +127,7 @@ namespace Medusa
 		public Dictionary<LoadoutCategory, TextureBounds> LoadoutCategoryIcons = new Dictionary<LoadoutCategory, TextureBounds>();
 		public TextureBounds LockedGraphic;
 		public TextureBounds MainMenuButtonBox;
+		public bool MainMenuWhenEmpty;
 		public RenderTarget2D MapForeground;
 		public Dictionary<Entity, string> MapHighlightDescriptions = new Dictionary<Entity, string>();
 		public Dictionary<Entity, string> MapHighlightNames = new Dictionary<Entity, string>();
@@ -348,8 +349,9 @@ namespace Medusa
 				Soundtrack.Update(gameTime);
 				UpdateDialogs(gameTime);
 
-				// With -profile no logo screen opens the main menu.
-				if (ProfilerMode && _screens.Count == 0)
+				// The main menu opens once no screen is left: with -profile (no logo screen), and after
+				// a crash or the demo's end once their notice is closed.
+				if ((ProfilerMode || MainMenuWhenEmpty) && _screens.Count == 0)
 					((Start)Game).MainMenu();
 			}
 

@@ -147,6 +147,8 @@ namespace Medusa
             // Every screen is discarded, leaving only the notice.
             SM.RemoveAllScreens();
             SM.AddScreen(new MessageBoxScreen("Error occured - written to the log. Hit 'continue' to keep playing.", false));
+            // Once the notice is closed the main menu opens.
+            SM.MainMenuWhenEmpty = true;
         }
 
         protected override bool BeginDraw()
@@ -252,6 +254,7 @@ namespace Medusa
             }
             // Storing the current version makes the changelog appear once per version.
             ScreenManager.GameConfig.LastChangeLogVersion = SingleplayerSettings.Instance.CurrentVersion;
+            ScreenManager.SaveConfig();
 
             // Each call starts another preload thread and replaces the stored reference.
             var work = new ThreadStart(() => { ScreenManager.PreloadInGameContent();  });

@@ -41,7 +41,7 @@ namespace Medusa.Tests
 		{
 			screenManager.Profile = profile;
 			new NewGameScreen(new NewGameProperties { CampaignSlotIndex = 7, NumPlayers = 1 }) { ScreenManager = screenManager }
-				.Update(new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(1 / 60.0)), false, false);
+				.Update(frame, false, false);
 			screenManager.RemoveAllScreens();
 			File.Delete(ScreenManager.CampaignSavePath(7));
 			return screenManager.CurrentCampaign;
@@ -144,25 +144,42 @@ namespace Medusa.Tests
 			sm.DialogEvents.Clear();
 		}
 
+		static readonly GameTime frame = new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(1 / 60.0));
+
+		/// <summary>
+		/// A first wave of a campaign of seven, without the tutorial.
+		/// </summary>
+		static EnemyOption FirstWaveEnemy()
+		{
+			screenManager.PreloadInGameContent();
+			screenManager.CurrentCampaign = new Campaign { TotalWaves = 7 };
+			screenManager.LastEnemyOption = null;
+			CryptarkGame.GenerateWave(Vector2.Zero);
+			return screenManager.CurrentCampaign.Waves[0].Enemies[0];
+		}
+
+		/// <summary>
+		/// The enemy's level as the star map starts it (AddScreen loads it), after its first frame.
+		/// </summary>
+		static CryptarkGame Play(EnemyOption enemy)
+		{
+			screenManager.LastEnemyOption = enemy;
+			var game = new CryptarkGame(enemy.Levelname);
+			screenManager.AddScreen(game);
+			game.Update(frame, false, false);
+			return game;
+		}
+
 		[Fact]
 		public void DestroyingTheLastCoreEndsTheLevelWon()
 		{
 			ScreenManager sm = screenManager;
-			sm.PreloadInGameContent();
-			// The first wave's first enemy, played with the default suit as the star map starts it.
-			sm.CurrentCampaign = new Campaign { TotalWaves = 7 };
-			sm.LastEnemyOption = null;
-			CryptarkGame.GenerateWave(Vector2.Zero);
-			EnemyOption enemy = sm.CurrentCampaign.Waves[0].Enemies[0];
+			// The first wave's first enemy, played with the default suit.
+			EnemyOption enemy = FirstWaveEnemy();
 			var player = new PlayerProperties();
 			sm.SelectPlayerClass(Classes.CharacterClasses[player.SelectedClassName], player, null);
 			sm.CurrentCampaign.ActivePlayerProperties.Add(player);
-			sm.LastEnemyOption = enemy;
-			var game = new CryptarkGame(enemy.Levelname);
-			sm.AddScreen(game);
-			game.LoadContent();
-			GameTime frame = new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(1 / 60.0));
-			game.Update(frame, false, false);
+			CryptarkGame game = Play(enemy);
 			double unpaidClock = game.LoadoutConfirmedTime;
 			// The player has left the ship: the loadout is paid and the mission's clock runs.
 			game.LoadoutPaid = true;
@@ -192,6 +209,41 @@ namespace Medusa.Tests
 			Assert.True(ended);
 			Assert.True(enemy.Destroyed);
 			Assert.Contains(0, campaign.WaveVictories);
+		}
+
+		[Fact]
+		public void ANewGamePlaysTheSettingsDemoEnemyWhereADeathOpensTheDeathMenuWhoseRetryLoadsItAgain()
+		{
+			ScreenManager sm = screenManager;
+			// The demo enemy as a campaign save holds one.
+			sm.SingleplayerSettings.DemoEnemy = FirstWaveEnemy();
+			Profile profile = sm.Profile;
+			Campaign campaign = NewCampaign(new Profile { TutorialCompleted = true });
+			sm.Profile = profile;
+			sm.SaveProfile();
+			sm.SingleplayerSettings.DemoEnemy = null;
+			EnemyOption demo = Assert.Single(campaign.Waves[0].Enemies);
+
+			CryptarkGame game = Play(demo);
+			// Out of the player's ship (the loadout paid) a hit takes the whole hull; the player
+			// dies in the next frame, and the death menu waits four seconds.
+			game.LoadoutPaid = true;
+			CFunc.Hurt(game.Player, null, game.Player.Position, 1000, Vector2.UnitX);
+			game.Update(frame, false, false);
+			game.TimeToShowDeathMenu -= 5;
+			game.Update(frame, false, false);
+			MenuScreen menu = Assert.IsType<MenuScreen>(sm._screens[sm._screens.Count - 1]);
+			StartupTests.Press(menu, Microsoft.Xna.Framework.Input.Keys.Enter);
+			GameScreen top = sm._screens[sm._screens.Count - 1];
+			EnemyOption loading = sm.LastEnemyOption;
+			sm.RemoveAllScreens();
+			sm.CurrentCampaign = null;
+			sm.LastEnemyOption = null;
+
+			Assert.True(demo.DemoEnemy);
+			Assert.Equal(EntryType.RestartLevel, menu._menuEntries[0].Type);
+			Assert.IsType<LoadingScreen>(top);
+			Assert.Same(demo, loading);
 		}
 	}
 }

@@ -235,6 +235,7 @@ namespace Medusa.Tests
 			Assert.IsType<MessageBoxScreen>(Assert.Single(manager._screens));
 			Assert.Contains("test crash", File.ReadAllText(IngameConsole.LogPath));
 			manager.RemoveAllScreens();
+			manager.MainMenuWhenEmpty = false;
 		}
 
 		[Fact]
