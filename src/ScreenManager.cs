@@ -412,15 +412,19 @@ namespace Medusa
 			if (GameContentLoaded)
 				ScreenEffects.InterfaceGlow.PreDraw(gameTime);
 
-			foreach (GameScreen screen in screens)
+			// The interface glow (drawn in the PreDraws) goes over the topmost screen that draws
+			// into it and under the screens above that one.
+			int glowScreen = Array.FindLastIndex(screens, screen => screen.ScreenState != GameScreen.State.Hidden && screen.GetType().GetMethod("PreDraw").DeclaringType != typeof(GameScreen));
+			for (int i = 0; i < screens.Length; i++)
 			{
-				if (screen.ScreenState != GameScreen.State.Hidden)
-					screen.Draw(gameTime);
+				if (screens[i].ScreenState != GameScreen.State.Hidden)
+					screens[i].Draw(gameTime);
+				if (i == glowScreen && GameContentLoaded)
+					ScreenEffects.InterfaceGlow.Draw(gameTime);
 			}
 
 			if (GameContentLoaded)
 			{
-				ScreenEffects.InterfaceGlow.Draw(gameTime);
 				DrawDialog();
 
 				if (!_input.GamepadMode && screens.Length > 0 && !screens[screens.Length - 1].HasCursor)
