@@ -344,7 +344,10 @@ namespace Medusa
 				// The main menu opens once no screen is left: with -profile (no logo screen), and after
 				// a crash or the demo's end once their notice is closed.
 				if ((ProfilerMode || MainMenuWhenEmpty) && _screens.Count == 0)
+				{
+					MainMenuWhenEmpty = false;
 					((Start)Game).MainMenu();
+				}
 			}
 
 			GameScreen[] stack = _screens.ToArray();
