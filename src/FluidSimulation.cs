@@ -701,12 +701,16 @@ namespace Medusa
       particle.PinToEntity = ent;
       particle.PinLocalPoint = localPoint;
       ent.ParticlesAffecting.Add(particle.Index);
+      ent.NumSlimeParticles = ent.ParticlesAffecting.Count;
     }
 
     public void UnPin(Particle particle)
     {
       if (particle.PinToEntity != null && particle.PinToEntity.ParticlesAffecting != null && particle.PinToEntity.ParticlesAffecting.Contains(particle.Index))
+      {
         particle.PinToEntity.ParticlesAffecting.Remove(particle.Index);
+        particle.PinToEntity.NumSlimeParticles = particle.PinToEntity.ParticlesAffecting.Count;
+      }
 
       particle.PinToEntity = null;
 
@@ -804,6 +808,10 @@ namespace Medusa
       particle.Alive = false;
       particle.Position = new Vector2(float.MaxValue, float.MaxValue);
       particle.OldPosition = particle.Position;
+      // A stuck particle leaves its entity's list (and count) as it dies; it may stick again
+      // as soon as it is reused.
+      UnPin(particle);
+      particle.NextPinAt = 0;
       particle.PinToEntity = null;
       particle.Light.IsEnabled = false;
       particle.Ignited = false;
