@@ -581,6 +581,11 @@ namespace Medusa
 
 			if (Ent.LightObject != null)
 				RemoveEntity(Ent.LightObject, true);
+			// The parts an entity carries (a launcher's coffins, tails, beams) go with it.
+			foreach (List<GameObject> parts in new[] { Ent.Children, Ent.AimingBeams, Ent.FireBeams })
+				if (parts != null)
+					foreach (GameObject part in parts)
+						RemoveEntity(part, true);
 			StopSounds(Ent);
 
 			if (Ent.Body != null)
@@ -826,7 +831,12 @@ namespace Medusa
 					RemoveEntity(ent);
 				ent.OffScreen = true;
 				if (ent.Body != null)
+				{
+					// Only a body switched off here is switched on again, so one the game keeps
+					// off (a lowered shield) stays off when it comes on screen.
+					ent.BodyCulled = ent.Body.Enabled;
 					ent.Body.Enabled = false;
+				}
 				RenderableEntities.Remove(ent);
 				OnScreenUpdatableEntities.Remove(ent);
 				OnScreenSpatialEntities.RemoveAt(i);
@@ -838,7 +848,7 @@ namespace Medusa
 				if (OnScreenSpatialSet.Contains(ent) || ent.Removed)
 					continue;
 				ent.OffScreen = false;
-				if (ent.Body != null && !ent.Teleporting)
+				if (ent.Body != null && !ent.Teleporting && ent.BodyCulled)
 					ent.Body.Enabled = true;
 				if (!RenderableEntities.Contains(ent))
 					RenderableEntities.Add(ent);

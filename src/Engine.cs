@@ -450,6 +450,7 @@ namespace Medusa
 					if (r.Body != null)
 					{
 						r.Body.Enabled = false;
+						r.BodyCulled = true;
 					}
 				}
 
@@ -462,6 +463,7 @@ namespace Medusa
 					if (gameobj.OffScreen && !gameobj.NoOffscreen && gameobj.Body != null)
 					{
 						gameobj.Body.Enabled = false;
+						gameobj.BodyCulled = true;
 					}
 				}
 				

@@ -51,6 +51,12 @@ namespace Medusa
 		public bool OffScreen = true;
 		[XmlIgnore]
 		public bool NoOffscreen;
+		/// <summary>
+		/// The body was switched off for being off screen (at level load or on leaving the screen),
+		/// so coming on screen switches it on again.
+		/// </summary>
+		[XmlIgnore]
+		public bool BodyCulled;
 		[XmlIgnore]
 		public float NoOffscreenRemoveUntil;
 		[XmlIgnore]
