@@ -1466,6 +1466,8 @@ class CFunc
         Engine.instance.AddEntity(g);
         ScreenManager.instance.CurrentCampaign.AddTrigger("alarm_triggered");
        
+        // A level opened from the command line has no enemy and no objectives.
+        if (ScreenManager.instance.LastEnemyOption != null)
         foreach (AdditionalObjective o in ScreenManager.instance.LastEnemyOption.Objectives)
         {
             if (o.ObjectiveType == ObjectiveType.NoTrippedAlarms)
