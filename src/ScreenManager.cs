@@ -83,6 +83,10 @@ namespace Medusa
 		public AudioEngine AudEngine;
 		public string AudioVarInWater;
 		public string AudioVarPitch;
+		/// <summary>
+		/// The trails behind the main menu and its submenus (MenuScreen updates and draws it).
+		/// </summary>
+		public BackgroundEffect BackgroundEffect;
 		public Texture2D Black;
 		public TextureBounds BlackPixel;
 		public Texture2D BlankNormal;
@@ -191,8 +195,6 @@ namespace Medusa
 		public List<GameScreen> _screens = new List<GameScreen>();
 		public IngameConsole console = new IngameConsole();
 
-		private readonly List<GameScreen> screensToUpdate = new List<GameScreen>();
-		private bool isInitialized;
 		private LoadingScreen levelLoadingScreen;
 		// The last time text of each ConvertTimeToMinutesSeconds slot.
 		private readonly Dictionary<int, (int Seconds, int Fields, string Text)> TimeTexts = new Dictionary<int, (int Seconds, int Fields, string Text)>();
@@ -239,6 +241,7 @@ namespace Medusa
 			}
 			_input = new InputHelper(this);
 			_input.GamepadMode = GameConfig.GamepadMode;
+			game.Window.TextInput += (sender, e) => console.OnCharacter(e.Character);
 		}
 
 		public void SaveConfig()
@@ -251,12 +254,6 @@ namespace Medusa
 		{
 			using (FileStream file = File.Create(ProfilePath))
 				Util.GetXmlSerializer<Profile>().Serialize(file, Profile);
-		}
-
-		public override void Initialize()
-		{
-			base.Initialize();
-			isInitialized = true;
 		}
 
 		protected override void LoadContent()
@@ -285,24 +282,17 @@ namespace Medusa
 		{
 			screen.ScreenManager = this;
 			screen.IsExiting = false;
-
-			if (isInitialized)
-			{
+			// Before the manager's own content a screen waits for LoadContent below.
+			if (SpriteBatch != null)
 				screen.LoadContent();
-			}
-
 			_screens.Add(screen);
 		}
 
 		public void RemoveScreen(GameScreen screen)
 		{
-			if (isInitialized)
-			{
+			if (SpriteBatch != null)
 				screen.UnloadContent();
-			}
-
 			_screens.Remove(screen);
-			screensToUpdate.Remove(screen);
 		}
 
 		public void RemoveAllScreens()
@@ -325,12 +315,14 @@ namespace Medusa
 		}
 
 		/// <summary>
-		/// Updates the screens from the top down. Only the topmost active screen gets input; a
-		/// screen that is not a popup covers every screen below it.
+		/// Updates the screens from the top down. The topmost screen that is on (or coming on) takes
+		/// the input, unless the window is in the background; one that is on and no popup hides the
+		/// screens beneath it.
 		/// </summary>
 		public override void Update(GameTime gameTime)
 		{
 			_input.Update(gameTime);
+			console.HandleInput(_input);
 			RealTime += gameTime.ElapsedGameTime.TotalSeconds;
 
 			// The level is made once the loading screen shows alone: a level still fading out would
@@ -353,32 +345,23 @@ namespace Medusa
 					((Start)Game).MainMenu();
 			}
 
-			screensToUpdate.Clear();
-			screensToUpdate.AddRange(_screens);
-
-			bool otherScreenHasFocus = !Game.IsActive;
-			bool coveredByOtherScreen = false;
-
-			while (screensToUpdate.Count > 0)
+			GameScreen[] stack = _screens.ToArray();
+			// The open console takes the input (and the focus, which holds a level still).
+			bool inputTaken = !Game.IsActive || console.Active;
+			bool hidden = false;
+			for (int i = stack.Length - 1; i >= 0; i--)
 			{
-				GameScreen screen = screensToUpdate[screensToUpdate.Count - 1];
-				screensToUpdate.RemoveAt(screensToUpdate.Count - 1);
-
-				screen.Update(gameTime, otherScreenHasFocus, coveredByOtherScreen);
-
-				if (screen.ScreenState == GameScreen.State.TransitionOn || screen.ScreenState == GameScreen.State.Active)
-				{
-					if (!otherScreenHasFocus)
-					{
-						screen.HandleInput(_input, gameTime);
-						otherScreenHasFocus = true;
-					}
-
-					if (!screen.IsPopup)
-					{
-						coveredByOtherScreen = true;
-					}
-				}
+				GameScreen screen = stack[i];
+				// A screen taken away by one above is not updated any more.
+				if (!_screens.Contains(screen))
+					continue;
+				screen.Update(gameTime, inputTaken, hidden);
+				if (screen.ScreenState != GameScreen.State.TransitionOn && screen.ScreenState != GameScreen.State.Active)
+					continue;
+				if (!inputTaken)
+					screen.HandleInput(_input, gameTime);
+				inputTaken = true;
+				hidden |= !screen.IsPopup;
 			}
 		}
 
@@ -427,6 +410,7 @@ namespace Medusa
 				}
 
 				ScreenEffects.EndDraw();
+				console.Draw(this);
 			}
 		}
 
@@ -506,10 +490,25 @@ namespace Medusa
 
 			if (dialogEvent.Skeleton != null)
 			{
-				Vector2 portraitCenter = pos + new Vector2(margin, margin) + portraitSize * 0.5f;
-				SkeletonRenderer.BeginColor(Matrix.CreateScale(scale) * Matrix.CreateTranslation(portraitCenter.X, portraitCenter.Y, 0));
+				// The portrait is drawn around the middle of DialogPortrait, the lip-sync animator
+				// over it where the rig's lips bone put it (DialogsFunc.UpdateEvents), and the
+				// whole shown in the portrait box.
+				GraphicsDeviceHelpers.PushRenderTargets(GraphicsDevice);
+				GraphicsDevice.SetRenderTarget((RenderTarget2D)DialogPortrait);
+				GraphicsDevice.Clear(Color.Transparent);
+				SkeletonRenderer.BeginColor(Matrix.CreateTranslation(DialogPortrait.Width / 2, DialogPortrait.Height / 2, 0));
 				SkeletonRenderer.Draw(dialogEvent.Skeleton);
 				SkeletonRenderer.End();
+				if (dialogEvent.SpriterAnim != null)
+				{
+					SpriteBatch.Begin();
+					dialogEvent.SpriterAnim.Draw(SpriteBatch);
+					SpriteBatch.End();
+				}
+				GraphicsDeviceHelpers.PopRenderTargets(GraphicsDevice);
+				SpriteBatch.Begin();
+				SpriteBatch.Draw(DialogPortrait, pos + new Vector2(margin, margin), null, color, 0, Vector2.Zero, scale, SpriteEffects.None, 0);
+				SpriteBatch.End();
 			}
 		}
 
@@ -599,11 +598,13 @@ namespace Medusa
 
 			ScreenEffects = new ScreenEffects();
 			ScreenEffects.LoadContent(Game);
+			BackgroundEffect = new BackgroundEffect();
 			SkeletonRenderer = new SkeletonMeshRenderer(GraphicsDevice);
 			XnaTextureLoader = new XnaTextureLoader(GraphicsDevice);
 			ParticleRenderer = new SpriteBatchRenderer();
 			ParticleRenderer.LoadContent(Content);
 			LevelContentManager = new ContentManager(Game.Services, "Content");
+			DialogPortrait = new RenderTarget2D(GraphicsDevice, DialogsFunc.PORTRAIT_SIZE_X, DialogsFunc.PORTRAIT_SIZE_Y);
 			Particles.LoadParticles(this);
 
 			foreach (DisplayMode mode in GraphicsAdapter.DefaultAdapter.SupportedDisplayModes)
