@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Spine;
@@ -120,6 +121,115 @@ namespace Medusa.Tests
 			pirate.AIState = AIState.FINDENEMY;
 			PirateFunc.PirateAI(pirate);
 			Assert.False(second.WeaponIsFiring);
+		}
+
+		static readonly GameTime frame = new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(1 / 60.0));
+
+		/// <summary>
+		/// Runs body in the shipped test level opened as -map opens it (its player at 20, -40).
+		/// </summary>
+		static void Level(Action<CryptarkGame> body)
+		{
+			ScreenManager sm = StartupTests.Loaded();
+			sm.PreloadInGameContent();
+			sm.CurrentCampaign = Medusa.Physics.Common.SerializeHelper.CloneObject(sm.Campaigns[0]);
+			var player = new PlayerProperties();
+			sm.SelectPlayerClass(Classes.CharacterClasses[player.SelectedClassName], player, null);
+			sm.CurrentCampaign.ActivePlayerProperties.Add(player);
+			sm.LastEnemyOption = null;
+			var game = new CryptarkGame("test", true);
+			sm.AddScreen(game);
+			game.Update(frame, false, false);
+			try
+			{
+				body(game);
+			}
+			finally
+			{
+				sm.RemoveAllScreens();
+				sm.CurrentCampaign = null;
+				Engine.instance = null;
+				CryptarkGame.instance_crypt = null;
+				sm.DialogEvents.Clear();
+			}
+		}
+
+		/// <summary>
+		/// A character of a shipped class, given its behaviour by SetupFunctions as it is added.
+		/// </summary>
+		static Character Add(CryptarkGame game, string classname, float x, float y = -40)
+		{
+			var c = new Character { Classname = classname, Position = new Vector2(x, y), AIState = AIState.WANDER };
+			game.AddEntity(c);
+			return c;
+		}
+
+		[Fact]
+		public void ASawbladeOpensToLungeAndASlimerOpensToSpitSlimeThatSlowsWhatItSticksTo()
+		{
+			Level(game =>
+			{
+				Character saw = Add(game, "Sawblade", 35), slimer = Add(game, "Slimer", 40);
+				saw.AIState = slimer.AIState = AIState.COMBAT;
+				saw.Animation(saw);
+				slimer.Animation(slimer);
+				Assert.Equal("open", saw.AnimationState.GetCurrent(1).Animation.Name);
+				Assert.Equal(game.Time + 1, saw.SawbladeLaunchTime, 3);
+				Assert.Equal(AnimState.ACTIVE, slimer.AnimState);
+
+				// A stuck drop slows its entity until it comes off (here by drying up).
+				FluidSimulation fluid = game.FluidSimulation;
+				fluid.CreateParticle(ParticleType.GreenSlime, game.Player.Position, Vector2.Zero, 1, slimer);
+				Particle drop = fluid.Particles[fluid.ActiveParticles[fluid.ActiveParticles.Count - 1]];
+				drop.Time = 1;
+				fluid.Pin(game.Player, drop, Vector2.Zero);
+				Assert.Equal(0.97f, FluidSimulation.GetCryogelMovementFactor(game.Player), 3);
+				fluid.KillParticle(drop);
+				Assert.Equal(1f, FluidSimulation.GetCryogelMovementFactor(game.Player));
+			});
+		}
+
+		[Fact]
+		public void ATattletaleOpensItsScanOnItsTargetAndASeekerLauncherOpensItsCoffinsForANearPlayer()
+		{
+			Level(game =>
+			{
+				Character tattletale = Add(game, "Tattletale", 35), launcher = Add(game, "SeekerLauncher", 20, -20);
+				tattletale.FindCharacter = game.Player;
+				tattletale.FindCharacterLastPosition = game.Player.Position;
+				tattletale.FindCharacterTime = game.Time + 10;
+				tattletale.Update(tattletale);
+				launcher.Update(launcher);
+				Assert.True(tattletale.CanAlarm);
+				Assert.Equal("open_track", tattletale.AnimationState.GetCurrent(1).Animation.Name);
+				Assert.Equal(2, launcher.Children.Count);
+				Assert.Equal("open", launcher.AnimationState.GetCurrent(1).Animation.Name);
+			});
+		}
+
+		[Fact]
+		public void MrFixitHeadsForADamagedAllyADroneTargetsAnEnemyNearItsOwnerAndATankerThatFoundItsTargetSpeedsUp()
+		{
+			Level(game =>
+			{
+				Character fixit = Add(game, "MrFixit", 30), hurt = Add(game, "Tank", 45), tanker = Add(game, "Tanker", 50);
+				hurt.Health = 5;
+				game.Player.Inventory.Items.Remove(InventorySlot.ITEM_2);
+				InventoryFunc.AddItem(game.Player, InventorySlot.ITEM_2, "Items\\drone", 1);
+				ItemsFunc.Use(game.Player, game.Player.Inventory.Items[InventorySlot.ITEM_2]);
+				tanker.FindCharacter = game.Player;
+				tanker.FindCharacterTime = game.Time + 10;
+				tanker.Update(tanker);
+				Assert.Equal(2.5f, tanker.SpeedMaxMultiplier);
+				Assert.Equal("open", tanker.AnimationState.GetCurrent(1).Animation.Name);
+
+				game.Update(frame, false, false);
+				Character drone = game.CharacterList.Find(c => c.Class.Type == CharacterType.HelperDrone);
+				Assert.Same(hurt, fixit.FindEntity);
+				Assert.Same(game.Player, drone.Owner);
+				Assert.Equal(0, drone.Team);
+				Assert.Equal(1, drone.FindCharacter.Team);
+			});
 		}
 	}
 }
