@@ -113,7 +113,7 @@ namespace Medusa
 		[XmlIgnore]
 		public string[] BoneTargets;
 		[XmlIgnore]
-		public int BoneTargetIndex;
+		public int BoneTargetIndex = -1;
 		[XmlIgnore]
 		public Slot GibSlot;
 		[XmlIgnore]

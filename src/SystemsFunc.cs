@@ -571,6 +571,21 @@ namespace Medusa
                         }
                     }
                 }
+
+                // A shielded system shows its shield, made while it is shielded (again after a
+                // shuffle discards it) and taken away with the shield.
+                if (obj.ShieldedBy != null && obj.SystemShieldedEffect == null)
+                {
+                    obj.SystemShieldedEffect = new GameObject();
+                    obj.SystemShieldedEffect.Classfile = "System\\shield_for_systems";
+                    obj.SystemShieldedEffect.Position = obj.Position;
+                    Engine.instance.AddEntity(obj.SystemShieldedEffect);
+                }
+                else if (obj.ShieldedBy == null && obj.SystemShieldedEffect != null)
+                {
+                    Engine.instance.RemoveEntity(obj.SystemShieldedEffect, false);
+                    obj.SystemShieldedEffect = null;
+                }
             }
         }
 
@@ -1819,7 +1834,8 @@ namespace Medusa
                         system.SystemShieldedEffect = null;
                     }
 
-                    // Update any children
+                    // Update any children (a destruct or tanker system has none)
+                    if (system.Children != null)
                     foreach (var child in system.Children)
                     {
                         child.Position = system.Position;

@@ -144,6 +144,24 @@ namespace Medusa.Tests
 			sm.DialogEvents.Clear();
 		}
 
+		/// <summary>
+		/// The enemy's level as the star map starts it, with the default suit, after its first
+		/// frame.
+		/// </summary>
+		internal static CryptarkGame StartLevel(EnemyOption enemy)
+		{
+			ScreenManager sm = screenManager;
+			var player = new PlayerProperties();
+			sm.SelectPlayerClass(Classes.CharacterClasses[player.SelectedClassName], player, null);
+			sm.CurrentCampaign.ActivePlayerProperties.Add(player);
+			sm.LastEnemyOption = enemy;
+			var game = new CryptarkGame(enemy.Levelname);
+			sm.AddScreen(game);
+			game.LoadContent();
+			game.Update(new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(1 / 60.0)), false, false);
+			return game;
+		}
+
 		[Fact]
 		public void DestroyingTheLastCoreEndsTheLevelWon()
 		{
@@ -154,15 +172,8 @@ namespace Medusa.Tests
 			sm.LastEnemyOption = null;
 			CryptarkGame.GenerateWave(Vector2.Zero);
 			EnemyOption enemy = sm.CurrentCampaign.Waves[0].Enemies[0];
-			var player = new PlayerProperties();
-			sm.SelectPlayerClass(Classes.CharacterClasses[player.SelectedClassName], player, null);
-			sm.CurrentCampaign.ActivePlayerProperties.Add(player);
-			sm.LastEnemyOption = enemy;
-			var game = new CryptarkGame(enemy.Levelname);
-			sm.AddScreen(game);
-			game.LoadContent();
+			CryptarkGame game = StartLevel(enemy);
 			GameTime frame = new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(1 / 60.0));
-			game.Update(frame, false, false);
 			double unpaidClock = game.LoadoutConfirmedTime;
 			// The player has left the ship: the loadout is paid and the mission's clock runs.
 			game.LoadoutPaid = true;
