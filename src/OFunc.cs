@@ -444,12 +444,11 @@ namespace Medusa
             var obj = Ent.GameObject;
             var realtime = (float)Engine.instance.Time;
 
-            // Objects with no class health only die when forced; targets never die here, and
-            // systems break in their off-screen update (SystemOffscreenUpdate).
+            // Objects with no class health only die when forced; targets never die here.
             if ((obj.Class.Health > 0 && obj.Health <= 0) || obj.ForceKill)
             {
                 //if dead and we have a max health, or forced, kill ourselves
-                if (obj.Class.Type != GameObjectType.TARGET && !obj.Class.System && (!obj.Class.SystemHealthProxy || obj.Parent == null || !(obj.Parent.GameObject.DeathAnimFinishTime > 0))) //specifically ignore systems with parents
+                if (obj.Class.Type != GameObjectType.TARGET && (!obj.Class.SystemHealthProxy || obj.Parent == null || !(obj.Parent.GameObject.DeathAnimFinishTime > 0))) //specifically ignore systems with parents
                 {
                     ObjectDie(obj);
                 }

@@ -1834,8 +1834,7 @@ namespace Medusa
                         system.SystemShieldedEffect = null;
                     }
 
-                    // Update any children (a destruct or tanker system has none)
-                    if (system.Children != null)
+                    // Update any children
                     foreach (var child in system.Children)
                     {
                         child.Position = system.Position;

@@ -71,8 +71,7 @@ namespace Medusa.Tests
 			Run(game, 0.1);
 			GameObject newJammer = Nemesis.instance.FailsafeSystems.Single();
 			GameObject blast = game.GameObjectsList.Single(g => g.Classfile == "Hazards\\destruct_explosion");
-			// The destruct system has no parts: its own hull breaks.
-			OFunc.ObjectDamage(System("destruct_2"), 100, Vector2.Zero, Vector2.UnitX);
+			OFunc.ObjectDamage(System("destruct_2").Children[0], 100, Vector2.Zero, Vector2.UnitX);
 			OFunc.ObjectDamage(System("shield").Children[0], 100, Vector2.Zero, Vector2.UnitX);
 			Run(game, 0.1);
 			Leave();
