@@ -241,16 +241,24 @@ namespace Medusa.Tests
 			return game;
 		}
 
+		/// <summary>
+		/// The enemy's level played with the default suit.
+		/// </summary>
+		internal static CryptarkGame StartLevel(EnemyOption enemy)
+		{
+			var player = new PlayerProperties();
+			screenManager.SelectPlayerClass(Classes.CharacterClasses[player.SelectedClassName], player, null);
+			screenManager.CurrentCampaign.ActivePlayerProperties.Add(player);
+			return Play(enemy);
+		}
+
 		[Fact]
 		public void DestroyingTheLastCoreEndsTheLevelWon()
 		{
 			ScreenManager sm = screenManager;
 			// The first wave's first enemy, played with the default suit.
 			EnemyOption enemy = FirstWaveEnemy();
-			var player = new PlayerProperties();
-			sm.SelectPlayerClass(Classes.CharacterClasses[player.SelectedClassName], player, null);
-			sm.CurrentCampaign.ActivePlayerProperties.Add(player);
-			CryptarkGame game = Play(enemy);
+			CryptarkGame game = StartLevel(enemy);
 			double unpaidClock = game.LoadoutConfirmedTime;
 			// The player has left the ship: the loadout is paid and the mission's clock runs.
 			game.LoadoutPaid = true;
