@@ -131,6 +131,7 @@ namespace Medusa
 		public Dictionary<LoadoutCategory, TextureBounds> LoadoutCategoryIcons = new Dictionary<LoadoutCategory, TextureBounds>();
 		public TextureBounds LockedGraphic;
 		public TextureBounds MainMenuButtonBox;
+		public bool MainMenuWhenEmpty;
 		public RenderTarget2D MapForeground;
 		public Dictionary<Entity, string> MapHighlightDescriptions = new Dictionary<Entity, string>();
 		public Dictionary<Entity, string> MapHighlightNames = new Dictionary<Entity, string>();
@@ -340,9 +341,13 @@ namespace Medusa
 				Soundtrack.Update(gameTime);
 				UpdateDialogs(gameTime);
 
-				// With -profile no logo screen opens the main menu.
-				if (ProfilerMode && _screens.Count == 0)
+				// The main menu opens once no screen is left: with -profile (no logo screen), and after
+				// a crash or the demo's end once their notice is closed.
+				if ((ProfilerMode || MainMenuWhenEmpty) && _screens.Count == 0)
+				{
+					MainMenuWhenEmpty = false;
 					((Start)Game).MainMenu();
+				}
 			}
 
 			GameScreen[] stack = _screens.ToArray();
@@ -393,15 +398,19 @@ namespace Medusa
 			if (GameContentLoaded)
 				ScreenEffects.InterfaceGlow.PreDraw(gameTime);
 
-			foreach (GameScreen screen in screens)
+			// The interface glow (drawn in the PreDraws) goes over the topmost screen that draws
+			// into it and under the screens above that one.
+			int glowScreen = Array.FindLastIndex(screens, screen => screen.ScreenState != GameScreen.State.Hidden && screen.GetType().GetMethod("PreDraw").DeclaringType != typeof(GameScreen));
+			for (int i = 0; i < screens.Length; i++)
 			{
-				if (screen.ScreenState != GameScreen.State.Hidden)
-					screen.Draw(gameTime);
+				if (screens[i].ScreenState != GameScreen.State.Hidden)
+					screens[i].Draw(gameTime);
+				if (i == glowScreen && GameContentLoaded)
+					ScreenEffects.InterfaceGlow.Draw(gameTime);
 			}
 
 			if (GameContentLoaded)
 			{
-				ScreenEffects.InterfaceGlow.Draw(gameTime);
 				DrawDialog();
 
 				if (!_input.GamepadMode && screens.Length > 0 && !screens[screens.Length - 1].HasCursor)
@@ -592,9 +601,6 @@ namespace Medusa
 			AudioVarInWater = "AudioVarInWater";
 			SetVolumes();
 			Soundtrack = new Soundtrack(this);
-			// DesktopGL cannot stream the music wave bank Soundtrack opens: playing a music cue
-			// would throw from every AudioEngine update, so none is tried.
-			Soundtrack.Error = true;
 
 			ScreenEffects = new ScreenEffects();
 			ScreenEffects.LoadContent(Game);
