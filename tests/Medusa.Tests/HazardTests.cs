@@ -12,9 +12,10 @@ namespace Medusa.Tests
 		/// <summary>
 		/// The shipped enemy level against a test enemy of the ship class and option (as the
 		/// console's SetShipClass and SetShipOption make it), the player out of his ship with the
-		/// loadout paid and in god mode: hazards hurt him and kill nobody.
+		/// loadout paid and in god mode: hazards hurt him and kill nobody. He wears the suit given
+		/// (else the default one).
 		/// </summary>
-		static CryptarkGame Level(string shipClass, string option)
+		internal static CryptarkGame Level(string shipClass, string option, string suit = null)
 		{
 			ScreenManager sm = StartupTests.Loaded();
 			sm.PreloadInGameContent();
@@ -25,7 +26,7 @@ namespace Medusa.Tests
 			sm.SetSeed = 7;
 			sm.GodMode = true;
 			var player = new PlayerProperties();
-			sm.SelectPlayerClass(Classes.CharacterClasses[player.SelectedClassName], player, null);
+			sm.SelectPlayerClass(Classes.CharacterClasses[suit ?? player.SelectedClassName], player, null);
 			sm.CurrentCampaign.ActivePlayerProperties.Add(player);
 			var game = new CryptarkGame("derelict");
 			sm.AddScreen(game);
@@ -34,7 +35,7 @@ namespace Medusa.Tests
 			return game;
 		}
 
-		static void Leave()
+		internal static void Leave()
 		{
 			ScreenManager sm = ScreenManager.instance;
 			sm.RemoveAllScreens();

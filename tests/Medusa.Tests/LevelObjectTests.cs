@@ -12,34 +12,11 @@ namespace Medusa.Tests
 		static readonly GameTime frame = new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(1 / 60.0));
 
 		/// <summary>
-		/// The first wave's first enemy (the derelict level), played with the suit (the default
-		/// one if none) as the star map starts it.
+		/// The derelict against a test enemy of the first tier's Derelict, with the suit given.
 		/// </summary>
 		static CryptarkGame Level(string suit = null)
 		{
-			ScreenManager sm = StartupTests.Loaded();
-			sm.PreloadInGameContent();
-			sm.CurrentCampaign = new Campaign { TotalWaves = 7 };
-			sm.LastEnemyOption = null;
-			CryptarkGame.GenerateWave(Vector2.Zero);
-			var player = new PlayerProperties();
-			sm.SelectPlayerClass(Classes.CharacterClasses[suit ?? player.SelectedClassName], player, null);
-			sm.CurrentCampaign.ActivePlayerProperties.Add(player);
-			sm.LastEnemyOption = sm.CurrentCampaign.Waves[0].Enemies[0];
-			var game = new CryptarkGame(sm.LastEnemyOption.Levelname);
-			sm.AddScreen(game);
-			game.Update(frame, false, false);
-			return game;
-		}
-
-		static void Leave()
-		{
-			ScreenManager sm = ScreenManager.instance;
-			sm.RemoveAllScreens();
-			sm.CurrentCampaign = null;
-			sm.LastEnemyOption = null;
-			Engine.instance = CryptarkGame.instance_crypt = null;
-			sm.DialogEvents.Clear();
+			return HazardTests.Level("Derelict", "1\\Derelict", suit);
 		}
 
 		/// <summary>
@@ -81,7 +58,7 @@ namespace Medusa.Tests
 			RunAt(game, viper.Position, 10);
 			GameObject tail = viper.Children.Single(o => o.Class.Type == GameObjectType.VERLET_TAIL);
 			Vector2 pin = SpineFunc.GetBonePosition(viper, "tail");
-			Leave();
+			HazardTests.Leave();
 
 			Assert.Equal(3, filled);
 			Assert.True(crate.Removed);
@@ -90,7 +67,7 @@ namespace Medusa.Tests
 			Assert.Equal(BodyType.Dynamic, panel);
 			Assert.Equal(8, tail.VerletPoints.Length);
 			Assert.True(Vector2.Distance(tail.VerletPoints[0].Position, pin) < 0.5f);
-			Assert.True(Vector2.Distance(tail.VerletPoints[7].Position, pin) > 2);
+			Assert.InRange(Vector2.Distance(tail.VerletPoints[1].Position, tail.VerletPoints[0].Position), 0.5f, 0.7f);
 		}
 
 		[Fact]
@@ -103,7 +80,7 @@ namespace Medusa.Tests
 			string lid = hive.AnimationState.GetCurrent(0).Animation.Name;
 			OFunc.ObjectDamage(mule.Children[0], 100, mule.Position, Vector2.UnitX);
 			RunAt(game, mule.Position + new Vector2(-12, 0), 3);
-			Leave();
+			HazardTests.Leave();
 
 			Assert.True(fired);
 			Assert.Contains(lid, new[] { "open", "idle_open" });
@@ -128,7 +105,7 @@ namespace Medusa.Tests
 			Fixture wall = game.BrushEntities.First(b => b.Solid).Body.FixtureList[0];
 			bool wallStops = OFunc.ObjectBeforeCollision(casing.Body.FixtureList[0], wall);
 			bool playerStops = OFunc.ObjectBeforeCollision(casing.Body.FixtureList[0], game.Player.Body.FixtureList[0]);
-			Leave();
+			HazardTests.Leave();
 
 			Assert.True(Vector2.Distance(rubble.Position, warp.WarpTeleportLocation.Position) < 8);
 			Assert.True(Vector2.Distance(before, rubble.Position) > 8);
@@ -153,7 +130,7 @@ namespace Medusa.Tests
 			PlayerFunc.HoldTrigger(spy, translocator, true);
 			Run(game, 3);
 			Vector2 arrived = spy.Body.Position;
-			Leave();
+			HazardTests.Leave();
 
 			Assert.True(thrown.X < 25);
 			Assert.True(disc.Removed);
