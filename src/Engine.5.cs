@@ -262,6 +262,8 @@ namespace Medusa
 				{
 					particleEffect.Update(ElapsedTime);
 				}
+				// The mesh effects (rings, beams, tails) are rebuilt where their owners now are.
+				ScreenManager.ScreenEffects.MeshEffects.Update(gameTime);
 				FluidSimulation.UpdateLights(ElapsedTime);
 				SwarmManager.Update();
 				ScreenManager.UpdateUIVoiceSound();
@@ -538,6 +540,10 @@ namespace Medusa
 			{
 				GameObject obj = Ent.GameObject;
 				OFunc.CauseExplosion(obj);
+				// What the class spawns where the object goes, for the same owner (a translocator
+				// disc its translocator), unless this removal was told to spawn nothing.
+				if (!obj.DisableSpawnOnRemove && !String.IsNullOrEmpty(obj.Class.SpawnObjectOnRemove))
+					AddEntity(new GameObject { Classfile = obj.Class.SpawnObjectOnRemove, Position = obj.Position, Owner = obj.Owner });
 
 				GameObjectsList.Remove(obj);
 				GameObjectsOnMapList.Remove(obj);
