@@ -131,6 +131,8 @@ namespace Medusa
                 if (ch.Class.Type == CharacterType.Player)
                 {
                     ch.Team = 0;
+                    // A factory's vortex may take the player along (VortexTeleport moves it).
+                    ch.AllowVortexWarp = true;
                     ch.Control += new EntityFunc(PlayerFunc.PlayerInput);
                     ch.Movement += new EntityFunc(PlayerFunc.PlayerMovement);
                     ch.Update += new EntityFunc(PlayerFunc.PlayerUpdate);
@@ -566,6 +568,8 @@ namespace Medusa
                 {
                     ob.Update += new EntityFunc(SystemsFunc.AlarmSystemAI);
                     ob.AnimationRotate += new EntityFunc(SystemsFunc.AlarmSystemAnimationRotate);
+                    // The rig's "fire" (in "open") starts the beams, its "hold" (in "close") ends them.
+                    ob.AnimationEvent = (state, track, e) => ob.AlarmCanFire = e.Name == "fire";
                 }
                 else if (ob.Class.Type == GameObjectType.SYSTEM_SENTRY)
                 {
@@ -583,10 +587,14 @@ namespace Medusa
                 {
                     ob.Update += new EntityFunc(SystemsFunc.FactorySystemAI);
                     ob.OffScreenUpdate += new EntityFunc(SystemsFunc.FactorySystemAIOffscreen);
+                    // Each "fire" of the rig's open_close asks for one volley from the spikes.
+                    ob.AnimationEvent = (state, track, e) => ob.FactoryCanFire = true;
                 }
                 else if (ob.Class.Type == GameObjectType.SYSTEM_DOOR)
                 {
                     ob.Update += new EntityFunc(SystemsFunc.DoorSystemAI);
+                    // Its three doors start locked; each code opens one.
+                    ob.Door1Locked = ob.Door2Locked = ob.Door3Locked = true;
                 }
                 else if (ob.Class.Type == GameObjectType.TARGET)
                 {
@@ -596,6 +604,8 @@ namespace Medusa
                 {
                     ob.Update += new EntityFunc(LevelObjects.RepairSystemAI);
                     ob.AnimationRotate += new EntityFunc(OFunc.AnimationRotate);
+                    // Each "fire" of the rig's "fire" releases drones from the muzzle its Int names.
+                    ob.AnimationEvent = (state, track, e) => { ob.RepairCurrentMuzzleIndex = e.Int; ob.RepairFireDrone = true; };
                 }
                 else if (ob.Class.Type == GameObjectType.SYSTEM_DRONEREPAIR)
                 {
@@ -622,6 +632,7 @@ namespace Medusa
                     ob.Start += new EntityFunc(SystemsFunc.FactoryAdvancedStart);
                     ob.Update += new EntityFunc(SystemsFunc.FactoryAdvancedAI);
                     ob.OffScreenUpdate += new EntityFunc(SystemsFunc.FactoryAdvancedAIOffscreen);
+                    ob.AnimationEvent = (state, track, e) => ob.FactoryCanFire = true;
                 }
                 else if (ob.Class.Type == GameObjectType.DOOR_CODE_INTERACTION)
                 {

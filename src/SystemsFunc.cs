@@ -1318,6 +1318,7 @@ namespace Medusa
                 }
 
                 Character character2 = Nemesis.instance.SpawnSpawnType(Object.FactoryNextSpawnCharacter, (int)Engine.instance.Time + (int)Ent.ID, true) as Character;
+                character2.OriginFactory = Object;
                 float distanceFactoryPlayer = Vector2.DistanceSquared(character2.Position, Engine.instance.Camera._currentPosition);
                 // Distances are squared on both sides, so the comparison is against ViewDistance.
                 if (distanceFactoryPlayer < Math.Pow(ScreenManager.instance.ViewDistance, 2))
@@ -2066,8 +2067,8 @@ namespace Medusa
         #region Drone Health
 
         /// <summary>
-        /// Drone health system. When child 1 dies or is removed, child 4 is detached and the helmet
-        /// and three tube slots explode away. The system then opens and child 0 becomes damageable.
+        /// Drone health system. When child 1 dies or is removed, the last child (the helmet plate)
+        /// is detached and the helmet and three tube slots explode away. The system then opens and child 0 becomes damageable.
         /// </summary>
         public static void DroneHealthSystemAI(Entity ent)
         {
@@ -2086,7 +2087,8 @@ namespace Medusa
                     // Opening and exposing child 0 still happens either way.
                     try
                     {
-                        var three = Object.Children[4];
+                        // The dead tube has left Children, so the helmet plate is the last child.
+                        var three = Object.Children[Object.Children.Count - 1];
                         Object.Children.Remove(three);
                         Engine.instance.RemoveEntity(three, false);
                         Slot slot = Object.skeleton.FindSlot("helmet");

@@ -144,6 +144,23 @@ namespace Medusa.Tests
 			sm.DialogEvents.Clear();
 		}
 
+		/// <summary>
+		/// The enemy's level as the star map starts it, played with the default suit, after its
+		/// first frame.
+		/// </summary>
+		internal static CryptarkGame Play(EnemyOption enemy)
+		{
+			ScreenManager sm = screenManager;
+			var player = new PlayerProperties();
+			sm.SelectPlayerClass(Classes.CharacterClasses[player.SelectedClassName], player, null);
+			sm.CurrentCampaign.ActivePlayerProperties.Add(player);
+			sm.LastEnemyOption = enemy;
+			var game = new CryptarkGame(enemy.Levelname);
+			sm.AddScreen(game);
+			game.Update(new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(1 / 60.0)), false, false);
+			return game;
+		}
+
 		[Fact]
 		public void DestroyingTheLastCoreEndsTheLevelWon()
 		{
@@ -154,24 +171,20 @@ namespace Medusa.Tests
 			sm.LastEnemyOption = null;
 			CryptarkGame.GenerateWave(Vector2.Zero);
 			EnemyOption enemy = sm.CurrentCampaign.Waves[0].Enemies[0];
-			var player = new PlayerProperties();
-			sm.SelectPlayerClass(Classes.CharacterClasses[player.SelectedClassName], player, null);
-			sm.CurrentCampaign.ActivePlayerProperties.Add(player);
-			sm.LastEnemyOption = enemy;
-			var game = new CryptarkGame(enemy.Levelname);
-			sm.AddScreen(game);
-			game.LoadContent();
+			CryptarkGame game = Play(enemy);
 			GameTime frame = new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(1 / 60.0));
-			game.Update(frame, false, false);
 			double unpaidClock = game.LoadoutConfirmedTime;
 			// The player has left the ship: the loadout is paid and the mission's clock runs.
 			game.LoadoutPaid = true;
 
-			// The core's parts are shot in the order it allows, a part at a time.
+			// The core's parts are shot in the order it allows, a part at a time (a shield system
+			// guarding it first).
 			GameObject core = Assert.Single(Nemesis.instance.Cores);
 			for (int i = 0; i < 200 && !game.EndedGame; i++)
 			{
 				GameObject part = core.Children.Find(child => !child.ImmuneToProjectiles && child.Health > 0);
+				foreach (GameObject shield in Nemesis.instance.Shields)
+					part = part ?? shield.Children.Find(child => child.Class.SystemHealthProxy && child.Health > 0);
 				if (part != null)
 					OFunc.ObjectDamage(part, 100, part.Position, Vector2.UnitX);
 				game.Update(frame, false, false);

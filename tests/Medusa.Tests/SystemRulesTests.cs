@@ -1,0 +1,146 @@
+using System;
+using System.Collections.Generic;
+using Microsoft.Xna.Framework;
+using Medusa.Physics.Common;
+using Xunit;
+
+namespace Medusa.Tests
+{
+	public class SystemRulesTests
+	{
+		static readonly GameTime frame = new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(1 / 60.0));
+
+		/// <summary>
+		/// The first wave's derelict with these systems (and its core), played with the default
+		/// suit once the loadout is paid.
+		/// </summary>
+		static CryptarkGame Ship(params string[] systems)
+		{
+			ScreenManager sm = StartupTests.Loaded();
+			sm.PreloadInGameContent();
+			sm.CurrentCampaign = new Campaign { TotalWaves = 7 };
+			var enemy = new EnemyOption { ShipClass = SerializeHelper.CloneObject(Classes.ShipClasses["Derelict"]), ShipOption = SerializeHelper.CloneObject(Classes.ShipOptions["1\\Derelict"]), Levelname = "derelict", Seed = 5 };
+			enemy.ShipClass.IncludedSystems = new List<string>(systems);
+			enemy.ShipOption.SystemAmount = systems.Length;
+			enemy.ShipOption.SystemAmountRandom = 0;
+			CryptarkGame.SetupEnemy(enemy, 0);
+			CryptarkGame game = CampaignTests.Play(enemy);
+			game.LoadoutPaid = true;
+			return game;
+		}
+
+		static void Run(CryptarkGame game, int frames)
+		{
+			for (int i = 0; i < frames; i++)
+			{
+				// The suit is kept alive through the ship's fire.
+				game.Player.Health = 9;
+				game.Update(frame, false, false);
+			}
+		}
+
+		static void Leave()
+		{
+			ScreenManager sm = ScreenManager.instance;
+			sm.RemoveAllScreens();
+			sm.CurrentCampaign = null;
+			sm.LastEnemyOption = null;
+		}
+
+		[Fact]
+		public void AnAlarmOpensOnASuitInSightFiresItsBeamsWhenItsRigSaysAndBaresItsEye()
+		{
+			CryptarkGame game = Ship("alarm");
+			GameObject alarm = Assert.Single(Nemesis.instance.Alarms);
+			bool firedShut = alarm.AlarmCanFire;
+			game.Player.Body.Position = alarm.Position + Vector2.Normalize(new Vector2(60, -40) - alarm.Position) * 10;
+			game.Camera.Position = ConvertUnits.ToDisplayUnits(game.Player.Body.Position);
+			Run(game, 180);
+			Leave();
+
+			Assert.False(firedShut);
+			Assert.True(alarm.AlarmIsOpen && alarm.AlarmCanFire);
+			Assert.False(alarm.Children[0].ImmuneToProjectiles);
+		}
+
+		[Fact]
+		public void AFactoryBuildsItsShipsDronesAndItsFallKillsThemAndLeavesAVortex()
+		{
+			CryptarkGame game = Ship("factory");
+			GameObject factory = Assert.Single(Nemesis.instance.Factories);
+			Run(game, 2);
+			factory.NextSystemAbility = game.Time;
+			// A drone built in view comes out of a warp two seconds later.
+			Run(game, 150);
+			Character drone = game.CharacterList.Find(c => c.OriginFactory == factory);
+			Assert.NotNull(drone);
+			Assert.True(drone.Class.DroneFactory);
+
+			OFunc.ObjectDamage(factory.Children[0], 100, factory.Position, Vector2.UnitX);
+			Run(game, 3);
+			Leave();
+
+			Assert.True(drone.Health < 0);
+			Assert.Contains(game.GameObjectsList, g => g.Class.Type == GameObjectType.VORTEX);
+		}
+
+		[Fact]
+		public void ADoorSystemsCodesOpenItsDoorsOutermostFirstAndThenBareItsCore()
+		{
+			CryptarkGame game = Ship("door");
+			GameObject door = Assert.Single(Nemesis.instance.DoorSystems);
+			Run(game, 2);
+			bool onlyOuterPanel = !door.Children[14].InteractDisabled && door.Children[13].InteractDisabled && door.Children[12].InteractDisabled;
+			bool coreShut = door.Children[0].ImmuneToProjectiles;
+			for (int panel = 14; panel >= 12; panel--)
+			{
+				GameObject lockPanel = door.Children[panel];
+				lockPanel.InteractionCodeProgress = lockPanel.InteractionCodes.Length;
+				Run(game, 2);
+			}
+			Leave();
+
+			Assert.True(onlyOuterPanel && coreShut);
+			Assert.False(door.Door1Locked || door.Door2Locked || door.Door3Locked);
+			Assert.False(door.Children[0].ImmuneToProjectiles);
+		}
+
+		[Fact]
+		public void AHitRepairSystemLoosesDronesFromItsRigsMuzzlesAndRebuildsABrokenSystem()
+		{
+			CryptarkGame game = Ship("repair", "jammer");
+			GameObject repair = Assert.Single(Nemesis.instance.RepairSystems);
+			GameObject jammer = Assert.Single(Nemesis.instance.Jammers);
+			int bees = game.CharacterList.FindAll(c => c.Classname == "Bee").Count;
+			OFunc.ObjectDamage(repair.Children[0], 1, repair.Position, Vector2.UnitX);
+			OFunc.ObjectDamage(jammer.Children[0], 100, jammer.Position, Vector2.UnitX);
+			Run(game, 200);
+			int loosed = game.CharacterList.FindAll(c => c.Classname == "Bee").Count - bees;
+			bool broken = Nemesis.instance.BrokenSystems.Contains(jammer);
+			jammer.RepairedPercentage = 1;
+			// The warp that brings the rebuilt system back takes two seconds.
+			Run(game, 150);
+			Leave();
+
+			Assert.Equal(10, loosed);
+			Assert.Equal(4, repair.RepairCurrentMuzzleIndex);
+			Assert.True(broken);
+			Assert.Single(Nemesis.instance.Jammers);
+		}
+
+		[Fact]
+		public void BreakingAnArmourSystemsTubeDropsItsHelmetAndBaresItsSkull()
+		{
+			CryptarkGame game = Ship("dronehealth");
+			GameObject armour = Assert.Single(Nemesis.instance.DroneHealthSystems);
+			GameObject helmet = armour.Children[4];
+			OFunc.ObjectDamage(armour.Children[1], 100, armour.Position, Vector2.UnitX);
+			Run(game, 3);
+			Leave();
+
+			Assert.True(armour.IsOpen);
+			Assert.DoesNotContain(helmet, armour.Children);
+			Assert.False(armour.Children[0].ImmuneToProjectiles);
+		}
+	}
+}
