@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
 using Medusa.Physics.Common;
+using Nuclex.UserInterface;
 using Xunit;
 
 namespace Medusa.Tests
@@ -84,15 +87,37 @@ namespace Medusa.Tests
 			Assert.Contains(game.GameObjectsList, g => g.Class.Type == GameObjectType.VORTEX);
 		}
 
+		/// <summary>
+		/// A frame in which the suit holds interact and has just pressed the key.
+		/// </summary>
+		static void Press(CryptarkGame game, Keys key)
+		{
+			Keys interact = ScreenManager.instance.KeysBinds["互动"].Key;
+			typeof(InputHelper).GetField("_lastKeyboardState", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(InputHelper.instance, new KeyboardState(interact));
+			typeof(InputHelper).GetField("_currentKeyboardState", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(InputHelper.instance, new KeyboardState(interact, key));
+			game.HandleInput(InputHelper.instance, frame);
+			Run(game, 1);
+		}
+
 		[Fact]
 		public void ADoorSystemsCodesOpenItsDoorsOutermostFirstAndThenBareItsCore()
 		{
 			CryptarkGame game = Ship("door");
 			GameObject door = Assert.Single(Nemesis.instance.DoorSystems);
-			Run(game, 2);
+			game.Player.Body.Position = door.Position + Vector2.Normalize(new Vector2(60, -40) - door.Position) * 8;
+			game.Camera.Position = ConvertUnits.ToDisplayUnits(door.Position);
+			game.Camera.Jump2Target();
+			// Input is taken a moment after the level's screen has the focus.
+			Run(game, 30);
 			bool onlyOuterPanel = !door.Children[14].InteractDisabled && door.Children[13].InteractDisabled && door.Children[12].InteractDisabled;
 			bool coreShut = door.Children[0].ImmuneToProjectiles;
-			for (int panel = 14; panel >= 12; panel--)
+			// The outer panel's code is keyed in by the suit standing at it.
+			Dictionary<string, Keybind> keys = ScreenManager.instance.KeysBinds;
+			foreach (InteractionCode code in door.Children[14].InteractionCodes)
+				Press(game, keys[code == InteractionCode.UP ? "Up" : code == InteractionCode.DOWN ? "下" : code == InteractionCode.LEFT ? "左" : "右"].Key);
+			Run(game, 1);
+			bool outerOpen = !door.Door3Locked;
+			for (int panel = 13; panel >= 12; panel--)
 			{
 				GameObject lockPanel = door.Children[panel];
 				lockPanel.InteractionCodeProgress = lockPanel.InteractionCodes.Length;
@@ -101,6 +126,7 @@ namespace Medusa.Tests
 			Leave();
 
 			Assert.True(onlyOuterPanel && coreShut);
+			Assert.True(outerOpen);
 			Assert.False(door.Door1Locked || door.Door2Locked || door.Door3Locked);
 			Assert.False(door.Children[0].ImmuneToProjectiles);
 		}
