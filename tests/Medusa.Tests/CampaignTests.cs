@@ -263,11 +263,14 @@ namespace Medusa.Tests
 			// The player has left the ship: the loadout is paid and the mission's clock runs.
 			game.LoadoutPaid = true;
 
-			// The core's parts are shot in the order it allows, a part at a time.
+			// The core's parts are shot in the order it allows, a part at a time (a shield system
+			// guarding it first).
 			GameObject core = Assert.Single(Nemesis.instance.Cores);
 			for (int i = 0; i < 200 && !game.EndedGame; i++)
 			{
 				GameObject part = core.Children.Find(child => !child.ImmuneToProjectiles && child.Health > 0);
+				foreach (GameObject shield in Nemesis.instance.Shields)
+					part = part ?? shield.Children.Find(child => child.Class.SystemHealthProxy && child.Health > 0);
 				if (part != null)
 					OFunc.ObjectDamage(part, 100, part.Position, Vector2.UnitX);
 				game.Update(frame, false, false);

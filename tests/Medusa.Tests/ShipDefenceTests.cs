@@ -115,7 +115,8 @@ namespace Medusa.Tests
 		[Fact]
 		public void TheMothershipsHeartAndChoirCoresOpenOnePartAtATime()
 		{
-			CryptarkGame game = Play(7, null);
+			// No shield system, which may guard either core.
+			CryptarkGame game = Play(7, null, "core_3", "core_3", "jammer");
 			GameObject heart = System("core_heart");
 			System("core_choir");
 			List<GameObject> open = heart.Children.Where(p => !p.ImmuneToProjectiles).ToList();
