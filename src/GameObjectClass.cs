@@ -44,6 +44,7 @@ namespace Medusa
 		public float ArcRadians;
 		public int ArcSides;
 		public string AttackAnimation;
+		public int AutoFireCount;
 		public float BackwardPushForceMult;
 		public Vector4 BeamColor;
 		public string BeamEndParticleEffect;

@@ -117,8 +117,9 @@ namespace Medusa
 		/// <summary>
 		/// One frame of a trigger: the firing edge flags and sounds, then the shot. A shield goes up
 		/// on the press and down on the release, a charge weapon charges while held and fires when
-		/// released or full, a grapple lets go on the release, anything else fires while held. The
-		/// AI characters that hold a trigger the same way (turrets, pirates) use this too.
+		/// released or full, a burst weapon queues its burst on the press, a grapple lets go on the
+		/// release, anything else fires while held. The AI characters that hold a trigger the same way
+		/// (turrets, pirates) use this too.
 		/// </summary>
 		public static void HoldTrigger(Character C, InventoryItem Weapon, bool Held)
 		{
@@ -144,6 +145,12 @@ namespace Medusa
 				Weapon.IsWeaponCharging = Held;
 				if (released || Weapon.CurrentWeaponCharge >= weaponClass.MaxCharge)
 					WeaponsFunc.Fire(C, Weapon);
+			}
+			else if (weaponClass.AutoFireCount > 0)
+			{
+				// A press queues a burst, which UpdateInventory fires shot by shot.
+				if (Weapon.WeaponIsFiringNew && Weapon.CurrentAutoFireCount == 0)
+					Weapon.CurrentAutoFireCount = weaponClass.AutoFireCount;
 			}
 			else if (Held || (released && weaponClass.GrappleOnFire))
 			{

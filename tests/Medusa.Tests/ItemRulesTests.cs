@@ -1,0 +1,131 @@
+using System;
+using System.Linq;
+using Microsoft.Xna.Framework;
+using Xunit;
+
+namespace Medusa.Tests
+{
+	public class ItemRulesTests
+	{
+		static readonly GameTime frame = new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(1 / 60.0));
+
+		/// <summary>
+		/// The shipped test level as -map opens it (the default suit, no enemy chosen), its first
+		/// frame run and the loadout paid, so items can be used.
+		/// </summary>
+		static CryptarkGame Level(ScreenManager sm)
+		{
+			sm.PreloadInGameContent();
+			sm.CurrentCampaign = new Campaign();
+			sm.LastEnemyOption = null;
+			var player = new PlayerProperties();
+			sm.SelectPlayerClass(Classes.CharacterClasses[player.SelectedClassName], player, null);
+			sm.CurrentCampaign.ActivePlayerProperties.Add(player);
+			var game = new CryptarkGame("test");
+			// Adding the screen loads its content and the level.
+			sm.AddScreen(game);
+			game.Update(frame, false, false);
+			game.LoadoutPaid = true;
+			return game;
+		}
+
+		static void Close(ScreenManager sm)
+		{
+			sm.RemoveAllScreens();
+			sm.CurrentCampaign = null;
+			Engine.instance = null;
+			CryptarkGame.instance_crypt = null;
+		}
+
+		/// <summary>
+		/// The class in the slot instead of what the loadout put there.
+		/// </summary>
+		static InventoryItem Give(Character player, InventorySlot slot, string classfile, int? quantity = null)
+		{
+			player.RemoveItem(slot);
+			return player.AddItem(slot, classfile, quantity);
+		}
+
+		static GameObject Dropped(CryptarkGame game, GameObjectType type)
+		{
+			return game.GameObjectsList.Single(o => o.Class.Type == type && !o.Removed);
+		}
+
+		[Fact]
+		public void ATeleporterDropsItsBeaconThenTakesThePlayerBackAndARemoteChargeGoesOffOnlyOnceArmed()
+		{
+			ScreenManager sm = StartupTests.Loaded();
+			CryptarkGame game = Level(sm);
+			Character player = game.Player;
+			InventoryItem teleporter = Give(player, InventorySlot.ITEM_2, "Items\\teleporter");
+			InventoryItem remote = Give(player, InventorySlot.ITEM_3, "Items\\demo_bomb_remote");
+
+			ItemsFunc.Use(player, teleporter, true);
+			GameObject beacon = Dropped(game, GameObjectType.TELEPORTER);
+			player.Body.Position += new Vector2(20, 0);
+			ItemsFunc.Use(player, teleporter, true);
+			Teleport back = game.Teleports.Single();
+
+			ItemsFunc.Use(player, remote, true);
+			GameObject charge = Dropped(game, GameObjectType.DEMO_BOMB_REMOTE);
+			ItemsFunc.Use(player, remote, true);
+			bool offUnarmed = charge.Removed;
+			charge.InteractionCodeProgress = charge.InteractionCodes.Length;
+			game.Update(frame, false, false);
+			ItemsFunc.Use(player, remote, true);
+			Close(sm);
+
+			Assert.True(beacon.Removed);
+			Assert.Equal(beacon.Position, back.Destination);
+			Assert.Equal(0, teleporter.ItemQuantity);
+			Assert.False(offUnarmed);
+			Assert.True(charge.Removed);
+		}
+
+		[Fact]
+		public void AnEmpChargeStunsTheEnemyInItsFieldAndASlowBlastHurtsIt()
+		{
+			ScreenManager sm = StartupTests.Loaded();
+			CryptarkGame game = Level(sm);
+			Character player = game.Player;
+			var tank = new Character { Classname = "Tank", Position = player.Position + new Vector2(8, 0) };
+			game.AddEntity(tank);
+			player.Focus = tank.Position;
+			float health = tank.Health;
+
+			WeaponsFunc.Fire(player, Give(player, InventorySlot.WEAPON_2, "Weapons\\emp_launcher", 3));
+			for (int i = 0; i < 40; i++)
+				game.Update(frame, false, false);
+			bool stunned = tank.StunTime > game.Time;
+			WeaponsFunc.Fire(player, Give(player, InventorySlot.WEAPON_4, "Weapons\\slow_blast_launcher", 3));
+			for (int i = 0; i < 60; i++)
+				game.Update(frame, false, false);
+			Close(sm);
+
+			Assert.True(stunned);
+			Assert.True(tank.Health < health);
+		}
+
+		[Fact]
+		public void APullOfTheSawLauncherThrowsABurstOfThreeSpinningBlades()
+		{
+			ScreenManager sm = StartupTests.Loaded();
+			CryptarkGame game = Level(sm);
+			Character player = game.Player;
+			player.Focus = player.Position + new Vector2(10, 0);
+			InventoryItem launcher = Give(player, InventorySlot.WEAPON_2, "Weapons\\saw_launcher", 24);
+
+			PlayerFunc.HoldTrigger(player, launcher, true);
+			PlayerFunc.HoldTrigger(player, launcher, true);
+			for (int i = 0; i < 40; i++)
+				game.Update(frame, false, false);
+			GameObject[] saws = game.GameObjectsList.Where(o => o.Class.Type == GameObjectType.SAW).ToArray();
+			float spin = saws.Min(saw => Math.Abs(saw.Body.AngularVelocity));
+			Close(sm);
+
+			Assert.Equal(3, saws.Length);
+			Assert.Equal(21, launcher.Ammo);
+			Assert.True(spin > 10);
+		}
+	}
+}
