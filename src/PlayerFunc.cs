@@ -171,6 +171,9 @@ namespace Medusa
 			// Nothing is read while dead, while another screen (map, armoury, message box) has the
 			// input, or just after; held triggers then count as let go.
 			bool allow = C.State != CharacterState.DEAD && !engine.OtherScreenHasFocus && engine.RealTime > engine.LastOtherScreenHasFocus + InputDelayAfterScreen;
+			// Interacting first: a code's IsInteractCode lasts 0.01 s past the interaction, so it
+			// is over by the next frame's input and the directions below must follow it at once.
+			Interact(C, allow && Held(C, keys["互动"]));
 			if (allow)
 			{
 				// While a code is being entered the directions enter it instead of moving.
@@ -217,8 +220,6 @@ namespace Medusa
 						ItemsFunc.Use(C, item, false, true);
 				}
 			}
-
-			Interact(C, allow && Held(C, keys["互动"]));
 
 			if (allow && Pressed(C, keys["本地地图"]) && CryptarkGame.instance_crypt.CanPlayerOpenMap())
 			{

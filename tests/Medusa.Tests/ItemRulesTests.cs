@@ -1,6 +1,9 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
+using Nuclex.UserInterface;
 using Xunit;
 
 namespace Medusa.Tests
@@ -80,6 +83,40 @@ namespace Medusa.Tests
 			Assert.Equal(0, teleporter.ItemQuantity);
 			Assert.False(offUnarmed);
 			Assert.True(charge.Removed);
+		}
+
+		[Fact]
+		public void HoldingInteractAtADroppedChargeEntersItsCodeWhichStartsItsTimer()
+		{
+			ScreenManager sm = StartupTests.Loaded();
+			CryptarkGame game = Level(sm);
+			Character player = game.Player;
+			ItemsFunc.Use(player, Give(player, InventorySlot.ITEM_2, "Items\\demo_bomb"), true);
+			GameObject charge = Dropped(game, GameObjectType.DEMO_BOMB);
+			InputHelper input = sm._input;
+			FieldInfo last = typeof(InputHelper).GetField("_lastKeyboardState", BindingFlags.NonPublic | BindingFlags.Instance);
+			FieldInfo current = typeof(InputHelper).GetField("_currentKeyboardState", BindingFlags.NonPublic | BindingFlags.Instance);
+			Keys interact = sm.KeysBinds["互动"].Key;
+			string[] directions = { "Up", "下", "左", "右" };
+
+			// Each update ends the code entry the last interaction began, as between two frames;
+			// the direction pressed with interact held must still count.
+			for (int i = 0; i < 20; i++)
+				game.Update(frame, false, false);
+			foreach (InteractionCode code in charge.InteractionCodes)
+			{
+				game.Update(frame, false, false);
+				last.SetValue(input, new KeyboardState(interact));
+				current.SetValue(input, new KeyboardState(interact, sm.KeysBinds[directions[(int)code]].Key));
+				PlayerFunc.PlayerInput(player);
+			}
+			game.Update(frame, false, false);
+			last.SetValue(input, new KeyboardState());
+			current.SetValue(input, new KeyboardState());
+			Close(sm);
+
+			Assert.True(charge.TimerSet);
+			Assert.InRange(charge.Timer, 4.9f, 5f);
 		}
 
 		[Fact]
