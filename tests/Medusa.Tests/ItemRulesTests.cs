@@ -13,16 +13,16 @@ namespace Medusa.Tests
 		static readonly GameTime frame = new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(1 / 60.0));
 
 		/// <summary>
-		/// The shipped test level as -map opens it (the default suit, no enemy chosen), its first
-		/// frame run and the loadout paid, so items can be used.
+		/// The shipped test level as -map opens it (the default suit or the one given, no enemy
+		/// chosen), its first frame run and the loadout paid, so items can be used.
 		/// </summary>
-		static CryptarkGame Level(ScreenManager sm)
+		static CryptarkGame Level(ScreenManager sm, string suit = "Players\\Gunhead")
 		{
 			sm.PreloadInGameContent();
 			sm.CurrentCampaign = new Campaign();
 			sm.LastEnemyOption = null;
 			var player = new PlayerProperties();
-			sm.SelectPlayerClass(Classes.CharacterClasses[player.SelectedClassName], player, null);
+			sm.SelectPlayerClass(Classes.CharacterClasses[suit], player, null);
 			sm.CurrentCampaign.ActivePlayerProperties.Add(player);
 			var game = new CryptarkGame("test");
 			// Adding the screen loads its content and the level.
@@ -163,6 +163,23 @@ namespace Medusa.Tests
 			Assert.Equal(3, saws.Length);
 			Assert.Equal(21, launcher.Ammo);
 			Assert.True(spin > 10);
+		}
+
+		[Fact]
+		public void TheSlowmoSuitsAbilitySlowsTheWorldWhileItsChargeDrains()
+		{
+			ScreenManager sm = StartupTests.Loaded();
+			CryptarkGame game = Level(sm, "Players\\Slowmo");
+			InventoryItem ability = game.Player.Inventory.Items[InventorySlot.ABILITY];
+
+			ItemsFunc.Use(game.Player, ability);
+			for (int i = 0; i < 30; i++)
+				game.Update(frame, false, false);
+			float slowMo = game.World.SlowMo;
+			Close(sm);
+
+			Assert.InRange(slowMo, 0.35f, 0.5f);
+			Assert.True(ability.CurrentItemCharge < ability.GameObjectClass.MaxCharge);
 		}
 	}
 }
