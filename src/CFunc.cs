@@ -681,7 +681,8 @@ class CFunc
                 cam.KillsGraphData.Add(new GraphData((float)cam.TotalGameTime, (float)cam.Kills));
             }
         }
-        if(Owner.Class.Type == CharacterType.Juggernaut)
+        // A level opened from the command line has no enemy and no objectives.
+        if(Owner.Class.Type == CharacterType.Juggernaut && ScreenManager.instance.LastEnemyOption != null)
         {
             foreach (AdditionalObjective o in ScreenManager.instance.LastEnemyOption.Objectives)
             {
@@ -1270,6 +1271,8 @@ class CFunc
                 Owner.ReleaseSound = null;
             }
         }
+        // A dormant enemy (on its wall, closed up) is left out of the map's highlights.
+        Owner.EnemyDeactivated = !Owner.Player && Owner.AnimState == AnimState.DEACTIVE;
         if (Owner.CustomAnimationTime < Engine.instance.Time)
         {
             foreach (InventoryItem i in Owner.Inventory.Items.Values)
