@@ -401,6 +401,7 @@ namespace Medusa
                         ch.Update += new EntityFunc(LeviathanFunc.LeviathanUpdate);
                         ch.Movement += new EntityFunc(EnemyFunc.EnemyMovement);
                         ch.AnimationRotate += new EntityFunc(CFunc.HumanoidAnimationRotate);
+                        ch.AnimationEvent = (state, track, e) => LeviathanFunc.LeviathanAnimationEvent(ch, e);
                     }
                     else if (ch.Class.Type == CharacterType.Tank)
                     {

@@ -40,6 +40,23 @@ namespace Medusa
         }
 
         /// <summary>
+        /// The rig's "spawn" event, keyed in the "open" animation that LeviathanAI plays, lets out
+        /// one bee of the swarm it counts in CharsSpawned.
+        /// </summary>
+        public static void LeviathanAnimationEvent(Character c, Spine.Event e)
+        {
+            if (e.Name != "spawn")
+            {
+                return;
+            }
+            Character bee = new Character();
+            bee.Classname = "Bee";
+            bee.Position = SpineFunc.GetBonePosition(c, "hatch");
+            Engine.instance.AddEntity(bee);
+            c.CharsSpawned.Add(bee);
+        }
+
+        /// <summary>
         /// Per-tick AI that does nothing until a target has been found. Both abilities are held
         /// back while the target's player is in space mode.
         /// </summary>
