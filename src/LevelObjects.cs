@@ -1965,6 +1965,11 @@ namespace Medusa
                     obj.AnimationState.SetAnimation(1, "close", false);
                     obj.AnimationState.AddAnimation(1, "closed", true, 0f);
                 }
+                else
+                {
+                    // A cage without one deactivates at once, as it activated.
+                    obj.CageActive = false;
+                }
 
                 // Closing negates the shield's refraction alpha and fades its mesh effects at
                 // 0.008 per frame. The shield is removed once the cage is no longer active.
