@@ -19,17 +19,7 @@ namespace Medusa.Tests
 		/// </summary>
 		static CryptarkGame Level(Vector2 player, params (string Class, Vector2 At, CharacterState State)[] enemies)
 		{
-			ScreenManager sm = StartupTests.Loaded();
-			sm.PreloadInGameContent();
-			sm.CurrentCampaign = new Campaign();
-			sm.LastEnemyOption = null;
-			var properties = new PlayerProperties();
-			sm.SelectPlayerClass(Classes.CharacterClasses[properties.SelectedClassName], properties, null);
-			sm.CurrentCampaign.ActivePlayerProperties.Add(properties);
-			var game = new CryptarkGame("test");
-			sm.AddScreen(game);
-			game.LoadContent();
-			game.Update(frame, false, false);
+			CryptarkGame game = StartupTests.OpenLevel("test", new Campaign());
 			game.Player.Body.Position = player;
 			foreach (var enemy in enemies)
 				game.AddEntity(new Character { Classname = enemy.Class, Position = enemy.At, State = enemy.State });

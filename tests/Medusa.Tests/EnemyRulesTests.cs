@@ -131,15 +131,7 @@ namespace Medusa.Tests
 		static void Level(Action<CryptarkGame> body)
 		{
 			ScreenManager sm = StartupTests.Loaded();
-			sm.PreloadInGameContent();
-			sm.CurrentCampaign = Medusa.Physics.Common.SerializeHelper.CloneObject(sm.Campaigns[0]);
-			var player = new PlayerProperties();
-			sm.SelectPlayerClass(Classes.CharacterClasses[player.SelectedClassName], player, null);
-			sm.CurrentCampaign.ActivePlayerProperties.Add(player);
-			sm.LastEnemyOption = null;
-			var game = new CryptarkGame("test", true);
-			sm.AddScreen(game);
-			game.Update(frame, false, false);
+			CryptarkGame game = StartupTests.OpenLevel("test", Medusa.Physics.Common.SerializeHelper.CloneObject(sm.Campaigns[0]));
 			try
 			{
 				body(game);

@@ -18,19 +18,11 @@ namespace Medusa.Tests
 		internal static CryptarkGame Level(string shipClass, string option, string suit = null)
 		{
 			ScreenManager sm = StartupTests.Loaded();
-			sm.PreloadInGameContent();
-			sm.CurrentCampaign = new Campaign();
-			sm.LastEnemyOption = null;
 			sm.SetShipClass = shipClass;
 			sm.SetShipOption = option;
 			sm.SetSeed = 7;
 			sm.GodMode = true;
-			var player = new PlayerProperties();
-			sm.SelectPlayerClass(Classes.CharacterClasses[suit ?? player.SelectedClassName], player, null);
-			sm.CurrentCampaign.ActivePlayerProperties.Add(player);
-			var game = new CryptarkGame("derelict");
-			sm.AddScreen(game);
-			game.Update(frame, false, false);
+			CryptarkGame game = StartupTests.OpenLevel("derelict", new Campaign(), suit);
 			game.LoadoutPaid = true;
 			return game;
 		}

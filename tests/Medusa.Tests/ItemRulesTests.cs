@@ -16,18 +16,9 @@ namespace Medusa.Tests
 		/// The shipped test level as -map opens it (the default suit or the one given, no enemy
 		/// chosen), its first frame run and the loadout paid, so items can be used.
 		/// </summary>
-		static CryptarkGame Level(ScreenManager sm, string suit = "Players\\Gunhead")
+		static CryptarkGame Level(ScreenManager sm, string suit = null)
 		{
-			sm.PreloadInGameContent();
-			sm.CurrentCampaign = new Campaign();
-			sm.LastEnemyOption = null;
-			var player = new PlayerProperties();
-			sm.SelectPlayerClass(Classes.CharacterClasses[suit], player, null);
-			sm.CurrentCampaign.ActivePlayerProperties.Add(player);
-			var game = new CryptarkGame("test");
-			// Adding the screen loads its content and the level.
-			sm.AddScreen(game);
-			game.Update(frame, false, false);
+			CryptarkGame game = StartupTests.OpenLevel("test", new Campaign(), suit);
 			game.LoadoutPaid = true;
 			return game;
 		}

@@ -85,14 +85,7 @@ namespace Medusa.Tests
 			// The test level as -map opens it: the default suit with its start loadout (a shield on
 			// Q, grenades on R).
 			ScreenManager sm = StartupTests.Loaded();
-			sm.PreloadInGameContent();
-			sm.CurrentCampaign = Medusa.Physics.Common.SerializeHelper.CloneObject(sm.Campaigns[0]);
-			var properties = new PlayerProperties();
-			sm.SelectPlayerClass(Classes.CharacterClasses[properties.SelectedClassName], properties, null);
-			sm.CurrentCampaign.ActivePlayerProperties.Add(properties);
-			sm.LastEnemyOption = null;
-			var game = new CryptarkGame("test", true);
-			sm.AddScreen(game);
+			CryptarkGame game = StartupTests.OpenLevel("test", Medusa.Physics.Common.SerializeHelper.CloneObject(sm.Campaigns[0]));
 			GameTime frame = new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(1 / 60.0));
 			// A frame as the ScreenManager gives it: the update, then the input.
 			Action<int> play = frames =>

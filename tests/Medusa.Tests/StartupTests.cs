@@ -40,6 +40,26 @@ namespace Medusa.Tests
 		}
 
 		/// <summary>
+		/// The level opened as -map opens it (no enemy chosen) in the campaign given, played by one
+		/// player of the suit given (else the default one), after its first frame (adding the screen
+		/// loads its content and the level).
+		/// </summary>
+		internal static CryptarkGame OpenLevel(string level, Campaign campaign, string suit = null)
+		{
+			ScreenManager sm = Loaded();
+			sm.PreloadInGameContent();
+			sm.CurrentCampaign = campaign;
+			sm.LastEnemyOption = null;
+			var player = new PlayerProperties();
+			sm.SelectPlayerClass(Classes.CharacterClasses[suit ?? player.SelectedClassName], player, null);
+			campaign.ActivePlayerProperties.Add(player);
+			var game = new CryptarkGame(level);
+			sm.AddScreen(game);
+			game.Update(new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(1 / 60.0)), false, false);
+			return game;
+		}
+
+		/// <summary>
 		/// Gives the screen a frame in which the key has just gone down, updated before and after
 		/// as the ScreenManager does from frame to frame.
 		/// </summary>
