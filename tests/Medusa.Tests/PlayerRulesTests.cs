@@ -96,8 +96,11 @@ namespace Medusa.Tests
 					game.HandleInput(InputHelper.instance, frame);
 				}
 			};
-			// The players' input is read from a quarter second in.
+			// The players' input is read from a quarter second in. The player is then taken to the
+			// space beyond the ship, where the camera no longer sees the spot the level began at.
 			play(20);
+			game.Player.Body.SetTransform(new Vector2(300, -40), 0);
+			play(120);
 			InventoryItem shield = game.Player.Inventory.Items.Values.Single(item => item.GameObjectClass.Type == GameObjectType.SHIELD);
 			InventoryItem grenades = game.Player.Inventory.Items.Values.Single(item => item.GameObjectClass.Classfile == "Weapons\\bomb_launcher");
 			float grenadesBefore = grenades.Ammo;
