@@ -227,6 +227,7 @@ namespace Medusa
             // the first call per process.
             if (!FirstMenu)
             {
+                FirstMenu = true;
                 // "-map" needs a level name as the second argument that appears in Levels. The
                 // first campaign is used.
                 if (ScreenManager.ExecArgs.Length > 1 && ScreenManager.ExecArgs[0] == "-map")
@@ -248,7 +249,6 @@ namespace Medusa
                 }
                 AnalyticsManager.Instance.StartSession();
             }
-            FirstMenu = true;
             // A stored version of 0.0 means none was recorded yet, so a fresh configuration shows
             // no changelog.
             if (ScreenManager.GameConfig.LastChangeLogVersion != 0.0f && SingleplayerSettings.Instance.ShowChangeLog && ScreenManager.GameConfig.LastChangeLogVersion != SingleplayerSettings.Instance.CurrentVersion)

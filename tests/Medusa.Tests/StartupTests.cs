@@ -258,6 +258,38 @@ namespace Medusa.Tests
 		}
 
 		[Fact]
+		public void AMapLevelThatFailsToLoadIsTriedOnceAndTheMainMenuOpensOnceItsNoticeIsClosed()
+		{
+			ScreenManager manager = Loaded();
+			typeof(Start).GetField("FirstMenu", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+			manager.ExecArgs = new[] { "-map", "missing" };
+			manager.Levels.Add("missing");
+			try
+			{
+				// The logo opens the main menu, whose -map level throws; the game reports it.
+				try
+				{
+					game.MainMenu();
+				}
+				catch (Exception e)
+				{
+					Start.Crash(manager, "Update", e);
+				}
+				manager.RemoveAllScreens();
+				manager.Update(frame);
+
+				Assert.IsType<MenuScreen>(Assert.Single(manager._screens));
+			}
+			finally
+			{
+				manager.ExecArgs = new[] { "-window" };
+				manager.Levels.Remove("missing");
+				manager.RemoveAllScreens();
+				manager.CurrentCampaign = null;
+			}
+		}
+
+		[Fact]
 		public void TheClassRegistryReadsAClassFileUnderItsKeyOnceAndSkipsAMissingOne()
 		{
 			string folder = Path.Combine("Content", "Classes", "Tests");
