@@ -23,7 +23,8 @@ namespace Medusa.Tests
 
 		/// <summary>
 		/// The game as Start makes it, with a device and the content loaded as on its loading
-		/// thread.
+		/// thread, and no cursor move left from a test's input update (a menu selects the row
+		/// under a moved cursor).
 		/// </summary>
 		internal static ScreenManager Loaded()
 		{
@@ -36,6 +37,7 @@ namespace Medusa.Tests
 			}
 			ScreenManager.instance = game.ScreenManager;
 			InputHelper.instance = game.ScreenManager._input;
+			typeof(InputHelper).GetField("_cursorMoved", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(game.ScreenManager._input, false);
 			return game.ScreenManager;
 		}
 
