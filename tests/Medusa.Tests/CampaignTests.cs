@@ -150,14 +150,14 @@ namespace Medusa.Tests
 			var game = new CryptarkGame(sm.LastEnemyOption.Levelname);
 			sm.AddScreen(game);
 			for (int i = 0; i < 120; i++)
-				game.Update(frame, false, false);
+				StartupTests.Frame(game, frame);
 			Character leader = game.Players[0], partner = game.Players[1];
 			Vector2 leaderStart = leader.Position, partnerStart = partner.Position;
 			input.CurrentGamePadStates[1] = new GamePadState(new Vector2(1, 0), Vector2.Zero, 0, 0, new Buttons[0]);
 			for (int i = 0; i < 30; i++)
 			{
 				game.HandleInput(input, frame);
-				game.Update(frame, false, false);
+				StartupTests.Frame(game, frame);
 			}
 			input.CurrentGamePadStates[1] = new GamePadState();
 			sm.RemoveAllScreens();
@@ -237,7 +237,7 @@ namespace Medusa.Tests
 			screenManager.LastEnemyOption = enemy;
 			var game = new CryptarkGame(enemy.Levelname);
 			screenManager.AddScreen(game);
-			game.Update(frame, false, false);
+			StartupTests.Frame(game, frame);
 			return game;
 		}
 
@@ -273,14 +273,14 @@ namespace Medusa.Tests
 					part = part ?? shield.Children.Find(child => child.Class.SystemHealthProxy && child.Health > 0);
 				if (part != null)
 					OFunc.ObjectDamage(part, 100, part.Position, Vector2.UnitX);
-				game.Update(frame, false, false);
+				StartupTests.Frame(game, frame);
 			}
 			bool ended = game.EndedGame;
 			// The level closes once the last core has been down for seven seconds and its
 			// transmission is over.
 			game.EndedGameTime -= 8;
 			sm.DialogEvents.Clear();
-			game.Update(frame, false, false);
+			StartupTests.Frame(game, frame);
 			Campaign campaign = sm.CurrentCampaign;
 			sm.RemoveAllScreens();
 			sm.CurrentCampaign = null;
@@ -311,9 +311,9 @@ namespace Medusa.Tests
 			// dies in the next frame, and the death menu waits four seconds.
 			game.LoadoutPaid = true;
 			CFunc.Hurt(game.Player, null, game.Player.Position, 1000, Vector2.UnitX);
-			game.Update(frame, false, false);
+			StartupTests.Frame(game, frame);
 			game.TimeToShowDeathMenu -= 5;
-			game.Update(frame, false, false);
+			StartupTests.Frame(game, frame);
 			MenuScreen menu = Assert.IsType<MenuScreen>(sm._screens[sm._screens.Count - 1]);
 			StartupTests.Press(menu, Microsoft.Xna.Framework.Input.Keys.Enter);
 			GameScreen top = sm._screens[sm._screens.Count - 1];

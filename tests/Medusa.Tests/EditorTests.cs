@@ -27,7 +27,7 @@ namespace Medusa.Tests
 			Set(input, "_currentMouseState", new MouseState((int)mouse.X, (int)mouse.Y, 0, left, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released));
 			Set(input, "_lastKeyboardState", input.KeyboardState);
 			Set(input, "_currentKeyboardState", new KeyboardState(keys));
-			editor.Update(frame, false, false);
+			StartupTests.Frame(editor, frame);
 		}
 
 		static void Set(InputHelper input, string field, object value)

@@ -34,7 +34,7 @@ namespace Medusa.Tests
 		static void Play(CryptarkGame game, int frames)
 		{
 			for (int i = 0; i < frames; i++)
-				game.Update(frame, false, false);
+				StartupTests.Frame(game, frame);
 		}
 
 		static void Close(ScreenManager sm)

@@ -215,7 +215,7 @@ namespace Medusa.Tests
 				Assert.Equal(2.5f, tanker.SpeedMaxMultiplier);
 				Assert.Equal("open", tanker.AnimationState.GetCurrent(1).Animation.Name);
 
-				game.Update(frame, false, false);
+				StartupTests.Frame(game, frame);
 				Character drone = game.CharacterList.Find(c => c.Class.Type == CharacterType.HelperDrone);
 				Assert.Same(hurt, fixit.FindEntity);
 				Assert.Same(game.Player, drone.Owner);

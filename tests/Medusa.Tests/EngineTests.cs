@@ -32,22 +32,22 @@ namespace Medusa.Tests
 			engine.Camera.Position = ConvertUnits.ToDisplayUnits(new Vector2(40, -40));
 			engine.Camera.Jump2Target();
 			GameTime frame = new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(1 / 60.0));
-			engine.Update(frame, false, false);
+			StartupTests.Frame(engine, frame);
 			Character player = engine.CharacterList.Single();
 			Vector2 start = player.Position;
 			player.Body.LinearVelocity = new Vector2(6, 0);
 			// The physics thread steps between two updates, once for each.
 			for (int i = 0; i < 30; i++)
-				engine.Update(frame, false, false);
+				StartupTests.Frame(engine, frame);
 			float travelled = player.Position.X - start.X;
 			// A body that code moves while it is off screen (the level start places the player)
 			// is refiled where it now is, and comes on screen there.
 			player.Body.Position = new Vector2(400, -40);
-			engine.Update(frame, false, false);
-			engine.Update(frame, false, false);
+			StartupTests.Frame(engine, frame);
+			StartupTests.Frame(engine, frame);
 			bool wentOff = player.OffScreen;
 			player.Body.Position = new Vector2(40, -40);
-			engine.Update(frame, false, false);
+			StartupTests.Frame(engine, frame);
 			engine.UnloadContent();
 			Vector2 hit = engine.Raycast(new Vector2(20, -60), new Vector2(100, -60), player.Body);
 

@@ -56,7 +56,7 @@ namespace Medusa.Tests
 			// Between the crusher's plates, under its piston.
 			player.Body.Position = crusher.Position + ProjectMercury.Util.RotateZ(new Vector2(0, -2.5f), crusher.Rotation);
 			for (int i = 0; i < 240 && player.LastAttacker != crusher; i++)
-				game.Update(frame, false, false);
+				StartupTests.Frame(game, frame);
 			Entity hurtBy = player.LastAttacker;
 			Leave();
 
@@ -78,7 +78,7 @@ namespace Medusa.Tests
 			bool fired = false;
 			for (int i = 0; i < 120; i++)
 			{
-				game.Update(frame, false, false);
+				StartupTests.Frame(game, frame);
 				fired |= wheel.IsSpraying && game.ProjectilesList.Any(flame => flame.Owner == wheel);
 			}
 			bool caged = cage.CageActive && cage.Children.Any(c => c.Class.Type == GameObjectType.CAGE_GENERATOR_SHIELD);
@@ -86,7 +86,7 @@ namespace Medusa.Tests
 			for (int i = 0; i < 60; i++)
 			{
 				player.Body.LinearVelocity = new Vector2(0, -20);
-				game.Update(frame, false, false);
+				StartupTests.Frame(game, frame);
 			}
 			float distance = Vector2.Distance(player.Position, cage.Position);
 			Leave();

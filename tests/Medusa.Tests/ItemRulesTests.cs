@@ -65,7 +65,7 @@ namespace Medusa.Tests
 			ItemsFunc.Use(player, remote, true);
 			bool offUnarmed = charge.Removed;
 			charge.InteractionCodeProgress = charge.InteractionCodes.Length;
-			game.Update(frame, false, false);
+			StartupTests.Frame(game, frame);
 			ItemsFunc.Use(player, remote, true);
 			Close(sm);
 
@@ -93,15 +93,15 @@ namespace Medusa.Tests
 			// Each update ends the code entry the last interaction began, as between two frames;
 			// the direction pressed with interact held must still count.
 			for (int i = 0; i < 20; i++)
-				game.Update(frame, false, false);
+				StartupTests.Frame(game, frame);
 			foreach (InteractionCode code in charge.InteractionCodes)
 			{
-				game.Update(frame, false, false);
+				StartupTests.Frame(game, frame);
 				last.SetValue(input, new KeyboardState(interact));
 				current.SetValue(input, new KeyboardState(interact, sm.KeysBinds[directions[(int)code]].Key));
 				PlayerFunc.PlayerInput(player);
 			}
-			game.Update(frame, false, false);
+			StartupTests.Frame(game, frame);
 			last.SetValue(input, new KeyboardState());
 			current.SetValue(input, new KeyboardState());
 			Close(sm);
@@ -123,11 +123,11 @@ namespace Medusa.Tests
 
 			WeaponsFunc.Fire(player, Give(player, InventorySlot.WEAPON_2, "Weapons\\emp_launcher", 3));
 			for (int i = 0; i < 40; i++)
-				game.Update(frame, false, false);
+				StartupTests.Frame(game, frame);
 			bool stunned = tank.StunTime > game.Time;
 			WeaponsFunc.Fire(player, Give(player, InventorySlot.WEAPON_4, "Weapons\\slow_blast_launcher", 3));
 			for (int i = 0; i < 60; i++)
-				game.Update(frame, false, false);
+				StartupTests.Frame(game, frame);
 			Close(sm);
 
 			Assert.True(stunned);
@@ -146,7 +146,7 @@ namespace Medusa.Tests
 			PlayerFunc.HoldTrigger(player, launcher, true);
 			PlayerFunc.HoldTrigger(player, launcher, true);
 			for (int i = 0; i < 40; i++)
-				game.Update(frame, false, false);
+				StartupTests.Frame(game, frame);
 			GameObject[] saws = game.GameObjectsList.Where(o => o.Class.Type == GameObjectType.SAW).ToArray();
 			float spin = saws.Min(saw => Math.Abs(saw.Body.AngularVelocity));
 			Close(sm);
@@ -165,7 +165,7 @@ namespace Medusa.Tests
 
 			ItemsFunc.Use(game.Player, ability);
 			for (int i = 0; i < 30; i++)
-				game.Update(frame, false, false);
+				StartupTests.Frame(game, frame);
 			float slowMo = game.World.SlowMo;
 			Close(sm);
 

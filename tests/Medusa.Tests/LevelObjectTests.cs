@@ -33,7 +33,7 @@ namespace Medusa.Tests
 		static void Run(CryptarkGame game, int frames)
 		{
 			for (int i = 0; i < frames; i++)
-				game.Update(frame, false, false);
+				StartupTests.Frame(game, frame);
 		}
 
 		static GameObject Placed(CryptarkGame game, string classfile)

@@ -92,7 +92,7 @@ namespace Medusa.Tests
 			{
 				for (int i = 0; i < frames; i++)
 				{
-					game.Update(frame, false, false);
+					StartupTests.Frame(game, frame);
 					game.HandleInput(InputHelper.instance, frame);
 				}
 			};

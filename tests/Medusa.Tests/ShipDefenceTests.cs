@@ -35,7 +35,7 @@ namespace Medusa.Tests
 		static void Run(CryptarkGame game, double seconds)
 		{
 			for (double end = game.Time + seconds; game.Time < end; )
-				game.Update(frame, false, false);
+				StartupTests.Frame(game, frame);
 		}
 
 		static void Leave()

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using Xunit;
@@ -57,8 +58,22 @@ namespace Medusa.Tests
 			campaign.ActivePlayerProperties.Add(player);
 			var game = new CryptarkGame(level);
 			sm.AddScreen(game);
-			game.Update(new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(1 / 60.0)), false, false);
+			Frame(game, new GameTime(TimeSpan.Zero, TimeSpan.FromSeconds(1 / 60.0)));
 			return game;
+		}
+
+		/// <summary>
+		/// One frame of the level and the physics step it hands on, which the game takes while the
+		/// frame is drawn: what a test does to the world before the next frame must not run during
+		/// that step.
+		/// </summary>
+		internal static void Frame(Engine game, GameTime time)
+		{
+			game.Update(time, false, false);
+			Func<string, object> field = name => typeof(Engine).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(game);
+			lock (field("physicsSimLock"))
+				while (field("physicsThread") != null && !(bool)field("PhysicsStepDone") && game.PhysicsException == null)
+					Monitor.Wait(field("physicsSimLock"));
 		}
 
 		/// <summary>

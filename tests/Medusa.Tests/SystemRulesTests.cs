@@ -38,7 +38,7 @@ namespace Medusa.Tests
 			{
 				// The suit is kept alive through the ship's fire.
 				game.Player.Health = 9;
-				game.Update(frame, false, false);
+				StartupTests.Frame(game, frame);
 			}
 		}
 
