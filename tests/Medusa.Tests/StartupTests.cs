@@ -71,9 +71,10 @@ namespace Medusa.Tests
 		{
 			game.Update(time, false, false);
 			Func<string, object> field = name => typeof(Engine).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(game);
-			lock (field("physicsSimLock"))
+			object simLock = field("physicsSimLock");
+			lock (simLock)
 				while (field("physicsThread") != null && !(bool)field("PhysicsStepDone") && game.PhysicsException == null)
-					Monitor.Wait(field("physicsSimLock"));
+					Monitor.Wait(simLock);
 		}
 
 		/// <summary>
