@@ -233,6 +233,11 @@ namespace Medusa
                         LongDesc = "You will receive a the " + ArtifactClass.Title +
                                    " artifact for keeping " + NumSystemsToKeep + " systems intact.";
                     }
+                    else if (ObjectiveType == ObjectiveType.NoWeaponClass)
+                    {
+                        LongDesc = "You will receive the " + ArtifactClass.Title +
+                                   " artifact for not equiping any " + NoOfCategory + " Weapons";
+                    }
                     else
                     {
                         // Unlike the money branch below, this fallback is cached in LongDesc.
