@@ -239,7 +239,7 @@ namespace Medusa
 					if (oldInventoryItem.GameObjectClass.Type == GameObjectType.ITEM && !oldInventoryItem.GameObjectClass.PassiveItem) {
 
 						if (oldInventoryItem.GameObjectClass.StartItemQuantity > 1) {
-							itemQuantity	+= oldInventoryItem.GameObjectClass.StartItemQuantity;
+							itemQuantity	+= oldInventoryItem.ItemQuantity;
 							addToInventory	= false;
 						}
 
@@ -273,10 +273,10 @@ namespace Medusa
 			if (slot != InventorySlot.PASSIVES)
 				InventoryFunc.RemoveItem (Engine.instance.Player, slot);
 
-			// Passives use the crate's classfile with no quantity or ammo. Items pass only a
+			// Passives use the incoming tech's classfile with no quantity or ammo. Items pass only a
 			// quantity, weapons pass ammo and full ammo.
 			if (slot == InventorySlot.PASSIVES)
-				InventoryFunc.AddItem (Engine.instance.Player, slot, crate.TechPickup, null, null);
+				InventoryFunc.AddItem (Engine.instance.Player, slot, newTech.Classfile, null, null);
 			else if (newTech.Type == GameObjectType.ITEM)
 				InventoryFunc.AddItem (Engine.instance.Player, slot, newTech.Classfile, itemQuantity, null);
 			else
