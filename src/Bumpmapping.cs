@@ -304,9 +304,8 @@ namespace Medusa
                 float onlyLight = (light.UseOwnTime ? light.Time : ((float)Engine.instance.Time)) + light.TimeOffset;
                 if (!light.DisableRandomTime)
                     onlyLight += light.RandTimeOffset; //We want each vine to have a different random time
-                // Raw sine runs from -1 to 1, so the Lerp reaches MinStrength - (Max - Min) at its
-                // low point. For example, a range of 0 to 1 gives strength down to -1.
-                float value = (float)Math.Sin(onlyLight * light.StrengthCycleScale);
+                // Sine is remapped to the range 0 to 1, so the strength stays within Min and Max.
+                float value = ((float)Math.Sin(onlyLight * light.StrengthCycleScale) + 1) * 0.5f;
                 light.Strength = MathHelper.Lerp(light.MinStrength, light.MaxStrength, value);
             }
 
