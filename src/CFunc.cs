@@ -1095,7 +1095,10 @@ class CFunc
             Character.CustomAnimationTime = 0;
             Weapon.MeleeStrike = false;
             Character.Body.IgnoreForces = false;
-            WeaponsFunc.HitShield(E.Owner.Character, Character.LastItemFired.GameObjectClass.DamagePerShot, Position, Norm);
+            if (E.Owner != null)
+            {
+                WeaponsFunc.HitShield(E.Owner.Character, Character.LastItemFired.GameObjectClass.DamagePerShot, Position, Norm);
+            }
             return;
         }
         if (Weapon == null)
