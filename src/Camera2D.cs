@@ -465,7 +465,8 @@ namespace Medusa
                 }
                 // Triangular profile: the factor rises to 0.5 at mid-duration and then falls, so
                 // 0.25 and 0.75 both give a quarter of the magnitude.
-                float progress = recoilTimer / recoilDuration;
+                float progress = 0f;
+                if (recoilDuration > 0f) progress = recoilTimer / recoilDuration;
                 if (progress > 0.5f) progress = 1f - progress;
                 float currentMagnitude = recoilMagnitude * progress;
                 recoilOffset = recoilDirection * currentMagnitude;
