@@ -129,8 +129,8 @@ namespace Medusa
         public void EquipLoadout(Character player)
         {
             var camp = ScreenManager.CurrentCampaign;
-            // Every character takes its loadout from the first active player's properties.
-            var props = camp.ActivePlayerProperties[0];
+            // Each character takes its loadout from its own active player properties.
+            var props = camp.GetActivePlayerProperties(player);
             player.RemoveItem(InventorySlot.WEAPON_1);
             player.RemoveItem(InventorySlot.WEAPON_2);
             player.RemoveItem(InventorySlot.WEAPON_3);

@@ -145,13 +145,17 @@ namespace Medusa.Tests
 			}
 			current.SetValue(input, new KeyboardState());
 
-			// In the level player 2 joins the lead and steers with the second pad's left stick.
+			// In the level player 2 joins the lead with the gun player 2 bought, and steers with the
+			// second pad's left stick.
+			second.Weapon1 = "Weapons\\shotgun";
 			sm.LastEnemyOption = campaign.Waves[0].Enemies[0];
 			var game = new CryptarkGame(sm.LastEnemyOption.Levelname);
 			sm.AddScreen(game);
 			for (int i = 0; i < 120; i++)
 				StartupTests.Frame(game, frame);
 			Character leader = game.Players[0], partner = game.Players[1];
+			string leaderGun = leader.Inventory.Items[InventorySlot.WEAPON_1].GameObjectClass.Classfile;
+			string partnerGun = partner.Inventory.Items[InventorySlot.WEAPON_1].GameObjectClass.Classfile;
 			Vector2 leaderStart = leader.Position, partnerStart = partner.Position;
 			input.CurrentGamePadStates[1] = new GamePadState(new Vector2(1, 0), Vector2.Zero, 0, 0, new Buttons[0]);
 			for (int i = 0; i < 30; i++)
@@ -170,6 +174,8 @@ namespace Medusa.Tests
 			sm.SaveProfile();
 
 			Assert.Equal(new[] { "gunhead_04", "suit_enforcer_03", "suit_spy_03", "suit_boxy_04" }, skins);
+			Assert.Equal(lead.Weapon1, leaderGun);
+			Assert.Equal("Weapons\\shotgun", partnerGun);
 			Assert.Equal(1, partner.CharPlayer.GamepadPlayer);
 			Assert.True(partner.Position.X - partnerStart.X > 1);
 			Assert.Equal(leaderStart, leader.Position);
