@@ -826,9 +826,10 @@ namespace Medusa
                     ob.Interact += new InteractFunc(WeaponsFunc.RecoverAmmoInteract);
                 }
 
-                // Doors already got CodeInteract in their own branch, so they are left out here to
-                // keep the handler from being added twice and running twice on each interaction.
-                if (ob.InteractionCodes != null && ob.InteractionCodes.Length > 0 && ob.Class.Type != GameObjectType.DOOR)
+                // Doors and code-interaction doors already got CodeInteract in their own branches, so
+                // they are left out here to keep the handler from being added twice and running twice
+                // on each interaction.
+                if (ob.InteractionCodes != null && ob.InteractionCodes.Length > 0 && ob.Class.Type != GameObjectType.DOOR && ob.Class.Type != GameObjectType.DOOR_CODE_INTERACTION)
                 {
                     ob.Interact += new InteractFunc(LevelObjects.CodeInteract);
                 }
