@@ -268,7 +268,7 @@ namespace Medusa
                 {
                     animationState.SetAnimation(1, dialogEvent.CurrentDialogLine.Animation, true);
                 }
-                if (!string.IsNullOrEmpty(dialogEvent.CurrentDialogLine.AddTriggerBefore))
+                if ((ScreenManager.instance.CurrentCampaign != null) && !string.IsNullOrEmpty(dialogEvent.CurrentDialogLine.AddTriggerBefore))
                 {
                     ScreenManager.instance.CurrentCampaign.AddTrigger(dialogEvent.CurrentDialogLine.AddTriggerBefore);
                 }
@@ -409,7 +409,7 @@ namespace Medusa
                                 }
                             }
                         }
-                        if (!string.IsNullOrEmpty(dialogEvent.CurrentDialogLine.Animation))
+                        if ((dialogEvent.AnimationState != null) && !string.IsNullOrEmpty(dialogEvent.CurrentDialogLine.Animation))
                         {
                             dialogEvent.AnimationState.SetAnimation(1, dialogEvent.CurrentDialogLine.Animation, true);
                         }
@@ -422,7 +422,7 @@ namespace Medusa
                     dialogEvent.AnimationState.Apply(dialogEvent.Skeleton);
                     dialogEvent.Skeleton.UpdateWorldTransform();
                 }
-                if (dialogEvent.SpriterAnim != null)
+                if ((dialogEvent.SpriterAnim != null) && (dialogEvent.Skeleton != null))
                 {
                     Bone lips = dialogEvent.Skeleton.FindBone("lips");
                     if (lips != null)
