@@ -732,6 +732,7 @@ namespace Medusa
                         // Computed before any "-gamepad" suffix is added, so the normal-map lookup
                         // uses the base texture name.
                         string shortTextureName = brush.TextureName.Replace("Brushes\\", "");
+                        string baseTextureName = brush.TextureName;
 
                         if (ScreenManager.GameConfig.GamepadMode && GameType == Medusa.GameType.Medusa &&
                             brush.TextureName.Contains("tutorial"))
@@ -763,7 +764,7 @@ namespace Medusa
                         // used, except on HORIZON3 and on full-white or transparent textures.
                         if (ScreenManager.TextureNames.Contains(shortTextureName + "_norm"))
                         {
-                            brush.TextureNormalMap = ScreenManager.LevelContentManager.Load<Texture2D>(brush.TextureName + "_norm");
+                            brush.TextureNormalMap = ScreenManager.LevelContentManager.Load<Texture2D>(baseTextureName + "_norm");
                         }
                         else if (brush.Layer != Layer.HORIZON3 &&
                                  !brush.TextureName.Contains("_fullwhite") &&
@@ -1018,7 +1019,7 @@ namespace Medusa
                         }
                         else if (gameObject.Class.EclipseBody)
                         {
-                            gameObject.Body = BodyFactory.CreateEllipse(World, Ent.Width, Ent.Height, 32, gameObject.Class.Density);
+                            gameObject.Body = BodyFactory.CreateEllipse(World, Ent.Width / 2, Ent.Height / 2, 32, gameObject.Class.Density);
                         }
                         else if (gameObject.Class.SolidArcBody)
                         {
