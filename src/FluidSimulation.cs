@@ -271,14 +271,14 @@ namespace Medusa
             // seconds.
             particle.P *= 2.5f;
             particle.PNear *= 2.5f;
-            IgniteParticle(particle, MiscFunc.RandomBetween(0.04f, 0.1f));
+            if (particle.IgniteAt == 0) IgniteParticle(particle, MiscFunc.RandomBetween(0.04f, 0.1f));
           }
           //Ignite the inactive neighbor
           if (particle.Ignited && neighbor.Flammable && !neighbor.Ignited)
           {
             neighbor.P *= 2.5f;
             neighbor.PNear *= 2.5f;
-            IgniteParticle(neighbor, MiscFunc.RandomBetween(0.04f, 0.1f));
+            if (neighbor.IgniteAt == 0) IgniteParticle(neighbor, MiscFunc.RandomBetween(0.04f, 0.1f));
           }
           // Mixed fluid types get higher density and lower near density, which changes how the two
           // fluids press against each other.
@@ -510,6 +510,16 @@ namespace Medusa
         dormantParticle.Position = position + randomPos;
         dormantParticle.Velocity = force;
         dormantParticle.Alive = true;
+        Dictionary<int, List<int>> oldCellX;
+        List<int> oldCell;
+        if (Grid.TryGetValue(dormantParticle.CellI, out oldCellX) && oldCellX.TryGetValue(dormantParticle.CellJ, out oldCell) && oldCell.Remove(dormantParticle.Index))
+        {
+          if (oldCell.Count == 0)
+          {
+            oldCellX.Remove(dormantParticle.CellJ);
+            if (oldCellX.Count == 0) Grid.Remove(dormantParticle.CellI);
+          }
+        }
         dormantParticle.CellI = GetGridX(dormantParticle.Position.X);
         dormantParticle.CellJ = GetGridY(dormantParticle.Position.Y);
         dormantParticle.DieAt = engineTime + lifespan;
@@ -643,15 +653,14 @@ namespace Medusa
       int endGridY = GetGridY(position.Y + radius);
       float radSqr = radius * radius;
 
-      // The end cell is exclusive here, so particles in the last column and row of cells can be
-      // missed.
-      for (int i = startGridX; i < endGridX; i++)
+      // The end cell is inclusive here, so every cell the radius touches is checked.
+      for (int i = startGridX; i <= endGridX; i++)
       {
         Dictionary<int, List<int>> collisionGridX;
 
         if (!Grid.TryGetValue(i, out collisionGridX)) continue;
 
-        for (int j = startGridY; j < endGridY; j++)
+        for (int j = startGridY; j <= endGridY; j++)
         {
           List<int> collisionGridY;
           if (!collisionGridX.TryGetValue(j, out collisionGridY)) continue;
@@ -739,6 +748,12 @@ namespace Medusa
           if (MiscFunc.mRandom.NextDouble() >= chanceToShake) continue;
 
           var particle = Particles[ent.ParticlesAffecting[i]];
+          if (particle.PinToEntity != ent)
+          {
+            ent.ParticlesAffecting.RemoveAt(i);
+            shook = true;
+            break;
+          }
 
           float angle = MiscFunc.RandomBetween(-MathHelper.Pi, MathHelper.Pi);
           particle.Velocity += new Vector2((float)Math.Cos(angle), (float)Math.Sin(angle)) * 0.5f;
@@ -764,13 +779,13 @@ namespace Medusa
       int endGridX = GetGridX(position.X + radius);
       int endGridY = GetGridY(position.Y + radius);
 
-      for (int i = startGridX; i < endGridX; i++)
+      for (int i = startGridX; i <= endGridX; i++)
       {
         Dictionary<int, List<int>> collisionGridX;
 
         if (!Grid.TryGetValue(i, out collisionGridX)) continue;
 
-        for (int j = startGridY; j < endGridY; j++)
+        for (int j = startGridY; j <= endGridY; j++)
         {
           List<int> collisionGridY;
           if (!collisionGridX.TryGetValue(j, out collisionGridY)) continue;
