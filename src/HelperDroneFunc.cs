@@ -22,7 +22,7 @@ namespace Medusa
             if (Char.NextAbility < Engine.instance.Time)
             {
                 Vector2 delta = Char.Focus - Char.Position;
-               Char.skeleton.FindBone("turret").Rotation = MathHelper.ToDegrees((float)Math.Atan2(-delta.Y, delta.X)) + (float)Math.PI / 2;
+               Char.skeleton.FindBone("turret").Rotation = MathHelper.ToDegrees((float)Math.Atan2(-delta.Y, delta.X) + (float)Math.PI / 2);
             }
         }
 
