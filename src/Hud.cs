@@ -22,7 +22,7 @@ namespace Medusa
         private Color green { get { return screenManager.UiGreen; } }
         private Color blue { get { return screenManager.UiBlue; } }
 
-        private Color coreIndicatorBgColor = new Color(1, 0, 0, 1);
+        private Color coreIndicatorBgColor = new Color(1f, 0f, 0f, 1f);
 
         private String coreIndicatorText = "摧毁核心";
         private String finalepodIndicatorText = "占领神器";

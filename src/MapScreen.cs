@@ -39,7 +39,7 @@ namespace Medusa
 		Engine engine;
 		Texture2D pixel;
 
-		Color coreIndicatorBgColor = new Color(1, 0, 0, 1);
+		Color coreIndicatorBgColor = new Color(1f, 0f, 0f, 1f);
 		Texture2D coreArrow;
 		string coreIndicatorText = "摧毁核心";
 		string finalepodIndicatorText = "占领神器";
