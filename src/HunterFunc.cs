@@ -32,9 +32,10 @@ namespace Medusa
                 }
             }
 
-            // Target stays null if the search list is empty, and the lines below then dereference
-            // it.
+            // Target stays null if the search list is empty; nothing further is recorded then.
             Char.FindCharacter = Target;
+            if (Target == null)
+                return;
             Char.FindCharacterLastPosition = Target.Position;
             Char.FindCharacterTime = Engine.instance.Time + Char.Class.AI_SearchTime;
 

@@ -20,8 +20,8 @@ namespace Medusa
     {
         /// <summary>
         /// Picks the nearest search target and stores it with its position and the time when the
-        /// search expires. FindCharacter stays null if SearchTargets is empty, so the following
-        /// dereference requires at least one target.
+        /// search expires. FindCharacter stays null if SearchTargets is empty, and nothing further is
+        /// recorded then.
         /// </summary>
         public static void JuggernautUpdate(Medusa.Entity Ent)
         {
@@ -41,6 +41,8 @@ namespace Medusa
                 }
             }
             Ch.FindCharacter = FindCharacter;
+            if (FindCharacter == null)
+                return;
             Ch.FindCharacterLastPosition = FindCharacter.Position;
             Ch.FindCharacterTime = (double)(Engine.instance.Time + (double)Ch.Class.AI_SearchTime);
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Microsoft.Xna.Framework;
 using Xunit;
 
@@ -66,11 +67,16 @@ namespace Medusa.Tests
 			CryptarkGame game = Level(new Vector2(45, -40), ("Hunter", new Vector2(75, -70), CharacterState.NONE), ("Juggernaut", new Vector2(75, -12), CharacterState.NONE), ("Leviathan", new Vector2(80, -70), CharacterState.NONE));
 			Play(game, 60);
 			Character player = game.Player, leviathan = Enemy(game, "Leviathan");
+			var seekers = new[] { Enemy(game, "Hunter"), Enemy(game, "Juggernaut"), leviathan };
+			var found = seekers.Select(seeker => seeker.FindCharacter).ToList();
+			// With no one left to look for, each drops its target.
+			foreach (Character seeker in seekers)
+				seeker.SearchTargets.Clear();
+			Play(game, 10);
 			Close(game.ScreenManager);
 
-			Assert.Same(player, Enemy(game, "Hunter").FindCharacter);
-			Assert.Same(player, Enemy(game, "Juggernaut").FindCharacter);
-			Assert.Same(player, leviathan.FindCharacter);
+			Assert.All(found, target => Assert.Same(player, target));
+			Assert.All(seekers, seeker => Assert.Null(seeker.FindCharacter));
 			Assert.Equal("Bee", Assert.Single(leviathan.CharsSpawned).Classname);
 		}
 
