@@ -231,6 +231,8 @@ namespace Medusa
 
             // Read new current states
             _currentKeyboardState = Keyboard.GetState();
+            if (_handleVirtualStick)
+                _currentVirtualState = HandleVirtualStickWin();
             // No dead zone is applied, so any nonzero raw stick reading counts as stick input
             // below.
             _currentGamePadState = GamePad.GetState(playerIndex, GamePadDeadZone.None);
@@ -705,9 +707,9 @@ namespace Medusa
 
         public bool IsScreenComponentPrevious()
         {
-            // Shift counts only if it goes down in the same Update as Tab. A new Tab press also
+            // Shift counts if it is held when Tab goes down. A new Tab press also
             // satisfies IsScreenComponentNext.
-            return (IsNewKeyPress(Keys.Tab) && (IsNewKeyPress(Keys.LeftShift) || IsNewKeyPress(Keys.RightShift))) ||
+            return (IsNewKeyPress(Keys.Tab) && (_currentKeyboardState.IsKeyDown(Keys.LeftShift) || _currentKeyboardState.IsKeyDown(Keys.RightShift))) ||
                     (IsNewButtonPress(Buttons.LeftShoulder));
         }
 
