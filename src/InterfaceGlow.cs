@@ -67,6 +67,10 @@ namespace Medusa
             {
                 blurRT2.Dispose();
             }
+            if (Final != null)
+            {
+                Final.Dispose();
+            }
 
             var usage = RenderTargetUsage.DiscardContents;
 
@@ -141,7 +145,7 @@ namespace Medusa
 
             var totalWeights = sampleWeights[0];
 
-            for (var i = 0; i < sampleCount / 2; i++)
+            for (var i = 0; i < (sampleCount - 1) / 2; i++)
             {
                 var weight = ComputeGaussian(i + 1);
 
