@@ -35,7 +35,7 @@ namespace Medusa
 			// A key with a nonzero quantity is folded into the existing KEYS stack by its class
 			// start quantity. The new item still goes on to be stored in its own slot unless that
 			// slot is taken.
-			if(gameObjectClass.ItemType == ItemType.Key && quantity.HasValue && quantity != 0 && Inventory.Items.ContainsKey(InventorySlot.KEYS)) {
+			if(gameObjectClass.ItemType == ItemType.Key && quantity.HasValue && quantity != 0 && InventorySlot != InventorySlot.KEYS && Inventory.Items.ContainsKey(InventorySlot.KEYS)) {
 				Inventory.Items[InventorySlot.KEYS].ItemQuantity += gameObjectClass.StartItemQuantity;
 				item.ItemQuantity = 0;
 			}
@@ -184,7 +184,7 @@ namespace Medusa
 				var item = Inventory.Items[slot];
 				var obj = item.GameObjectClass;
 				
-				if(obj.Type == GameObjectType.SHIELD) {
+				if(obj.Type == GameObjectType.SHIELD || (obj.Type == GameObjectType.ITEM && obj.ItemType == ItemType.Shield)) {
 					Engine.instance.RemoveEntity(item.ShieldObject);
 				}
 				
