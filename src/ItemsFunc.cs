@@ -336,7 +336,7 @@ namespace Medusa
             {
                 if (RestoreBool)
                 {
-                    if (Item.Inventory.SourceInventory != null)
+                    if (Item.Inventory.SourceInventory != null && Item.Inventory.SourceInventory.Items.ContainsKey(lClientItem.Slot))
                     {
                         // The mirrored copy is emptied too, so the two never drift apart.
                         Item.Inventory.SourceInventory.Items[lClientItem.Slot].CurrentItemCharge = 0;
@@ -500,8 +500,8 @@ namespace Medusa
             {
                 foreach (Fixture lFixture in ent.Body.FixtureList)
                 {
-                    // The density change is added here and subtracted again in RemovePowerup.
-                    // PowerupsUpdate drops expired effects without undoing it.
+                    // The density change is added here and subtracted again in RemovePowerup,
+                    // or in PowerupsUpdate when the effect expires.
                     lFixture.Shape.Density += effectClass.Amount;
                 }
             }
@@ -618,6 +618,14 @@ namespace Medusa
 
                 if (lPowerupEffect.HasDuration == false) continue;
                 if (Engine.instance.Time < lPowerupEffect.TimeToExpire) continue;
+
+                if (lPowerupEffect.Class.Type == PowerupEffectType.DensityMod)
+                {
+                    foreach (Fixture lFixture in Ent.Body.FixtureList)
+                    {
+                        lFixture.Shape.Density -= lPowerupEffect.Class.Amount;
+                    }
+                }
 
                 Ent.PowerupEffects.RemoveAt(i);
                 // The index steps back after RemoveAt so the element that moved into slot i is not
