@@ -1100,15 +1100,15 @@ namespace Medusa
                     obj.Body.ApplyForce(diffnorm * obj.Class.MineTrackSpeed);
                 }
 
-                if (targetdistance < obj.Class.MineTriggerRange + obj.FindCharacter.Width / 2)
+                if (obj.NextMineDetonate == 0 && targetdistance < obj.Class.MineTriggerRange + obj.FindCharacter.Width / 2)
                 {
                     obj.NextMineDetonate = (float)Engine.instance.Time + obj.Class.MineDetonateDelay;
                 }
             }
 
-            // This test is true as soon as a detonation time has been set and has not yet passed.
-            // As written, the mine explodes on the same frame that it is triggered.
-            if (obj.NextMineDetonate != 0 && obj.NextMineDetonate >= Engine.instance.Time)
+            // This test is true once a detonation time has been set and has passed.
+            // The mine explodes after the class detonation delay.
+            if (obj.NextMineDetonate != 0 && obj.NextMineDetonate <= Engine.instance.Time)
             {
                 OFunc.CauseExplosion(obj);
                 Engine.instance.RemoveEntity(obj, false);

@@ -97,6 +97,13 @@ namespace Medusa.Tests
 			GameObject lockPart = hazard.Children[0], codePanel = hazard.Children[1];
 			Run(game, 90);
 			int mines = game.GameObjectsList.Count(g => g.Class.Type == GameObjectType.HAZARD_MINE);
+			// A mine laid beside the player goes off only once its class's delay has passed.
+			var mine = new GameObject { Classfile = "Hazards\\mine", Position = game.Player.Position + Vector2.UnitX };
+			game.AddEntity(mine);
+			Run(game, 0.1);
+			bool mineWaited = !mine.Removed;
+			Run(game, mine.Class.MineDetonateDelay);
+			bool mineWentOff = mine.Removed;
 			bool lockedAtFirst = lockPart.ImmuneToProjectiles;
 			codePanel.InteractionCodeProgress = codePanel.InteractionCodes.Length;
 			Run(game, 0.1);
@@ -107,6 +114,7 @@ namespace Medusa.Tests
 			Leave();
 
 			Assert.Equal(Classes.ShipOptions["2\\Large"].HazardSystemMineMax, mines);
+			Assert.True(mineWaited && mineWentOff);
 			Assert.True(lockedAtFirst && opened);
 			Assert.Contains(hazard, Nemesis.instance.BrokenSystems);
 			Assert.Equal(0, minesAfter);
