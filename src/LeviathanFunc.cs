@@ -34,6 +34,10 @@ namespace Medusa
             }
 
             c.FindCharacter = closest;
+            if (closest == null)
+            {
+                return;
+            }
             c.FindCharacterLastPosition = closest.Position;
             c.FindCharacterTime = Engine.instance.Time + c.Class.AI_SearchTime;
 
