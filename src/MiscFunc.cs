@@ -372,7 +372,7 @@ namespace Medusa
 
         /// <summary>
         /// Splits number into part values that sum to number. The same seed always gives the same
-        /// split. part must be at least 2, or the adjusted index falls outside the list.
+        /// split. part must be at least 1, or the adjusted index falls outside the list.
         /// </summary>
         public static List<double> divideUniformlyRandomly(int Seed, double number, int part)
         {
@@ -397,7 +397,7 @@ namespace Medusa
             }
 
             // Puts the shortfall into one slot so the total comes out exactly equal to number.
-            output[(int)Math.Ceiling((double)part / 2)] = output[(int)Math.Ceiling((double)part / 2)] + number - sum;
+            output[part / 2] = output[part / 2] + number - sum;
 
             return output;
         }
