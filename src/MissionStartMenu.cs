@@ -90,7 +90,7 @@ namespace Medusa
                 this.ScreenManager.GraphicsDevice.SetRenderTarget(this.ScreenManager.ScreenEffects.InterfaceGlow.GlowSource);
                 this.ScreenManager.SpriteBatch.Begin();
 
-                this.DrawTitleText(false);
+                this.DrawTitleText(true);
 
                 for (int i = 0; i < this._menuEntries.Count; i++)
                 {
