@@ -57,7 +57,7 @@ namespace Medusa
                     // Skip entities claimed by another drone unless that claim has expired; a
                     // claim lasts 3 seconds from the last heal tick, so two drones do not heal the
                     // same target while the healer keeps ticking.
-                    if (findEntity.LastMrFixItHealer != null && findEntity.LastMrFixItHealer != Character && findEntity.LastMrFixItHealerTime < Engine.instance.Time)
+                    if (findEntity.LastMrFixItHealer != null && findEntity.LastMrFixItHealer != Character && findEntity.LastMrFixItHealerTime > Engine.instance.Time)
                     {
                         continue;
                     }
