@@ -442,7 +442,7 @@ namespace Medusa
 					{
 						if (j == 100)
 						{
-							if (SpawnLocationList == SpawnLocations[SpawnLocationType.SYSTEM])
+							if (SpawnLocations.ContainsKey(SpawnLocationType.SYSTEM) && SpawnLocationList == SpawnLocations[SpawnLocationType.SYSTEM])
 							{
 								Medusa.Engine.instance.AddDevConsoleText("Ran out of room for system!");
 								SpawnLocationList = SpawnLocations[SpawnLocationType.ON_WALL];
@@ -1398,6 +1398,8 @@ namespace Medusa
 				}
 				else if (GameObject.Class.Type == GameObjectType.SYSTEM_REPAIR)
 					RepairSystems.Add(GameObject);
+				else if (GameObject.Class.Type == GameObjectType.SYSTEM_DRONEREPAIR)
+					DroneRepairSystems.Add(GameObject);
 				else if (GameObject.Class.Type == GameObjectType.SYSTEM_FLAKCANNON)
 				{
 					HadFlakSystem = true;
