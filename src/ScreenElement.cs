@@ -208,7 +208,8 @@ namespace Medusa
 		}
 		
 		/// <summary>
-		/// Reassigning Left and Top through their setters recomputes each relative child's absolute
+		/// Reassigning Left and Top (or Right and Bottom where only those are pinned) through their
+		/// setters recomputes each relative child's absolute
 		/// position after this element moved, and cascades to the child's own children. This also
 		/// marks those edges as pinned.
 		/// </summary>
@@ -218,8 +219,15 @@ namespace Medusa
 			{
 				if(child.Position == ElementPosition.Relative)
 				{
-					child.Left = child.Left;
-					child.Top = child.Top;
+					if (child._fixed_right && !child._fixed_left)
+						child.Right = child.Right;
+					else
+						child.Left = child.Left;
+
+					if (child._fixed_bottom && !child._fixed_top)
+						child.Bottom = child.Bottom;
+					else
+						child.Top = child.Top;
 				}
 			}
 		}
