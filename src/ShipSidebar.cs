@@ -180,8 +180,8 @@ namespace Medusa {
 
         public void SetScrollValue() {
             // Scrolls only when the selected row falls below a line 400 scaled units above the
-            // screen bottom, adding the overshoot to the current target; otherwise the list
-            // returns to the top.
+            // screen bottom, adding the overshoot to the current target; a row above 100 scaled
+            // units returns the list to the top, and any other row keeps the current target.
             float sidebarMaxY = screenManager.ScreenSize.Y - 400f * screenManager.ScreenScale;
             float targetY = SelectedEntry.Position.Y;
             if (targetY > sidebarMaxY) {
@@ -190,7 +190,7 @@ namespace Medusa {
             } else if (targetY < 100f * screenManager.ScreenScale) {
                 ScrollY = 0f;
             } else {
-                ScrollY = 0f;
+                ScrollY = targetYOffset;
             }
         }
 
