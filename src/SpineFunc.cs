@@ -596,19 +596,19 @@ namespace Medusa
 
             var isplayer = (Ent.Character != null && Ent.Character.Player);
             
-			// Skeleton data is cached by animation name plus scale, so the same json loaded at
-			// another scale gets its own entry. Player skeletons always re-read the json and are
+			// Skeleton data is cached by animation name, atlas name and scale, so the same json
+			// loaded with another atlas or scale gets its own entry. Player skeletons always re-read the json and are
 			// never cached, because their atlas can be a selected skin and cached data would stay
 			// bound to the first atlas.
-			if (!isplayer && ScreenManager.instance.SpineSkeletonData.ContainsKey(animate_name + animate_scale.ToString())) {
-				Ent.skeleton = new Spine.Skeleton (ScreenManager.instance.SpineSkeletonData [animate_name + animate_scale.ToString()]);
+			if (!isplayer && ScreenManager.instance.SpineSkeletonData.ContainsKey(animate_name + "|" + atlasname + "|" + animate_scale.ToString())) {
+				Ent.skeleton = new Spine.Skeleton (ScreenManager.instance.SpineSkeletonData [animate_name + "|" + atlasname + "|" + animate_scale.ToString()]);
 			} else {
                 var json = new Spine.SkeletonJson(att);
                 json.Scale = animate_scale;
                 var data = json.ReadSkeletonData("Content/Spine/" + animate_name + ".json");
                 Ent.skeleton = new Spine.Skeleton(data);
                 if (!isplayer)
-                    ScreenManager.instance.SpineSkeletonData.Add(animate_name + animate_scale.ToString(), data);
+                    ScreenManager.instance.SpineSkeletonData.Add(animate_name + "|" + atlasname + "|" + animate_scale.ToString(), data);
         }
 
 		Ent.skeleton.HasNormalMap = att.HasNormalMap;
