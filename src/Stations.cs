@@ -29,9 +29,9 @@ namespace Medusa {
         InventoryItem item = null;
         foreach ( InventorySlot slot in WeaponSlots ) {
           item = null;
-          // Only weapons with a positive AmmoBoxQuantity are refilled; this matches the refill
-          // cost, which uses that quantity as a divisor.
-          if ( C.Inventory.Items.TryGetValue( slot, out item ) && item.GameObjectClass.AmmoBoxQuantity > 0f ) {
+          // Every equipped weapon is refilled; this matches the refill cost, which charges one
+          // per round when there is no box quantity.
+          if ( C.Inventory.Items.TryGetValue( slot, out item ) ) {
             Slots.Add( slot );
           }
         }
