@@ -182,6 +182,24 @@ namespace Medusa
 
             foreach (Entity ent in group.Entities)
             {
+                Dictionary<int, List<Entity>> cellRow;
+                List<Entity> cell;
+
+                if (Grid.TryGetValue(ent.SwarmCellI, out cellRow) && cellRow.TryGetValue(ent.SwarmCellJ, out cell))
+                {
+                    cell.Remove(ent);
+
+                    if (cell.Count == 0)
+                    {
+                        cellRow.Remove(ent.SwarmCellJ);
+                    }
+
+                    if (cellRow.Count == 0)
+                    {
+                        Grid.Remove(ent.SwarmCellI);
+                    }
+                }
+
                 // Mark them as not belonging to the swarm first
                 ent.MemberSwarmGroup = null;
             }
@@ -214,9 +232,9 @@ namespace Medusa
 
             // Iterate over every other member of the group, find everyone
             // within min distance
-            for (int i = i0; i < i1; ++i)
+            for (int i = i0; i <= i1; ++i)
             {
-                for (int j = j0; j < j1; ++j)
+                for (int j = j0; j <= j1; ++j)
                 {
                     if (Grid.TryGetValue(i, out cellRow) && cellRow.TryGetValue(j, out cell))
                     {
@@ -254,9 +272,9 @@ namespace Medusa
             int i1 = GetGridX(swarmer.SwarmPosition.X + SeparationRadius);
             int j1 = GetGridY(swarmer.SwarmPosition.Y + SeparationRadius);
 
-            for (int i = i0; i < i1; ++i)
+            for (int i = i0; i <= i1; ++i)
             {
-                for (int j = j0; j < j1; ++j)
+                for (int j = j0; j <= j1; ++j)
                 {
                     if (Grid.TryGetValue(i, out cellRow) && cellRow.TryGetValue(j, out cell))
                     {
@@ -293,9 +311,9 @@ namespace Medusa
             int i1 = GetGridX(swarmer.SwarmPosition.X + AlignmentRadius);
             int j1 = GetGridY(swarmer.SwarmPosition.Y + AlignmentRadius);
 
-            for (int i = i0; i < i1; ++i)
+            for (int i = i0; i <= i1; ++i)
             {
-                for (int j = j0; j < j1; ++j)
+                for (int j = j0; j <= j1; ++j)
                 {
                     if (Grid.TryGetValue(i, out cellRow) && cellRow.TryGetValue(j, out cell))
                     {
