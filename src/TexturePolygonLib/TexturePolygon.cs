@@ -69,7 +69,7 @@ namespace TexturePolygonLib
 		}
 
 		Vector2 lastPosition;
-		float lastRoation;
+		float lastRoation = float.NaN;
 
 		VertexPositionColorTexture[] cachedPoints;
 		public void GetTriangleList(Vector2 position,
@@ -84,9 +84,9 @@ namespace TexturePolygonLib
 			indices = _cachedIndices;
 			vertexCount = _points.Length;
 
-			// Vertices are rebuilt only when position or rotation differ from the last build;
-			// otherwise the cached vertices are handed back.
-			if (lastPosition != position || lastRoation != rotation)
+			// Vertices are rebuilt on the first call, when forced, or when position or rotation differ
+			// from the last build; otherwise the cached vertices are handed back.
+			if (forceRebuild || lastPosition != position || lastRoation != rotation)
 			{
 				Matrix transform;
 				if (rotation == 0)
