@@ -875,7 +875,7 @@ namespace Medusa
                         }
                         else
                         {
-                            gameObject.ProjectileTarget = Ent.Owner.FindCharacter;
+                            gameObject.ProjectileTarget = Ent.Owner != null ? Ent.Owner.FindCharacter : null;
                         }
                     }
                 }
@@ -1005,11 +1005,11 @@ namespace Medusa
         public static void ShieldUpdate(Entity ent)
         {
             GameObject shield = ent.GameObject;
-            Character owner = ent.ShieldFollowEntity.Character ?? ent.Owner.Character;
             if (ent.Owner == null)
             {
                 return;
             }
+            Character owner = (ent.ShieldFollowEntity != null ? ent.ShieldFollowEntity.Character : null) ?? ent.Owner.Character;
             if (owner == null)
             {
                 return;
