@@ -71,6 +71,7 @@ namespace Medusa
                     finished = true;
                 }else if (Vector2.Distance(end, pos) < maxSegmentLength)
                 {
+                    zap.Points.Add(end);
                     finished = true;
                 }
                 else
@@ -82,7 +83,7 @@ namespace Medusa
                 limit++;
             }
 
-            // Only inner points are jittered, so the bolt keeps its exact start point.
+            // Only inner points are jittered, so the bolt keeps its exact start and end points.
             for (int i = 1; i < zap.Points.Count - 1; i++)
             {
                 zap.Points[i] = zap.Points[i] + new Vector2(MiscFunc.RandomBetween(-maxSegmentLength, maxSegmentLength), MiscFunc.RandomBetween(-maxSegmentLength, maxSegmentLength));
