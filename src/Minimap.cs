@@ -155,7 +155,6 @@ namespace Medusa
             // Must run before Draw each frame, since the render target discards its contents.
             // Render targets are pushed and popped so the caller's targets are restored
             // afterwards.
-            var ppsse2 = screenManager.ScreenScale;
             //Prepare our rendertargets, set off sprite batch
             GraphicsDeviceHelpers.PushRenderTargets(screenManager.GraphicsDevice);
             screenManager.GraphicsDevice.SetRenderTarget(renderTarget);
@@ -191,7 +190,6 @@ namespace Medusa
         //New version used for the glow, we don't want the city icons base at all
         public void PrepareMapGlow()
         {
-            var ppsse2 = screenManager.ScreenScale;
             //Prepare our rendertargets, set off sprite batch
             GraphicsDeviceHelpers.PushRenderTargets(screenManager.GraphicsDevice);
             screenManager.GraphicsDevice.SetRenderTarget(glowRT);
@@ -252,19 +250,19 @@ namespace Medusa
                 drawColor = time < 0 ? screenManager.UiRed : screenManager.UiGreen;
             }
 
-            float ppsss = screenManager.ScreenScale;
-            Vector2 ppss = screenManager.ScreenSize;
-            float ppsss2 = screenManager.UiMarginSides;
+            float scale = screenManager.ScreenScale;
+            Vector2 screenSize = screenManager.ScreenSize;
+            float margin = screenManager.UiMarginSides;
             int rt = 5;
 
 
             // Right-aligned to the minimap and placed above it: the minimap height, twice the
             // border width of 5, and 14 pixels of spacing, minus the text height.
             timePos = new Vector2(
-                ppss.X - ppsss2 - titleFont.MeasureString(timeText).X * titleTextScale * ppsss,
-                ppss.Y - ppsss2 - Size.Y * ppsss - rt * 2 - 14 - titleFont.MeasureString("扫描").Y * titleTextScale * ppsss);
+                screenSize.X - margin - titleFont.MeasureString(timeText).X * titleTextScale * scale,
+                screenSize.Y - margin - Size.Y * scale - rt * 2 - 14 - titleFont.MeasureString("扫描").Y * titleTextScale * scale);
 
-            spriteBatch.DrawString(titleFont, timeText, timePos, drawColor * currentAlpha, 0f, Vector2.Zero, titleTextScale * ppsss, SpriteEffects.None, 0f);
+            spriteBatch.DrawString(titleFont, timeText, timePos, drawColor * currentAlpha, 0f, Vector2.Zero, titleTextScale * scale, SpriteEffects.None, 0f);
         }
         /// <summary>
         /// The money label sits to the left of the minimap, bottom-aligned. During the tutorial it
@@ -277,12 +275,12 @@ namespace Medusa
                 return;
             }
 
-            var ppss = screenManager.ScreenSize;
-            var ppssss = screenManager.ScreenScale;
-            var ppssss2 = screenManager.UiMarginSides * ppssss;
+            var screenSize = screenManager.ScreenSize;
+            var scale = screenManager.ScreenScale;
+            var margin = screenManager.UiMarginSides * scale;
             Vector2 creditPos = new Vector2(
-                Minimap.Left - titleFont.MeasureString(displayMoneyText).X * titleTextScale * ppssss - ppssss2,
-                ppss.Y - ppssss2 - 3f * ppssss - titleFont.MeasureString(displayMoneyText).Y * titleTextScale * ppssss);
+                Minimap.Left - titleFont.MeasureString(displayMoneyText).X * titleTextScale * scale - margin,
+                screenSize.Y - margin - 3f * scale - titleFont.MeasureString(displayMoneyText).Y * titleTextScale * scale);
 
             Color drawColor = Color.White;
             if (isGlow)
@@ -290,7 +288,7 @@ namespace Medusa
                 drawColor = screenManager.UiGreen;
             }
 
-            spriteBatch.DrawString(titleFont, displayMoneyText, creditPos, drawColor * currentAlpha, 0f, Vector2.Zero, titleTextScale * ppssss, SpriteEffects.None, 0f);
+            spriteBatch.DrawString(titleFont, displayMoneyText, creditPos, drawColor * currentAlpha, 0f, Vector2.Zero, titleTextScale * scale, SpriteEffects.None, 0f);
         }
         public void DrawBankCost(bool isGlow, Rectangle rect)
         {
@@ -300,9 +298,9 @@ namespace Medusa
                 return;
             }
 
-            var ppss = screenManager.ScreenSize;
-            var ppssss = screenManager.ScreenScale;
-            var ppssss2 = ppssss * screenManager.UiMarginSides;
+            var screenSize = screenManager.ScreenSize;
+            var scale = screenManager.ScreenScale;
+            var margin = scale * screenManager.UiMarginSides;
 
             Color drawColor = Color.White;
             if (isGlow)
@@ -316,9 +314,9 @@ namespace Medusa
             // Placed 40 scaled pixels higher than the money label, so the cost appears above the
             // balance.
             Vector2 costPos = new Vector2(
-                rect.Left - titleFont.MeasureString(costText).X * titleTextScale * ppssss - ppssss2, 
-                ppss.Y - ppssss2 - 40f * ppssss - titleFont.MeasureString(costText).Y * titleTextScale * ppssss);
-            spriteBatch.DrawString(titleFont, costText, costPos, drawColor * currentAlpha * fade, 0f, Vector2.Zero, titleTextScale * ppssss, SpriteEffects.None, 0f);
+                rect.Left - titleFont.MeasureString(costText).X * titleTextScale * scale - margin, 
+                screenSize.Y - margin - 40f * scale - titleFont.MeasureString(costText).Y * titleTextScale * scale);
+            spriteBatch.DrawString(titleFont, costText, costPos, drawColor * currentAlpha * fade, 0f, Vector2.Zero, titleTextScale * scale, SpriteEffects.None, 0f);
         }
         /// <summary>
         /// Draws the glow layer into the interface glow source target, using the same screen
@@ -337,12 +335,12 @@ namespace Medusa
                 
                 GraphicsDeviceHelpers.PushRenderTargets(screenManager.GraphicsDevice);
                 //Find out where to draw
-                var ppss = screenManager.ScreenSize;
+                var screenSize = screenManager.ScreenSize;
                 var scale = screenManager.ScreenScale;
                 var margin = screenManager.UiMarginSides;
                 // Bottom-right placement: for example, a 1920x1080 screen at scale 1 with a margin
                 // of 20 gives (1516, 842, 384, 218).
-                var rect = new Rectangle((int)(ppss.X - margin - Size.X * scale), (int)(ppss.Y - margin - Size.Y * scale), (int)(Size.X * scale), (int)(Size.Y * scale));
+                var rect = new Rectangle((int)(screenSize.X - margin - Size.X * scale), (int)(screenSize.Y - margin - Size.Y * scale), (int)(Size.X * scale), (int)(Size.Y * scale));
 
                 screenManager.GraphicsDevice.SetRenderTarget(screenManager.ScreenEffects.InterfaceGlow.GlowSource);
                 spriteBatch.Begin();
@@ -381,11 +379,11 @@ namespace Medusa
                 if (Enabled)
                 {
                     //Find out where to draw
-                    var ppss = screenManager.ScreenSize;
+                    var screenSize = screenManager.ScreenSize;
                     var scale = screenManager.ScreenScale;
                     var margin = screenManager.UiMarginSides;
-                    var left = ppss.X - margin - Size.X * scale;
-                    var top = ppss.Y - margin - Size.Y * scale;
+                    var left = screenSize.X - margin - Size.X * scale;
+                    var top = screenSize.Y - margin - Size.Y * scale;
                     var width = Size.X * scale;
                     var height = Size.Y * scale;
                     var rect = new Rectangle((int)left, (int)top, (int)width, (int)height);

@@ -1433,10 +1433,10 @@ namespace Medusa
                         {
                             // The grapple ray is blocked by shields and accepts only grappleable
                             // characters. FinalHitPosition becomes the grab point.
-                            Character mpwn = RaycastToCharacter(Ent, Position, Position + AimDir * Weapon.GameObjectClass.ProjectileRange, out FinalHitPosition, true, true);
-                            if (mpwn != null)
+                            Character grappled = RaycastToCharacter(Ent, Position, Position + AimDir * Weapon.GameObjectClass.ProjectileRange, out FinalHitPosition, true, true);
+                            if (grappled != null)
                             {
-                                GrappleWith(Ent.Character, mpwn, (FinalHitPosition - Position).Length(), true);
+                                GrappleWith(Ent.Character, grappled, (FinalHitPosition - Position).Length(), true);
 
                                 Ent.Character.GrappleRangeModifier = Weapon.GameObjectClass.GrappleRangeModifier;
                                 Ent.Character.MinGrappleRange = Weapon.GameObjectClass.MinGrappleRange;
@@ -1457,14 +1457,14 @@ namespace Medusa
                         {
                             if (Weapon.GameObjectClass.ThrowGrappled)
                             {
-                                Character mpwn = Ent.Character.GrapplingWith;
+                                Character grappled = Ent.Character.GrapplingWith;
                                 StopGrapple(Ent as Character);
-                                mpwn.Body.ApplyLinearImpulse(AimDir * Weapon.GameObjectClass.ThrowForce);
-                                mpwn.NoAIAimingTime = currentTime + 2f;
-                                mpwn.DisableDamageOnNextContactAt = currentTime + 2f;
-                                mpwn.DamageOnNextContact = true;
-                                mpwn.GrappleDamage = Weapon.GameObjectClass.GrappleDamage;
-                                FinalHitPosition = mpwn.Position;
+                                grappled.Body.ApplyLinearImpulse(AimDir * Weapon.GameObjectClass.ThrowForce);
+                                grappled.NoAIAimingTime = currentTime + 2f;
+                                grappled.DisableDamageOnNextContactAt = currentTime + 2f;
+                                grappled.DamageOnNextContact = true;
+                                grappled.GrappleDamage = Weapon.GameObjectClass.GrappleDamage;
+                                FinalHitPosition = grappled.Position;
                                 DidGrapple = true;
                             }
                         }
