@@ -146,17 +146,17 @@ namespace Medusa
 				charAnimStates.Add(new List<AnimationState>());
 				charSkinsUnlocked.Add(new List<bool>());
 				charSkinAtlases.Add(new List<SkinAtlas>());
-				foreach (SkinAtlas skinAtla in characterClass.SkinAtlases)
+				foreach (SkinAtlas skinAtlas in characterClass.SkinAtlases)
 				{
 					// For a non-lead player the skin the lead already wears is skipped, so the
 					// inner lists can be shorter than the class's SkinAtlases and skin indices do
 					// not match that list. If the class has one skin and the lead wears it, the
 					// lists are empty and indexing skin 0 throws.
-					if (playerProperties.PlayerSlot == 0 || !(screenManager.CurrentCampaign.ActivePlayerProperties[0].SelectedSkinName == skinAtla.Atlas))
+					if (playerProperties.PlayerSlot == 0 || !(screenManager.CurrentCampaign.ActivePlayerProperties[0].SelectedSkinName == skinAtlas.Atlas))
 					{
 						// Each skin gets its own atlas and skeleton so switching skins only
 						// changes the index; every one is loaded up front.
-						Atlas atlas = new Atlas("Content/Spine/" + skinAtla.Atlas + ".atlas", (TextureLoader)new XnaTextureLoader(screenManager.GraphicsDevice));
+						Atlas atlas = new Atlas("Content/Spine/" + skinAtlas.Atlas + ".atlas", (TextureLoader)new XnaTextureLoader(screenManager.GraphicsDevice));
 						SkeletonJson skeletonJson = new SkeletonJson(atlas);
 						skeletonJson.Scale = screenScale;
 						Skeleton skeleton = new Skeleton(skeletonJson.ReadSkeletonData("Content/Spine/" + characterClass.SpineAnimation + ".json"));
@@ -173,38 +173,38 @@ namespace Medusa
 						// The unlock flag is stored per skin at construction; ConfirmSkinUnlock
 						// flips it locally so the screen reflects a purchase without reloading the
 						// profile.
-						charSkinsUnlocked[charSkinsUnlocked.Count - 1].Add(screenManager.Profile.ArtifactSave.UnlockedSkins.Contains(skinAtla.Atlas));
-						charSkinAtlases[charSkinAtlases.Count - 1].Add(skinAtla);
+						charSkinsUnlocked[charSkinsUnlocked.Count - 1].Add(screenManager.Profile.ArtifactSave.UnlockedSkins.Contains(skinAtlas.Atlas));
+						charSkinAtlases[charSkinAtlases.Count - 1].Add(skinAtlas);
 					}
 				}
 				charClasses.Add(characterClass);
-				string text = characterClass.Description;
+				string description = characterClass.Description;
 				if (screenManager.CurrentCampaign.ArcadeMode)
 				{
 					// Arcade runs show the starting hull, other campaigns the maximum hull.
-					text = text + "\n-START HULL: " + characterClass.StartHull;
+					description = description + "\n-START HULL: " + characterClass.StartHull;
 				}
 				else
 				{
-					text = text + "\n-MAX HULL: " + characterClass.MaxHull;
+					description = description + "\n-MAX HULL: " + characterClass.MaxHull;
 				}
-				text = text + "\n-BASE LOADOUT COST: $" + GetStartingLoadoutCost(characterClass) + "k";
+				description = description + "\n-BASE LOADOUT COST: $" + GetStartingLoadoutCost(characterClass) + "k";
 				// Wrapped once here to the description box width minus a margin on each side, at
 				// the same scale DrawDescription uses, so changing either width or scale must
 				// change both places.
-				charDescriptions.Add(MiscFunc.textWrap(charDescFont, text, descWidth - margin * 2f, charDescTextScale));
-				List<string> list = new List<string>();
+				charDescriptions.Add(MiscFunc.textWrap(charDescFont, description, descWidth - margin * 2f, charDescTextScale));
+				List<string> loadout = new List<string>();
 				foreach (string item in characterClass.StartLoadOut)
 				{
-					list.Add(item);
+					loadout.Add(item);
 				}
 				foreach (string item2 in characterClass.StartItemLoadOut)
 				{
 					// Entries containing "none" are placeholders and are dropped; duplicates of
 					// items already listed are skipped.
-					if (!item2.Contains("none") && !list.Contains(item2))
+					if (!item2.Contains("none") && !loadout.Contains(item2))
 					{
-						list.Add(item2);
+						loadout.Add(item2);
 					}
 				}
 				// The base loadout is only shown outside arcade mode.
@@ -212,13 +212,13 @@ namespace Medusa
 				{
 					foreach (string item3 in characterClass.StartLoadOutBase)
 					{
-						if (!item3.Contains("none") && !list.Contains(item3))
+						if (!item3.Contains("none") && !loadout.Contains(item3))
 						{
-							list.Add(item3);
+							loadout.Add(item3);
 						}
 					}
 				}
-				charStartLoadouts.Add(list);
+				charStartLoadouts.Add(loadout);
 				charUnlocked.Add(screenManager.Profile.ArtifactSave.UnlockedCharacters.Contains(characterClass.PlayerType));
 				try
 				{
@@ -233,8 +233,8 @@ namespace Medusa
 				// non-lead player, so the lead's class is the one entry of charClasses.
 				if (playerProperties.PlayerSlot != 0)
 				{
-					PlayerProperties playerProperties2 = screenManager.CurrentCampaign.ActivePlayerProperties[0];
-					selectedCharacterIndex = charClasses.IndexOf(playerProperties2.SelectedClass);
+					PlayerProperties leadProperties = screenManager.CurrentCampaign.ActivePlayerProperties[0];
+					selectedCharacterIndex = charClasses.IndexOf(leadProperties.SelectedClass);
 				}
 			}
 		}
@@ -274,22 +274,22 @@ namespace Medusa
 		/// </summary>
 		private int GetStartingLoadoutCost(CharacterClass charClass)
 		{
-			float num = 0f;
+			float cost = 0f;
 			for (int i = 0; i < charClass.StartLoadOut.Count; i++)
 			{
 				string key = charClass.StartLoadOut[i];
 				int amount = charClass.StartLoadOutAmounts[i];
 				GameObjectClass gameObjectClass = Classes.GameObjectClasses[key];
-				num += Campaign.GetItemPrice(gameObjectClass, amount);
+				cost += Campaign.GetItemPrice(gameObjectClass, amount);
 			}
 			for (int j = 0; j < charClass.StartItemLoadOut.Count; j++)
 			{
-				string key2 = charClass.StartItemLoadOut[j];
-				GameObjectClass gameObjectClass2 = Classes.GameObjectClasses[key2];
-				num += Campaign.GetItemPrice(gameObjectClass2);
+				string itemKey = charClass.StartItemLoadOut[j];
+				GameObjectClass itemClass = Classes.GameObjectClasses[itemKey];
+				cost += Campaign.GetItemPrice(itemClass);
 			}
-			num += Campaign.GetArmorPrice(charClass, charClass.StartHull);
-			return (int)num;
+			cost += Campaign.GetArmorPrice(charClass, charClass.StartHull);
+			return (int)cost;
 		}
 
 		/// <summary>
@@ -324,176 +324,176 @@ namespace Medusa
 		private void DrawPreview(bool isGlow)
 		{
 			Color color = (isGlow ? green : Color.White) * currentAlpha;
-			Vector2 vector = new Vector2(topLeft.X, topLeft.Y + 120f * screenScale);
+			Vector2 position = new Vector2(topLeft.X, topLeft.Y + 120f * screenScale);
 			if (!isGlow)
 			{
-				spriteBatch.Draw(charRT, vector, null, Color.White * currentAlpha, 0f, Vector2.Zero, 1f, SpriteEffects.None, 0f);
+				spriteBatch.Draw(charRT, position, null, Color.White * currentAlpha, 0f, Vector2.Zero, 1f, SpriteEffects.None, 0f);
 			}
-			screenManager.DrawBorderedBox(vector.X, vector.Y, (float)((Texture2D)charRT).Width, (float)((Texture2D)charRT).Height, color, (int)(5f * screenScale));
+			screenManager.DrawBorderedBox(position.X, position.Y, (float)((Texture2D)charRT).Width, (float)((Texture2D)charRT).Height, color, (int)(5f * screenScale));
 		}
 
 		private void DrawTitle(bool isGlow)
 		{
 			Color color = (isGlow ? green : Color.White) * currentAlpha;
 			CharacterClass characterClass = charClasses[selectedCharacterIndex];
-			SpriteFont vCR_ = screenManager.Fonts.VCR_28;
-			float num = 0.8f * screenScale;
+			SpriteFont font = screenManager.Fonts.VCR_28;
+			float scale = 0.8f * screenScale;
 			string text = characterClass.DisplayName.ToUpper();
-			Vector2 vector = vCR_.MeasureString(text) * num;
-			Vector2 position = new Vector2(topLeft.X + (float)((Texture2D)charRT).Width + margin, topLeft.Y + 80f * screenScale);
-			Vector2 position2 = new Vector2(topLeft.X + (float)((Texture2D)charRT).Width + margin + descWidth - vCR_.MeasureString(">").X * num, topLeft.Y + 80f * screenScale);
-			Vector2 position3 = new Vector2(topLeft.X + (float)((Texture2D)charRT).Width + margin + descWidth * 0.5f - vector.X * 0.5f, topLeft.Y + 80f * screenScale);
-			spriteBatch.DrawString(vCR_, "<", position, color, 0f, Vector2.Zero, num, SpriteEffects.None, 0f);
-			spriteBatch.DrawString(vCR_, ">", position2, color, 0f, Vector2.Zero, num, SpriteEffects.None, 0f);
-			spriteBatch.DrawString(vCR_, text, position3, color, 0f, Vector2.Zero, num, SpriteEffects.None, 0f);
+			Vector2 textSize = font.MeasureString(text) * scale;
+			Vector2 leftPosition = new Vector2(topLeft.X + (float)((Texture2D)charRT).Width + margin, topLeft.Y + 80f * screenScale);
+			Vector2 rightPosition = new Vector2(topLeft.X + (float)((Texture2D)charRT).Width + margin + descWidth - font.MeasureString(">").X * scale, topLeft.Y + 80f * screenScale);
+			Vector2 namePosition = new Vector2(topLeft.X + (float)((Texture2D)charRT).Width + margin + descWidth * 0.5f - textSize.X * 0.5f, topLeft.Y + 80f * screenScale);
+			spriteBatch.DrawString(font, "<", leftPosition, color, 0f, Vector2.Zero, scale, SpriteEffects.None, 0f);
+			spriteBatch.DrawString(font, ">", rightPosition, color, 0f, Vector2.Zero, scale, SpriteEffects.None, 0f);
+			spriteBatch.DrawString(font, text, namePosition, color, 0f, Vector2.Zero, scale, SpriteEffects.None, 0f);
 		}
 
 		private void DrawDescription(bool isGlow)
 		{
 			CharacterClass characterClass = charClasses[selectedCharacterIndex];
 			string text = charDescriptions[selectedCharacterIndex];
-			Vector2 vector = charDescFont.MeasureString(text) * charDescTextScale;
+			Vector2 textSize = charDescFont.MeasureString(text) * charDescTextScale;
 			Color color = (isGlow ? green : Color.White) * currentAlpha;
-			Vector2 vector2 = new Vector2(topLeft.X + (float)((Texture2D)charRT).Width + margin, topLeft.Y + 120f * screenScale);
-			Vector2 position = vector2 + new Vector2(margin, margin);
+			Vector2 boxPosition = new Vector2(topLeft.X + (float)((Texture2D)charRT).Width + margin, topLeft.Y + 120f * screenScale);
+			Vector2 textPosition = boxPosition + new Vector2(margin, margin);
 			// Stored so DrawActionText can place its line just under the box; Draw and PreDraw
 			// both call this first, so the value is from the same frame.
-			lastDescHeight = vector.Y + margin * 2f;
-			screenManager.DrawBorderedBox(vector2.X, vector2.Y, descWidth, lastDescHeight, color, (int)(5f * screenScale));
-			spriteBatch.DrawString(charDescFont, text, position, color, 0f, Vector2.Zero, charDescTextScale, SpriteEffects.None, 0f);
+			lastDescHeight = textSize.Y + margin * 2f;
+			screenManager.DrawBorderedBox(boxPosition.X, boxPosition.Y, descWidth, lastDescHeight, color, (int)(5f * screenScale));
+			spriteBatch.DrawString(charDescFont, text, textPosition, color, 0f, Vector2.Zero, charDescTextScale, SpriteEffects.None, 0f);
 		}
 
 		private void DrawIcons(bool isGlow)
 		{
-			float num = margin * 0.5f;
+			float spacing = margin * 0.5f;
 			// The strip starts at the middle of the description column and slides by
 			// currentIconOffset so the selected icon sits there.
-			Vector2 vector = new Vector2(topLeft.X + (float)((Texture2D)charRT).Width + num + descWidth * 0.5f + currentIconOffset, topLeft.Y);
+			Vector2 stripPosition = new Vector2(topLeft.X + (float)((Texture2D)charRT).Width + spacing + descWidth * 0.5f + currentIconOffset, topLeft.Y);
 			for (int i = 0; i < charClasses.Count; i++)
 			{
-				bool num2 = selectedCharacterIndex == i;
-				float num3 = (num2 ? 1f : 0.3f);
+				bool selected = selectedCharacterIndex == i;
+				float iconAlpha = (selected ? 1f : 0.3f);
 				Color color = (IsCharUnlocked(i) ? green : Color.Red);
-				Color value = (isGlow ? color : Color.White) * currentAlpha * num3;
-				Texture2D texture2D = charIcons[i];
+				Color tint = (isGlow ? color : Color.White) * currentAlpha * iconAlpha;
+				Texture2D icon = charIcons[i];
 				// Icons are spaced by the first icon's width in Update but by each icon's own
 				// width here, so icons of unequal width drift out of step.
-				Vector2 position = vector + new Vector2(((float)texture2D.Width * screenScale + num) * (float)i, 0f);
-				spriteBatch.Draw(texture2D, position, null, value, 0f, Vector2.Zero, screenScale, SpriteEffects.None, 0f);
+				Vector2 position = stripPosition + new Vector2(((float)icon.Width * screenScale + spacing) * (float)i, 0f);
+				spriteBatch.Draw(icon, position, null, tint, 0f, Vector2.Zero, screenScale, SpriteEffects.None, 0f);
 			}
 		}
 
 		private void DrawTech(bool isGlow)
 		{
-			List<string> list = charStartLoadouts[selectedCharacterIndex];
+			List<string> loadout = charStartLoadouts[selectedCharacterIndex];
 			Vector2 initPos = new Vector2(topLeft.X + (float)((Texture2D)charRT).Width + margin + descWidth + margin, topLeft.Y + 120f * screenScale);
-			Color b = (isGlow ? green : Color.White) * currentAlpha;
-			for (int i = 0; i < list.Count; i++)
+			Color color = (isGlow ? green : Color.White) * currentAlpha;
+			for (int i = 0; i < loadout.Count; i++)
 			{
-				GameObjectClass obj = Classes.GameObjectClasses[list[i]];
-				Vector2 vector = initPos;
+				GameObjectClass obj = Classes.GameObjectClasses[loadout[i]];
+				Vector2 position = initPos;
 				// The first five items form one column; items 5 and up go into a second column
 				// starting at the top.
 				if (i > 4)
 				{
-					vector += new Vector2((float)screenManager.ItemBox.Width * screenScale + margin * 0.5f, (float)(i - 5) * ((float)screenManager.ItemBox.Height * screenScale + margin * 0.5f));
+					position += new Vector2((float)screenManager.ItemBox.Width * screenScale + margin * 0.5f, (float)(i - 5) * ((float)screenManager.ItemBox.Height * screenScale + margin * 0.5f));
 				}
 				else
 				{
-					vector += new Vector2(0f, (float)i * ((float)screenManager.ItemBox.Height * screenScale + margin * 0.5f));
+					position += new Vector2(0f, (float)i * ((float)screenManager.ItemBox.Height * screenScale + margin * 0.5f));
 				}
-				screenManager.DrawItemBox(obj, vector, b, 1f);
+				screenManager.DrawItemBox(obj, position, color, 1f);
 			}
 		}
 
 		private void DrawActionText(bool isGlow)
 		{
 			CharacterClass characterClass = charClasses[selectedCharacterIndex];
-			Vector2 vector = new Vector2(topLeft.X + (float)((Texture2D)charRT).Width + margin, topLeft.Y + 120f * screenScale + lastDescHeight + margin);
+			Vector2 position = new Vector2(topLeft.X + (float)((Texture2D)charRT).Width + margin, topLeft.Y + 120f * screenScale + lastDescHeight + margin);
 			string text;
-			Color value;
+			Color textColor;
 			if (IsCharUnlocked(selectedCharacterIndex))
 			{
 				text = (InputHelper.instance.GamepadMode ? ("SELECT: " + ScreenManager.SelectButtonText) : "SELECT: ENTER");
-				value = (isGlow ? green : Color.White) * currentAlpha;
+				textColor = (isGlow ? green : Color.White) * currentAlpha;
 			}
 			else
 			{
 				text = (InputHelper.instance.GamepadMode ? ("UNLOCK: " + ScreenManager.SelectButtonText) : "UNLOCK: ENTER");
-				value = (isGlow ? Color.Red : Color.White) * currentAlpha;
+				textColor = (isGlow ? Color.Red : Color.White) * currentAlpha;
 			}
-			SpriteFont vCR_ = screenManager.Fonts.VCR_28;
+			SpriteFont font = screenManager.Fonts.VCR_28;
 			float scale = 0.8f * screenScale;
-			string text2 = characterClass.ArtifactCost.ToString();
-			float scale2 = 1f * screenScale;
-			Vector2 vector2 = vCR_.MeasureString(text2) * scale2;
-			Color color = (isGlow ? purple : Color.White) * currentAlpha;
-			Vector2 vector3 = new Vector2(vector.X + descWidth - vector2.X, vector.Y - 4f * screenScale);
-			float num = 0.6f * screenScale;
-			string text3 = "ARTIFACT x";
-			Vector2 vector4 = vCR_.MeasureString(text3) * num;
-			Vector2 position = new Vector2(vector3.X - vector4.X - 2f * screenScale, vector3.Y + 12f * screenScale);
-			spriteBatch.DrawString(vCR_, text, vector, value, 0f, Vector2.Zero, scale, SpriteEffects.None, 0f);
+			string costText = characterClass.ArtifactCost.ToString();
+			float costScale = 1f * screenScale;
+			Vector2 costSize = font.MeasureString(costText) * costScale;
+			Color costColor = (isGlow ? purple : Color.White) * currentAlpha;
+			Vector2 costPosition = new Vector2(position.X + descWidth - costSize.X, position.Y - 4f * screenScale);
+			float labelScale = 0.6f * screenScale;
+			string labelText = "ARTIFACT x";
+			Vector2 labelSize = font.MeasureString(labelText) * labelScale;
+			Vector2 labelPosition = new Vector2(costPosition.X - labelSize.X - 2f * screenScale, costPosition.Y + 12f * screenScale);
+			spriteBatch.DrawString(font, text, position, textColor, 0f, Vector2.Zero, scale, SpriteEffects.None, 0f);
 			if (!IsCharUnlocked(selectedCharacterIndex))
 			{
-				spriteBatch.DrawString(vCR_, text2, vector3, color, 0f, Vector2.Zero, scale2, SpriteEffects.None, 0f);
-				spriteBatch.DrawString(vCR_, text3, position, color, 0f, Vector2.Zero, num, SpriteEffects.None, 0f);
+				spriteBatch.DrawString(font, costText, costPosition, costColor, 0f, Vector2.Zero, costScale, SpriteEffects.None, 0f);
+				spriteBatch.DrawString(font, labelText, labelPosition, costColor, 0f, Vector2.Zero, labelScale, SpriteEffects.None, 0f);
 			}
 		}
 
 		private void DrawArtifactText(bool isGlow)
 		{
 			float scale = 0.8f * screenScale;
-			SpriteFont vCR_ = screenManager.Fonts.VCR_28;
-			float num = vCR_.MeasureString("M").Y * scale;
+			SpriteFont font = screenManager.Fonts.VCR_28;
+			float lineHeight = font.MeasureString("M").Y * scale;
 			float rowWidth = 300f * screenScale;
-			Vector2 vector = new Vector2(screenManager.ScreenSize.X - rowWidth - 2f * screenManager.UiMarginSides, screenManager.ScreenSize.Y - 2f * screenManager.UiMarginSides - num);
-			Vector2 coords = vector - new Vector2(0f, margin * 0.25f + num);
+			Vector2 recoveredPosition = new Vector2(screenManager.ScreenSize.X - rowWidth - 2f * screenManager.UiMarginSides, screenManager.ScreenSize.Y - 2f * screenManager.UiMarginSides - lineHeight);
+			Vector2 artifactsPosition = recoveredPosition - new Vector2(0f, margin * 0.25f + lineHeight);
 			Color col = (isGlow ? purple : Color.White) * currentAlpha;
-			screenManager.DrawSplitText(coords.X, coords.Y, rowWidth, "ARTIFACTS:", artifactSave.CurrentArtifactCount.ToString(), scale, scale, col);
-			screenManager.DrawSplitText(vector.X, vector.Y, rowWidth, "RECOVERED:", artifactSave.UnlockedArtifacts.Count + "/" + Classes.ArtifactClasses.Count, scale, scale, col);
+			screenManager.DrawSplitText(artifactsPosition.X, artifactsPosition.Y, rowWidth, "ARTIFACTS:", artifactSave.CurrentArtifactCount.ToString(), scale, scale, col);
+			screenManager.DrawSplitText(recoveredPosition.X, recoveredPosition.Y, rowWidth, "RECOVERED:", artifactSave.UnlockedArtifacts.Count + "/" + Classes.ArtifactClasses.Count, scale, scale, col);
 		}
 
 		private void DrawSkinControls(bool isGlow)
 		{
 			float scale = 1f * screenScale;
-			SpriteFont vCR_ = screenManager.Fonts.VCR_34;
-			string text = "^";
+			SpriteFont font = screenManager.Fonts.VCR_34;
+			string arrow = "^";
 			// The same "^" glyph is drawn flipped vertically at the bottom edge for the down
 			// arrow.
-			Vector2 vector = vCR_.MeasureString(text) * scale;
+			Vector2 arrowSize = font.MeasureString(arrow) * scale;
 			Color color = (isGlow ? green : Color.White) * currentAlpha;
-			Vector2 position = new Vector2(topLeft.X - margin - vector.X, topLeft.Y + 120f * screenScale);
-			Vector2 position2 = new Vector2(position.X, position.Y + (float)((Texture2D)charRT).Height - vector.Y);
-			bool flag = IsCharUnlocked(selectedCharacterIndex);
-			bool flag2 = IsCharSkinUnlocked(selectedCharacterIndex, selectedSkinIndex);
-			if (flag)
+			Vector2 upPosition = new Vector2(topLeft.X - margin - arrowSize.X, topLeft.Y + 120f * screenScale);
+			Vector2 downPosition = new Vector2(upPosition.X, upPosition.Y + (float)((Texture2D)charRT).Height - arrowSize.Y);
+			bool suitUnlocked = IsCharUnlocked(selectedCharacterIndex);
+			bool skinUnlocked = IsCharSkinUnlocked(selectedCharacterIndex, selectedSkinIndex);
+			if (suitUnlocked)
 			{
-				spriteBatch.DrawString(vCR_, text, position, color, 0f, Vector2.Zero, scale, SpriteEffects.None, 0f);
-				spriteBatch.DrawString(vCR_, text, position2, color, 0f, Vector2.Zero, scale, SpriteEffects.FlipVertically, 0f);
+				spriteBatch.DrawString(font, arrow, upPosition, color, 0f, Vector2.Zero, scale, SpriteEffects.None, 0f);
+				spriteBatch.DrawString(font, arrow, downPosition, color, 0f, Vector2.Zero, scale, SpriteEffects.FlipVertically, 0f);
 			}
-			if (flag && flag2)
+			if (suitUnlocked && skinUnlocked)
 			{
-				float scale2 = 0.8f * screenScale;
-				SpriteFont vCR_2 = screenManager.Fonts.VCR_28;
-				Vector2 position3 = new Vector2(topLeft.X, topLeft.Y + 120f * screenScale + (float)((Texture2D)charRT).Height + margin * 0.25f);
-				spriteBatch.DrawString(vCR_2, charSkinAtlases[selectedCharacterIndex][selectedSkinIndex].Name, position3, color, 0f, Vector2.Zero, scale2, SpriteEffects.None, 0f);
+				float nameScale = 0.8f * screenScale;
+				SpriteFont nameFont = screenManager.Fonts.VCR_28;
+				Vector2 namePosition = new Vector2(topLeft.X, topLeft.Y + 120f * screenScale + (float)((Texture2D)charRT).Height + margin * 0.25f);
+				spriteBatch.DrawString(nameFont, charSkinAtlases[selectedCharacterIndex][selectedSkinIndex].Name, namePosition, color, 0f, Vector2.Zero, nameScale, SpriteEffects.None, 0f);
 			}
-			if (!flag2)
+			if (!skinUnlocked)
 			{
-				Vector2 position4 = new Vector2(topLeft.X + (float)((Texture2D)charRT).Width * 0.5f, topLeft.Y + 120f * screenScale + (float)((Texture2D)charRT).Height * 0.5f);
-				Color color2 = (isGlow ? purple : Color.White) * currentAlpha;
-				SpriteFont vCR_3 = screenManager.Fonts.VCR_28;
-				string text2 = "1";
-				string text3 = "ARTIFACT x";
-				float scale3 = 0.6f * screenScale;
-				float scale4 = 1f * screenScale;
-				Vector2 vector2 = vCR_3.MeasureString(text3) * scale3;
-				Vector2 vector3 = new Vector2(60f, 25f) * screenScale + new Vector2(position4.X, position4.Y - 4f * screenScale);
-				Vector2 position5 = new Vector2(vector3.X - vector2.X - 2f * screenScale, vector3.Y + 12f * screenScale);
-				spriteBatch.Draw(lockedSkinIcon, position4, null, color2, 0f, new Vector2(lockedSkinIcon.Width, lockedSkinIcon.Height) * 0.5f, screenScale, SpriteEffects.None, 0f);
-				spriteBatch.DrawString(vCR_3, text2, vector3, color2, 0f, Vector2.Zero, scale4, SpriteEffects.None, 0f);
-				spriteBatch.DrawString(vCR_3, text3, position5, color2, 0f, Vector2.Zero, scale3, SpriteEffects.None, 0f);
+				Vector2 lockPosition = new Vector2(topLeft.X + (float)((Texture2D)charRT).Width * 0.5f, topLeft.Y + 120f * screenScale + (float)((Texture2D)charRT).Height * 0.5f);
+				Color lockColor = (isGlow ? purple : Color.White) * currentAlpha;
+				SpriteFont lockFont = screenManager.Fonts.VCR_28;
+				string costText = "1";
+				string labelText = "ARTIFACT x";
+				float labelScale = 0.6f * screenScale;
+				float costScale = 1f * screenScale;
+				Vector2 labelSize = lockFont.MeasureString(labelText) * labelScale;
+				Vector2 costPosition = new Vector2(60f, 25f) * screenScale + new Vector2(lockPosition.X, lockPosition.Y - 4f * screenScale);
+				Vector2 labelPosition = new Vector2(costPosition.X - labelSize.X - 2f * screenScale, costPosition.Y + 12f * screenScale);
+				spriteBatch.Draw(lockedSkinIcon, lockPosition, null, lockColor, 0f, new Vector2(lockedSkinIcon.Width, lockedSkinIcon.Height) * 0.5f, screenScale, SpriteEffects.None, 0f);
+				spriteBatch.DrawString(lockFont, costText, costPosition, lockColor, 0f, Vector2.Zero, costScale, SpriteEffects.None, 0f);
+				spriteBatch.DrawString(lockFont, labelText, labelPosition, lockColor, 0f, Vector2.Zero, labelScale, SpriteEffects.None, 0f);
 			}
 		}
 
@@ -622,10 +622,10 @@ namespace Medusa
 				return;
 			}
 			CharacterClass characterClass = charClasses[selectedCharacterIndex];
-			bool flag = IsCharUnlocked(selectedCharacterIndex);
+			bool suitUnlocked = IsCharUnlocked(selectedCharacterIndex);
 			// Suit unlock is offered only when the count covers ArtifactCost; the prompt text
 			// always says 2 regardless of ArtifactCost.
-			if (!flag && screenManager.Profile.ArtifactSave.CurrentArtifactCount >= characterClass.ArtifactCost)
+			if (!suitUnlocked && screenManager.Profile.ArtifactSave.CurrentArtifactCount >= characterClass.ArtifactCost)
 			{
 				string text = "Spend 2 artifacts to unlock the \"" + charClasses[selectedCharacterIndex].DisplayName + "\" suit?";
 				MessageBoxScreen screen = new MessageBoxScreen(text, "", ConfirmSuitUnlock, null);
@@ -639,8 +639,8 @@ namespace Medusa
 				if (screenManager.Profile.ArtifactSave.CurrentArtifactCount > 0)
 				{
 					string text = "Spend 1 artifact to unlock the \"" + charSkinAtlases[selectedCharacterIndex][selectedSkinIndex].Name + "\" skin?";
-					MessageBoxScreen screen2 = new MessageBoxScreen(text, "", ConfirmSkinUnlock, null);
-					screenManager.AddScreen(screen2);
+					MessageBoxScreen screen = new MessageBoxScreen(text, "", ConfirmSkinUnlock, null);
+					screenManager.AddScreen(screen);
 					screenManager.PlayUISound("UI_ST_Menu_SelectA");
 				}
 				else
@@ -648,17 +648,17 @@ namespace Medusa
 					screenManager.PlayUISound("unavailable");
 				}
 			}
-			else if (flag)
+			else if (suitUnlocked)
 			{
-				bool flag2 = false;
-				flag2 = ((playerProperties.PlayerSlot == 0) ? true : false);
+				bool canSelect = false;
+				canSelect = ((playerProperties.PlayerSlot == 0) ? true : false);
 				// A non-lead player may confirm only a skin different from the lead's; the lead's
 				// skin was already excluded in the constructor.
-				if (!flag2 && screenManager.CurrentCampaign.ActivePlayerProperties[0].SelectedSkinName != charSkinAtlases[selectedCharacterIndex][selectedSkinIndex].Atlas)
+				if (!canSelect && screenManager.CurrentCampaign.ActivePlayerProperties[0].SelectedSkinName != charSkinAtlases[selectedCharacterIndex][selectedSkinIndex].Atlas)
 				{
-					flag2 = true;
+					canSelect = true;
 				}
-				if (flag2)
+				if (canSelect)
 				{
 					screenManager.SelectPlayerClass(characterClass, playerProperties, charSkinAtlases[selectedCharacterIndex][selectedSkinIndex].Atlas);
 					targetAlpha = 0f;
@@ -687,16 +687,16 @@ namespace Medusa
 			}
 			Skeleton skeleton = charSkeletons[selectedCharacterIndex][selectedSkinIndex];
 			AnimationState animationState = charAnimStates[selectedCharacterIndex][selectedSkinIndex];
-			// Each frame alpha moves 1/num of the remaining distance: a 40-frame ease in, a faster
+			// Each frame alpha moves 1/easeFrames of the remaining distance: a 40-frame ease in, a faster
 			// 10-frame ease out once done. From 1.0 fading out, after one frame alpha is 0.9.
-			float num = (DoneSelecting ? 10f : 40f);
+			float easeFrames = (DoneSelecting ? 10f : 40f);
 			// Checked before the alpha step, so hiding happens a frame after alpha drops below
 			// 0.001.
 			if (DoneSelecting && currentAlpha < 0.001f)
 			{
 				Visible = false;
 			}
-			currentAlpha += (targetAlpha - currentAlpha) / num;
+			currentAlpha += (targetAlpha - currentAlpha) / easeFrames;
 			// Offset places the selected icon at the strip origin: with 3 icons 64 px wide at
 			// scale 1 and margin 10, index 2 gives -2 * (64 + 5) = -138.
 			targetIconOffset = (float)(-selectedCharacterIndex) * ((float)charIcons[0].Width * screenScale + margin * 0.5f);
