@@ -119,7 +119,7 @@ namespace Medusa
 			lockedSkinIcon = screenManager.Content.Load<Texture2D>("UI\\skin-locked");
 			topLeft = screenManager.ScreenCenter + new Vector2(totalWidth * -0.5f, totalHeight * -0.5f);
 			charRT = new RenderTarget2D(screenManager.GraphicsDevice, (int)(225f * screenScale), (int)(250f * screenScale));
-			charMatrix = Matrix.CreateTranslation(new Vector3((float)((Texture2D)charRT).Width * 0.5f, (float)((Texture2D)charRT).Height * 0.5f, 0f));
+			charMatrix = Matrix.CreateTranslation(new Vector3(charRT.Width * 0.5f, charRT.Height * 0.5f, 0f));
 			charClasses = new List<CharacterClass>();
 			charSkeletons = new List<List<Skeleton>>();
 			charAnimStates = new List<List<AnimationState>>();
@@ -156,7 +156,7 @@ namespace Medusa
 					{
 						// Each skin gets its own atlas and skeleton so switching skins only
 						// changes the index; every one is loaded up front.
-						Atlas atlas = new Atlas("Content/Spine/" + skinAtlas.Atlas + ".atlas", (TextureLoader)new XnaTextureLoader(screenManager.GraphicsDevice));
+						Atlas atlas = new Atlas("Content/Spine/" + skinAtlas.Atlas + ".atlas", new XnaTextureLoader(screenManager.GraphicsDevice));
 						SkeletonJson skeletonJson = new SkeletonJson(atlas);
 						skeletonJson.Scale = screenScale;
 						Skeleton skeleton = new Skeleton(skeletonJson.ReadSkeletonData("Content/Spine/" + characterClass.SpineAnimation + ".json"));
@@ -329,7 +329,7 @@ namespace Medusa
 			{
 				spriteBatch.Draw(charRT, position, null, Color.White * currentAlpha, 0f, Vector2.Zero, 1f, SpriteEffects.None, 0f);
 			}
-			screenManager.DrawBorderedBox(position.X, position.Y, (float)((Texture2D)charRT).Width, (float)((Texture2D)charRT).Height, color, (int)(5f * screenScale));
+			screenManager.DrawBorderedBox(position.X, position.Y, charRT.Width, charRT.Height, color, (int)(5f * screenScale));
 		}
 
 		private void DrawTitle(bool isGlow)
@@ -340,9 +340,9 @@ namespace Medusa
 			float scale = 0.8f * screenScale;
 			string text = characterClass.DisplayName.ToUpper();
 			Vector2 textSize = font.MeasureString(text) * scale;
-			Vector2 leftPosition = new Vector2(topLeft.X + (float)((Texture2D)charRT).Width + margin, topLeft.Y + 80f * screenScale);
-			Vector2 rightPosition = new Vector2(topLeft.X + (float)((Texture2D)charRT).Width + margin + descWidth - font.MeasureString(">").X * scale, topLeft.Y + 80f * screenScale);
-			Vector2 namePosition = new Vector2(topLeft.X + (float)((Texture2D)charRT).Width + margin + descWidth * 0.5f - textSize.X * 0.5f, topLeft.Y + 80f * screenScale);
+			Vector2 leftPosition = new Vector2(topLeft.X + charRT.Width + margin, topLeft.Y + 80f * screenScale);
+			Vector2 rightPosition = new Vector2(topLeft.X + charRT.Width + margin + descWidth - font.MeasureString(">").X * scale, topLeft.Y + 80f * screenScale);
+			Vector2 namePosition = new Vector2(topLeft.X + charRT.Width + margin + descWidth * 0.5f - textSize.X * 0.5f, topLeft.Y + 80f * screenScale);
 			spriteBatch.DrawString(font, "<", leftPosition, color, 0f, Vector2.Zero, scale, SpriteEffects.None, 0f);
 			spriteBatch.DrawString(font, ">", rightPosition, color, 0f, Vector2.Zero, scale, SpriteEffects.None, 0f);
 			spriteBatch.DrawString(font, text, namePosition, color, 0f, Vector2.Zero, scale, SpriteEffects.None, 0f);
@@ -354,7 +354,7 @@ namespace Medusa
 			string text = charDescriptions[selectedCharacterIndex];
 			Vector2 textSize = charDescFont.MeasureString(text) * charDescTextScale;
 			Color color = (isGlow ? green : Color.White) * currentAlpha;
-			Vector2 boxPosition = new Vector2(topLeft.X + (float)((Texture2D)charRT).Width + margin, topLeft.Y + 120f * screenScale);
+			Vector2 boxPosition = new Vector2(topLeft.X + charRT.Width + margin, topLeft.Y + 120f * screenScale);
 			Vector2 textPosition = boxPosition + new Vector2(margin, margin);
 			// Stored so DrawActionText can place its line just under the box; Draw and PreDraw
 			// both call this first, so the value is from the same frame.
@@ -368,7 +368,7 @@ namespace Medusa
 			float spacing = margin * 0.5f;
 			// The strip starts at the middle of the description column and slides by
 			// currentIconOffset so the selected icon sits there.
-			Vector2 stripPosition = new Vector2(topLeft.X + (float)((Texture2D)charRT).Width + spacing + descWidth * 0.5f + currentIconOffset, topLeft.Y);
+			Vector2 stripPosition = new Vector2(topLeft.X + charRT.Width + spacing + descWidth * 0.5f + currentIconOffset, topLeft.Y);
 			for (int i = 0; i < charClasses.Count; i++)
 			{
 				bool selected = selectedCharacterIndex == i;
@@ -378,7 +378,7 @@ namespace Medusa
 				Texture2D icon = charIcons[i];
 				// Icons are spaced by the first icon's width in Update but by each icon's own
 				// width here, so icons of unequal width drift out of step.
-				Vector2 position = stripPosition + new Vector2(((float)icon.Width * screenScale + spacing) * (float)i, 0f);
+				Vector2 position = stripPosition + new Vector2((icon.Width * screenScale + spacing) * i, 0f);
 				spriteBatch.Draw(icon, position, null, tint, 0f, Vector2.Zero, screenScale, SpriteEffects.None, 0f);
 			}
 		}
@@ -386,7 +386,7 @@ namespace Medusa
 		private void DrawTech(bool isGlow)
 		{
 			List<string> loadout = charStartLoadouts[selectedCharacterIndex];
-			Vector2 initPos = new Vector2(topLeft.X + (float)((Texture2D)charRT).Width + margin + descWidth + margin, topLeft.Y + 120f * screenScale);
+			Vector2 initPos = new Vector2(topLeft.X + charRT.Width + margin + descWidth + margin, topLeft.Y + 120f * screenScale);
 			Color color = (isGlow ? green : Color.White) * currentAlpha;
 			for (int i = 0; i < loadout.Count; i++)
 			{
@@ -396,11 +396,11 @@ namespace Medusa
 				// starting at the top.
 				if (i > 4)
 				{
-					position += new Vector2((float)screenManager.ItemBox.Width * screenScale + margin * 0.5f, (float)(i - 5) * ((float)screenManager.ItemBox.Height * screenScale + margin * 0.5f));
+					position += new Vector2(screenManager.ItemBox.Width * screenScale + margin * 0.5f, (i - 5) * (screenManager.ItemBox.Height * screenScale + margin * 0.5f));
 				}
 				else
 				{
-					position += new Vector2(0f, (float)i * ((float)screenManager.ItemBox.Height * screenScale + margin * 0.5f));
+					position += new Vector2(0f, i * (screenManager.ItemBox.Height * screenScale + margin * 0.5f));
 				}
 				screenManager.DrawItemBox(obj, position, color, 1f);
 			}
@@ -409,7 +409,7 @@ namespace Medusa
 		private void DrawActionText(bool isGlow)
 		{
 			CharacterClass characterClass = charClasses[selectedCharacterIndex];
-			Vector2 position = new Vector2(topLeft.X + (float)((Texture2D)charRT).Width + margin, topLeft.Y + 120f * screenScale + lastDescHeight + margin);
+			Vector2 position = new Vector2(topLeft.X + charRT.Width + margin, topLeft.Y + 120f * screenScale + lastDescHeight + margin);
 			string text;
 			Color textColor;
 			if (IsCharUnlocked(selectedCharacterIndex))
@@ -464,7 +464,7 @@ namespace Medusa
 			Vector2 arrowSize = font.MeasureString(arrow) * scale;
 			Color color = (isGlow ? green : Color.White) * currentAlpha;
 			Vector2 upPosition = new Vector2(topLeft.X - margin - arrowSize.X, topLeft.Y + 120f * screenScale);
-			Vector2 downPosition = new Vector2(upPosition.X, upPosition.Y + (float)((Texture2D)charRT).Height - arrowSize.Y);
+			Vector2 downPosition = new Vector2(upPosition.X, upPosition.Y + charRT.Height - arrowSize.Y);
 			bool suitUnlocked = IsCharUnlocked(selectedCharacterIndex);
 			bool skinUnlocked = IsCharSkinUnlocked(selectedCharacterIndex, selectedSkinIndex);
 			if (suitUnlocked)
@@ -476,12 +476,12 @@ namespace Medusa
 			{
 				float nameScale = 0.8f * screenScale;
 				SpriteFont nameFont = screenManager.Fonts.VCR_28;
-				Vector2 namePosition = new Vector2(topLeft.X, topLeft.Y + 120f * screenScale + (float)((Texture2D)charRT).Height + margin * 0.25f);
+				Vector2 namePosition = new Vector2(topLeft.X, topLeft.Y + 120f * screenScale + charRT.Height + margin * 0.25f);
 				spriteBatch.DrawString(nameFont, charSkinAtlases[selectedCharacterIndex][selectedSkinIndex].Name, namePosition, color, 0f, Vector2.Zero, nameScale, SpriteEffects.None, 0f);
 			}
 			if (!skinUnlocked)
 			{
-				Vector2 lockPosition = new Vector2(topLeft.X + (float)((Texture2D)charRT).Width * 0.5f, topLeft.Y + 120f * screenScale + (float)((Texture2D)charRT).Height * 0.5f);
+				Vector2 lockPosition = new Vector2(topLeft.X + charRT.Width * 0.5f, topLeft.Y + 120f * screenScale + charRT.Height * 0.5f);
 				Color lockColor = (isGlow ? purple : Color.White) * currentAlpha;
 				SpriteFont lockFont = screenManager.Fonts.VCR_28;
 				string costText = "1";
@@ -650,8 +650,7 @@ namespace Medusa
 			}
 			else if (suitUnlocked)
 			{
-				bool canSelect = false;
-				canSelect = ((playerProperties.PlayerSlot == 0) ? true : false);
+				bool canSelect = playerProperties.PlayerSlot == 0;
 				// A non-lead player may confirm only a skin different from the lead's; the lead's
 				// skin was already excluded in the constructor.
 				if (!canSelect && screenManager.CurrentCampaign.ActivePlayerProperties[0].SelectedSkinName != charSkinAtlases[selectedCharacterIndex][selectedSkinIndex].Atlas)
@@ -699,7 +698,7 @@ namespace Medusa
 			currentAlpha += (targetAlpha - currentAlpha) / easeFrames;
 			// Offset places the selected icon at the strip origin: with 3 icons 64 px wide at
 			// scale 1 and margin 10, index 2 gives -2 * (64 + 5) = -138.
-			targetIconOffset = (float)(-selectedCharacterIndex) * ((float)charIcons[0].Width * screenScale + margin * 0.5f);
+			targetIconOffset = -selectedCharacterIndex * (charIcons[0].Width * screenScale + margin * 0.5f);
 			currentIconOffset += (targetIconOffset - currentIconOffset) / 10f;
 			animationState.Update((float)gameTime.ElapsedGameTime.TotalSeconds);
 			animationState.Apply(skeleton);

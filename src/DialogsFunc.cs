@@ -432,7 +432,7 @@ namespace Medusa
                         dialogEvent.SpriterAnim.Rotation = MathHelper.PiOver2 - MathHelper.ToRadians(lips.WorldRotation);
                         dialogEvent.SpriterAnim.FlipX = false;
                         dialogEvent.SpriterAnim.FlipY = false;
-                        dialogEvent.SpriterAnim.Color = new Color((float)((float)dialogEvent.Skeleton.R), (float)((float)dialogEvent.Skeleton.G), (float)((float)dialogEvent.Skeleton.B));
+                        dialogEvent.SpriterAnim.Color = new Color(dialogEvent.Skeleton.R, dialogEvent.Skeleton.G, dialogEvent.Skeleton.B);
                         double amount = gameTime.ElapsedGameTime.Milliseconds;
                         amount *= 1.05;
                         try
