@@ -514,13 +514,13 @@ namespace Medusa
                 }
                 else
                 {
-                    bool flag = false;
+                    bool soundFinished = false;
                     if (!currentDialogLine.PauseBeforeNext && (currentDialogLine.SoundCue != null) && !currentDialogLine.SoundCue.IsPlaying)
                     {
-                        flag = true;
+                        soundFinished = true;
                     }
                     dialogEvent.LinePauseAccumulator += elapsed;
-                    if (flag || (dialogEvent.LinePauseAccumulator >= currentDialogLine.PauseLength))
+                    if (soundFinished || (dialogEvent.LinePauseAccumulator >= currentDialogLine.PauseLength))
                     {
                         Campaign current = ScreenManager.instance.CurrentCampaign;
                         if (!dialogEvent.Forced && !ScreenManager.instance.DialogTestMode && !string.IsNullOrEmpty(currentDialogLine.OffTrigger) && (current != null) && !current.IsTriggered(currentDialogLine.OffTrigger))

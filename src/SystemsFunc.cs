@@ -92,14 +92,14 @@ namespace Medusa
             // animation.
             if (obj.InteractionCodeProgress == obj.InteractionCodes.Length)
             {
-                bool flag = false;
+                bool doorLocked = false;
                 if (obj.DoorSystemDoorId == 3 && obj.Parent.GameObject.Door3Locked)
-                    flag = true;
+                    doorLocked = true;
                 else if (obj.DoorSystemDoorId == 2 && obj.Parent.GameObject.Door2Locked)
-                    flag = true;
+                    doorLocked = true;
                 else if (obj.DoorSystemDoorId == 1 && obj.Parent.GameObject.Door1Locked)
-                    flag = true;
-                if (flag)
+                    doorLocked = true;
+                if (doorLocked)
                 {
                     SystemsFunc.DoorSystemOpenDoor(obj);
                 }
@@ -1721,11 +1721,11 @@ namespace Medusa
             Engine.instance.PlaySound("UI_ST_System_Notification", shuffleSystem);
             ScreenManager.instance.PlayUIVoiceSound("SecuritySystemsShuffled", true, null, 0d);
             List<GameObject> adrift = new List<GameObject>();
-            bool flag = false;
+            bool allShuffled = false;
             float timer = (float)Engine.instance.Time;
             adrift.AddRange(Nemesis.instance.Systems);
             adrift.AddRange(Nemesis.instance.BrokenSystems);
-            while (flag == false)
+            while (allShuffled == false)
             {
                 GameObject system = null;
                 foreach (GameObject sys in adrift)
@@ -1736,7 +1736,7 @@ namespace Medusa
                         system = sys;
                 }
                 if (system == null)
-                    flag = true;
+                    allShuffled = true;
                 else
                 {
                     GameObject otherSystem = system;
