@@ -138,9 +138,13 @@ namespace Medusa
             SwarmGroup group = ent.MemberSwarmGroup;
             // The cell is recomputed from SwarmPosition here rather than read from SwarmCellI/J,
             // so the two must agree for the removal to hit the right cell.
-            int i = GetGridX(ent.SwarmPosition.X);
-            int j = GetGridY(ent.SwarmPosition.Y);
+            RemoveFromGrid(ent, GetGridX(ent.SwarmPosition.X), GetGridY(ent.SwarmPosition.Y));
 
+            group.Entities.Remove(ent);
+        }
+
+        private void RemoveFromGrid(Entity ent, int i, int j)
+        {
             Dictionary<int, List<Entity>> cellRow;
             List<Entity> cell;
 
@@ -159,8 +163,6 @@ namespace Medusa
                     Grid.Remove(i);
                 }
             }
-
-            group.Entities.Remove(ent);
         }
 
         public SwarmGroup CreateGroup(int maxMembers)
@@ -182,23 +184,7 @@ namespace Medusa
 
             foreach (Entity ent in group.Entities)
             {
-                Dictionary<int, List<Entity>> cellRow;
-                List<Entity> cell;
-
-                if (Grid.TryGetValue(ent.SwarmCellI, out cellRow) && cellRow.TryGetValue(ent.SwarmCellJ, out cell))
-                {
-                    cell.Remove(ent);
-
-                    if (cell.Count == 0)
-                    {
-                        cellRow.Remove(ent.SwarmCellJ);
-                    }
-
-                    if (cellRow.Count == 0)
-                    {
-                        Grid.Remove(ent.SwarmCellI);
-                    }
-                }
+                RemoveFromGrid(ent, ent.SwarmCellI, ent.SwarmCellJ);
 
                 // Mark them as not belonging to the swarm first
                 ent.MemberSwarmGroup = null;
