@@ -500,8 +500,8 @@ namespace Medusa
             {
                 foreach (Fixture lFixture in ent.Body.FixtureList)
                 {
-                    // The density change is added here and subtracted again in RemovePowerup,
-                    // or in PowerupsUpdate when the effect expires.
+                    // The density change is added here and subtracted again in RemovePowerupEffect,
+                    // when the effect is removed or expires.
                     lFixture.Shape.Density += effectClass.Amount;
                 }
             }
@@ -567,16 +567,21 @@ namespace Medusa
 
             if (lPowerupEffect != null)
             {
-                if (lPowerupEffect.Class.Type == PowerupEffectType.DensityMod)
-                {
-                    foreach (Fixture lFixture in ent.Body.FixtureList)
-                    {
-                        lFixture.Shape.Density -= lPowerupEffect.Class.Amount;
-                    }
-                }
-
-                ent.PowerupEffects.Remove(lPowerupEffect);
+                RemovePowerupEffect(ent, lPowerupEffect);
             }
+        }
+
+        private static void RemovePowerupEffect(Entity ent, PowerupEffect lPowerupEffect)
+        {
+            if (lPowerupEffect.Class.Type == PowerupEffectType.DensityMod)
+            {
+                foreach (Fixture lFixture in ent.Body.FixtureList)
+                {
+                    lFixture.Shape.Density -= lPowerupEffect.Class.Amount;
+                }
+            }
+
+            ent.PowerupEffects.Remove(lPowerupEffect);
         }
 
         /// <summary>
@@ -619,16 +624,8 @@ namespace Medusa
                 if (lPowerupEffect.HasDuration == false) continue;
                 if (Engine.instance.Time < lPowerupEffect.TimeToExpire) continue;
 
-                if (lPowerupEffect.Class.Type == PowerupEffectType.DensityMod)
-                {
-                    foreach (Fixture lFixture in Ent.Body.FixtureList)
-                    {
-                        lFixture.Shape.Density -= lPowerupEffect.Class.Amount;
-                    }
-                }
-
-                Ent.PowerupEffects.RemoveAt(i);
-                // The index steps back after RemoveAt so the element that moved into slot i is not
+                RemovePowerupEffect(Ent, lPowerupEffect);
+                // The index steps back after the removal so the element that moved into slot i is not
                 // skipped.
                 i--;
 
