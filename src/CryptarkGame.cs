@@ -255,10 +255,10 @@ namespace Medusa
                     var json = new Spine.SkeletonJson(newAtlas);
                     var skeletonData = json.ReadSkeletonData("Content/Spine/" + S + ".json");
                     float scale = 1.0f;
-                    // The skeleton key is the animation name, the atlas name and the scale text,
-                    // as SpineFunc.LoadAnimation looks it up; with scale 1.0 the key for "bee" is
+                    // Cached under the key SpineFunc.LoadAnimation looks up, the atlas name
+                    // doubling as the animation name; with scale 1.0 the key for "bee" is
                     // "bee|bee|1".
-                    ScreenManager.instance.SpineSkeletonData.Add(S + "|" + S + "|" + scale.ToString(), skeletonData);
+                    ScreenManager.instance.SpineSkeletonData.Add(SpineFunc.SkeletonDataKey(S, S, scale), skeletonData);
                 }
             }
 

@@ -536,6 +536,14 @@ namespace Medusa
 		/// with each later step overriding the earlier ones. An empty atlas name is logged, and the
 		/// method returns with no skeleton.
 		/// </summary>
+		/// <summary>
+		/// The key skeleton data is cached under in ScreenManager.SpineSkeletonData.
+		/// </summary>
+		public static string SkeletonDataKey (string animation, string atlas, float scale)
+		{
+			return animation + "|" + atlas + "|" + scale.ToString();
+		}
+
 		public static void LoadAnimation (Entity Ent)
 		{
 			var animate_name = "";
@@ -600,15 +608,16 @@ namespace Medusa
 			// loaded with another atlas or scale gets its own entry. Player skeletons always re-read the json and are
 			// never cached, because their atlas can be a selected skin and cached data would stay
 			// bound to the first atlas.
-			if (!isplayer && ScreenManager.instance.SpineSkeletonData.ContainsKey(animate_name + "|" + atlasname + "|" + animate_scale.ToString())) {
-				Ent.skeleton = new Spine.Skeleton (ScreenManager.instance.SpineSkeletonData [animate_name + "|" + atlasname + "|" + animate_scale.ToString()]);
+			string skeletonKey = SkeletonDataKey(animate_name, atlasname, animate_scale);
+			if (!isplayer && ScreenManager.instance.SpineSkeletonData.ContainsKey(skeletonKey)) {
+				Ent.skeleton = new Spine.Skeleton (ScreenManager.instance.SpineSkeletonData [skeletonKey]);
 			} else {
                 var json = new Spine.SkeletonJson(att);
                 json.Scale = animate_scale;
                 var data = json.ReadSkeletonData("Content/Spine/" + animate_name + ".json");
                 Ent.skeleton = new Spine.Skeleton(data);
                 if (!isplayer)
-                    ScreenManager.instance.SpineSkeletonData.Add(animate_name + "|" + atlasname + "|" + animate_scale.ToString(), data);
+                    ScreenManager.instance.SpineSkeletonData.Add(skeletonKey, data);
         }
 
 		Ent.skeleton.HasNormalMap = att.HasNormalMap;
