@@ -900,8 +900,8 @@ namespace Medusa
                 {
                     Engine.instance.PlaySound("FX_M_AlarmSystem_Close", obj);
                     obj.AnimationState.ClearTrack(1);
+                    obj.AnimationState.SetAnimation(1, "close", false);
                 }
-                obj.AnimationState.SetAnimation(1, "close", false);
                 obj.AlarmIsOpen = false;
                 obj.AlarmCanRotate = false;
             }

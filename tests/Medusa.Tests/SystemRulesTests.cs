@@ -51,7 +51,7 @@ namespace Medusa.Tests
 		}
 
 		[Fact]
-		public void AnAlarmOpensOnASuitInSightFiresItsBeamsWhenItsRigSaysAndBaresItsEye()
+		public void AnAlarmOpensOnASuitInSightFiresItsBeamsWhenItsRigSaysBaresItsEyeAndShutsOnceItLosesIt()
 		{
 			CryptarkGame game = Ship("alarm");
 			GameObject alarm = Assert.Single(Nemesis.instance.Alarms);
@@ -59,11 +59,18 @@ namespace Medusa.Tests
 			game.Player.Body.Position = alarm.Position + Vector2.Normalize(new Vector2(60, -40) - alarm.Position) * 10;
 			game.Camera.Position = ConvertUnits.ToDisplayUnits(game.Player.Body.Position);
 			Run(game, 180);
+			bool openAndFiring = alarm.AlarmIsOpen && alarm.AlarmCanFire;
+			// Out of its sight it shuts once its sweep time is up, and its close animation plays
+			// through.
+			game.Player.Body.Position = alarm.Position + new Vector2(0, 200);
+			Run(game, 480);
 			Leave();
 
 			Assert.False(firedShut);
-			Assert.True(alarm.AlarmIsOpen && alarm.AlarmCanFire);
+			Assert.True(openAndFiring);
 			Assert.False(alarm.Children[0].ImmuneToProjectiles);
+			Assert.False(alarm.AlarmIsOpen);
+			Assert.Null(alarm.AnimationState.GetCurrent(1));
 		}
 
 		[Fact]
