@@ -150,9 +150,9 @@ namespace Medusa
 				{
 					// For a non-lead player the skin the lead already wears is skipped, so the
 					// inner lists can be shorter than the class's SkinAtlases and skin indices do
-					// not match that list. If the class has one skin and the lead wears it, the
-					// lists are empty and indexing skin 0 throws.
-					if (playerProperties.PlayerSlot == 0 || !(screenManager.CurrentCampaign.ActivePlayerProperties[0].SelectedSkinName == skinAtlas.Atlas))
+					// not match that list. A class with one skin keeps it, so the lists are never
+					// empty.
+					if (playerProperties.PlayerSlot == 0 || characterClass.SkinAtlases.Count == 1 || !(screenManager.CurrentCampaign.ActivePlayerProperties[0].SelectedSkinName == skinAtlas.Atlas))
 					{
 						// Each skin gets its own atlas and skeleton so switching skins only
 						// changes the index; every one is loaded up front.
@@ -651,9 +651,9 @@ namespace Medusa
 			else if (suitUnlocked)
 			{
 				bool canSelect = playerProperties.PlayerSlot == 0;
-				// A non-lead player may confirm only a skin different from the lead's; the lead's
-				// skin was already excluded in the constructor.
-				if (!canSelect && screenManager.CurrentCampaign.ActivePlayerProperties[0].SelectedSkinName != charSkinAtlases[selectedCharacterIndex][selectedSkinIndex].Atlas)
+				// A non-lead player may confirm only a skin different from the lead's, unless the
+				// suit has no other; the constructor excluded the lead's skin in every other case.
+				if (!canSelect && (characterClass.SkinAtlases.Count == 1 || screenManager.CurrentCampaign.ActivePlayerProperties[0].SelectedSkinName != charSkinAtlases[selectedCharacterIndex][selectedSkinIndex].Atlas))
 				{
 					canSelect = true;
 				}

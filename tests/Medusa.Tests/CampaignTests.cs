@@ -143,6 +143,23 @@ namespace Medusa.Tests
 				Assert.Same(suitClass, second.SelectedClass);
 				skins.Add(second.SelectedSkinName);
 			}
+			// A suit with only the skin the lead wears gives player 2 that skin.
+			CharacterClass gunhead = Classes.CharacterClasses["Players\\Gunhead"];
+			List<SkinAtlas> gunheadSkins = gunhead.SkinAtlases;
+			gunhead.SkinAtlases = gunheadSkins.GetRange(0, 1);
+			try
+			{
+				sm.SelectPlayerClass(gunhead, lead, gunheadSkins[0].Atlas);
+				var oneSkinSelect = new CharacterSelect(second, true) { Visible = true, OnFinished = delegate { } };
+				oneSkinSelect.Update(frame);
+				oneSkinSelect.HandleInput(input);
+				oneSkinSelect.Unload();
+				skins.Add(second.SelectedSkinName);
+			}
+			finally
+			{
+				gunhead.SkinAtlases = gunheadSkins;
+			}
 			current.SetValue(input, new KeyboardState());
 
 			// In the level player 2 joins the lead with the gun player 2 bought, and steers with the
@@ -173,7 +190,7 @@ namespace Medusa.Tests
 			sm.Profile = profile;
 			sm.SaveProfile();
 
-			Assert.Equal(new[] { "gunhead_04", "suit_enforcer_03", "suit_spy_03", "suit_boxy_04" }, skins);
+			Assert.Equal(new[] { "gunhead_04", "suit_enforcer_03", "suit_spy_03", "suit_boxy_04", "gunhead" }, skins);
 			Assert.Equal(lead.Weapon1, leaderGun);
 			Assert.Equal("Weapons\\shotgun", partnerGun);
 			Assert.Equal(1, partner.CharPlayer.GamepadPlayer);
