@@ -69,7 +69,8 @@ namespace Medusa.Tests
 		[Fact]
 		public void ASavedCampaignContinuesAtItsWaveWithItsSuitAndArtifacts()
 		{
-			Classes.CharacterClasses["Players\\Tester"] = new CharacterClass { Classfile = "Players\\Tester" };
+			var tester = new CharacterClass { Classfile = "Players\\Tester" };
+			Classes.CharacterClasses["Players\\Tester"] = tester;
 			var enemy = new EnemyOption { Seed = 5, ShipOption = new ShipOption(), ShipClass = new ShipClass(), Objectives = new List<AdditionalObjective> { new AdditionalObjective { Artifact = true, ArtifactClassName = "Story\\starchart" } } };
 			screenManager.CurrentCampaign = new Campaign { CampaignSlotIndex = 7, WaveNumber = 4, Money = 321 };
 			screenManager.CurrentCampaign.Waves.Add(new Wave(Vector2.One, new List<EnemyOption> { enemy }));
@@ -80,10 +81,11 @@ namespace Medusa.Tests
 			File.Delete(ScreenManager.CampaignSavePath(7));
 			// A level the other tests load would take this campaign's player.
 			screenManager.CurrentCampaign = null;
+			Classes.CharacterClasses.Remove("Players\\Tester");
 
 			Assert.Equal(4, loaded.WaveNumber);
 			Assert.Equal(321, loaded.Money);
-			Assert.Same(Classes.CharacterClasses["Players\\Tester"], loaded.ActivePlayerProperties[0].SelectedClass);
+			Assert.Same(tester, loaded.ActivePlayerProperties[0].SelectedClass);
 			Assert.Same(Classes.ArtifactClasses["Story\\starchart"], loaded.Waves[0].Enemies[0].Objectives[0].ArtifactClass);
 		}
 
@@ -182,6 +184,7 @@ namespace Medusa.Tests
 			}
 			input.CurrentGamePadStates[1] = new GamePadState();
 			sm.RemoveAllScreens();
+			File.Delete(ScreenManager.CampaignSavePath(7));
 			sm.CurrentCampaign = null;
 			sm.LastEnemyOption = null;
 			Engine.instance = null;
@@ -342,6 +345,7 @@ namespace Medusa.Tests
 			GameScreen top = sm._screens[sm._screens.Count - 1];
 			EnemyOption loading = sm.LastEnemyOption;
 			sm.RemoveAllScreens();
+			File.Delete(ScreenManager.CampaignSavePath(7));
 			sm.CurrentCampaign = null;
 			sm.LastEnemyOption = null;
 

@@ -48,7 +48,7 @@ namespace Medusa.Tests
 			bool wentOff = player.OffScreen;
 			player.Body.Position = new Vector2(40, -40);
 			StartupTests.Frame(engine, frame);
-			engine.UnloadContent();
+			sm.RemoveScreen(engine);
 			Vector2 hit = engine.Raycast(new Vector2(20, -60), new Vector2(100, -60), player.Body);
 
 			Assert.InRange(travelled, 1f, 3.2f);

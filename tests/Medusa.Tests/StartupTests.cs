@@ -310,6 +310,7 @@ namespace Medusa.Tests
 		[Fact]
 		public void TheClassRegistryReadsAClassFileUnderItsKeyOnceAndSkipsAMissingOne()
 		{
+			Loaded();
 			string folder = Path.Combine("Content", "Classes", "Tests");
 			Directory.CreateDirectory(folder);
 			File.WriteAllText(Path.Combine(folder, "probe.xml"), "<GameObjectClass><Displayname>Probe</Displayname></GameObjectClass>");
